@@ -1,0 +1,8 @@
+namespace RenriVex.Core.Imaging;
+
+public enum SpinFrameArm
+{
+    Single,
+    Composite,
+    Unknown,
+}

@@ -1,0 +1,5 @@
+namespace WelmeTor.Models;
+
+public record BuildWorkerAdvertisement(
+    bool Enabled,
+    bool TasksAvailable);

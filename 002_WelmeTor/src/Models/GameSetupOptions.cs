@@ -1,0 +1,6 @@
+namespace WelmeTor.Models;
+
+public class GameSetupOptions
+{
+    public SimulatorType Simulator { get; set; }
+}

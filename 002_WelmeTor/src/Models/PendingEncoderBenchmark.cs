@@ -1,0 +1,4 @@
+namespace WelmeTor.Models;
+
+public record PendingEncoderBenchmark(
+	string RequestId);

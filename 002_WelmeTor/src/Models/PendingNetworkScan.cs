@@ -1,0 +1,6 @@
+namespace WelmeTor.Models;
+
+public record PendingNetworkScan(
+	string RequestId,
+	IReadOnlyList<string> Kinds,
+	IReadOnlyList<string> RtspProbePaths);

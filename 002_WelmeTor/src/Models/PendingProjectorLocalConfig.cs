@@ -1,0 +1,6 @@
+namespace WelmeTor.Models;
+
+public record PendingProjectorLocalConfig(
+	string RequestId,
+	string Action,
+	string ConfigJson);

@@ -1,0 +1,12 @@
+namespace WelmeTor.Services;
+
+public enum BayAppAction
+{
+    /// <summary>
+    /// Value meaning no action.
+    /// </summary>
+    None,
+    Start,
+    Stop,
+    Restart,
+}

@@ -1,0 +1,3 @@
+namespace WelmeTor.Services;
+
+public sealed record ConsoleHealthPill(string Text, ConsoleHealthLevel Level);

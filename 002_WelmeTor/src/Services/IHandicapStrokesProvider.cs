@@ -1,0 +1,9 @@
+using WelmeTor.Models;
+
+namespace WelmeTor.Services;
+
+public interface IHandicapStrokesProvider
+{
+    RoundHandicapStrokes Current { get; }
+    event EventHandler? Changed;
+}

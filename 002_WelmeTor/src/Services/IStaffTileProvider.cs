@@ -1,0 +1,8 @@
+using WelmeTor.Models;
+
+namespace WelmeTor.Services;
+
+public interface IStaffTileProvider
+{
+    StaffTile Read();
+}

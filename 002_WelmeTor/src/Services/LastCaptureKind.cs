@@ -1,0 +1,10 @@
+using System.Text.Json;
+using WelmeTor.Helpers;
+
+namespace WelmeTor.Services;
+
+public enum LastCaptureKind
+{
+    Manual,
+    AutoSilent,
+}

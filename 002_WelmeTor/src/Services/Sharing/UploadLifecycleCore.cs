@@ -1,0 +1,3 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace WelmeTor.Services.Sharing;

@@ -1,0 +1,10 @@
+namespace UiTools.Status;
+
+public enum StatusLevel
+{
+    Pending,
+    Ok,
+    Warn,
+    Bad,
+    Info
+}

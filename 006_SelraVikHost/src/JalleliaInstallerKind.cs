@@ -1,0 +1,6 @@
+namespace SelraVik.Host;
+
+/// <summary>
+/// The installer technology behind a vendor setup program.
+/// </summary>
+public enum JalleliaInstallerKind { InnoSetup, Nsis }

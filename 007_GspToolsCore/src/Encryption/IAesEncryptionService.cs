@@ -1,0 +1,7 @@
+namespace GspTools.Core.Encryption;
+
+public interface IAesEncryptionService
+{
+    string Decrypt(string base64CipherText);
+    string Encrypt(string plainText);
+}

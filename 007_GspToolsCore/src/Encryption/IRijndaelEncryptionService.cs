@@ -1,0 +1,7 @@
+namespace GspTools.Core.Encryption;
+
+public interface IRijndaelEncryptionService
+{
+    string Encrypt(string plainText);
+    string Decrypt(string base64CipherText);
+}

@@ -1,0 +1,8 @@
+namespace GspTools.Core.Services;
+
+public enum UpsertOutcome
+{
+    Added,
+    Updated,
+    Unchanged,
+}
