@@ -18,6 +18,8 @@ public enum JalleliaLauncherApp
     RefineWithView = 7,
     RefinePlusWithView = 8,
     GameDay = 9,
+    /// <summary>The launcher on its own, with no application to run.</summary>
+    Launcher,
 }
 
 /// <summary>

@@ -29,7 +29,7 @@ public static class JalleliaWindowStore
             var height = Int(launcher.GetValue($"{prefix}Height"));
             var maximized = Int(launcher.GetValue($"{prefix}Maximized"));
             if (top is null || left is null || width is null || height is null) return null;
-            var state = maximized is 1 or 2 ? (JalleliaWindowState)maximized.Value : JalleliaWindowState.None;
+            var state = maximized is 1 or 2 ? (JalleliaWindowState)maximized.Value : JalleliaWindowState.Normal;
             return new JalleliaWindowValues(left.Value, top.Value, width.Value, height.Value, state);
         }
         catch { return null; }

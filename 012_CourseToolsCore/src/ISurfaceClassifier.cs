@@ -32,7 +32,10 @@ public enum PropKind
     BuildingClosureAccepted,
     BuildingClosureRejected,
     MarkerAccepted,
-    MarkerRejected
+    MarkerRejected,
+    Canopy,
+    Building,
+    NotAProp
 }
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using WelmeTor.Helpers;
-
 namespace WelmeTor.Services;
 
 public enum LastCaptureKind

@@ -11,9 +11,6 @@ using WelmeTor.Services.Video;
 
 namespace WelmeTor.Services;
 
-/// <summary>The kind of just-completed share a <see cref="LastCaptureRecord"/> snapshotted.</summary>
-public enum LastCaptureKind { AutoSilent, Manual }
-
 /// <summary>
 /// Retains the most recently captured shot/round so a staff member can re-assign its selected
 /// screenshots and videos to a different customer. ONE record at a time, in a single

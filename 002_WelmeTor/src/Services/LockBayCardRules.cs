@@ -1,5 +1,4 @@
 using WelmeTor.Models;
-using WelmeTor.Core;
 
 // The staff lock card's pure choice logic: the two buttons' words, the how-long page's entry
 // wording, the duration presets, and the choice as a wire event.

@@ -9,6 +9,6 @@ namespace WelmeTor.Services;
 /// </summary>
 public sealed record PerAppFacts(
     IReadOnlyList<AppScreenChoice> Screens,
-    Func<AppMode, SelraVik.Host.AppModeWindows> Resolved,
+    Func<AppMode, AppModeWindows> Resolved,
     Func<DisplayRef, string?> ConnectedKey,
     Func<string, bool>? KeepOff = null);

@@ -1,28 +1,10 @@
 namespace WelmeTor.Services;
 
 /// <summary>
-/// Support state of the .NET runtime the app runs on.
-/// </summary>
-public enum RuntimeIntegrityState
-{
-    Supported,
-
-    Migrated,
-
-    NoRecord,
-
-    EndOfSupport,
-
-    Removed,
-
-    RemovedNoReplacement
-}
-
-/// <summary>
 /// A runtime support assessment: state, framework name, running version and
 /// the replacement version, if any.
 /// </summary>
-public sealed record RuntimeAssessment(RuntimeIntegrityState State, string Framework, string RunningVersion, string Replacement)
+public sealed record RuntimeAssessment(RuntimeIntegrityState State, string Framework, string RunningVersion, string? Replacement)
 {
     public override string ToString() => State switch
     {

@@ -70,12 +70,6 @@ public enum BayAppStartKind
     NotCounted,
 }
 
-public enum BayBusyTier
-{
-    Full,
-    Minimal,
-}
-
 public enum BayHolder
 {
     Nothing,
@@ -127,13 +121,6 @@ public enum DeliveredUnlock
     Echo,
     Stale,
     Portal,
-}
-
-public enum GspConnectRelaunchVerdict
-{
-    NotNow,
-    Fire,
-    Hold,
 }
 
 public enum GspConnectWindowMode
@@ -357,22 +344,6 @@ public enum TaskbarAutoHideAction
     None,
     SetAutoHide,
     ClearAutoHide,
-}
-
-public enum UpdateFailureKind
-{
-    NotResponding,
-    ServiceNeedsRestart,
-    Network,
-    ServerRefused,
-    Damaged,
-    Other,
-}
-
-public enum UpdateFailureStage
-{
-    Download,
-    Install,
 }
 
 public enum UpdateTrigger
