@@ -193,6 +193,20 @@ public partial class App : Application
             return;
         }
 
+        // Handle --activate "<key>" / --remove-serial: the elevated serial-licence steps
+        // LicenseService and the About tab start; the exit code tells them the outcome.
+        if (e.Args.Length == 2 && e.Args[0] == "--activate")
+        {
+            Shutdown(LicenseService.Activate(e.Args[1]) ? 0 : 1);
+            return;
+        }
+        if (e.Args.Length == 1 && e.Args[0] == "--remove-serial")
+        {
+            LicenseService.RemoveSerial();
+            Shutdown();
+            return;
+        }
+
         // Handle --cleanup-dialog: show the cleanup dialog and exit
         if (e.Args.Length == 1 && e.Args[0] == "--cleanup-dialog")
         {

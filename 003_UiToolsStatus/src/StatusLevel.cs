@@ -6,5 +6,9 @@ public enum StatusLevel
     Ok,
     Warn,
     Bad,
-    Info
+    Info,
+    None,
+    Accepted,
+    Fail,
+    Unknown
 }

@@ -108,7 +108,7 @@ public sealed class CoursePipeline
         log("Rasterize", "Rasterizing surfaces + heightmap...");
         stageSw.Restart();
         var combined = SurfaceRasterizer.RasterizeAll(streamPath, bounds, effectiveResolution,
-            seamFillMeters: 0.25f,
+            quantM: 0.25f,
             seamFillPasses: _options.SeamFillPasses);
         var rasterResult = combined.Surface;
         var heightmap = combined.Heightmap;

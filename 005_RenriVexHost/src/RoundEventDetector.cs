@@ -14,7 +14,15 @@ public enum ZaltaRiaRoundEventType
     HoleAdvance,
     Mulligan,
     StrokeRemoved,
-    RoundEnd
+    RoundEnd,
+    /// <summary>A new live session was picked up; its snapshot follows.</summary>
+    OpenNewRound,
+    /// <summary>The first snapshot of a newly picked-up session.</summary>
+    NewRoundStarted,
+    /// <summary>A new shot is in the snapshot.</summary>
+    ShotRecorded,
+    /// <summary>The followed round is no longer live; see EndReason.</summary>
+    RoundCompleted
 }
 
 public sealed class ZaltaRiaRoundEventArgs : EventArgs

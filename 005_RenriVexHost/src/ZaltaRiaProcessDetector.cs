@@ -31,3 +31,10 @@ public sealed class ZaltaRiaProcessDetector : IXGolfProcessDetector
         }
     }
 }
+
+/// <summary>Answers whether the simulator's process is running; the seam that
+/// lets discovery and the heartbeat run against a stand-in process table.</summary>
+public interface IXGolfProcessDetector
+{
+    bool IsRunning();
+}

@@ -87,7 +87,7 @@ internal static class GsProLicenseVerbs
     private static string Ok(string root)
     {
         var (locked, reason) = CheckLocked(root);
-        return "OK " + JsonSerializer.Serialize(new { locked, reason }, Json);
+        return "OK " + JsonSerializer.Serialize(new { locked, locked_reason = reason }, Json);
     }
 
     internal static (bool? Locked, string? Reason) CheckLocked(string root)

@@ -107,7 +107,7 @@ internal static class PipeServer
         }
     }
 
-    private static string Handle(UpdateEngine engine, VendorUpdateEngine vendor, string? command)
+    internal static string Handle(UpdateEngine engine, VendorUpdateEngine vendor, string? command)
     {
         var parts = (command ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var verb = parts.Length == 0 ? "" : parts[0].ToUpperInvariant();

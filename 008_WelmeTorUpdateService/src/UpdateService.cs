@@ -190,9 +190,9 @@ internal static class JalleliaAutostartVerbs
                     JalleliaAutostartTaskKind.Other => "other",
                     _ => "absent",
                 },
-                taskUser = report.TaskUser,
-                run = report.RunEntries,
-                startup = report.StartupShortcuts,
+                task_user = report.TaskUser,
+                run_entries = report.RunEntries,
+                startup_shortcuts = report.StartupShortcuts,
             }, Json);
         }
         catch (Exception ex)

@@ -22,14 +22,14 @@ public class PlayerSession : IPlayerSession, IDisposable
     public event EventHandler? SettingsChanged;
 
     public PlayerSession(
-        ISettingsService? settingsService = null,
+        ISettingsService? settings = null,
         IPlayerService? playerService = null,
-        ISharedFileMonitor? sharedMonitor = null,
+        ISharedFileMonitor? monitor = null,
         IGsProProcessDetector? gsProDetector = null)
     {
-        _settingsService = settingsService ?? new SettingsService(new BackupService(3));
+        _settingsService = settings ?? new SettingsService(new BackupService(3));
         PlayerService = playerService ?? new PlayerService();
-        _sharedMonitor = sharedMonitor;
+        _sharedMonitor = monitor;
         _gsProDetector = gsProDetector ?? new GsProProcessDetector();
     }
 
@@ -78,7 +78,7 @@ public class PlayerSession : IPlayerSession, IDisposable
         {
             // Refuse while GSPro is running unless forced. Held under the gate,
             // so a write in flight cannot be landed on mid-flight.
-            if (!force && _gsProDetector.Probe().State != GsProRunState.ClosedResumable)
+            if (!force && _gsProDetector.Probe().State != GsProRunState.NotRunning)
                 throw new GsProRunningException();
 
             _sharedMonitor?.Suppress();
@@ -102,7 +102,7 @@ public class PlayerSession : IPlayerSession, IDisposable
     public IReadOnlyList<PlayerData> GetActivePlayers()
     {
         if (Settings is null) return Array.Empty<PlayerData>();
-        return PlayerService.GetActivePlayers(Settings).Select(p => p.Player).ToList();
+        return PlayerService.GetActivePlayers(Settings).Select(p => p.Data).ToList();
     }
 
     /// <summary>

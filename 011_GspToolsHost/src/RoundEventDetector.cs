@@ -217,11 +217,11 @@ internal static class RoundEventDetector
                 {
                     if (scoreDelta > 0)
                     {
-                        events.Add(new RoundEvent { Type = RoundEventType.Stroke, Player = name, PlayerIndex = slot, Hole = hi + 1, Strokes = currScores[hi] });
+                        events.Add(new RoundEvent { Type = RoundEventType.ShotTaken, Player = name, PlayerIndex = slot, Hole = hi + 1, Strokes = currScores[hi] });
                     }
                     else if (scoreDelta < 0)
                     {
-                        events.Add(new RoundEvent { Type = RoundEventType.Deduct, Player = name, PlayerIndex = slot, Hole = hi + 1 });
+                        events.Add(new RoundEvent { Type = RoundEventType.Mulligan, Player = name, PlayerIndex = slot, Hole = hi + 1 });
                     }
                 }
 
@@ -230,8 +230,8 @@ internal static class RoundEventDetector
                 {
                     for (int k = 0; k < deltaDeducts; k++)
                     {
-                        events.Add(new RoundEvent { Type = RoundEventType.Stroke, Player = name, PlayerIndex = slot, Hole = hi + 1, Strokes = currScores[hi] });
-                        events.Add(new RoundEvent { Type = RoundEventType.Deduct, Player = name, PlayerIndex = slot, Hole = hi + 1 });
+                        events.Add(new RoundEvent { Type = RoundEventType.ShotTaken, Player = name, PlayerIndex = slot, Hole = hi + 1, Strokes = currScores[hi] });
+                        events.Add(new RoundEvent { Type = RoundEventType.Mulligan, Player = name, PlayerIndex = slot, Hole = hi + 1 });
                     }
                 }
             }
@@ -239,14 +239,14 @@ internal static class RoundEventDetector
 
         foreach (int hi in currCompleted)
         {
-            events.Add(new RoundEvent { Type = RoundEventType.HoleCompleted, Hole = hi + 1 });
+            events.Add(new RoundEvent { Type = RoundEventType.HoleFinished, Hole = hi + 1 });
         }
 
         int prevHole = prevData.GetInt("CurrentHole", -1);
         int currHole = currData.GetInt("CurrentHole", -1);
         if (currHole > prevHole)
         {
-            events.Add(new RoundEvent { Type = RoundEventType.NextHole, FromHole = prevHole + 1, ToHole = currHole + 1 });
+            events.Add(new RoundEvent { Type = RoundEventType.HoleAdvance, FromHole = prevHole + 1, ToHole = currHole + 1 });
         }
 
         return events;

@@ -68,12 +68,15 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
     public event EventHandler<RoundSnapshot>? SnapshotChanged;
     public event EventHandler<RoundSessionEventArgs>? EventOccurred;
 
-    public RoundSession(string? dbPath = null, bool par3Detection = false, TimeSpan? staleAfter = null, ICourseDetailService? courseDetailService = null)
+    /// <param name="courseLocator">Course files for tee yardages; null leaves snapshots unenriched.</param>
+    /// <param name="audioCollisionDelay">Wait before reading the shot rows of a holed event, so the holing row has landed.</param>
+    public RoundSession(string? dbPath = null, bool par3Detection = false, TimeSpan? staleAfter = null, ICourseDetailService? courseLocator = null, bool audioCollisionDelay = true)
     {
         _dbPath = dbPath ?? GsProPaths.GetDatabasePath();
         _par3Detection = par3Detection;
         _staleAfter = staleAfter ?? DefaultStaleAfter;
-        _courseDetailService = courseDetailService;
+        _courseDetailService = courseLocator;
+        _ruleEngine.HoledDelay = audioCollisionDelay;
 
         (_reader, _monitor) = BuildPipeline(_dbPath, _par3Detection, _staleAfter, _courseDetailService);
         _monitor.PollCompleted += OnPollCompleted;
@@ -137,7 +140,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
         if (prev != null && prev.Value != result.RoundExitCount)
             RaiseEventOccurred(new RoundSessionEventArgs
             {
-                Event = new RoundEvent { Type = RoundEventType.SnapshotChanged },
+                Event = new RoundEvent { Type = RoundEventType.Change },
                 Snapshot = result.Snapshot,
                 CustomEventType = "RoundExited",
             });
@@ -353,7 +356,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
                 _seenShotIds.Clear();
                 _newThisPoll.Clear();
                 _siblingCarry.Clear();
-                EmitEvent(new RoundEvent { Type = RoundEventType.RoundStarted }, result.Snapshot!);
+                EmitEvent(new RoundEvent { Type = RoundEventType.NewRound }, result.Snapshot!);
             }
 
             if (result.RawData != null)
@@ -378,7 +381,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
 
             _hadSnapshot = true;
             await EnrichSnapshotAsync(result.Snapshot!);
-            EmitEvent(new RoundEvent { Type = RoundEventType.SnapshotChanged }, result.Snapshot!);
+            EmitEvent(new RoundEvent { Type = RoundEventType.Change }, result.Snapshot!);
             RaiseSnapshotChanged(result.Snapshot);
         }
         else if (_hadSnapshot)
@@ -390,7 +393,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
             _pendingStaleRoundId = false;
             RaiseEventOccurred(new RoundSessionEventArgs
             {
-                Event = new RoundEvent { Type = RoundEventType.SnapshotChanged },
+                Event = new RoundEvent { Type = RoundEventType.Change },
                 Snapshot = null,
                 CustomEventType = "RoundEnded",
                 EndReason = endReason,
@@ -429,7 +432,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
             {
                 Event = new RoundEvent
                 {
-                    Type = RoundEventType.ShotCompleted,
+                    Type = RoundEventType.ShotTaken,
                     Player = s.Player,
                     PlayerIndex = s.UnambiguousPlayerIndex,
                     Hole = s.Hole,
@@ -450,17 +453,17 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
     {
         // A stale-round tick already told us the predecessor ended.
         if (_pendingStaleRoundId)
-            return RoundEndReason.StaleRound;
+            return RoundEndReason.StaleRoundId;
 
         if (_prevRoundId == null)
-            return RoundEndReason.Unknown;
+            return RoundEndReason.NoRoundData;
 
         int? finished = await _reader.FetchRoundStatusByIdAsync(_prevRoundId.Value);
         if (finished == null)
-            return RoundEndReason.Unknown;
+            return RoundEndReason.NoRoundData;
 
         if (finished != 1)
-            return RoundEndReason.Completed;
+            return RoundEndReason.StatusCompleted;
 
         // The round still reads status=1: it was exited if the log bind count
         // is unchanged since round start and the exit count grew.
@@ -468,11 +471,11 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
         {
             if (mark.BindCount == _lastLogBindCount && curCount > mark.ExitCount)
             {
-                return RoundEndReason.RoundExited;
+                return RoundEndReason.Exited;
             }
         }
 
-        return RoundEndReason.RoundEnded;
+        return RoundEndReason.NoActiveRow;
     }
 
     private void EmitEvent(RoundEvent evt, RoundSnapshot snapshot, NormalizedShot? shot = null)
@@ -495,8 +498,8 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
 
         int? expectedHoleShot = evt.Type switch
         {
-            RoundEventType.ShotCompleted => evt.Strokes,
-            RoundEventType.ScoreUpdated => evt.Score,
+            RoundEventType.ShotTaken => evt.Strokes,
+            RoundEventType.HoleComplete => evt.Score,
             _ => null,
         };
 
@@ -567,7 +570,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
             {
                 Event = new RoundEvent
                 {
-                    Type = RoundEventType.RuleMatchedEyeTrigger,
+                    Type = RoundEventType.ShotTagged,
                     Player = siblingShot.Player,
                     PlayerIndex = siblingShot.PlayerIndex,
                     Hole = siblingShot.Hole,
@@ -608,8 +611,8 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
         }
         int? strokes = e.Event.Type switch
         {
-            RoundEventType.ShotCompleted => e.Event.Strokes,
-            RoundEventType.ScoreUpdated => e.Event.Score,
+            RoundEventType.ShotTaken => e.Event.Strokes,
+            RoundEventType.HoleComplete => e.Event.Score,
             _ => null,
         };
         if (strokes is not int holeShot) return null;

@@ -13,6 +13,9 @@ internal sealed class ShotRuleEngine
 {
     internal readonly record struct RuleMatch(string EmitAs, NormalizedShot Shot);
 
+    /// <summary>Wait 500 ms before reading the rows of a holed event.</summary>
+    public bool HoledDelay { get; set; } = true;
+
     public async Task<IReadOnlyList<RuleMatch>> EvaluateAsync(
         RoundEvent trigger,
         IReadOnlyList<ShotRule> rules,
@@ -34,7 +37,8 @@ internal sealed class ShotRuleEngine
         List<ShotRule> triggerRules = [];
         foreach (ShotRule candidate in rules)
         {
-            if (candidate.Trigger == trigger.Type)
+            if (candidate.Trigger == trigger.Type
+                || candidate.Trigger == RoundEventType.HoleUpdate && trigger.Type is RoundEventType.ShotTaken or RoundEventType.HoleComplete)
             {
                 triggerRules.Add(candidate);
             }
@@ -69,7 +73,7 @@ internal sealed class ShotRuleEngine
             IReadOnlyList<NormalizedShot> shots;
             try
             {
-                if (trigger.Type == RoundEventType.HoleScore)
+                if (HoledDelay && trigger.Type == RoundEventType.HoleComplete)
                 {
                     await Task.Delay(500);
                 }

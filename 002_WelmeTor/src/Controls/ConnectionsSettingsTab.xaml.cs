@@ -9,7 +9,7 @@ using WelmeTor.Windows;
 
 namespace WelmeTor.Controls;
 
-public partial class ConnectionsSettingsTab : UserControl, ISettingsTab
+public partial class ConnectionsSettingsTab : UserControl
 {
     private readonly Dictionary<string, FrameworkElement> _emailProviderInputs = new();
     private readonly Dictionary<string, FrameworkElement> _cloudProviderInputs = new();

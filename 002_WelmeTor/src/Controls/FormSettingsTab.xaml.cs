@@ -8,7 +8,7 @@ using WelmeTor.Services;
 
 namespace WelmeTor.Controls;
 
-public partial class FormSettingsTab : UserControl, ISettingsTab
+public partial class FormSettingsTab : UserControl
 {
     private readonly ObservableCollection<GameTypeItem> _gameTypes = [];
     private DragDropListHelper<GameTypeItem>? _gameTypesDragDrop;

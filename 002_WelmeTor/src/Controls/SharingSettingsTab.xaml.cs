@@ -8,7 +8,7 @@ using WelmeTor.Services;
 
 namespace WelmeTor.Controls;
 
-public partial class SharingSettingsTab : System.Windows.Controls.UserControl, ISettingsTab
+public partial class SharingSettingsTab : System.Windows.Controls.UserControl
 {
     private readonly ObservableCollection<EmailAddressItem> _emailAddresses = new();
     private DragDropListHelper<EmailAddressItem> _emailDragDrop;

@@ -5,17 +5,6 @@ using System.Windows.Shapes;
 
 namespace WelmeTor.Controls;
 
-/// <summary>Which vendor mark to draw.</summary>
-public enum VendorLogoKind
-{
-    /// <summary>The GSPro lockup: letters, blue pill and "PRO" wordmark.</summary>
-    Gspro,
-    /// <summary>The Jallelia mark with its wordmark.</summary>
-    Jallelia,
-    /// <summary>The standalone Jallelia mark only, no wordmark.</summary>
-    JalleliaIcon,
-}
-
 /// <summary>
 /// A vendor's own mark, drawn from path geometry on a canvas that the
 /// Viewbox scales uniformly.

@@ -5,7 +5,7 @@ using WelmeTor.Models;
 
 namespace WelmeTor.Controls;
 
-public partial class VideoSettingsTab : UserControl, ISettingsTab
+public partial class VideoSettingsTab : UserControl
 {
     public Action? ToggleRecording { get; set; }
 

@@ -47,14 +47,3 @@ public sealed record AutoTriggerOptions(
             settings.BackgroundCheckIntervalMs,
             settings.AxisMaskDefault);
 }
-
-public enum UnlockDurationKind
-{
-    UntilBooking,
-    ThisBooking,
-    ThroughBooking,
-    NextBookingLetIn,
-    Minutes,
-    EndTime,
-    Absolute,
-}

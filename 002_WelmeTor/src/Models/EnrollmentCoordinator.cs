@@ -6,10 +6,10 @@ namespace WelmeTor.Models;
 public record EnrollmentResult(
     bool Success,
     string? Error,
-    string? Token,
-    bool Licensed,
-    ComputerInfo? Computer,
-    BayInfo? Bay,
-    FacilityInfo? Facility);
+    string? Token = null,
+    bool Licensed = false,
+    ComputerInfo? Computer = null,
+    BayInfo? Bay = null,
+    FacilityInfo? Facility = null);
 
 public record ComputerInfo(int Id, string HardwareId, string Name, string Status);

@@ -10,8 +10,6 @@ public sealed record ScorecardPlayerCard(
     ScorecardPlayerStats Stats,
     ScorecardPlayerState State);
 
-public sealed record ScorecardHoleScore(int HoleNumber, int Strokes, bool IsComplete);
-
 public sealed record ScorecardPlayerStats(
     int HolesInOne,
     int Albatrosses,

@@ -1,5 +1,3 @@
-using WelmeTor.Ui;
-
 namespace WelmeTor.Services;
 
 /// <summary>

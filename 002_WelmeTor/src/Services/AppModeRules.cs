@@ -47,13 +47,13 @@ public static class AppModeRules
 
     public static readonly JalleliaLauncherApp[] PerAppJalleliaApps =
     {
-        JalleliaLauncherApp.None,
+        JalleliaLauncherApp.ThirdPartyConnector,
         JalleliaLauncherApp.Launcher,
         JalleliaLauncherApp.View,
         JalleliaLauncherApp.Refine,
         JalleliaLauncherApp.RefinePlus,
-        JalleliaLauncherApp.RefineView,
-        JalleliaLauncherApp.RefinePlusView,
+        JalleliaLauncherApp.RefineWithView,
+        JalleliaLauncherApp.RefinePlusWithView,
         JalleliaLauncherApp.GameDay
     };
 
@@ -88,14 +88,14 @@ public static class AppModeRules
 
         (bool, JalleliaLauncherApp?)? named = token switch
         {
-            PresetGspro => (true, JalleliaLauncherApp.None),
+            PresetGspro => (true, JalleliaLauncherApp.ThirdPartyConnector),
             PresetJalleliaView => (false, JalleliaLauncherApp.View),
             PresetJalleliaViewGspro => (true, JalleliaLauncherApp.View),
             PresetNone => (false, null),
             PresetJalleliaRefine => (false, JalleliaLauncherApp.Refine),
             PresetJalleliaRefinePlus => (false, JalleliaLauncherApp.RefinePlus),
-            PresetJalleliaRefineView => (false, JalleliaLauncherApp.RefineView),
-            PresetJalleliaRefinePlusView => (false, JalleliaLauncherApp.RefinePlusView),
+            PresetJalleliaRefineView => (false, JalleliaLauncherApp.RefineWithView),
+            PresetJalleliaRefinePlusView => (false, JalleliaLauncherApp.RefinePlusWithView),
             PresetJalleliaGameDay => (false, JalleliaLauncherApp.GameDay),
             _ => null
         };
@@ -503,7 +503,7 @@ public static class AppModeRules
         {
             return app switch
             {
-                JalleliaLauncherApp.None => "Jallelia Third-party Connector",
+                JalleliaLauncherApp.ThirdPartyConnector => "Jallelia Third-party Connector",
                 JalleliaLauncherApp.Launcher => "Jallelia Launcher",
                 _ => "JALLELIA " + JalleliaLauncherApps.RunName(app)
             };
@@ -554,8 +554,8 @@ public static class AppModeRules
             {
                 JalleliaLauncherApp.Refine => "Practice and play in Jallelia REFINE.",
                 JalleliaLauncherApp.RefinePlus => "Practice and play in Jallelia REFINE+.",
-                JalleliaLauncherApp.RefineView => "REFINE, with your shot data in VIEW.",
-                JalleliaLauncherApp.RefinePlusView => "REFINE+, with your shot data in VIEW.",
+                JalleliaLauncherApp.RefineWithView => "REFINE, with your shot data in VIEW.",
+                JalleliaLauncherApp.RefinePlusWithView => "REFINE+, with your shot data in VIEW.",
                 JalleliaLauncherApp.GameDay => "Play Jallelia GameDay.",
                 _ => ""
             };
@@ -757,7 +757,7 @@ public static class AppModeRules
         {
             if (name == token)
             {
-                return new StaffModeChoice(mode);
+                return new StaffModeChoice(mode, Leave: false);
             }
         }
 

@@ -1,5 +1,5 @@
 namespace WelmeTor.Services;
 
 public readonly record struct AppWant(
-    bool Running, string Identity, bool Manual, bool Fresh, string ActionId,
+    bool Running, string Identity, bool Manual, bool Fresh = false, string? ActionId = null,
     int? BookingId = null, string? EntryId = null);

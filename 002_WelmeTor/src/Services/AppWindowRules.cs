@@ -183,7 +183,7 @@ public static class AppWindowRules
         if (want is not { } w) return AppKeepState.None;
         if (w.Identity != actedIdentity)
             return new AppKeepState(AppKeepKind.Pending, null);                    // a different instruction: keep them off until it is carried out
-        return new AppKeepState(w.Running ? AppKeepKind.RunAs : AppKeepKind.HandBack, w.Identity);
+        return new AppKeepState(w.Running ? AppKeepKind.Running : AppKeepKind.Closed, w.Identity);
     }
 
     /// <summary>
@@ -218,7 +218,7 @@ public static class AppWindowRules
             Fresh: d.Fresh && running && d.Source == SourceBooking,
             ActionId: actionId,
             BookingId: running && d.Source == SourceBooking ? d.BookingId : null,
-            FreshOf: freshOf);
+            EntryId: freshOf);
     }
 
     /// <summary>The record in force: the entry's own state, or the last change signed until now;
@@ -283,8 +283,8 @@ public static class AppWindowRules
         if (own || manual) return current;
         return entry.State.GetValueOrDefault(app) switch
         {
-            StateRunning => new AppWant(true, EntryIdentity(entry), false, ActionId: null, BookingId: null, FreshOf: entry.Id),
-            StateClosed => new AppWant(false, EntryIdentity(entry), false, ActionId: null, BookingId: null, FreshOf: entry.Id),
+            StateRunning => new AppWant(true, EntryIdentity(entry), false, ActionId: null, BookingId: null, EntryId: entry.Id),
+            StateClosed => new AppWant(false, EntryIdentity(entry), false, ActionId: null, BookingId: null, EntryId: entry.Id),
             _ => null
         };
     }

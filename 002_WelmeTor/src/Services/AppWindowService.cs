@@ -60,16 +60,16 @@ public sealed class AppWindowService
     // the same answer waiting is not logged again every check
     private readonly Dictionary<string, string> _leftRunning = [];
 
-    public AppWindowService(Action<string, bool, PinPrincipal?, string?, string?, string?, string?> request,
-        Func<string, bool> running,
-        Func<string, bool> busy,
+    public AppWindowService(Action<string, bool, PinPrincipal?, string?, string?, string?, string?> onWindowDown,
+        Func<string, bool> isRunning,
+        Func<string, bool> isBusy,
         Func<int?> currentBookingId,
         Func<DateTime> serverNow,
         string? path = null)
     {
-        _request = request;
-        _running = running;
-        _busy = busy;
+        _request = onWindowDown;
+        _running = isRunning;
+        _busy = isBusy;
         _currentBookingId = currentBookingId;
         _serverNow = serverNow;
         _path = path ?? Path.Combine(AppConfigurationService.SettingsDir, "app-windows.json");

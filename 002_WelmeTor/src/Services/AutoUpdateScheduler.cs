@@ -69,7 +69,7 @@ public sealed class AutoUpdateScheduler
     private bool _committing;
     private DateTime? _yieldingSince;
 
-    /// <param name="relinquishWork">Stands down background work that must not compete with a
+    /// <param name="relinquishBuilds">Stands down background work that must not compete with a
     /// running installer.</param>
     /// <param name="standDownStanding">Whether a remote stand-down is standing on this bay. A
     /// stand-down means a person asked the machine to be left alone, and an update is a
@@ -81,16 +81,16 @@ public sealed class AutoUpdateScheduler
         BayActivityGate activity,
         UpdateCommandService? commands,
         Func<DateTime> nowUtc,
-        Action<string> notify,
-        Action<string> relinquishWork,
+        Action<string> onNotice,
+        Action<string> relinquishBuilds,
         Func<bool>? standDownStanding = null)
     {
         _updates = updates;
         _activity = activity;
         _commands = commands;
         _nowUtc = nowUtc;
-        _notify = notify;
-        _relinquishWork = relinquishWork;
+        _notify = onNotice;
+        _relinquishWork = relinquishBuilds;
         _standDownStanding = standDownStanding ?? (() => StandDownService.HoldsMaintenance);
         _schedule = UpdateScheduleStore.LoadSchedule();
     }
@@ -402,7 +402,7 @@ public sealed class AutoUpdateScheduler
     private bool HeldByStandDown(UpdateSchedule schedule)
     {
         var held = StandDownMaintenanceRules.HoldsInstall(
-            _standDownStanding(), pastDeadline: _nowUtc() >= schedule.DeadlineUtc);
+            _standDownStanding(), deadlinePassed: _nowUtc() >= schedule.DeadlineUtc);
 
         switch (_standDownNotice.Observe(held, ""))
         {
@@ -576,7 +576,7 @@ public sealed class AutoUpdateScheduler
                 UpdateScheduleStore.SaveSchedule(null);
             }
 
-            BayEventOutbox.Emit("app_update.installed", data: new Dictionary<string, object?>
+            BayEventOutbox.Emit("app_update.installed", context: new Dictionary<string, object?>
             {
                 ["target_version"] = marker.TargetVersion,
                 ["from_version"] = marker.FromVersion,
@@ -706,7 +706,7 @@ public sealed class AutoUpdateScheduler
             }
         }
 
-        BayEventOutbox.Emit(name, data: data);
+        BayEventOutbox.Emit(name, context: data);
     }
 
     // ---------------- command acknowledgment ----------------

@@ -43,7 +43,7 @@ public static partial class BannerService
         // and the fetch runs.
         if (File.Exists(filePath) && new FileInfo(filePath).Length > 0)
         {
-            if (CachedAssetStore.Resolve(filePath) == CacheAssetVerdict.Healthy)
+            if (CachedAssetStore.Resolve(filePath) == CachedAssetVerdict.Serve)
             {
                 PruneSuperseded(stem, fileName);
                 return filePath;

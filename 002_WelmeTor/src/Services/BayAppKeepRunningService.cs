@@ -35,13 +35,13 @@ public sealed class BayAppKeepRunningService : IDisposable
     private readonly Tracker _gsproTracker = new(BayAppRelaunchProfile.Gspro);
     private readonly Tracker _jalleliaTracker = new(BayAppRelaunchProfile.Jallelia);
 
-    public BayAppKeepRunningService(BayAppLifecycleService lifecycle, Func<GspPlayerSyncService?> gspro, JalleliaLifecycleService jallelia, Func<AppConfiguration?> settings, Func<string, AppKeepState>? window = null)
+    public BayAppKeepRunningService(BayAppLifecycleService lifecycle, Func<GspPlayerSyncService?> gspro, JalleliaLifecycleService jallelia, Func<AppConfiguration?> settings, Func<string, AppKeepState>? appWindow = null)
     {
         _lifecycle = lifecycle;
         _gspro = gspro;
         _jallelia = jallelia;
         _settings = settings;
-        _window = window ?? (_ => AppKeepState.None);
+        _window = appWindow ?? (_ => AppKeepState.None);
         _lifecycle.StartObserved = OnStartObserved;
     }
 
@@ -162,13 +162,13 @@ public sealed class BayAppKeepRunningService : IDisposable
             {
                 // One request for both programs.
                 _lifecycle.RequestRelaunch(new BayAppRelaunchRequest(
-                    RelaunchGspro: gsproWant,
+                    Gspro: gsproWant,
                     GsproDowntimeSeconds: gsproDowntime,
-                    GsproRelaunch: gsproCount,
-                    RelaunchJallelia: jalleliaWant,
+                    GsproCount: gsproCount,
+                    Jallelia: jalleliaWant,
                     JalleliaDowntimeSeconds: jalleliaDowntime,
-                    JalleliaRelaunch: jalleliaCount,
-                    Completed: OnRelaunched,
+                    JalleliaCount: jalleliaCount,
+                    Report: OnRelaunched,
                     StillWanted: StillWanted));
             }
         }
@@ -245,22 +245,22 @@ public sealed class BayAppKeepRunningService : IDisposable
 
         var action = _lifecycle.ActionState(t.App.Id);
         var decision = BayAppRelaunchRules.Decide(t.App, new BayAppRelaunchInput(
-            Keep: keepRunning,
+            KeepRunning: keepRunning,
             Managed: managed,
-            InUse: inWindow,
+            Wanted: inWindow,
             Running: running,
             AbsentSinceUtc: t.AbsentSinceUtc,
-            LastEndedUtc: action.LastEndedUtc,
-            LastStartedUtc: action.LastStartedUtc,
-            StartInFlight: action.InFlight || t.RequestPending,
+            LastOwnActionUtc: action.LastEndedUtc,
+            LastOwnStartUtc: action.LastStartedUtc,
+            OwnActionInFlight: action.InFlight || t.RequestPending,
             StoppedByWelmeTor: BayAppRelaunchRules.StoppedByWelmeTorHolds(
                 window,
                 WelmeTorStops.StoppedBy(t.App.Id, running) is not null),
-            Declined: declined,
+            DeclinedByUnlock: declined,
             StoodDown: stoodDown,
             HeldForVendorApply: heldForVendorApply,
             CouldNotLaunch: t.CouldNotLaunch,
-            RelaunchesThisUse: t.RelaunchesThisUse,
+            RelaunchesThisWindow: t.RelaunchesThisUse,
             LastAttemptUtc: t.LastAttemptUtc,
             NowUtc: now));
 
@@ -309,7 +309,7 @@ public sealed class BayAppKeepRunningService : IDisposable
     /// </summary>
     private bool StillWanted(string appId)
     {
-        return BayAppRelaunchRules.Window(_window(appId), _lifecycle.Use.InUse, generation: 0, declined: false).InWindow;
+        return BayAppRelaunchRules.Window(_window(appId), _lifecycle.Use.InUse, useGeneration: 0, declinedByUnlock: false).Present;
     }
 
     /// <summary>

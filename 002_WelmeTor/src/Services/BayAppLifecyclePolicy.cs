@@ -31,7 +31,7 @@ public static class BayAppLifecyclePolicy
         unsettledStopEndedUtc is { } ended ? ended + StopSettleLimit : null;
 
     public static bool GsproManaged(BookingOptions? options) =>
-        options?.Gspro?.LaunchMode is GsproLaunchMode.LaunchOnFirstPass or GsproLaunchMode.OpenMinimized;
+        options?.Gspro?.LaunchMode is GsproLaunchMode.Launcher or GsproLaunchMode.Direct;
 
     public static Dictionary<string, object?> WithJalleliaApp(Dictionary<string, object?> context, string? app)
     {

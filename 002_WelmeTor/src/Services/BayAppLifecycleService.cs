@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using WelmeTor.Models;
-using WelmeTor.Services.Booking;
 using WelmeTor.Services.Jallelia;
 using WelmeTor.Windows;
 using SelraVik.Host;
@@ -192,8 +191,8 @@ namespace WelmeTor.Services
             // Record intent first, unconditionally, so a staff ask on an unobserved bay is carried by the
             // bay's want until the next observation applies it.
             var intent = _session.Options;
-            if (appId == "gspro") { intent.StartSimulator = start; intent.DeclinedBy = reason; }
-            else { intent.StartLaunchMonitor = start; intent.DeclinedBy = reason; }
+            if (appId == "gspro") { intent = intent with { StartSimulator = start, DeclinedBy = reason }; }
+            else { intent = intent with { StartLaunchMonitor = start, DeclinedBy = reason }; }
             _session.Want(intent);
 
             lock (_ensureLock)
@@ -226,8 +225,8 @@ namespace WelmeTor.Services
             var intent = _session.Options;
             foreach (string app in plan.Closes.Concat(plan.Starts).Distinct())
             {
-                if (app == "gspro") { intent.StartSimulator = plan.WillStart(app); intent.DeclinedBy = reason; }
-                else { intent.StartLaunchMonitor = plan.WillStart(app); intent.DeclinedBy = reason; }
+                if (app == "gspro") { intent = intent with { StartSimulator = plan.WillStart(app), DeclinedBy = reason }; }
+                else { intent = intent with { StartLaunchMonitor = plan.WillStart(app), DeclinedBy = reason }; }
             }
             _session.Want(intent);
             lock (_ensureLock)
@@ -421,7 +420,7 @@ namespace WelmeTor.Services
         private static void EmitRelaunched(string eventName, string outcome, int? bookingId, int downtimeSeconds, int count, string launchMode, string jalleliaApp = null)
         {
             var kind = BayAppRelaunchRules.Classify(outcome);
-            if (kind is BayAppStartKind.AlreadyRunning or BayAppStartKind.Stale) return;
+            if (kind is BayAppStartKind.NotOurs or BayAppStartKind.NotCounted) return;
             var context = new Dictionary<string, object>
             {
                 ["outcome"] = BayAppRelaunchRules.EventOutcome(kind),
@@ -533,7 +532,7 @@ namespace WelmeTor.Services
             }
             if (jallelia)
             {
-                var closed = await RunStopAsync("jallelia_launcher",
+                var closed = await RunStopAsync<JalleliaStopResult>("jallelia_launcher",
                     jalleliaEverything ? _jallelia.StopEverythingAsync : _jallelia.StopForIdleAsync).ConfigureAwait(false);
                 _jalleliaStopUnsettledUtc = BayAppLifecyclePolicy.StopUnsettled(closed.Outcome) ? DateTime.UtcNow : null;
                 App.Log(LogSource, $"Jallelia stop ({reason}, booking {(bookingId?.ToString() ?? "none")}): {closed.Outcome} (VIEW {closed.View})");

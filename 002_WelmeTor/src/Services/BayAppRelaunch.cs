@@ -106,7 +106,7 @@ public static class BayAppRelaunchRules
         bool wanted,
         AppKeepState window,
         bool seenRunningSinceCountBegan) =>
-        wanted && (window.Kind != AppKeepKind.Unknown || seenRunningSinceCountBegan);
+        wanted && (window.Kind != AppKeepKind.None || seenRunningSinceCountBegan);
 
     /// <summary>
     /// Whether WelmeTor having stopped the program still holds the relaunch. STAFF.md:1150.

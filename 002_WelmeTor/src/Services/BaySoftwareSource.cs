@@ -3,13 +3,6 @@ using WelmeTor.Models;
 
 namespace WelmeTor.Services;
 
-public sealed record BaySoftwareProduct(
-    string Name,
-    string ExecutablePath,
-    string Kind,
-    string VersionSource,
-    bool IsRestartable);
-
 public static class BaySoftwareKinds
 {
     public const string Simulator     = "simulator";

@@ -1,5 +1,3 @@
-using WelmeTor.Core;
-
 namespace WelmeTor.Services;
 
 /// <summary>One Windows Event Log record relevant to classifying the previous session's end: the log it came

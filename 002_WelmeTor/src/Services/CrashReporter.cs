@@ -329,7 +329,7 @@ public static class CrashReporter
             $"; event ids [{string.Join(",", classification.EventIds)}]; restarts in window {restartsInWindow}; " +
             $"bundle {bundle}; report {reportId}");
 
-        BayEventOutbox.Emit("app.unexpected_exit", ctx: context);
+        BayEventOutbox.Emit("app.unexpected_exit", context: context);
     }
 
     /// <summary>
@@ -353,7 +353,7 @@ public static class CrashReporter
             (classification.ShutdownReason != null ? $" ({classification.ShutdownReason})" : "") +
             $"; event ids [{string.Join(",", classification.EventIds)}]");
 
-        BayEventOutbox.Emit("app.session_ended", ctx: context);
+        BayEventOutbox.Emit("app.session_ended", context: context);
     }
 
     // ------------------------------------------------------------ the bundle
@@ -612,7 +612,7 @@ public static class CrashReporter
             App.Log(LogSource,
                 $"started {version} at {startedAt}; previous session: {verdict}" +
                 (restartReason != null ? $"; relaunched by: {restartReason}" : ""));
-            BayEventOutbox.Emit("app.started", ctx: context);
+            BayEventOutbox.Emit("app.started", context: context);
 
             Directory.CreateDirectory(SettingsDir);
             File.WriteAllText(LastStartPath, JsonSerializer.Serialize(

@@ -11,43 +11,6 @@ using System.Text.Json;
 namespace WelmeTor.Services;
 
 /// <summary>
-/// What one heartbeat can say about a booking that is already over: its id, the
-/// booking id and the cloud's UTC end.
-/// </summary>
-public sealed record EndedBookingInfo(string EntryId, int BookingId, DateTime EndedAtUtc);
-
-/// <summary>
-/// An ended booking a bay is showing. OriginalEndUtc is the end this lock was
-/// taken at; past it the lock stands down. RowAcceptedUtc is when this agent
-/// accepted the row, if known. Acknowledged becomes true once a heartbeat has
-/// carried the row for the same booking.
-/// </summary>
-public sealed record BayEndedBooking
-{
-    /// <summary>
-    /// required means an object initializer that leaves out EntryId does not compile.
-    /// </summary>
-    public required string EntryId { get; set; }
-    public int BookingId { get; set; }
-    public DateTime EndedAtUtc { get; set; }
-    /// <summary>
-    /// Judge compares this with serverNowUtc first; at or past it the lock stands down, whatever
-    /// the heartbeat carries.
-    /// </summary>
-    public DateTime OriginalEndUtc { get; set; }
-    /// <summary>
-    /// Judge treats a row missing from a heartbeat as gone only when this value and the heartbeat's
-    /// send time are both known and the send time is later; while this is null the lock is kept.
-    /// </summary>
-    public DateTime? RowAcceptedUtc { get; set; }
-    /// <summary>
-    /// Judge sets this through a with-expression, so the change reaches the caller only in the
-    /// returned copy.
-    /// </summary>
-    public bool Acknowledged { get; set; }
-}
-
-/// <summary>
 /// Pure decisions for the ended-booking lock — UI side effects stay out, so the
 /// behaviour can be unit tested without WPF.
 /// </summary>
@@ -128,7 +91,7 @@ public static class EndedBookingRules
         // current booking.
         bool withGuest = currentBookingId == state.BookingId;
 
-        // The match is by BookingId only; the delivered EntryId and EndedAtUtc are not compared.
+        // The match is by BookingId only; the delivered Id and EndedAtUtc are not compared.
         if (delivered is not null && delivered.BookingId == state.BookingId)
         {
             // The copy is made only on the first delivery; once Acknowledged is set, the same

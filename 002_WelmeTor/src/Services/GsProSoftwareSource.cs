@@ -23,34 +23,34 @@ public sealed class GsProSoftwareSource : IBaySoftwareSource
         var gspro = GsProProduct.Simulator;
         var gsproRunning = _monitor.IsRunning;
         yield return new BaySoftwareProduct(
-            Key: "gspro",
-            PackageKey: "gspro",
-            Role: "simulator",
+            Id: "gspro",
+            Vendor: "gspro",
+            Kind: "simulator",
             Name: gspro.DisplayName,
-            Presence: gsproRunning || SafeFileExists(gspro.ExecutablePath()) || SafeFileExists(GsProPaths.GetLauncherPath()),
+            Installed: gsproRunning || SafeFileExists(gspro.ExecutablePath()) || SafeFileExists(GsProPaths.GetLauncherPath()),
             Processes: [new BaySoftwareProcess(gspro.ProcessName, gsproRunning)],
             Version: SimulatorVersionFile.ReadForHeartbeat(gspro.VersionFilePath()),
-            Versions: SimulatorVersionFile.ReadForHeartbeat(GsProPaths.GetCoreVersionFilePath()) is { } core
+            Components: SimulatorVersionFile.ReadForHeartbeat(GsProPaths.GetCoreVersionFilePath()) is { } core
                 ? new Dictionary<string, string> { ["core"] = core }
                 : null,
-            SoftwareDefault: _gsproManaged(),
-            SoftwareProfile: null,
-            StoppedBy: "gspro", commands: ProcessCommandTargets.GsproActions, activeStop: WelmeTorStops.StoppedBy("gspro", gsproRunning));
+            Managed: _gsproManaged(),
+            Feeds: null,
+            Target: "gspro", Actions: ProcessCommandTargets.GsproActions, StoppedBy: WelmeTorStops.StoppedBy("gspro", gsproRunning));
 
         var connect = GsProProduct.Connect;
         var connectRunning = _controller.IsConnectRunning();
         yield return new BaySoftwareProduct(
-            Key: "gspconnect",
-            PackageKey: "gspro",
-            Role: "connector",
+            Id: "gspconnect",
+            Vendor: "gspro",
+            Kind: "connector",
             Name: connect.DisplayName,
-            Presence: connectRunning || SafeFileExists(connect.ExecutablePath()),
+            Installed: connectRunning || SafeFileExists(connect.ExecutablePath()),
             Processes: [new BaySoftwareProcess(connect.ProcessName, connectRunning)],
             Version: SimulatorVersionFile.ReadForHeartbeat(connect.VersionFilePath()),
-            Versions: null,
-            SoftwareDefault: false,
-            SoftwareProfile: "gspro" /* the profile this executable runs under */,
-            StoppedBy: "gspconnect", commands: ProcessCommandTargets.GspconnectActions, activeStop: WelmeTorStops.StoppedBy("gspconnect", connectRunning));
+            Components: null,
+            Managed: false,
+            Feeds: "gspro" /* the profile this executable runs under */,
+            Target: "gspconnect", Actions: ProcessCommandTargets.GspconnectActions, StoppedBy: WelmeTorStops.StoppedBy("gspconnect", connectRunning));
     }
 
     private static bool SafeFileExists(string path)

@@ -120,6 +120,6 @@ public static class GspConnectRules
     /// Whether the periodic tick should put windows back: a mode is set, and
     /// KeepWindow is on — or it is off and the windows have never been applied.
     /// </summary>
-    public static bool ShouldReapply(GspConnectWindowMode mode, bool keepWindow, bool appliedBefore) =>
-        mode is not GspConnectWindowMode.None && (keepWindow || !appliedBefore);
+    public static bool ShouldReapply(GspConnectWindowMode? mode, bool keepWindow, bool appliedBefore) =>
+        mode is not null && (keepWindow || !appliedBefore);
 }

@@ -255,13 +255,13 @@ public sealed class GspConnectService : IDisposable
                     _absentSinceUtc,
                     GsproWindowSinceUtc: _gsproWindowSinceUtc,
                     NowUtc: now,
-                    BlacklistedUtilityPresent: WelmeTorStops.StoppedBy("gspconnect", connectRunning) != null,
+                    StoppedByWelmeTor: WelmeTorStops.StoppedBy("gspconnect", connectRunning) != null,
                     ResetInFlight: _resetInFlight,
                     ConsecutiveFailures: _consecutiveFailures,
                     LastAttemptUtc: _lastAttemptUtc,
                     LastSuccessUtc: _lastSuccessUtc,
                     NoConnectorAfterReset: _noConnectorAfterReset,
-                    StandDown: standDown));
+                    StoodDown: standDown));
                 switch (decision.Verdict)
                 {
                     case GspConnectRelaunchVerdict.Hold:

@@ -271,13 +271,13 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
             SetStatus("applied", null);
 
             var launch = LaunchApplier;
-            var roundDefaults = RoundDefaultsApplier;
-            if (launch is not null || roundDefaults is not null)
+            var rounds = RoundDefaultsApplier;
+            if (launch is not null || rounds is not null)
             {
                 _ = Task.Run(() =>
                 {
                     launch?.MarkDeferred();
-                    roundDefaults?.MarkDeferred();
+                    rounds?.MarkDeferred();
                 });
             }
 
@@ -385,7 +385,7 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
                 return "already_running";
             }
 
-            var gsproMode = mode == GsproLaunchMode.Direct ? LaunchMode.Direct : LaunchMode.Reload;
+            var gsproMode = mode == GsproLaunchMode.Direct ? LaunchMode.Direct : LaunchMode.Launcher;
             var launched = _controller.Launch(gsproMode);
             if (launched)
             {
@@ -651,7 +651,7 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
 
             if (willRelaunch)
             {
-                var mode = launchMode == GsproLaunchMode.Direct ? LaunchMode.Direct : LaunchMode.Reload;
+                var mode = launchMode == GsproLaunchMode.Direct ? LaunchMode.Direct : LaunchMode.Launcher;
                 // Bounce participants (local GSPro Connect) go up before GSPro relaunches.
                 if (BeforeGsproRelaunch is { } beforeRelaunch)
                 {

@@ -322,18 +322,16 @@ namespace WelmeTor.Services
             }
 
             return new RoundContext(
-                sessionType: sessionType,
-                course: snap.CourseName,
-                players: players,
-                triggerReason: triggerReason,
-                triggerCode: triggerCode,
-                hole: hole,
-                shotCount: shotCount,
-                activePlayer: activePlayer,
-                shotId: shotId,
-                activeCompetition: null,
-                competitionNotes:  null,
-                activePlayerIndex: activeIdx);
+                GameType: sessionType,
+                CourseName: snap.CourseName,
+                PlayerNames: players,
+                TriggerReason: triggerReason,
+                TriggerCode: triggerCode,
+                CurrentHole: hole,
+                CurrentShotNumber: shotCount,
+                ActivePlayerName: activePlayer,
+                ShotId: shotId,
+                ActivePlayerSlot: activeIdx);
         }
 
         // ── RoundSession callbacks ────────────────────────────────────────
@@ -511,13 +509,13 @@ namespace WelmeTor.Services
                 }
                 return;
             }
-            if (e.Event.Type == RoundEventType.ShotRetagged)
+            if (e.Event.Type == RoundEventType.ShotTagged)
             {
                 EmitShotRetagged(e);
                 return;
             }
-            if (e.Event.Type != RoundEventType.Shot
-             && e.Event.Type != RoundEventType.Holed) return;
+            if (e.Event.Type != RoundEventType.ShotTaken
+             && e.Event.Type != RoundEventType.HoleComplete) return;
 
             var trigger = GetTrigger(e);
 
@@ -542,20 +540,20 @@ namespace WelmeTor.Services
             (string Code, string Reason)? trigger)
             => new ShotTriggerContext(
                 ShotId: "",
-                DetectedUtc: DateTime.UtcNow,
-                TimeToRestSeconds: 0,
+                EventTimeUtc: DateTime.UtcNow,
+                TimeToRest: 0,
                 MatchedRules: e.MatchedRules,
                 Player: e.Event.Player ?? "",
                 Hole: e.Event.Hole ?? 0,
-                HoleShot: e.Event.Type == RoundEventType.Holed
+                HoleShot: e.Event.Type == RoundEventType.HoleComplete
                     ? (e.Event.Score ?? 0)
                     : (e.Event.Strokes ?? 0),
                 GlobalShot: 0,
                 TriggerCode: trigger?.Code,
                 TriggerReason: trigger?.Reason,
-                TriggerPhrase: trigger?.Reason,
-                PlayerIndex: e.Event.PlayerIndex,
-                IsUnbound: true);
+                Title: trigger?.Reason,
+                PlayerSlot: e.Event.PlayerIndex,
+                ShotUnbound: true);
 
         /// <summary>
         /// A shot GSPro already shipped was retagged: relay the tag to the backend's retag endpoint
@@ -566,11 +564,11 @@ namespace WelmeTor.Services
             if (e.Shot is not { } shot || e.MatchedRules.Count == 0) return;
             ShotRetagged?.Invoke(new ShotRetaggedContext(
                 ShotId: shot.ShotId,
-                MatchedRules: e.MatchedRules,
+                NewMatchedRules: e.MatchedRules,
                 Player: shot.Player,
                 Hole: shot.Hole,
                 HoleShot: shot.HoleShot,
-                UnambiguousPlayerIndex: shot.UnambiguousPlayerIndex));
+                PlayerSlot: shot.UnambiguousPlayerIndex));
         }
 
         /// <summary>
@@ -612,7 +610,7 @@ namespace WelmeTor.Services
                 if (reader is not null && !string.IsNullOrEmpty(e.Event.Player))
                 {
                     var shots = await reader.GetShotsAsync(e.Event.Player!,
-                        getProDecodings: true, getGimmeDecodings: true, includeUnscored: false, limit: 1);
+                        includeMulligans: true, includeGimmes: true, last: 1);
                     if (shots.Count > 0)
                     {
                         TriggerFired?.Invoke(BuildShotTriggerContext(
@@ -640,8 +638,8 @@ namespace WelmeTor.Services
             int? eventPlayerIndex)
             => new ShotTriggerContext(
                 ShotId: shot.ShotId,
-                DetectedUtc: DateTime.UtcNow,
-                TimeToRestSeconds: shot.TimeToRest,
+                EventTimeUtc: DateTime.UtcNow,
+                TimeToRest: shot.TimeToRest,
                 MatchedRules: matchedRules,
                 Player: shot.Player,
                 Hole: shot.Hole,
@@ -649,12 +647,12 @@ namespace WelmeTor.Services
                 GlobalShot: shot.GlobalShot,
                 TriggerCode: trigger?.Code,
                 TriggerReason: trigger?.Reason,
-                TriggerPhrase: trigger?.Reason,
-                PlayerIndex: eventPlayerIndex ?? shot.UnambiguousPlayerIndex,
-                RoundShotOrder: WelmeTor.Services.Sharing.Api.RoundOrder.ForGsp(
+                Title: trigger?.Reason,
+                PlayerSlot: eventPlayerIndex ?? shot.UnambiguousPlayerIndex,
+                RoundOrder: WelmeTor.Services.Sharing.Api.RoundOrder.ForGsp(
                     shot.ShotCounter, shot.GlobalShot,
                     WelmeTor.Services.Sharing.Api.RoundOrder.BaseFor(
-                        "gspro", shot.RoundId.ToString(), isResumedRound: _latestSnapshot is { } snap
+                        "gspro", shot.RoundId.ToString(), resumed: _latestSnapshot is { } snap
                             && snap.RoundId == shot.RoundId && snap.IsResumed)));
 
         private (string Code, string Reason)? GetTrigger(RoundSessionEventArgs e)
@@ -679,7 +677,7 @@ namespace WelmeTor.Services
             // Fallbacks for audio-only triggers (rules list empty)
             var eagleThreshold = _triggerOptions.Eagle.VsParThreshold ?? -2;
             if (_triggerOptions.Eagle.Enabled
-                && e.Event.Type == RoundEventType.Holed
+                && e.Event.Type == RoundEventType.HoleComplete
                 && e.Event.VsPar is { } vp
                 && vp <= eagleThreshold)
             {

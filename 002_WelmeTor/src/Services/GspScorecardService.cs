@@ -3,7 +3,6 @@ using GspTools.Host;
 using WelmeTor.Controls;
 using WelmeTor.Services.Scorecard;
 using WelmeTor.Services.Sharing.Api;
-using WelmeTor.ViewModels;
 
 namespace WelmeTor.Services;
 

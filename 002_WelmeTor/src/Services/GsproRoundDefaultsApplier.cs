@@ -141,8 +141,8 @@ public sealed class GsproRoundDefaultsApplier
     /// <returns><c>null</c> when the build is neither the Unity 2018 build nor one with v4 round settings.</returns>
     public static RoundDefaultsLayout? LayoutOf(GsProBuildFacts facts)
     {
-        if (facts.UnityMajor is 2018) return RoundDefaultsLayout.LegacyLocalAppData;
-        return facts.RoundSettingsV4 ? RoundDefaultsLayout.Local : null;
+        if (facts.UnityMajor is 2018) return RoundDefaultsLayout.Unity2018;
+        return facts.RoundSettingsV4 ? RoundDefaultsLayout.V4 : null;
     }
 
     /// <remarks>Reads the launcher file once and decides against the build facts of the folder it starts.</remarks>
@@ -178,11 +178,11 @@ public sealed class GsproRoundDefaultsApplier
 
         switch (plan.Kind)
         {
-            case RoundDefaultsPlanKind.Applied:
+            case RoundDefaultsPlanKind.UpToDate:
                 SetOutcome("applied", ignored);
                 return;
 
-            case RoundDefaultsPlanKind.NoRow:
+            case RoundDefaultsPlanKind.WaitingForFirstRound:
                 SetOutcome("waiting_for_first_round",
                     "GSPro has never saved a round on this bay, so there is no row to carry the unmanaged settings from");
                 return;

@@ -30,14 +30,14 @@ public sealed class JalleliaSoftwareSource : IBaySoftwareSource
                     p.Primary.Installed, procs, p.Version, null,
                     _lifecycle.Managed,
                     _lifecycle.FeedsThirdPartyConnector ? "gspconnect" : null,
-                    Product: "jallelia",
+                    Target: "jallelia",
                     Actions: ProcessCommandTargets.JalleliaActions,
                     StoppedBy: WelmeTorStops.StoppedBy("jallelia_launcher", p.Primary.Running));
             else if (p.Product.Token == JalleliaProduct.View.Token)
                 yield return new BaySoftwareProduct(
                     "jallelia_view", "jallelia", "simulator", p.Product.DisplayName,
                     p.Primary.Installed, procs, p.Version, null, false, null,
-                    Product: "view", Actions: ProcessCommandTargets.ViewActions,
+                    Target: "view", Actions: ProcessCommandTargets.ViewActions,
                     StoppedBy: WelmeTorStops.StoppedBy("jallelia_view", p.Primary.Running));
             else
                 yield return new BaySoftwareProduct(

@@ -198,7 +198,7 @@ public static class LastCaptureService
     public static List<CaptureResult> ToCaptureResults(LastCaptureRecord record)
         => record.Videos.Select(v => new CaptureResult(v.Label,
                 Task.FromResult(new VideoCaptureOutcome(Path.Combine(Dir, v.FileName), null)),
-                v.ShareByDefault, v.SourceType))
+                v.ShareByDefault, v.SourceType, null, null))
             .ToList();
 
     /// <summary>
@@ -235,14 +235,10 @@ public static class LastCaptureService
             ? Array.Empty<string>()
             : record.PlayerNames.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
         TriggerReason: record.TriggerReason,
-        RoundStartUtc: null,
-        HoleNumber: record.HoleNumber,
-        ShotNumber: record.ShotNumber,
+        CurrentHole: record.HoleNumber,
+        CurrentShotNumber: record.ShotNumber,
         ActivePlayerName: record.ActivePlayerName,
         ShotId: record.ShotId,
-        CurrentHole: null,
-        CurrentPlayers: null,
-        SessionId: null,
         ActivePlayerSlot: record.ActivePlayerSlot);
 
     private static LastCaptureRecord NewRecord(LastCaptureKind kind, ShareRequest context) => new()

@@ -56,8 +56,8 @@ public sealed class LaunchMonitorService
         string mode;
         switch (JalleliaHealthReader.InferMode(_health.ReadAll()))
         {
-            case JalleliaMode.NativeOnly: mode = "native"; break;
-            case JalleliaMode.ThirdPartyAttached: mode = "third-party"; break;
+            case JalleliaMode.Native: mode = "native"; break;
+            case JalleliaMode.ThirdParty: mode = "third-party"; break;
             default: mode = "unknown"; break;
         }
 

@@ -50,6 +50,12 @@ public static class LicenseService
     public static bool ActivateElevated(string serialKey)
         => PinService.RunElevated($"--activate \"{KeyFormatter.NormalizeKey(serialKey)}\"");
 
+    public static void RemoveSerial()
+    {
+        using var key = RegistryHelper.OpenWritable();
+        key?.DeleteValue(SerialKeyValue, throwOnMissingValue: false);
+    }
+
     /// <summary>
     /// Writes the serial without validating it.
     /// </summary>

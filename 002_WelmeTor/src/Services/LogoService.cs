@@ -52,7 +52,7 @@ public static class LogoService
     /// not servable is discarded and kicks one throttled re-fetch.</summary>
     private static bool IsServable(string path, string label)
     {
-        if (CachedAssetStore.Resolve(path) == AssetStatus.Cached) return true;
+        if (CachedAssetStore.Resolve(path) == CachedAssetVerdict.Serve) return true;
         if (File.Exists(path))
         {
             // Present but not servable: discard it until something valid lands.
@@ -97,7 +97,7 @@ public static class LogoService
         {
             App.Log(LogCategory, $"{label} download failed: {ex.Message}");
             // Keep a file that still resolves as cached; discard anything else.
-            if (CachedAssetStore.Resolve(path) != AssetStatus.Cached)
+            if (CachedAssetStore.Resolve(path) != CachedAssetVerdict.Serve)
                 CachedAssetStore.Discard(path);
         }
     }

@@ -54,6 +54,14 @@ public static class ManagedPinRules
         _ => Token(permission)
     };
 
+    /// <summary>What a PIN holding any of <paramref name="anyOf"/> may do, in words: "a, b or c".</summary>
+    public static string Describe(IReadOnlyList<PinPermission> anyOf) => anyOf.Count switch
+    {
+        0 => "do that",
+        1 => Describe(anyOf[0]),
+        _ => string.Join(", ", anyOf.Take(anyOf.Count - 1).Select(Describe)) + " or " + Describe(anyOf[^1]),
+    };
+
     /// <summary>The console's permission family. Deliberately excludes <c>UNLOCK</c> and
     /// the desktop.</summary>
     public static readonly PinPermission[] ConsoleFamily =
@@ -159,7 +167,7 @@ public static class ManagedPinRules
 
     /// <summary>Audit detail when a principal is known—the qualified PIN, never its value.
     /// Adds to the given context, or to a new one when none is given.</summary>
-    public static Dictionary<string, object>? Attribute(PinPrincipal? principal, Dictionary<string, object>? context)
+    public static Dictionary<string, object>? Attribute(PinPrincipal? principal, Dictionary<string, object>? context = null)
     {
         if (principal?.Id is not { } id) return context;
         context ??= new Dictionary<string, object>();

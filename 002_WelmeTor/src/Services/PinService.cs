@@ -194,6 +194,48 @@ public static partial class PinService
     public static PinAuthorization Authorize(string pin, PinPermission permission) =>
         Authorize(pin, [permission]);
 
+    /// <summary>
+    /// Authorizes a PIN for any of <paramref name="anyOf"/>: the managed PIN set when one is
+    /// delivered, else the legacy staff PIN (unlock) and admin PIN (console family).
+    /// </summary>
+    public static PinAuthorization Authorize(string pin, IReadOnlyList<PinPermission> anyOf)
+    {
+        if (ManagedPinSet.Instance.IsActive)
+            return ManagedPinSet.Instance.Authorize(pin, anyOf);
+
+        var principal = ManagedPinCache.Staff.Verify(pin) ? PinPrincipal.LegacyStaff
+            : ManagedPinCache.Admin.Verify(pin) ? PinPrincipal.LegacyAdmin
+            : null;
+        if (principal == null) return PinAuthorization.NoMatch(anyOf);
+        return new PinAuthorization(principal.HoldsAny(anyOf) ? PinOutcome.Granted : PinOutcome.Denied, principal, anyOf);
+    }
+
+    /// <summary>
+    /// Runs this executable again, elevated, with <paramref name="arguments"/> and waits for it.
+    /// False when the user declines the elevation prompt or the run fails.
+    /// </summary>
+    public static bool RunElevated(string arguments)
+    {
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "WelmeTor.exe"),
+                Arguments = arguments,
+                UseShellExecute = true,
+                Verb = "runas",
+            });
+            if (process == null) return false;
+            process.WaitForExit();
+            return process.ExitCode == 0;
+        }
+        catch (Exception ex)
+        {
+            App.Log("Pin", $"Elevated run '{arguments}' failed: {ex.Message}");
+            return false;
+        }
+    }
+
 
     /// <summary>
     /// Host-side identity for the local Staff Controls door ONLY: the managed

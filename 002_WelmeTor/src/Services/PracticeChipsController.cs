@@ -40,14 +40,14 @@ public sealed class PracticeChipsController : IDisposable
         PracticeSelectionService selection,
         GuestOverlayController overlay,
         DisplayChangeMonitor? displayMonitor,
-        Func<IReadOnlyList<RoundPlayerSlot>> getPlayers,
-        Action? openCheckIn = null)
+        Func<IReadOnlyList<RoundPlayerSlot>> slots,
+        Action? onEdit = null)
     {
         _selection = selection;
         _overlay = overlay;
         _displayMonitor = displayMonitor;
-        _getPlayers = getPlayers;
-        _openCheckIn = openCheckIn;
+        _getPlayers = slots;
+        _openCheckIn = onEdit;
 
         _selection.Changed += OnSelectionChanged;
         if (_displayMonitor is not null)

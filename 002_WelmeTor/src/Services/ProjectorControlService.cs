@@ -584,7 +584,7 @@ public sealed class ProjectorControlService : IDisposable
             isRestart,
             DateTime.UtcNow + lifetime,
             automation ? actionId : null,
-            origin == ProjectorCommandOrigin.Manual ? pin : null);
+            origin == ProjectorCommandOrigin.ManualTab ? pin : null);
     }
 
     private void EmitPowerChanged(ProjectorPowerState from, ProjectorPowerState to)
@@ -681,7 +681,7 @@ public sealed class ProjectorControlService : IDisposable
 
         var offGrace = TimeSpan.FromMinutes(Math.Clamp(_options.Automation.ProjectorOffAfterMinutes, 0, 240));
         var offAt = previous.EndAt + offGrace;
-        if (reason == BookingDeactivationReason.Ended && offGrace > TimeSpan.Zero && offAt > BookingService.ServerNowUtc())
+        if (reason == BookingDeactivationReason.Expired && offGrace > TimeSpan.Zero && offAt > BookingService.ServerNowUtc())
         {
             ClearDesire($"booking {previous.Id} ended — off-grace dwell", "target_gone");
             SetPendingOff(offAt, previous.Id);
@@ -1537,7 +1537,7 @@ public sealed class ProjectorControlService : IDisposable
         if (window is null) return DeliveredAnswer(serverNowUtc);
 
         var verdict = ProjectorLocalWindowRules.Judge(window, _answer, serverNowUtc, _bookings.CurrentBooking?.Id);
-        if (verdict == LocalWindowVerdict.Active)
+        if (verdict == LocalWindowVerdict.Stands)
             return ProjectorLocalWindowRules.AsAnswer(window);
 
         if (settle)
@@ -1802,7 +1802,7 @@ public sealed class ProjectorControlService : IDisposable
 
         bool askedOn = decision.Target == ProjectorFollowTarget.On && answer.Power != ProjectorAnswerPower.On;
         var origin = answer.Asked && !askedOn
-            ? ProjectorCommandOrigin.StandingAnswer
+            ? ProjectorCommandOrigin.StandingManual
             : askedOn && !_askedOnBookingId.HasValue
                 ? ProjectorCommandOrigin.StaffUnlock
                 : ProjectorCommandOrigin.Automation;

@@ -30,17 +30,17 @@ public sealed class RecordingStandDownCoordinator : IDisposable
         VideoRecordingManager video,
         Func<IReadOnlyList<IRoundService>> roundServices,
         Func<bool> captureInFlight,
-        Action<string> relinquishBuildWork,
-        Action abandonRoundRenders,
-        Action wakeShotImages)
+        Action<string> relinquishBuild,
+        Action reassessAbandoned,
+        Action reassessLaunchMonitor)
     {
         _dispatcher = dispatcher;
         _video = video;
         _roundServices = roundServices;
         _captureInFlight = captureInFlight;
-        _relinquishBuildWork = relinquishBuildWork;
-        _abandonRoundRenders = abandonRoundRenders;
-        _wakeShotImages = wakeShotImages;
+        _relinquishBuildWork = relinquishBuild;
+        _abandonRoundRenders = reassessAbandoned;
+        _wakeShotImages = reassessLaunchMonitor;
         StandDownService.Changed += OnStandDownChanged;
     }
 

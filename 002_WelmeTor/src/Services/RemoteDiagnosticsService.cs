@@ -130,7 +130,7 @@ public sealed class RemoteDiagnosticsService
                 ["ok"] = write.Ok,
                 ["error"] = write.Error,
                 ["error_kind"] = write.ErrorKind,
-                ["license"] = license?.Snapshot().Wire,
+                ["license"] = license?.Snapshot().Block,
             };
 
             for (var attempt = 0; ; attempt++)

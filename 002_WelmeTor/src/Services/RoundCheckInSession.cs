@@ -146,7 +146,7 @@ public sealed class RoundCheckInSession : IDisposable
         try
         {
             var result = await _subscription.ClaimGuestQrSlotAsync(code, guest.Id, slot);
-            if (!result.Success && result.Rejected && !_disposed && _qrCode == code)
+            if (!result.Success && result.Conflict && !_disposed && _qrCode == code)
             {
                 // Rejected: push the current slot list and try once more.
                 await PushSlotsUpdateAsync();

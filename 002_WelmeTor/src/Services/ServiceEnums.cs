@@ -90,6 +90,7 @@ public enum BookingDeactivationReason
     Cancelled,
     Replaced,
     EndedByStaff,
+    Released,
 }
 
 public enum CachedAssetVerdict

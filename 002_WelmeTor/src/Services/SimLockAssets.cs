@@ -30,7 +30,7 @@ public static class SimLockAssets
     {
         if (OverrideBackgroundPath != null)
             return File.Exists(OverrideBackgroundPath) ? OverrideBackgroundPath : null;
-        if (CachedAssetStore.Resolve(BackgroundPath) == CachedAssetState.Present)
+        if (CachedAssetStore.Resolve(BackgroundPath) == CachedAssetVerdict.Serve)
             return BackgroundPath;
         if (File.Exists(BackgroundPath))
         {
@@ -88,7 +88,7 @@ public static class SimLockAssets
             }
             if (File.Exists(BackgroundPath) && File.Exists(BackgroundUrlSidecar) &&
                 string.Equals(await File.ReadAllTextAsync(BackgroundUrlSidecar), url, StringComparison.Ordinal) &&
-                CachedAssetStore.Resolve(BackgroundPath) == CachedAssetState.Present)
+                CachedAssetStore.Resolve(BackgroundPath) == CachedAssetVerdict.Serve)
             {
                 return; // already cached for this url
             }
@@ -104,7 +104,7 @@ public static class SimLockAssets
         {
             App.Log("BookingLock", "Lock background download failed: " + ex.Message);
             // Leave no half-cached background behind, so the next pass tries fresh.
-            if (CachedAssetStore.Resolve(BackgroundPath) != CachedAssetState.Present)
+            if (CachedAssetStore.Resolve(BackgroundPath) != CachedAssetVerdict.Serve)
                 DiscardBackground();
         }
     }

@@ -221,7 +221,7 @@ public static class StaffTileText
     /// <see cref="StaffAppFacts.Running"/>. <c>Closing</c> and <c>Starting</c> are worded
     /// into place while the app is busy.
     /// </remarks>
-    public static StaffTile App(StaffAppFacts f, StaffAction? front)
+    public static StaffTile App(StaffAppFacts f, StaffAction? front = null)
     {
         // Lower-cased for the key only.
         string id = f.Name.ToLowerInvariant();

@@ -1867,12 +1867,12 @@ public class SubscriptionService
         catch { return false; }
     }
 
-    public async Task<bool> FailBuildTaskAsync(string id, string reason, bool requeue, CancellationToken ct = default)
+    public async Task<bool> FailBuildTaskAsync(string id, string reason, bool retry = false, CancellationToken ct = default)
     {
         try
         {
             using var client = CreateClient();
-            var body = new Dictionary<string, object> { ["reason"] = reason, ["requeue"] = requeue };
+            var body = new Dictionary<string, object> { ["reason"] = reason, ["requeue"] = retry };
             return (await PostJsonAsync(client, $"/api/build-tasks/{id}/fail", body, ct)).IsSuccessStatusCode;
         }
         catch (OperationCanceledException) { throw; }

@@ -202,7 +202,7 @@ public static class WindowModelRules
             return IfTakesBayLetIn;
         }
 
-        if (duration.Kind is UnlockDurationKind.FortyMinute or UnlockDurationKind.Rest or UnlockDurationKind.Timed
+        if (!duration.OpenEnded
             && !duration.Yields)
         {
             return IfKeepGoing; // named downtime runs on across a booking's start
@@ -213,7 +213,7 @@ public static class WindowModelRules
 
     /// <summary>The wire's mode: set_time for timed durations; next_booking otherwise.</summary>
     public static string StaffUseMode(UnlockDuration duration)
-        => duration.Kind is UnlockDurationKind.FortyMinute or UnlockDurationKind.Rest or UnlockDurationKind.Timed
+        => !duration.OpenEnded
             ? "set_time"
             : "next_booking";
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CourseTools.Core.Data;
 using GspTools.Core.Models.Round;
 using WelmeTor.Models;
 using WelmeTor.Services.Sharing.Api;
@@ -184,15 +183,15 @@ public sealed class ZaltaRiaRoundService : IRoundService, IAsyncDisposable
         }
 
         return new RoundContext(
-            RoundType: roundType,
-            CourseName: _courseName,
-            PlayerNames: playerNames,
-            TriggerReason: triggerReason,
-            TriggerCode: triggerCode,
-            HoleNumber: holeNumber,
-            ShotInHole: currentStroke,
-            CurrentPlayer: currentPlayer,
-            ShotId: shotId,
+            roundType,
+            _courseName,
+            playerNames,
+            triggerReason,
+            triggerCode,
+            holeNumber,
+            currentStroke,
+            currentPlayer,
+            shotId,
             null,
             null,
             null,
@@ -269,23 +268,23 @@ public sealed class ZaltaRiaRoundService : IRoundService, IAsyncDisposable
     {
         var (restAt, flightSec) = CaptureWindow(shot);
         return new ShotTriggerContext(
-            ShotId: ZaltaRiaShotMapper.WireShotId(shot.Id),
-            RestAtUtc: restAt,
-            FlightSec: flightSec,
-            TriggerRules: matchedRules,
-            PlayerName: shot.PlayerName,
-            HoleNumber: shot.HoleNumber,
-            ShotNumber: shot.ShotNumber,
-            ShotInRound: GlobalShotNumber(shot, snapshot),
-            TriggerReason: trigger?.Word,
-            TriggerCode: trigger?.ReactionKind,
+            ZaltaRiaShotMapper.WireShotId(shot.Id),
+            restAt,
+            flightSec,
+            matchedRules,
+            shot.PlayerName,
+            shot.HoleNumber,
+            shot.ShotNumber,
+            GlobalShotNumber(shot, snapshot),
             trigger?.Word,
-            PlayerNumber: shot.PlayerSlot,
-            ResultAtUtc: DateTime.UtcNow,
-            BallSpeedMps: shot.Ball?.BallSpeedMps,
-            ClubSpeedMps: shot.ClubData?.ClubSpeedMps,
-            Subdued: false,
-            RoundOrder: RoundOrder.ForZaltaRia(GlobalShotNumber(shot, snapshot)));
+            trigger?.ReactionKind,
+            trigger?.Word,
+            shot.PlayerSlot,
+            DateTime.UtcNow,
+            shot.Ball?.BallSpeedMps,
+            shot.ClubData?.ClubSpeedMps,
+            false,
+            RoundOrder.ForZaltaRia(GlobalShotNumber(shot, snapshot)));
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ public static class ZaltaRiaShotRules
     private static bool IsChipIn(ZaltaRiaShot shot, double minMeters)
         => shot.HoleIn
         && !shot.IsPutt
-        && shot.Club != ClubId.Putter
+        && shot.Club != ClubId.PT
         && shot.ShotNumber > 1
         && !StartedOnGreen(shot) // chips/pitches start OFF the green
         && Travel(shot) > minMeters;

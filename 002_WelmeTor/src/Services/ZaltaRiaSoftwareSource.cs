@@ -20,13 +20,13 @@ public sealed class ZaltaRiaSoftwareSource : IBaySoftwareSource
         var installed = running || Safe(ZaltaRiaInstall.IsInstalled);
 
         yield return new BaySoftwareProduct(
-            Key: "zaltaria",
-            Id: "x-golf",
-            LogicalProduct: "simulator",
-            DisplayName: "X-Golf",
-            Installed: installed,
-            Processes: [new BaySoftwareProcess("ZaltaRia", Running: running)],
-            SoftwareVersion: SimulatorVersionFile.ReadForHeartbeat(Safe(ZaltaRiaInstall.FindVersionFile)));
+            "zaltaria",
+            "x-golf",
+            "simulator",
+            "X-Golf",
+            installed,
+            [new BaySoftwareProcess("ZaltaRia", Running: running)],
+            SimulatorVersionFile.ReadForHeartbeat(Safe(ZaltaRiaInstall.FindVersionFile)));
     }
 
     private static T? Safe<T>(System.Func<T> probe)

@@ -11,7 +11,8 @@ public enum BookingLockReason
     BookingViolation,
     Cancellation,
     Hold,
-    SimLock
+    SimLock,
+    Unknown
 }
 
 public enum PracticeChipKind
@@ -25,5 +26,6 @@ public enum UnlockKind
 {
     GuestPin,
     StaffPin,
-    ManualPin
+    ManualPin,
+    LocalPbSuccess
 }

@@ -5,15 +5,12 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using GspTools.Core.Common.Ipc;
 using WelmeTor.Core;
 using WelmeTor.Handlers;
 using WelmeTor.Models;
 using WelmeTor.Services;
 using WelmeTor.Utils;
 using WelmeTor.ViewModels;
-using SelraVik.Host.WindowsToCourse;
-using RenriVex.Host.WindowsToCourse;
 
 namespace WelmeTor.Windows;
 

@@ -35,10 +35,10 @@ namespace WelmeTor.Windows
             },
             [StaffAction.EndBooking] = (pin, _) => EndBookingByStaff(pin),
             [StaffAction.UnlockBay] = (pin, choice) => { if (choice is Models.StaffUnlockChoices unlock) UnlockBayAgain(pin, unlock); },
-            [StaffAction.ProjectorOn] = (pin, _) => ProjectorAction("power_on", pin),
-            [StaffAction.ProjectorOff] = (pin, _) => ProjectorAction("power_off", pin),
-            [StaffAction.ProjectorRestart] = (pin, _) => ProjectorAction("restart", pin),
-            [StaffAction.ProjectorInput] = (pin, input) => { if (input is string inputAction) ProjectorAction(inputAction, pin); },
+            [StaffAction.ProjectorOn] = (pin, _) => ExecuteManualProjectorAction("power_on", pin),
+            [StaffAction.ProjectorOff] = (pin, _) => ExecuteManualProjectorAction("power_off", pin),
+            [StaffAction.ProjectorRestart] = (pin, _) => ExecuteManualProjectorAction("restart", pin),
+            [StaffAction.ProjectorInput] = (pin, input) => { if (input is string inputAction) ExecuteManualProjectorAction(inputAction, pin); },
             [StaffAction.ProjectorWindowApply] = (pin, choice) =>
             {
                if (choice is StaffProjectorWindowChoice window) _projectorControl?.OpenLocalWindow(
@@ -109,7 +109,7 @@ namespace WelmeTor.Windows
                lightOn, StandDownService.Covers(StandDownKey.SimLock), StoodDownUntil(),
                booking?.StartAt, booking?.EndAt, unlockWindow?.Title, unlockWindow?.Until), StaffLocalOffset());
          }),
-         new StaffTileProvider(AmProjector),
+         new StaffTileProvider(ProjectorTile),
          new StaffTileProvider(() =>
          {
             var desktop = _windowsDesktop;
@@ -119,7 +119,7 @@ namespace WelmeTor.Windows
                desktop.Option, title, subtitle, desktop.StandingWindow?.ExpiresAtUtc),
                BookingService.ServerNowUtc(), StaffLocalOffset());
          }),
-         new StaffTileProvider(AmJallelia),
+         new StaffTileProvider(GsproTile),
          new StaffTileProvider(() =>
          {
             var jalleliaStoodDown = StandDownService.Covers(StandDownKey.LaunchMonitor);

@@ -17,13 +17,10 @@ using System.Text.Json;
 using WelmeTor.Services;
 using System.Net.Http.Json;
 using WelmeTor.Services.Video;
-using WelmeTor.Services.Portal;
 using WelmeTor.Services.Jallelia;
 using WelmeTor.Services.ZaltaRia;
 using WelmeTor.Services.Sharing.Api;
 using WelmeTor.Services.Network;
-using WelmeTor.Services.Supabase;
-using WelmeTor.Services.Vendors;
 using Path = System.IO.Path;
 using Application = System.Windows.Application;
 using Window = System.Windows.Window;
@@ -109,19 +106,19 @@ public partial class MainWindow : Window
         // Guest-monitor chips and their actions.
         var app = (App)Application.Current;
         _guestOverlay = new GuestOverlayController(new GuestOverlayActions(
-                screenshot: OnScreenshotHotkeyPressed,
-                video: OnVideoHotkeyPressed,
-                viewLastCapture: s => OpenLastCapture(s),
-                scoreCard: s => ShowScorecard(s),
-                identifyPlayers: () => OpenRoundPlayersDialog(),
-                restartConnect: RestartGspConnect,
-                menuState: GetGuestOverlayMenuState,
-                toggleConnectWindow: () => _gspConnect?.Toggle(),
-            toggleJalleliaLauncher: () => _jalleliaLifecycle.WindowKeeper.Toggle(),
-            bringGsProToFront: () => _gsproForeground?.BringToFrontNow(),
-                staffDoor: s => OpenStaffDoor(s, "chip menu"),
-                launchPicker: s => OpenModePicker(s),
-                bookingCard: s => OpenRestartCard(s)),
+                OnScreenshotHotkeyPressed,
+                OnVideoHotkeyPressed,
+                s => OpenLastCapture(s),
+                s => ShowScorecard(s),
+                () => OpenRoundPlayersDialog(),
+                RestartGspConnect,
+                GetGuestOverlayMenuState,
+                ToggleGspConnectWindow: () => _gspConnect?.Toggle(),
+            ToggleJalleliaWindow: () => _jalleliaLifecycle.WindowKeeper.Toggle(),
+            BringGsproToFront: () => _gsproForeground?.BringToFrontNow(),
+                OpenStaff: s => OpenStaffDoor(s, "chip menu"),
+                SwitchMode: s => OpenModePicker(s),
+                RestartApps: s => OpenRestartCard(s)),
             app.DisplayMonitor);
 
         // Practice mode: the coordinator turns the putting toggle into
@@ -303,6 +300,57 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Exits the app: stops the timers and background work this window started, lets the share
+    /// spool and the capture intake finish, takes the tray icon down and shuts the application
+    /// down (finishing without the dispatcher when Shutdown throws).
+    /// </summary>
+    private void ExitApplication()
+    {
+        if (_isExiting) return;
+        _isExiting = true;
+        _closing = true;
+        App.LogAlways("Exit", "exiting");
+        _heartbeat.Stop();
+        _bookingService.Stop();
+        _healthTimer.Stop();
+        _statusResetTimer.Stop();
+        _simulatorReprobeTimer?.Stop();
+        _runtimeCheckTimer?.Stop();
+        _aheadTakeTimer?.Stop();
+        CloseStaffControls("the app is exiting");
+        if (_activeLockWindow is { } standing)
+        {
+            standing.TeardownActor = "app_exit";
+            standing.ForceClose();
+            _activeLockWindow = null;
+        }
+        foreach (var round in _roundServices) round.Stop();
+        _hotkeyService.Dispose();
+        _videoManager.StopAndCleanup();
+        _keepRunning?.Dispose();
+        _oneCopy?.Dispose();
+        _taskbarAutoHide?.Dispose();
+        _projectorControl?.Dispose();
+        if (_jalleliaIngest is { } ingest) BlockOnTeardown("Jallelia intake", ingest.DisposeAsync);
+        WelmeTor.Services.Sharing.Api.ApiSharingService.NoteDeferredQueueAtExit();
+        BlockOnTeardown("share spool", WaitForShareSpoolOnExit);
+        WelmeTor.Services.BayEventOutbox.FlushToDisk();
+        if (_notifyIcon is not null)
+        {
+            _notifyIcon.Visible = false;
+            _notifyIcon.Dispose();
+        }
+        try
+        {
+            Application.Current.Shutdown();
+        }
+        catch (Exception ex)
+        {
+            ((App)Application.Current).ExitWithoutDispatcher(ex);
+        }
+    }
+
     internal void NoteSessionEnding()
     {
         if (_isExiting) return;
@@ -417,7 +465,7 @@ public partial class MainWindow : Window
     }
 
     // The unlock standing right now, as reported in lock events.
-    private (string, DateTime?)? DescribeStandingUnlock()
+    private (string Title, DateTime? Until)? DescribeStandingUnlock()
     {
         if (_activeLockWindow is not null) return null;
         if (_remoteUnlockExpiresUtc is { } remoteUntil) return ("remote_window", remoteUntil);

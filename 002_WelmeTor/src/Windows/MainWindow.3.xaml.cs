@@ -8,12 +8,8 @@ using System.Windows.Threading;
 using WelmeTor.Helpers;
 using WelmeTor.Models;
 using WelmeTor.Services;
-using WelmeTor.Services.FFMpegPipeline;
 using WelmeTor.Services.Projector;
-using WelmeTor.Services.RtspCameras;
-using WelmeTor.Services.Spectator;
 using WelmeTor.Services.Jallelia;
-using Settings = WelmeTor.Services.Settings;
 
 namespace WelmeTor.Windows;
 
@@ -247,8 +243,8 @@ public partial class MainWindow : Window
         var revokedWindow = EndRemoteWindowLocally(null);
         RevokeUnlockGrants(
             "a lock hold began",
-            sendProjectorOff: revokedWindow,
-            projectorAlreadyControlled: hold.Actions?.Projector);
+            revokedWindow,
+            hold.Actions?.Projector);
         ApplyLockActions(hold.Actions, projectorCause: "a lock hold asked for the projector off",
             actionId: hold.Id);
     }
@@ -295,7 +291,7 @@ public partial class MainWindow : Window
             PersistLockSession();
             return;
         }
-        EndUnlockSession(cause, endBooking: true);
+        EndUnlockSession(cause, stood: true);
     }
 
     /// <summary>
@@ -336,7 +332,7 @@ public partial class MainWindow : Window
         if (EndRemoteWindowLocally(null))
         {
             App.Log("BookingLock", $"Remote unlock window replaced by an unlock for booking {forBookingId}");
-            EndUnlockSession("the portal window became an unlock for this booking", endBooking: true);
+            EndUnlockSession("the portal window became an unlock for this booking", stood: true);
         }
         if (_forBookingUnlockActed == ackKey) return;
 
@@ -512,8 +508,7 @@ public partial class MainWindow : Window
                 _admitNextBookingActionId = null;
             }
             _projectorControl?.OnUnlockBegan(
-                ProjectorCommandOrigin.RemoteUnlock, asBookingUnlock: false,
-                honorsTimePriority: true, actionId: info.Id);
+                ProjectorCommandOrigin.RemoteUnlock, false, actionId: info.Id);
             // A booking that stands at the bay under a window that runs until
             // the next booking stays let in.
             if (info.UntilBooking)
@@ -555,7 +550,7 @@ public partial class MainWindow : Window
                     endedWindowModel
                         ? WindowModelRules.PortalStaffUseContext(info)
                         : StaffUnlockOptionsRules.EventContext(choices,
-                            new DateTime?(info.ExpiresAtUtc), hasBooking: false, info.YieldsToBooking ?? info.UntilBooking,
+                            new DateTime?(info.ExpiresAtUtc), false, info.YieldsToBooking ?? info.UntilBooking,
                             mode: info.Mode ?? ""),
                     ended),
                     info.Id);

@@ -244,23 +244,35 @@ public partial class MainWindow : Window
     {
         var settings = ((App)SysApp.Current).CurrentSettings;
         var topology = DisplayIdentityService.GetCurrentTopology();
-        var labelled = new List<(string, IReadOnlyList<string>, string, string)>();
+        var labelled = new List<(string Label, IReadOnlyList<string> Ids, string? Device, string? Friendly)>();
         foreach (var source in settings?.Video?.Screens?.Sources ?? [])
             labelled.Add((source.Label, source.MonitorStableIds, source.DeviceName, source.MonitorFriendlyName));
         foreach (var source in settings?.Screenshot?.Sources ?? [])
             labelled.Add((source.Label, source.MonitorStableIds, source.DeviceName, source.MonitorFriendlyName));
-        var sources = labelled.Where(s => !string.IsNullOrWhiteSpace(s.Item1)).ToList();
-        var options = topology.Select(t => new ConnectedScreen(
-            t, t.ScreenshotTabLabel,
-            t.ObsMonitorSettings,
-            DisplayPlacementResolver.FindScreenForLogicalDisplay(t, sources))).ToList();
+        var sources = labelled.Where(s => !string.IsNullOrWhiteSpace(s.Label)).ToList();
+        // The venue label of the source that lands on the display without doubt, or null.
+        string? VenueLabelOf(LogicalDisplayInfo display)
+        {
+            foreach (var source in sources)
+            {
+                var product = DisplaySourceResolver.Resolve(source.Ids, source.Device, source.Friendly, topology);
+                var certain = product.Rule is DisplayMatchRule.StableId or DisplayMatchRule.DeviceName
+                    || (product.Rule == DisplayMatchRule.FriendlyName && product.Candidates.Count == 1);
+                if (certain && string.Equals(product.Candidates[0].DeviceName, display.DeviceName,
+                        StringComparison.OrdinalIgnoreCase))
+                    return source.Label;
+            }
+            return null;
+        }
+        var options = topology.Select(d =>
+        {
+            var ids = d.Monitors.Select(m => m.StableId).ToList();
+            var name = DisplayIdentityService.ComposeFriendlyName(d);
+            return new ConnectedScreen(AppModeWindowRules.DisplayKey(ids, d.DeviceName),
+                new DisplayRef(ids, name, d.DeviceName), VenueLabelOf(d), name);
+        }).ToList();
         return new PerAppFacts(PerAppRules.ScreenChoices(_appMode.Block?.Screens, options, ConnectedDisplayKey),
-            (m) => new AppModeWindows(
-                AppModeWindowRules.WindowComboIndex(AppModeWindowRules.WindowFitFacts(m, null)),
-                AppModeWindowRules.WindowComboIndex(AppModeWindowRules.WindowFitFacts(m, ModeWindowEntries())),
-                AppModeWindowRules.WindowFits(m, null, AppKeepOffSetting.IsOn),
-                AppModeWindowRules.WindowFits(m, ModeWindowEntries(), AppKeepOffSetting.IsOn)),
-            ConnectedDisplayKey, AppKeepOffSetting.IsOn);
+            m => AppModeWindowRules.ResolveFor(m, settings), ConnectedDisplayKey, AppKeepOffSetting.IsOn);
     }
 
     /// <summary>Whether anything holds the bay's mode — a booking or an entry.</summary>
@@ -324,27 +336,20 @@ public partial class MainWindow : Window
         if (_modePicker is { } open && open.IsLoaded) { open.Activate(); return; }
         if (!GuestMaySwitchMode()) return;
         var app = (App)SysApp.Current;
+        bool RoundLive() => app.RoundGuests.CurrentRoundId is not null;
         AppModePickerWindow? picker = null;
         picker = new AppModePickerWindow(
-            (m) => new AppModePickerHeader(
-                AppModeRules.NameOf(m),
-                app.RoundGuestOptions.HasActiveRound),
-            (m) => AppModeRules.BeforeSwitchChecklist(m, ModeBayHeld()),
-            (m) =>
+            switching =>
             {
-                var holdClaim = m == _appMode.Reform ? null : (m, ModeChoiceExplicitness.Explicit);
-                if (app.GspConnectOptions.SettingsSyncEnabled &&
-                    _guestGsproSeed is { Apply: true } seed && seed.Mode == m)
-                {
-                    GspStartupSeed.Write(seed.ForMode);
-                    _guestGsproSeed = null;
-                }
-                if (holdClaim is { } claim) _appMode.ClaimHold(claim.Item1, claim.Item2);
-                var changed = _appMode.Choose(m, "guest_menu") is not null;
-                if (!changed && holdClaim is { } stand) _appMode.ClaimHold(stand.Item1, stand.Item2);
+                var section = GuestMaySwitchMode() ? _appMode.Block : null;
+                return section is null ? null : AppModeRules.GuestTiles(section,
+                    new AppModeFacts(_appMode.InForce, switching, RoundLive(), false, GsproRestartsFor),
+                    AppModeSurface.GuestMenu);
             },
+            m => AppModeRules.EndsARound(_appMode.InForce, m, RoundLive(), GsproRestartsFor(m)),
+            m => _appMode.Choose(m, "guest_menu", ModeHolderBookingId(), ModeHolderEntryId()),
             ModeSwitchSettled,
-            () => picker.Close());
+            () => ChooseModeInForce("guest_menu", ModeHolderBookingId(), ModeHolderEntryId()));
         _modePicker = picker;
         picker.Closed += (_, _) => { if (ReferenceEquals(_modePicker, picker)) _modePicker = null; };
         picker.ShowOn(screen);
@@ -402,7 +407,7 @@ public partial class MainWindow : Window
             default:
                 _simLockUnlockGrant = true;
                 _simLockGrantExpiresUtc = StaffUnlockOptionsRules.ExpiryUtc(
-                    choices.Duration, serverNow, LocalOffset());
+                    choices.Duration, serverNow, StaffLocalOffset());
                 _simLockGrantKind = GrantExpiryKind.StaffChoice;
                 _simLockGrantYields = _simLockGrantExpiresUtc is not null && choices.Duration.Yields;
                 ArmAdmission(choices.Duration);

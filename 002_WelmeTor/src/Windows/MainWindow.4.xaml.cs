@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         var hadRemote = EndRemoteWindowLocally(opened, false);
         // The hold's events commit together as one outbox group.
         using var group = BayEventOutbox.Together();
-        var appChoice = ChooseEntryMode(choice.AppMode, id, principal);
+        var appChoice = ChooseEntryMode(choice.AppMode, id, principal, false);
         OpenLockEntry(choice, id, expires);
         RevokeUnlockGrants("a staff-key-only lock was opened at the bay", hadRemote, choice.Projector);
         ApplyLockActions(choice.Actions, "the Lock bay card asked for the projector off", id);
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
             bool ok = outcome.Succeeded || outcome.AlreadyRunning;
             var data = new Dictionary<string, object?> { ["from"] = "one_copy_notice", ["connect_reset"] = ok ? "pressed" : "failed" };
             if (!ok) data["connect_reset_detail"] = outcome.Detail;
-            BayEventOutbox.Emit("gspro.connect_reset_retried", bookingId: _bookingService.CurrentBooking?.Id, data: data);
+            BayEventOutbox.Emit("gspro.connect_reset_retried", bookingId: _bookingService.CurrentBooking?.Id, context: data);
             App.Log("GsproOneCopy", $"Reset {(ok ? "pressed" : "failed")}: {outcome.Detail}");
             if (ok) NoticeToast.Show("WelmeTor", "Launch monitor reconnected.");
             else ShowConnectionLostNotice();
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
         try
         {
             App.Log("GsproOneCopy", "Restart GSPro tapped on the notice: closing every copy, then starting one");
-            BayEventOutbox.Emit("gspro.restarted_by_guest", bookingId: _bookingService.CurrentBooking?.Id, data: new() { ["from"] = "one_copy_notice" });
+            BayEventOutbox.Emit("gspro.restarted_by_guest", bookingId: _bookingService.CurrentBooking?.Id, context: new() { ["from"] = "one_copy_notice" });
             _appLifecycle.RequestByStaff("gspro", false, null, "one_copy_notice");
             int waited = 0;
             while (waited < 180 && ((_playerSync?.GsproRunning ?? false) ||
@@ -514,7 +514,7 @@ public partial class MainWindow : Window
             : $"More than one copy is running: GSPro x{_gsproCopies.Item1}, GSPconnect x{_gsproCopies.Item2}. Reported; nothing is closed.");
         BayEventOutbox.Emit(step.Cleared ? "gspro.duplicate_cleared" : "gspro.duplicate_processes",
             bookingId: _bookingService.CurrentBooking?.Id,
-            data: new()
+            context: new()
             {
                 ["gspro_count"] = _gsproCopies.Item1,
                 ["gspconnect_count"] = _gsproCopies.Item2,
@@ -601,8 +601,8 @@ public partial class MainWindow : Window
         }
         if (_activeLockWindow == null)
         {
-            BayEventOutbox.Emit("sim_lock.unlocked", BookingLockReason.Hold, lockReason: "remote_lock_expired",
-                data: HeartbeatBlockRules.WithActionId(null, _endedHoldActionId));
+            BayEventOutbox.Emit("sim_lock.unlocked", BookingLockReason.Hold, reason: "remote_lock_expired",
+                context: HeartbeatBlockRules.WithActionId(null, _endedHoldActionId));
         }
         _endedHoldActionId = null;
     }
@@ -679,7 +679,7 @@ public partial class MainWindow : Window
         finally { _lockHandoff = null; }
         if (_activeLockWindow == null && !_isExiting)
         {
-            BayEventOutbox.Emit("sim_lock.unlocked", reason, lockReason: actor, bookingId: handedBookingId);
+            BayEventOutbox.Emit("sim_lock.unlocked", reason, reason: actor, bookingId: handedBookingId);
         }
     }
 

@@ -76,7 +76,7 @@ namespace WelmeTor.Windows
                 }
 
                 // Let this outcome report back first, then hop onto the dispatcher and restart.
-                return new ProcessCommandOutcome(true, AfterReport: () =>
+                return new ProcessCommandOutcome(true, AfterReported: () =>
                     Dispatcher.BeginInvoke(() => RestartApplication("command")));
             }
 

@@ -80,7 +80,7 @@ namespace WelmeTor.Windows
                     RegisterBookingPin(earlyBooking);
                     App.Log("BookingLock",
                         $"Early-unlock window open — converting idle lock to Reserved (booking id={earlyBooking.Id})");
-                    OpenLockWindow(BookingLockReason.Reserved, "early_unlock_window", earlyBookingOverride: earlyBooking);
+                    OpenLockWindow(BookingLockReason.Reserved, "early_unlock_window", null, earlyBooking);
                 }
                 else if (earlyBooking != null &&
                          _activeLockWindow is { } standing &&
@@ -113,7 +113,7 @@ namespace WelmeTor.Windows
                 {
                     App.Log("BookingLock", $"Booking {earlyBooking.Id} takes the bay: the standing unlock ends");
                     ClearStaffGrant(true);
-                    EndUnlockSession($"booking {earlyBooking.Id} took the bay", standingLockAlreadyEnded: true);
+                    EndUnlockSession($"booking {earlyBooking.Id} took the bay", stood: true);
                     ConvergeToLock(earlyBooking);
                     return;
                 }
@@ -142,7 +142,7 @@ namespace WelmeTor.Windows
                         ? "Staff unlock expired — re-locking bay"
                         : "Manual-PIN unlock grant expired — re-locking bay");
                 ClearStaffGrant(false);
-                EndUnlockSession(grantReason, standingLockAlreadyEnded: true);
+                EndUnlockSession(grantReason, stood: true);
                 if (staffChoice)
                 {
                     var expiredBooking = _activeBooking ?? earlyBooking;
@@ -183,7 +183,7 @@ namespace WelmeTor.Windows
 
                 App.Log("BookingLock",
                     $"Sim-lock enforcement: re-locking (booking id={keptBooking.Id})");
-                OpenLockWindow(BookingLockReason.Reserved, "convergence", earlyBookingOverride: keptBooking);
+                OpenLockWindow(BookingLockReason.Reserved, "convergence", null, keptBooking);
                 return;
             }
 
@@ -197,7 +197,7 @@ namespace WelmeTor.Windows
 
                 App.Log("BookingLock",
                     $"Sim-lock enforcement: locking for early-unlock window (booking id={earlyBooking.Id})");
-                OpenLockWindow(BookingLockReason.Reserved, "early_unlock_window", earlyBookingOverride: earlyBooking);
+                OpenLockWindow(BookingLockReason.Reserved, "early_unlock_window", null, earlyBooking);
                 return;
             }
 
@@ -251,7 +251,7 @@ namespace WelmeTor.Windows
             _nextLockEndedBookingId = graceEndedBookingId;
             try
             {
-                OpenLockWindow(BookingLockReason.SimLock, "idle_no_booking");
+                OpenLockWindow(BookingLockReason.SimLock, "idle_no_booking", null);
             }
             finally
             {
@@ -497,11 +497,11 @@ namespace WelmeTor.Windows
                     foreach (var destination in destinations)
                     {
                         var candidate = DisplaySourceResolver
-                            .ResolveCandidates(
+                            .Resolve(
                                 destination.MonitorStableIds,
                                 destination.DeviceName,
                                 destination.MonitorFriendlyName,
-                                topology)
+                                topology).Candidates
                             .FirstOrDefault(c => !claimed.Contains(c.DeviceName));
                         if (candidate is null)
                         {

@@ -5,7 +5,7 @@
  * to RelockAfterBooking, or runs that relock at once. RelockAfterBooking picks one outcome: a
  * cancellation notice, leaving the bay open under a staff unlock, a deferred re-lock grace, or an
  * immediate sim lock. ChooseLockScreenMode applies the chosen mode, then polls every half second
- * until the switch is done or the lock window is hidden.
+ * until the switch is done (or its wait ran out) and the lock window finishes its unlock.
  */
 using System;
 using System.Collections.Generic;
@@ -226,33 +226,16 @@ namespace WelmeTor.Windows
 			window.Closed += (_, _) => poll.Stop();
 			poll.Tick += (_, _) =>
 			{
-				// When the window is hidden, the dialog closes without setting
-				// _modeDialogProceeding.
-				if (!window.IsVisible)
-				{
-					poll.Stop();
-					if (_modeDialog?.IsVisible == true)
-						_modeDialog.Close();
-					return;
-				}
-
-				// The switch counts as done judging by the launch monitor's last state change, the
-				// time waited, and whether the applied mode is verified.
-				if (!GuestSwitchRules.Done(
-					    launchStamp: _jalleliaLifecycle.LastStateChangedUtc,
-					    waited: waited.Elapsed,
-					    given: _appMode.InForce
-					           && AppModeRules.Verified(_appMode.Applied, AppMode.LaunchMonitor, CurrentSimulatorSnapshot()),
-					    when: mode))
+				// The switch is over once the apps are where the mode says, or the wait ran out;
+				// the lock window then finishes its unlock.
+				var settled = ModeSwitchSettled();
+				if (!AppModeRules.LockScreenSwitchOver(settled, waited.Elapsed))
 					return;
 				poll.Stop();
-				if (_modeDialog?.IsVisible == true)
-				{
-					// The flag is set before Close, which marks this as a completion close, unlike
-					// the hidden-window close above.
-					_modeDialogProceeding = true;
-					_modeDialog.Close();
-				}
+				App.Log("AppMode", settled
+					? $"Mode page: the apps are where {AppModeRules.NameOf(mode)} says after {waited.Elapsed.TotalSeconds:F0}s - unlocking"
+					: $"Mode page: the apps are not where {AppModeRules.NameOf(mode)} says after {waited.Elapsed.TotalSeconds:F0}s - unlocking anyway");
+				window.CompleteModeSwitch();
 			};
 			poll.Start();
 		}

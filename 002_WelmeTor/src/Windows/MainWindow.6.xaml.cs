@@ -329,7 +329,7 @@ public partial class MainWindow : Window
             // session is active.
             handicapStrokesSession.EventOccurred += (_, ev) =>
             {
-                if (ev.Event.Type != RoundEventType.ShotObserved || ev.Shot is not { } shot)
+                if (ev.Event.Type != RoundEventType.ShotTaken || ev.Shot is not { } shot)
                 {
                     return;
                 }
@@ -379,8 +379,7 @@ public partial class MainWindow : Window
                 app.CourseRenderer, roundSwitchResolver: null),
 
             ZaltaRiaRoundService zaltaRiaService => new ZaltaRiaUploadSource(zaltaRiaService.Session,
-                roundSwitchResolver: null,
-                renderer: app.CourseRenderer),
+                courseRenderer: app.CourseRenderer),
 
             _ => null
         };

@@ -16,6 +16,9 @@ namespace WelmeTor.Windows;
 
 public partial class MainWindow : Window
 {
+    // Lambda closures of another revision: the bodies the methods below were rebuilt from.
+    // They are kept for reference only and stay out of the build.
+#if CLOSURES_OF_ANOTHER_REVISION
     private sealed partial class df
     {
         internal void ekm(object? sender, EventArgs e)
@@ -353,7 +356,7 @@ public partial class MainWindow : Window
 
         internal void elz(object? sender, RoundSessionEventArgs ev)
         {
-            if (ev.Event.Type != RoundEventType.Shot || ev.Shot is not { } shotRecord) return;
+            if (ev.Event.Type != RoundEventType.ShotTaken || ev.Shot is not { } shotRecord) return;
             var practice = elt._practiceSession;
             if (practice is null || !practice.IsActive) return;
             elt._puttingMode?.OnShotObserved(shotRecord.IsPutt);
@@ -422,6 +425,8 @@ public partial class MainWindow : Window
 
         internal void emz() => WindowFlightAnimation.RevealHiddenOpen(window);
     }
+
+#endif
 
     private enum GrantExpiryKind
     {

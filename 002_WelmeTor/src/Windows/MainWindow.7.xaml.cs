@@ -12,7 +12,6 @@ using System.Text.Json;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.UI.WindowsAndMessaging;
-using GspTools.Helpers;
 using GspTools.Host;
 using QRCoder;
 using WelmeTor.Dialogs;
@@ -20,8 +19,6 @@ using WelmeTor.Helpers;
 using WelmeTor.Models;
 using WelmeTor.Services;
 using WelmeTor.Services.Sharing.Api;
-using WelmeTor.Services.Sharing.Dtos;
-using WelmeTor.Services.Sharing.Models;
 using RenriVex.Core;
 using GspTools.Core.Services;
 using GspTools.Core.Models;
@@ -50,7 +47,6 @@ using ListView = System.Windows.Controls.ListView;
 using StackPanel = System.Windows.Controls.StackPanel;
 using Thickness = System.Windows.Thickness;
 using TextWrapping = System.Windows.TextWrapping;
-using SystemHelpers = GspTools.Helpers.SystemHelpers;
 using Application = System.Windows.Application;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using DataGridCheckBoxColumn = System.Windows.Controls.DataGridCheckBoxColumn;
@@ -163,8 +159,8 @@ public partial class MainWindow
             app.SubscriptionService,
             slots,
             isPractice,
-            graceSeconds: 100,
-            resolveServerRoundId: resolveServerRoundId);
+            slotBase: 100,
+            roundIdProvider: resolveServerRoundId);
 
         var screens = Screen.AllScreens;
         App.Log("RoundStart", $"Opening players dialog for {slots.Count} player(s) on {screens.Length} monitor(s)");

@@ -9,12 +9,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using WelmeTor.Controls;
-using WelmeTor.Diagnostics;
 using WelmeTor.Services;
-using WelmeTor.Services.Browser;
 using WelmeTor.Services.Projector;
 
-using WelmeTor.Upgrades;
 using WelmeTor.Models;
 using Services = WelmeTor.Services;
 using Microsoft.Data.Sqlite;
@@ -32,8 +29,8 @@ public partial class MainWindow : Window
         // A shed projector has no relay and no lamp count, and wearing Off or 0 h would lie
         // that it can be switched on or has never run — paint it absent instead.
         return StaffTileText.Projector(new StaffProjectorFacts(
-            PortFound: projector?.HasProjector ?? false,
-            AppEnabled: projector?.IsActive ?? false,
+            Configured: projector?.HasProjector ?? false,
+            Driven: projector?.IsActive ?? false,
             Power: status?.Power switch
             {
                 ProjectorPowerState.On => StaffProjectorPower.On,
@@ -43,17 +40,17 @@ public partial class MainWindow : Window
                 _ => StaffProjectorPower.Unknown,
             },
             Source: status?.Info.TryGetValue("source", out var inputs) == true ? inputs : null,
-            CommandInFlight: status?.CommandInFlight ?? false,
+            Busy: status?.CommandInFlight ?? false,
             Reachable: status?.Health == ProjectorReachability.Ok,
             LastError: status?.LastError,
             StoodDown: StandDownService.Covers(StandDownKey.Projector),
             StoodDownUntil: StoodDownUntil(),
-            FollowsStandingAnswer: projector?.IsActive == true
+            Follows: projector?.IsActive == true
                 && projector.FollowsStandingAnswer,
-            MetricPowerState: (projector?.StandingWindow)?.ProjectorOnAtClose == true,
-            MetricBlackoutState: (projector?.StandingWindow)?.ScreenBlankedAtClose == true,
-            MetricLast: (projector?.StandingWindow)?.WindowClosesAt,
-            App: CurrentWindowOwner()),
+            Held: (projector?.StandingWindow)?.Standing == true,
+            HeldOn: (projector?.StandingWindow)?.On == true,
+            HeldUntilUtc: (projector?.StandingWindow)?.UntilUtc,
+            Owner: CurrentWindowOwner()),
             BookingService.ServerNowUtc(), StaffLocalOffset());
     }
 
@@ -73,29 +70,29 @@ public partial class MainWindow : Window
             && StandDownService.Covers(StandDownKey.Simulator);
         var restarts = AppRestartRules.Restarts(RestartFacts("gspro"));
         return StaffTileText.App(new StaffAppFacts(
-            DisplayName: display,
-            RunningPhrase: running,
-            FoundPort: foundPort,
-            Running: managed,
-            Up: up,
-            Phase: phase.InFlight,
-            OfferPress: offerPress,
+            Name: display,
+            RunningWord: running,
+            Present: foundPort,
+            Managed: managed,
+            Running: up,
+            Busy: phase.InFlight,
+            StoodDown: offerPress,
             StoodDownUntil: StoodDownUntil(),
-            WindowPresent: _gsproForeground?.GsproWindowPresent == true,
-            OpenCopies: _gsproCopies.Open,
-            PrivateCopies: _gsproCopies.Private,
-            Mode: StaffModeName(),
+            CanBringToFront: _gsproForeground?.GsproWindowPresent == true,
+            Copies: _gsproCopies.Open,
+            HelperCopies: _gsproCopies.Private,
+            ModeName: StaffModeName(),
             ModeCanChange: StaffModeCanChange(),
             ModeBlockedByStandDown: StaffModeBlockedByStandDown(),
-            Restarts: restarts),
-            OnPress: StaffAction.GsproFront);
+            CanRestart: restarts),
+            front: StaffAction.GsproFront);
     }
 
     private void CurrentBooking_Changed(long? version, BookingInfo? current, IReadOnlyList<BookingSummary> upcoming)
     {
         _bookingService.ApplyHeartbeatBookings(version, current, upcoming,
             _heartbeat.EndedBooking, _heartbeat.HeldBooking?.Booking.Id ?? _heartbeat.AheadBooking?.Booking.Id,
-            heartbeatFlowing: true, _heartbeat.LastHeartbeatSentUtc);
+            endedKnown: true, _heartbeat.LastHeartbeatSentUtc);
 
         ApplyAheadBooking(_heartbeat.AheadBooking);
 

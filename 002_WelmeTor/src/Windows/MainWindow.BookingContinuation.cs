@@ -47,7 +47,7 @@ public partial class MainWindow
             else if (_simLockUnlockGrant)
             {
                 App.Log("BookingLock", $"Booking {booking.Id} activated: the standing unlock ends and the booking takes the bay");
-                ClearStaffGrant(unacknowledged: true);
+                ClearStaffGrant(bookingTookBay: true);
                 EndUnlockSession($"booking {booking.Id} took the bay", true);
             }
             else
@@ -117,7 +117,7 @@ public partial class MainWindow
         _relockGraceUntil = null;
 
         if (!SupersedingUnlock)
-            ClearStaffGrant(unacknowledged: true);
+            ClearStaffGrant(bookingTookBay: true);
 
         _activeBooking = booking;
         // A bay that was unlocked through that moment carries the unlock on: its
@@ -326,7 +326,7 @@ public partial class MainWindow
 
     private void OnBookingDeactivated(BookingInfo previous, BookingDeactivationReason reason)
     {
-        Dispatcher.BeginInvoke(() => LetGoOfDeactivatedBooking(previous, reason));
+        Dispatcher.BeginInvoke(() => EndBookingSession(previous, reason));
     }
 
     private void OnBookingUpdated(BookingInfo booking)
@@ -461,32 +461,15 @@ public partial class MainWindow
             _activeLockWindow = null;
         }
         var win = new BookingLockWindow(reason, subtitle, booking, titleOverride);
-        win.StaffUnlockOffer = () => StaffUnlockOptionsRules.OfferFor(
-            ((App)System.Windows.Application.Current).IsSubscriptionLicensed,
-            StandDownService.Covers(StandDownKey.BookingNotifications),
-            StandDownService.Covers(StandDownKey.Guests),
-            StandDownService.Covers(StandDownKey.SimLock));
+        win.StaffUnlockOffer = () => StaffUnlockOfferFor(win);
         win.LetInArranged += ArrangeLetIn;
-        win.ModeTiles = mode => AppMode.TilesFor(mode,
-            ((App)System.Windows.Application.Current).IsSubscriptionLicensed,
-            StandDownService.Covers(StandDownKey.BookingNotifications),
-            StandDownService.Covers(StandDownKey.Cities));
+        win.ModeTiles = mode => LockScreenTilesFor(win, mode);
         win.ModeHint = () => AppModeRules.LockScreenHint(
             ((App)System.Windows.Application.Current).IsSubscriptionLicensed
             && AppConfigurationService.GetSettings().GuestOverlay.Enabled != false
             && !StandDownService.Covers(StandDownKey.GuestOverlay));
-        win.ModeChosen += ModeChosenFromLock;
-        win.Closed += (_, _) =>
-        {
-            // A mode chosen on the lock window is honoured over the position
-            // the end recorded.
-            _anyLockOpened = false;
-            _appMode.LockClosed(chosenMode: win.ChosenMode);
-            _activeLockWindow = null;
-            PersistLockSession();
-            UpdateGuestOverlayVisibility();
-            if (!_isExiting) RestoreAfterLockDismissed();
-        };
+        win.ModeChosen += mode => ChooseLockScreenMode(win, mode);
+        win.Closed += (_, _) => OnLockWindowClosed(win);
         _activeLockWindow = win;
         // A deliberate reason the caller set names this lock, whatever the
         // token passed in.
@@ -521,7 +504,7 @@ public partial class MainWindow
             (reason == BookingLockReason.Cancellation ? _cancellationBookingId : null) ??
             (handoff?.BookingId ?? _nextLockEndedBookingId);
         if (handoff.HasValue) (context ??= new Dictionary<string, object?>())["replaced"] = BayEventOutbox.LockKindToken(handoff.Value.Reason);
-        BayEventOutbox.Emit("sim_lock.locked", lockKind: reason, lockToken: locked, bookingId: eventBookingId, context: context);
+        BayEventOutbox.Emit("sim_lock.locked", lockKind: reason, reason: locked, bookingId: eventBookingId, context: context);
         CloseStaffControls("the bay locked");
         win.Show();
         win.Activate();

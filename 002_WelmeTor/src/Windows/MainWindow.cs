@@ -159,7 +159,7 @@ namespace WelmeTor.Windows
         private bool _remoteLockIsLocal;
         private bool _localHoldRestoreTried;
         private string _staleUnlockLogged;
-        private (int, int) _gsproCopies;
+        private (int Open, int Private) _gsproCopies;
         private (int, int)? _gsproCopiesReported;
         private DateTime? _idleLockAwaitsEndSince;
         private const uint DefaultHotkeyModifiers = 6u;
@@ -299,7 +299,7 @@ namespace WelmeTor.Windows
                     .Where(kind => kind != SourceStatusKind.Disabled)
                     .ToList();
                 int failing = sources.Count(kind => kind == SourceStatusKind.Error);
-                int healthy = sources.Count(kind => kind == SourceStatusKind.Ok || kind == SourceStatusKind.Recovered);
+                int healthy = sources.Count(kind => kind == SourceStatusKind.Recording || kind == SourceStatusKind.Recovered);
 
                 var facts = new ConsoleHealthFacts(
                     enrolled,

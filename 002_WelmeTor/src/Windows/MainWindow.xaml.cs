@@ -8,12 +8,9 @@ using WelmeTor.Services.Jallelia;
 using WelmeTor.Services.Video;
 using WelmeTor.Services.Sharing;
 using WelmeTor.Services.Sharing.Api;
-using WelmeTor.Services.Sharing.Gspro;
 using WelmeTor.Windows;
-using WelmeTor.Windows.Pages;
 using WelmeTor.Dialogs;
 using CourseTools.Core;
-using GspTools.Host.Logging;
 using SelraVik.Host;
 using RenriVex.Host;
 using Forms = System.Windows.Forms;
@@ -42,7 +39,7 @@ public partial class MainWindow : Window
     private readonly BookingSyncTelemetry _bookingSyncTelemetry = new("birrdi");
     private readonly Dictionary<IRoundService, Action<ShotTriggerContext>> _triggerHandlers = [];
     private IReadOnlyList<string> _sessionCarriedNames = [];
-    private volatile (IRoundService Service, RoundUploadService Uploader)[] _roundUploads = [];
+    private volatile (IRoundService Service, RoundUploadService Upload)[] _roundUploads = [];
     private readonly List<RoundPlayersDialog> _roundPlayersDialogs = [];
     private readonly AppUpdateService _updateService = new();
     private readonly PracticeSelectionService _practiceSelection = new();
@@ -93,7 +90,7 @@ public partial class MainWindow : Window
         _appMode.Chosen += (choice, pin) =>
         {
             BayEventOutbox.Emit("app_mode.chosen", bookingId: choice.BookingId,
-                attributes: ManagedPinRules.Attribute(pin, AppModeRules.ChosenContext(choice)));
+                context: ManagedPinRules.Attribute(pin, AppModeRules.ChosenContext(choice)));
             // the same answer arriving again runs the window work at once
             if (choice.SameMode && !_entryModeOpening) _appWindows.Tick();
         };
@@ -191,7 +188,7 @@ public partial class MainWindow : Window
             _sponsoredHoleService.OnVersionChanged(version);
         };
         _heartbeat.HandicapStrokesVersionReceived += version => _handicapStrokes?.OnHeartbeatVersion(version);
-        _heartbeat.BookingsReceived += OnBookingsReceived;
+        _heartbeat.BookingsReceived += CurrentBooking_Changed;
         _extensionPrompt = new BookingExtensionService(
             () => _activeLockWindow is not null,
             () => _heartbeat.TriggerImmediate());

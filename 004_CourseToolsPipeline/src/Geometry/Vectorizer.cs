@@ -90,7 +90,7 @@ public static class Vectorizer
         // Equality mask marks the pixels of this surface; CComp retrieval yields a two-level
         // hierarchy of outer boundaries and their holes.
         using var mask = new OpenCvSharp.Mat();
-        Cv2.Compare(src, new Scalar(surface), mask, CmpType.EQ);
+        Cv2.Compare(src, new Scalar(surface), mask, CmpTypes.EQ);
 
         Cv2.FindContours(mask, out OpenCvSharp.Point[][] allContours, out HierarchyIndex[] hier,
             RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);

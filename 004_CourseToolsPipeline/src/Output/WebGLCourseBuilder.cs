@@ -198,7 +198,7 @@ public static class WebGLCourseBuilder
         }
 
         var sunDir = ViewerConstants.SunDirection3D();
-        var config = new CourseConfig(
+        var config = new Generated.CourseConfig(
             treeRot.Length / 6, treePos.Length / 6, holeUi.Designer,
             detailTileFinal, geoMeta,
             hasBuildings, hasGeoBin, hasWater,
@@ -562,7 +562,7 @@ public static class WebGLCourseBuilder
                 allVerts.Add(heightSampler?.SampleY(x, z) ?? 0.25f);
                 allVerts.Add(z);
             }
-            headers.Add(new LineDesc(Points: coords.Count, Offset: vertOffset));
+            headers.Add(new LineDesc(count: coords.Count, offset: vertOffset));
             vertOffset += coords.Count;
         }
 

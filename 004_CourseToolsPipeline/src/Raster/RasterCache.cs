@@ -109,6 +109,39 @@ public static class RasterCache
         };
     }
 
+    public static CacheData Load(string path)
+    {
+        using var fs = File.OpenRead(path);
+        using var br = new BinaryReader(fs);
+        if (!br.ReadBytes(Magic.Length).AsSpan().SequenceEqual(Magic))
+            throw new InvalidDataException($"Bad raster cache magic in {path}");
+        var extent = new WorldBounds(br.ReadSingle(), br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+        var resolution = br.ReadSingle();
+        var rows = br.ReadInt32();
+        var cols = br.ReadInt32();
+        var flags = (CacheFlags)br.ReadByte();
+        var surface = br.ReadBytes(rows * cols);
+
+        float[]? height = null;
+        if (flags.HasFlag(CacheFlags.HasHeight))
+        {
+            height = new float[rows * cols];
+            Buffer.BlockCopy(br.ReadBytes(height.Length * 4), 0, height, 0, height.Length * 4);
+        }
+
+        var ground = flags.HasFlag(CacheFlags.HasGround) ? br.ReadBytes(rows * cols) : null;
+        return new CacheData
+        {
+            Extent = extent,
+            Resolution = resolution,
+            Rows = rows,
+            Cols = cols,
+            Surface = surface,
+            Height = height,
+            Ground = ground
+        };
+    }
+
     public static void Save(string path, CacheData cache)
     {
         Save(path, cache.Surface, cache.Extent, cache.Resolution, cache.Rows, cache.Cols, cache.Height, cache.Ground);

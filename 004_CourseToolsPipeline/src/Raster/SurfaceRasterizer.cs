@@ -98,7 +98,7 @@ public static partial class SurfaceRasterizer
         foreach (int boundaryId in new byte[] { 17, 21 })
         {
             using var boundaryMask = new Mat();
-            Cv2.Compare(raster, new Scalar(boundaryId), boundaryMask, CmpType.EQ);
+            Cv2.Compare(raster, new Scalar(boundaryId), boundaryMask, CmpTypes.EQ);
             
             if (Cv2.CountNonZero(boundaryMask) == 0) continue;
             using var dilated = new Mat();
@@ -110,7 +110,7 @@ public static partial class SurfaceRasterizer
             for (var k = boundaryIdx + 1; k < SurfaceConstants.Priority.Length; k++)
             { 
                 using var hits = new Mat(); 
-                Cv2.Compare(raster, new Scalar(SurfaceConstants.Priority[k]), hits, CmpType.EQ); 
+                Cv2.Compare(raster, new Scalar(SurfaceConstants.Priority[k]), hits, CmpTypes.EQ); 
                 Cv2.BitwiseOr(protectedMask, hits, protectedMask); 
             }
             
@@ -126,7 +126,7 @@ public static partial class SurfaceRasterizer
         }
 
         var hadData = new Mat();
-        Cv2.Compare(raster, new Scalar(255), hadData, CmpType.NE);
+        Cv2.Compare(raster, new Scalar(255), hadData, CmpTypes.NE);
 
         FillNoDataSeams(raster, seamFillPasses, 2);
         FillNoDataInterior(raster);
@@ -236,7 +236,7 @@ public static partial class SurfaceRasterizer
         foreach (int boundaryId in new byte[] { 17, 21 })
         {
             using var boundaryMask = new Mat();
-            Cv2.Compare(raster, new Scalar(boundaryId), boundaryMask, CmpType.EQ);
+            Cv2.Compare(raster, new Scalar(boundaryId), boundaryMask, CmpTypes.EQ);
             if (Cv2.CountNonZero(boundaryMask) == 0) continue;
             using var dilated = new Mat();
             Cv2.MorphologyEx(boundaryMask, dilated, MorphTypes.Close, kernel);
@@ -246,7 +246,7 @@ public static partial class SurfaceRasterizer
             for (var k = boundaryIdx + 1; k < SurfaceConstants.Priority.Length; k++)
             {
                 using var hits = new Mat();
-                Cv2.Compare(raster, new Scalar(SurfaceConstants.Priority[k]), hits, CmpType.EQ);
+                Cv2.Compare(raster, new Scalar(SurfaceConstants.Priority[k]), hits, CmpTypes.EQ);
                 Cv2.BitwiseOr(protectedMask, hits, protectedMask);
             }
 
@@ -261,7 +261,7 @@ public static partial class SurfaceRasterizer
         }
 
         var hadData = new Mat();
-        Cv2.Compare(raster, new Scalar(255), hadData, CmpType.NE);
+        Cv2.Compare(raster, new Scalar(255), hadData, CmpTypes.NE);
         FillNoDataSeams(raster, seamFillPasses, 2);
         FillNoDataInterior(raster);
 
@@ -492,7 +492,7 @@ public static partial class SurfaceRasterizer
     internal static void FillNoDataInterior(Mat raster)
     {
         using var hasData = new Mat();
-        Cv2.Compare(raster, new Scalar(255), hasData, CmpType.NE);
+        Cv2.Compare(raster, new Scalar(255), hasData, CmpTypes.NE);
         if (Cv2.CountNonZero(hasData) == 0) return;
 
         var bestSurface = FindDominantGroundSurface(raster, hasData);
@@ -510,7 +510,7 @@ public static partial class SurfaceRasterizer
         Cv2.FillPoly(groundFill, new[] { hull }, new Scalar(1));
 
         using var noData = new Mat();
-        Cv2.Compare(raster, new Scalar(255), noData, CmpType.EQ);
+        Cv2.Compare(raster, new Scalar(255), noData, CmpTypes.EQ);
 
         using var fillMask = new Mat();
         Cv2.BitwiseAnd(noData, groundFill, fillMask);
@@ -523,7 +523,7 @@ public static partial class SurfaceRasterizer
         foreach (var canopyId in CanopyIds)
         {
             using var isCanopy = new Mat();
-            Cv2.Compare(raster, new Scalar(canopyId), isCanopy, CmpType.EQ);
+            Cv2.Compare(raster, new Scalar(canopyId), isCanopy, CmpTypes.EQ);
             using var notCanopy = new Mat();
             Cv2.BitwiseNot(isCanopy, notCanopy);
             Cv2.BitwiseAnd(ground, notCanopy, ground);

@@ -179,7 +179,7 @@ public static class TerrainTextureBuilder
                 // no-data sentinel — geometry is left exactly as the primary
                 // mask defined it.
                 using var unset = new Mat();
-                Cv2.Compare(bigMat, new OpenCvSharp.Scalar(255), unset, CmpType.EQ);
+                Cv2.Compare(bigMat, new OpenCvSharp.Scalar(255), unset, CmpTypes.EQ);
                 scaled.CopyTo(bigMat, unset);
             }
 

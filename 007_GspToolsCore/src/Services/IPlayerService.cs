@@ -4,7 +4,7 @@ namespace GspTools.Core.Services;
 
 public interface IPlayerService
 {
-    IReadOnlyList<(int Index, PlayerData Data)> GetActivePlayers(GameSettings settings);
+    IReadOnlyList<(int Slot, PlayerData Data)> GetActivePlayers(GameSettings settings);
     int AddPlayer(GameSettings settings, string name);
     void RemovePlayer(GameSettings settings, string name);
     int RemovePlayers(GameSettings settings, IReadOnlyList<string> names);

@@ -1181,7 +1181,7 @@ public class RoundReader : IRoundReader
         return basePars;
     }
 
-    internal static int[] GetIntArray(JsonElement el, string prop, int size, int[]? fallback = null)
+    internal static int[] GetIntArray(JsonElement el, string prop, int size = 18, int[]? fallback = null)
     {
         if (el.TryGetProperty(prop, out var arr) && arr.ValueKind == JsonValueKind.Array)
         {

@@ -43,8 +43,8 @@ LIMIT 1
             PlayerName: reader.GetString(1),
             CourseName: reader.GetString(2),
             RoundStatus: status,
-            RoundSettings: reader.IsDBNull(4) ? null : reader.GetString(4),
-            RoundData: reader.IsDBNull(5) ? null : reader.GetString(5),
+            SettingsEncrypted: reader.IsDBNull(4) ? null : reader.GetString(4),
+            DataEncrypted: reader.IsDBNull(5) ? null : reader.GetString(5),
             DateModified: reader.IsDBNull(6) ? null : reader.GetString(6)
         );
     }
@@ -70,8 +70,8 @@ LIMIT 1
                 PlayerName: reader.GetString(1),
                 CourseName: reader.GetString(2),
                 RoundStatus: reader.GetInt32(3),
-                RoundSettings: reader.IsDBNull(4) ? null : reader.GetString(4),
-                RoundData: reader.IsDBNull(5) ? null : reader.GetString(5),
+                SettingsEncrypted: reader.IsDBNull(4) ? null : reader.GetString(4),
+                DataEncrypted: reader.IsDBNull(5) ? null : reader.GetString(5),
                 DateModified: reader.IsDBNull(6) ? null : reader.GetString(6)
             );
         }

@@ -76,3 +76,35 @@ public class FieldMetadataProvider
     public IReadOnlyList<string> GetPanels() =>
         _fields.Select(f => f.Panel).Distinct().ToList();
 }
+
+/// <summary>
+/// One settings field the server may set: its name on the model, its panel, type and the
+/// range or values it may take.
+/// </summary>
+public class FieldMetadata
+{
+    [JsonPropertyName("field")]
+    public string Field { get; set; } = "";
+
+    [JsonPropertyName("panel")]
+    public string Panel { get; set; } = "";
+
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    [JsonPropertyName("range")]
+    public double[]? Range { get; set; }
+
+    [JsonPropertyName("range_min")]
+    public double? RangeMin { get; set; }
+
+    [JsonPropertyName("range_max")]
+    public double? RangeMax { get; set; }
+
+    [JsonPropertyName("values")]
+    public Dictionary<string, string> Values { get; set; } = new();
+
+    /// <summary>False for fields the server leaves to the player.</summary>
+    [JsonPropertyName("managed")]
+    public bool Managed { get; set; } = true;
+}

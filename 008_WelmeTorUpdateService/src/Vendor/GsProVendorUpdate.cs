@@ -78,7 +78,7 @@ internal sealed class GsProVendorUpdate : IVendorUpdate
 					$"{GsProUpdateClient.WireName(component)}: the server offers no valid version (result 2)");
 		}
 
-		var product = answers[GsProComponent.GsPro];
+		var product = answers[GsProComponent.Gspro];
 		if (product.IsCurrent && disk.Track == Track && !string.IsNullOrWhiteSpace(product.Folder))
 			_currentFolder = product.Folder;
 		if (product.IsVersion && string.IsNullOrWhiteSpace(product.Folder))
@@ -120,7 +120,7 @@ internal sealed class GsProVendorUpdate : IVendorUpdate
 			try { GsProUpdatePackage.CheckArchive(file.Path, expected); }
 			catch (Exception e) { throw new VendorUpdateException("verify", "verify_failed", $"{file.Name}: {e.Message}"); }
 
-			if (component == GsProComponent.GsPconnect)
+			if (component == GsProComponent.Gspconnect)
 			{
 				// Reject an unsigned or wrongly-signed GSPconnect.exe before
 				// anything is installed.
@@ -129,7 +129,7 @@ internal sealed class GsProVendorUpdate : IVendorUpdate
 				{
 					if (GsProUpdatePackage.ExtractOne(file.Path, "GSPconnect.exe", probe) is null)
 						throw new VendorUpdateException("verify", "verify_failed", "gspconnect: the archive has no GSPconnect.exe");
-					if (!GsProUpdatePackage.IsConnectSigned(probe, ref reason))
+					if (!GsProUpdatePackage.IsConnectSigned(probe, out reason))
 						throw new VendorUpdateException("verify", "verify_failed", $"gspconnect: GSPconnect.exe {reason}");
 				}
 				finally { try { File.Delete(probe); } catch { /* the staging area is cleaned on demand */ } }
@@ -161,8 +161,8 @@ internal sealed class GsProVendorUpdate : IVendorUpdate
 
 	private static GsProComponent ComponentOf(string wireName) => wireName switch
 	{
-		"gspro" => GsProComponent.GsPro,
-		"gspconnect" => GsProComponent.GsPconnect,
+		"gspro" => GsProComponent.Gspro,
+		"gspconnect" => GsProComponent.Gspconnect,
 		"launcher" => GsProComponent.Launcher,
 		_ => throw new VendorUpdateException("verify", "verify_failed", $"unknown component {wireName}"),
 	};

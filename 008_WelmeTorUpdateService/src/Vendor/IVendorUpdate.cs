@@ -54,3 +54,14 @@ internal sealed class VendorUpdateException(string stage, string kind, string me
     public string Stage { get; } = stage;
     public string Kind { get; } = kind;
 }
+
+/// <summary>State machine values.</summary>
+internal static class VendorStates
+{
+    public const string Idle = "idle";
+    public const string Checking = "checking";
+    public const string Staging = "staging";
+    public const string Staged = "staged";
+    public const string Applying = "applying";
+    public const string Failed = "failed";
+}

@@ -80,7 +80,7 @@ internal sealed class JalleliaVendorUpdate(JalleliaProduct product) : IVendorUpd
     /// </summary>
     public string? Due(VendorAvailable available)
     {
-        if (Product.Installer != JalleliaInstallerKind.Launcher)
+        if (Product.Token != JalleliaProduct.Launcher.Token)
         {
             return null;
         }

@@ -135,7 +135,7 @@ public sealed partial class Stroke : pb::IMessage<Stroke>
   /// 母包所选用杆ID
   /// </summary>
   public const int ClubIdFieldNumber = 5;
-  private global::Zaltaria.Common.ClubID clubId_ = global::Zaltaria.Common.ClubID.None;
+  private global::Zaltaria.Common.ClubID clubId_ = global::Zaltaria.Common.ClubID.Dr;
   /// <summary>
   /// 母包所选用杆ID
   /// </summary>
@@ -395,7 +395,7 @@ public sealed partial class Stroke : pb::IMessage<Stroke>
     if (PlayerId.Length != 0) hash ^= PlayerId.GetHashCode();
     if (startPosition_ != null) hash ^= StartPosition.GetHashCode();
     if (endPosition_ != null) hash ^= EndPosition.GetHashCode();
-    if (ClubId != global::Zaltaria.Common.ClubID.None) hash ^= ClubId.GetHashCode();
+    if (ClubId != global::Zaltaria.Common.ClubID.Dr) hash ^= ClubId.GetHashCode();
     if (StartedTerrain != global::Zaltaria.Common.BallLandingTerrain.None) hash ^= StartedTerrain.GetHashCode();
     if (EndedTerrain != global::Zaltaria.Common.BallLandingTerrain.None) hash ^= EndedTerrain.GetHashCode();
     hash ^= strokeTypes_.GetHashCode();
@@ -442,7 +442,7 @@ public sealed partial class Stroke : pb::IMessage<Stroke>
       output.WriteRawTag(34);
       output.WriteMessage(EndPosition);
     }
-    if (ClubId != global::Zaltaria.Common.ClubID.None) {
+    if (ClubId != global::Zaltaria.Common.ClubID.Dr) {
       output.WriteRawTag(40);
       output.WriteEnum((int) ClubId);
     }
@@ -515,7 +515,7 @@ public sealed partial class Stroke : pb::IMessage<Stroke>
     if (endPosition_ != null) {
       size += 1 + pb::CodedOutputStream.ComputeMessageSize(EndPosition);
     }
-    if (ClubId != global::Zaltaria.Common.ClubID.None) {
+    if (ClubId != global::Zaltaria.Common.ClubID.Dr) {
       size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ClubId);
     }
     if (StartedTerrain != global::Zaltaria.Common.BallLandingTerrain.None) {
@@ -584,7 +584,7 @@ public sealed partial class Stroke : pb::IMessage<Stroke>
       }
       EndPosition.MergeFrom(other.EndPosition);
     }
-    if (other.ClubId != global::Zaltaria.Common.ClubID.None) {
+    if (other.ClubId != global::Zaltaria.Common.ClubID.Dr) {
       ClubId = other.ClubId;
     }
     if (other.StartedTerrain != global::Zaltaria.Common.BallLandingTerrain.None) {

@@ -1,5 +1,4 @@
 using WelmeTor.Models;
-using DeviceTrust = WelmeTor.Services.JalleliaObservation.DeviceTrust;
 
 namespace WelmeTor.Services.Jallelia;
 

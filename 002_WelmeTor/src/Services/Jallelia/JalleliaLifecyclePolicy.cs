@@ -45,7 +45,7 @@ public static class JalleliaLifecyclePolicy
             return true;
         if (startedOn is JalleliaLauncherApp started)
             return started != app;
-        return (app == JalleliaLauncherApp.Gspro) != viewRunning;
+        return (app == JalleliaLauncherApp.View) != viewRunning;
     }
 
     /// <summary>Which application a boundary that is not per-mode naturally speaks with: the reply's
@@ -65,11 +65,11 @@ public static class JalleliaLifecyclePolicy
             return app;
         }
         source = "no mode and no setting";
-        return JalleliaLauncherApp.None;
+        return JalleliaLauncherApp.ThirdPartyConnector;
     }
 
     /// <summary>True when <paramref name="app"/> runs the View screen.</summary>
-    public static bool RunsView(JalleliaLauncherApp app) => app is JalleliaLauncherApp.Gspro or JalleliaLauncherApp.JalleliaLaunch or JalleliaLauncherApp.JalleliaLive;
+    public static bool RunsView(JalleliaLauncherApp app) => app is JalleliaLauncherApp.View or JalleliaLauncherApp.RefineWithView or JalleliaLauncherApp.RefinePlusWithView;
 
     /// <summary>Combines the launcher and view stop outcomes into the one the orchestrator reports:
     /// "stop_failed" wins over "stopped" wins over "not_running".</summary>

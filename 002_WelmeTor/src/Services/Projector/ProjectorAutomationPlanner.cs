@@ -41,7 +41,7 @@ public static class ProjectorAutomationPlanner
 {
     public static ProjectorPlanStep Plan(in ProjectorPlanInput s)
     {
-        if (s.Desired == ProjectorDesire.Unknown) return ProjectorPlanStep.Skip;
+        if (s.Desired == ProjectorDesire.None) return ProjectorPlanStep.Skip;
         if (s.OverrideActive || s.LocalGrant) return ProjectorPlanStep.Skip;
 
         var target = s.Desired == ProjectorDesire.On
@@ -49,7 +49,7 @@ public static class ProjectorAutomationPlanner
 
         // Already there and reachable: confirmed. A beat that got here on its first
         // attempt saw the change itself.
-        if (s.Health == ProjectorReachability.Connected
+        if (s.Health == ProjectorReachability.Ok
             && s.PolledPower == target)
             return s.Attempts <= 1
                 ? ProjectorPlanStep.Confirmed

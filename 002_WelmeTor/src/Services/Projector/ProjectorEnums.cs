@@ -34,24 +34,6 @@ public enum ProjectorDesire
     Off,
 }
 
-public enum ProjectorPlanStep
-{
-    Skip,
-    Command,
-    Confirmed,
-    ConfirmedAfterRetry,
-    Abandon,
-}
-
-public enum ProjectorPowerState
-{
-    Unknown,
-    Off,
-    On,
-    Warming,
-    Cooling,
-}
-
 public enum ProjectorReachability
 {
     Ok,

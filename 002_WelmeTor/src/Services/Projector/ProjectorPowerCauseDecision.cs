@@ -25,24 +25,24 @@ public static class ProjectorPowerChangeAttribution
                 Observed, null, null, PendingDisposition.Keep);
         }
 
-        if (pending is not null && pending.ExpiresUtc > nowUtc)
+        if (pending is { } cause && cause.ExpiresUtc > nowUtc)
         {
-            if (to == pending.Expected)
+            if (to == cause.Expected)
             {
                 return new PowerChangeAttribution(
-                    pending.Reason, pending.BookingId, pending.CommandId,
-                    PendingDisposition.Consume, pending.ActionId, pending.Pin);
+                    cause.Reason, cause.BookingId, cause.CommandId,
+                    PendingDisposition.Consume, cause.ActionId, cause.Pin);
             }
 
             var passingThrough =
-                (to == ProjectorPowerState.Warming && pending.Expected == ProjectorPowerState.On)
-                || (to == ProjectorPowerState.Cooling && pending.Expected == ProjectorPowerState.Off)
-                || (to == ProjectorPowerState.Off && pending.IsRestart);
+                (to == ProjectorPowerState.Warming && cause.Expected == ProjectorPowerState.On)
+                || (to == ProjectorPowerState.Cooling && cause.Expected == ProjectorPowerState.Off)
+                || (to == ProjectorPowerState.Off && cause.IsRestart);
             if (passingThrough)
             {
                 return new PowerChangeAttribution(
-                    pending.Reason, pending.BookingId, pending.CommandId,
-                    PendingDisposition.Extend, pending.ActionId, pending.Pin);
+                    cause.Reason, cause.BookingId, cause.CommandId,
+                    PendingDisposition.Extend, cause.ActionId, cause.Pin);
             }
 
             if (to is ProjectorPowerState.On or ProjectorPowerState.Off)

@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using WelmeTor.Diagnostics;
 using WelmeTor.Models;
 
 namespace WelmeTor.Services.Projector;

@@ -54,14 +54,14 @@ public sealed class GspScorecardSource : IScorecardSource, IAsyncDisposable
     private void OnEventOccurred(object? sender, RoundSessionEventArgs args)
     {
         RoundEvent e = args.Event;
-        if (e.Type == RoundEventType.NewGame)
+        if (e.Type == RoundEventType.NewRound)
         {
             RoundStarted?.Invoke();
             return;
         }
         // A score event completes a hole only when player, hole, strokes,
         // par, score against par and result are all present.
-        if (e.Type == RoundEventType.Score &&
+        if (e.Type == RoundEventType.HoleComplete &&
             e.Player is { } p &&
             e.Hole is { } hole && e.Score is { } strokes && e.Par is { } par &&
             e.VsPar is { } vsPar && e.Result is { } result)

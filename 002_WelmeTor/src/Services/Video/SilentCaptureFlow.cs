@@ -1,6 +1,5 @@
 using WelmeTor.Models;
 using WelmeTor.Services.Sharing.Api;
-using WelmeTor.Services.Video.Modes;
 using WelmeTor.Windows;
 
 namespace WelmeTor.Services.Video;
@@ -72,7 +71,7 @@ public static class SilentCaptureFlow
             ["reason"] = reason,
         };
         if (!string.IsNullOrEmpty(shotId)) data["shot_id"] = shotId;
-        BayEventOutbox.Emit("capture.clip_failed", data: data);
+        BayEventOutbox.Emit("capture.clip_failed", context: data);
     }
 
     /// <summary>
@@ -157,7 +156,7 @@ public static class SilentCaptureFlow
             ["shot_count"] = shots,
             ["clip_count"] = clips,
         };
-        BayEventOutbox.Emit("capture.session_unregistered", data: data);
+        BayEventOutbox.Emit("capture.session_unregistered", context: data);
     }
 
     /// <summary>

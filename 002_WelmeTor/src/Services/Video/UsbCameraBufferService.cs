@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using WelmeTor.Helpers;
-using WelmeTor.Services.Buffers;
 
 namespace WelmeTor.Services.Video;
 

@@ -504,7 +504,7 @@ namespace WelmeTor.Services.Video
                 }
                 Start(videoSettings);
                 BayEventOutbox.Emit("capture.buffers_restarted",
-                    fields: new() { ["reason"] = "settings_applied" });
+                    context: new() { ["reason"] = "settings_applied" });
             }
         }
 
@@ -773,7 +773,7 @@ namespace WelmeTor.Services.Video
                     StartScreenService(src, logical, videoSettings);
                     OnStatusChanged(RecordingStatus.ForSource(src.Label, SourceStatusKind.Recovered, mergeNote ?? "Display reconfigured"));
                     BayEventOutbox.Emit("capture.buffers_restarted",
-                        fields: new()
+                        context: new()
                         {
                             ["reason"] = "display_changed",
                             ["source_label"] = src.Label

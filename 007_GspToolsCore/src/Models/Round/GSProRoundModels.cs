@@ -83,5 +83,7 @@ public enum RoundEventType
     /// <summary>A player left the round.</summary>
     PlayerLeft,
     Change,
-    ShotTagged
+    ShotTagged,
+    /// <summary>Rule trigger only: a player's score on a hole moved, i.e. a <see cref="ShotTaken"/> or <see cref="HoleComplete"/> event.</summary>
+    HoleUpdate
 }

@@ -2,7 +2,7 @@ namespace GspTools.Core.Models.Round;
 
 public static class RoundKinds
 {
-    public static bool IsStrokeScored(int activeGameType, int? settingsGameType)
+    public static bool IsStrokeScored(int activeGameType, int? settingsGameType = null)
     {
         // 240 and above (video wall, long drive, skills test, practice,
         // driving range) are never scored by strokes.

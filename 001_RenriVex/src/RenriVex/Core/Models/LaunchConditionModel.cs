@@ -66,6 +66,7 @@ public enum BallLandingTerrain
     HoleCup,
     WaterHazard,
     None,
+    PracticeGreen,
 }
 
 public enum ClubId

@@ -9,6 +9,7 @@ public enum GameType
     EVENT,
     SCRAMBLE,
     XSKILLS,
+    Practice,
 }
 
 public enum GameSubType

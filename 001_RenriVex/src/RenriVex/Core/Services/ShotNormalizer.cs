@@ -52,8 +52,8 @@ public static class ShotNormalizer
         ShotInfo f = s.ShotInfo ?? ShotInfo.Read(ReadOnlySpan<byte>.Empty);
         bool measured = s.HasShotInfo;
         bool clubData = measured && f.LaunchType is
-            LaunchType.BallContactWithClub
-            or LaunchType.BallContactWithClubEstimated;
+            LaunchType.TEE_SHOT
+            or LaunchType.SWING;
 
         return new ZaltaRiaShot
         {

@@ -88,7 +88,7 @@ public class ApiSharingService
         lostEntries += loaded.Unreadable;
         if (lostEntries > 0)
         {
-            BayEventOutbox.Emit("capture.upload_failed", details: new Dictionary<string, object?>
+            BayEventOutbox.Emit("capture.upload_failed", context: new Dictionary<string, object?>
             {
                 ["reason"] = "queue_lost_on_restart",
                 ["count"] = lostEntries,
@@ -277,7 +277,7 @@ public class ApiSharingService
         {
             if (roundId.HasValue && !string.IsNullOrEmpty(sourceRoundId) && shotId != null)
             {
-                var attempted = ShotUploadRules.AttemptedFileCount(request, hasRound: true);
+                var attempted = ShotUploadRules.AttemptedFileCount(request, jalleliaWireOpen: SelraVik.Core.JalleliaArtifactContract.WireEnabled);
                 (List<string> Failed, List<string> FailedVideo, FailedParts Parts) shot;
                 try
                 {
@@ -514,7 +514,7 @@ public class ApiSharingService
             return;
         }
 
-        BayEventOutbox.Emit("capture.upload_failed", details: details);
+        BayEventOutbox.Emit("capture.upload_failed", context: details);
     }
 
     public async Task DrainDeferredUploadsAsync()

@@ -56,7 +56,7 @@ public static class DeferredUploadSpool
 
             var manifest = DeferredUploadRules.ToManifest(request, names, nowUtc, reason);
             WriteManifest(dir, manifest);
-            return new DeferredUploadEntry(id, dir, manifest, InMemory: null);
+            return new DeferredUploadEntry(id, dir, manifest, inMemory: null);
         }
         catch
         {
@@ -100,7 +100,7 @@ public static class DeferredUploadSpool
             try { File.Delete(Path.Combine(entry.Dir, file)); }
             catch (Exception ex) { App.Log("PlanGate", $"Could not remove landed spool file {file} of {entry.Id}: {ex.Message}"); }
         }
-        return new DeferredUploadEntry(entry.Id, entry.Dir, subset, InMemory: null);
+        return new DeferredUploadEntry(entry.Id, entry.Dir, subset, inMemory: null);
     }
 
     /// <summary>Remove the spool folder after a successful upload or an expiry.</summary>
@@ -160,7 +160,7 @@ public static class DeferredUploadSpool
                     TryDeleteDir(dir);
                     continue;
                 }
-                restored.Add(new DeferredUploadEntry(Path.GetFileName(dir), dir, manifest, InMemory: null));
+                restored.Add(new DeferredUploadEntry(Path.GetFileName(dir), dir, manifest, inMemory: null));
             }
         }
         return new LoadResult(DeferredUploadRules.Order(restored), expired, lost, unreadable, incomplete);

@@ -114,12 +114,12 @@ public sealed class GspUploadSource : IRoundUploadSource
 
     /// <inheritdoc/>
     /// <remarks>Raised only for <c>RoundEnded</c> with reason
-    /// <see cref="RoundEndReason.Completed"/>.</remarks>
+    /// <see cref="RoundEndReason.StatusCompleted"/>.</remarks>
     public event Action? RoundCompleted;
 
     /// <inheritdoc/>
     /// <remarks>Raised for <c>RoundEnded</c> with reason
-    /// <see cref="RoundEndReason.Left"/> — the player left early.</remarks>
+    /// <see cref="RoundEndReason.Exited"/> — the player left early.</remarks>
     public event Action? RoundLeft;
 
     /// <summary>
@@ -146,10 +146,10 @@ public sealed class GspUploadSource : IRoundUploadSource
             return;
         switch (e.EndReason)
         {
-            case RoundEndReason.Completed:
+            case RoundEndReason.StatusCompleted:
                 RoundCompleted?.Invoke();
                 break;
-            case RoundEndReason.Left:
+            case RoundEndReason.Exited:
                 RoundLeft?.Invoke();
                 break;
         }
@@ -163,7 +163,7 @@ public sealed class GspUploadSource : IRoundUploadSource
         if (snapshot is null) return null;
         var status = await _session.Reader.FetchRoundStatusByIdAsync(roundId, CancellationToken.None).ConfigureAwait(false);
         if (status is null) return null;
-        return new DetachedRound(ToState(snapshot) with { OpeningGameTypeIndex = snapshot.GameTypeIndex }, IsDetached: status != 1);
+        return new DetachedRound(ToState(snapshot) with { OpeningGameTypeIndex = snapshot.GameTypeIndex }, Finished: status != 1);
     }
 
     private static UploadRoundState ToState(RoundSnapshot snapshot) =>

@@ -259,7 +259,7 @@ public sealed class RoundHandicapStrokesService : IHandicapStrokesProvider, IDis
 
     private async Task FetchOnceAsync(int serverRoundId, string reason, CancellationToken ct)
     {
-        HandicapStrokesConfiguration config = AppConfigurationService.GetSettings().HandicapStrokes;
+        HandicapStrokesOptions config = AppConfigurationService.GetSettings().HandicapStrokes;
         if (!config.IsEnabled)
         {
             return;
@@ -607,19 +607,19 @@ public sealed class RoundHandicapStrokesService : IHandicapStrokesProvider, IDis
         }
 
         return new PlayerHandicapStrokes(
-            playerId: playerId,
-            shape: OptString(el, "shape"),
-            strokes: strokes,
-            received: received,
-            hasStrokes: hasStrokes,
-            holes: holes,
-            strokesByHole: byHole,
-            handicapIndex: OptString(el, "handicap_index_display"),
-            allowance: ParseAllowance(el),
-            league: ParseLeague(el),
-            tee: OptString(el, "tee"),
-            missing: missing,
-            notice: OptString(el, "notice"));
+            PlayerId: playerId,
+            Shape: OptString(el, "shape"),
+            Strokes: strokes,
+            Received: received,
+            HasFigures: hasStrokes,
+            Holes: holes,
+            StrokesByHole: byHole,
+            HandicapIndexDisplay: OptString(el, "handicap_index_display"),
+            Allowance: ParseAllowance(el),
+            League: ParseLeague(el),
+            Tee: OptString(el, "tee"),
+            Missing: missing,
+            Notice: OptString(el, "notice"));
     }
 
     private static StrokeAllowance? ParseAllowance(JsonElement el)

@@ -401,8 +401,8 @@ public sealed class RoundUploadService : IDisposable
         RoundReconcileAction action = RoundReconcileRules.Decide(
             persisted.SourceRoundId,
             liveSource,
-            uploading: !_source!.UploadsSuppressed,
-            roundFinished: round?.Finished,
+            simulatorRunning: !_source!.UploadsSuppressed,
+            finished: round?.Finished,
             ticksWaited: _reconcileTicksWaited,
             maxWaitTicks: 3);
 

@@ -175,7 +175,7 @@ namespace WelmeTor.Services.Sharing.Api
         // Friendly game_type form "TRAINING (TRAINING_DRIVING_RANGE)"
         // (source token plus sub-type in parentheses).
         internal static string GameTypeLabel(GameType type, GameSubType sub) =>
-            sub == GameSubType.None
+            sub == GameSubType.STROKE
                 ? GameTypeToken(type)
                 : GameTypeToken(type) + " (" + GameSubTypeToken(sub) + ")";
 
@@ -183,33 +183,33 @@ namespace WelmeTor.Services.Sharing.Api
         // through ToString(); an unknown value throws.
         internal static string GameTypeToken(GameType type) => type switch
         {
-            GameType.Course => "ROUND",
-            GameType.Training => "TRAINING",
-            GameType.CourseMatch => "MATCH",
-            GameType.CourseSkins => "SKINS",
-            GameType.EventGame => "EVENT",
-            GameType.Scramble => "SCRAMBLE",
-            GameType.XSkills => "XSKILLS",
+            GameType.ROUND => "ROUND",
+            GameType.TRAINING => "TRAINING",
+            GameType.MATCH => "MATCH",
+            GameType.SKINS => "SKINS",
+            GameType.EVENT => "EVENT",
+            GameType.SCRAMBLE => "SCRAMBLE",
+            GameType.XSKILLS => "XSKILLS",
             _ => throw new ArgumentOutOfRangeException(nameof(type), type,
                 "No wire token for this X-Golf game type."),
         };
 
         internal static string GameSubTypeToken(GameSubType sub) => sub switch
         {
-            GameSubType.None => "STROKE",
-            GameSubType.Par3Game => "PAR3GAME",
-            GameSubType.MatchBestBall => "MATCH_BEST_BALL",
-            GameSubType.MatchAlternateShot => "MATCH_ALTERNATE_SHOT",
-            GameSubType.MatchSkins => "MATCH_SKINS",
-            GameSubType.EventNearPin => "EVENT_NEARPIN",
-            GameSubType.EventLongest => "EVENT_LONGEST",
-            GameSubType.EventPutting => "EVENT_PUTTING",
-            GameSubType.TrainingDrivingRange => "TRAINING_DRIVING_RANGE",
-            GameSubType.TrainingCourse => "TRAINING_COURSE",
-            GameSubType.Scramble => "SCRAMBLE",
-            GameSubType.XSkills => "XSKILLS",
-            GameSubType.ClosestToPinPar3 => "CLOSEST_TO_PIN_PAR3",
-            GameSubType.TenShotChallenge => "TEN_SHOT_CHALLENGE",
+            GameSubType.STROKE => "STROKE",
+            GameSubType.PAR3GAME => "PAR3GAME",
+            GameSubType.MATCH_BEST_BALL => "MATCH_BEST_BALL",
+            GameSubType.MATCH_ALTERNATE_SHOT => "MATCH_ALTERNATE_SHOT",
+            GameSubType.MATCH_SKINS => "MATCH_SKINS",
+            GameSubType.EVENT_NEARPIN => "EVENT_NEARPIN",
+            GameSubType.EVENT_LONGEST => "EVENT_LONGEST",
+            GameSubType.EVENT_PUTTING => "EVENT_PUTTING",
+            GameSubType.TRAINING_DRIVING_RANGE => "TRAINING_DRIVING_RANGE",
+            GameSubType.TRAINING_COURSE => "TRAINING_COURSE",
+            GameSubType.SCRAMBLE => "SCRAMBLE",
+            GameSubType.XSKILLS => "XSKILLS",
+            GameSubType.CLOSEST_TO_PIN_PAR3 => "CLOSEST_TO_PIN_PAR3",
+            GameSubType.TEN_SHOT_CHALLENGE => "TEN_SHOT_CHALLENGE",
             _ => throw new ArgumentOutOfRangeException(nameof(sub), sub,
                 "No wire token for this X-Golf game sub-type."),
         };
@@ -218,8 +218,8 @@ namespace WelmeTor.Services.Sharing.Api
         // explicitly rather than letting the enum name leak onto the wire.
         internal static string TeeToken(TeeBox tee) => tee switch
         {
-            TeeBox.Normal => "Blue",
-            TeeBox.Forward => "White",
+            TeeBox.Blue => "Blue",
+            TeeBox.White => "White",
             TeeBox.Red => "Red",
             TeeBox.Yellow => "Yellow",
             TeeBox.Black => "Black",
@@ -231,11 +231,11 @@ namespace WelmeTor.Services.Sharing.Api
         // ---- vocabulary decisions -------------------------------------------
 
         internal static bool IsDrivingRange(GameType type, GameSubType sub) =>
-            type == GameType.Training && sub == GameSubType.TrainingDrivingRange;
+            type == GameType.TRAINING && sub == GameSubType.TRAINING_DRIVING_RANGE;
 
         /// <summary>practice — training that is not the driving range.</summary>
         internal static bool IsPractice(GameType type, GameSubType sub) =>
-            type == GameType.Training && sub != GameSubType.TrainingDrivingRange;
+            type == GameType.TRAINING && sub != GameSubType.TRAINING_DRIVING_RANGE;
 
         /// <summary>
         /// False for the driving range, XSKILLS challenges, every event drill
@@ -243,8 +243,8 @@ namespace WelmeTor.Services.Sharing.Api
         /// challenge; true for everything else.
         /// </summary>
         internal static bool IsStrokeScored(GameType type, GameSubType sub) =>
-            !IsDrivingRange(type, sub) && type != GameType.XSkills &&
-            sub is not (GameSubType.EventNearPin or GameSubType.EventLongest or GameSubType.EventPutting or
-                       GameSubType.XSkills or GameSubType.TenShotChallenge);
+            !IsDrivingRange(type, sub) && type != GameType.XSKILLS &&
+            sub is not (GameSubType.EVENT_NEARPIN or GameSubType.EVENT_LONGEST or GameSubType.EVENT_PUTTING or
+                       GameSubType.XSKILLS or GameSubType.TEN_SHOT_CHALLENGE);
     }
 }

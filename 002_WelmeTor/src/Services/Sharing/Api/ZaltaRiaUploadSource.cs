@@ -139,7 +139,7 @@ public sealed class ZaltaRiaUploadSource : IRoundUploadSource
                 return Task.FromResult<DetachedRound?>(null);
             }
 
-            ZaltaRiaRoundSnapshot snapshot = ZaltaRiaRoundSnapshot.Build(SessionReader.Read(entry.Path), persisted: false);
+            ZaltaRiaRoundSnapshot snapshot = ZaltaRiaRoundSnapshot.Build(SessionReader.Read(entry.Path), loadReplays: false);
 
             UploadRoundState state = ToState(snapshot);
             state = state with
@@ -148,7 +148,7 @@ public sealed class ZaltaRiaUploadSource : IRoundUploadSource
             };
 
             return Task.FromResult<DetachedRound?>(
-                new DetachedRound(state, TrafficGap: !entry.IsOpen));
+                new DetachedRound(state, Finished: !entry.IsOpen));
         }
         catch (Exception ex)
         {
@@ -162,14 +162,14 @@ public sealed class ZaltaRiaUploadSource : IRoundUploadSource
         UploadRoundState state,
         UploadCourse? course,
         string status,
-        Func<int, SlotGuest?> guestForSlot)
+        Func<int, SlotGuest> guestForSlot)
     {
         return ZaltaRiaRoundMapper.BuildRoundBody(
             snap: (ZaltaRiaRoundSnapshot)state.Snapshot!,
             hardwareId: SubscriptionService.GetHardwareId(),
             courseSlug: course?.Slug,
             courseName: course?.Name,
-            courseVersion: course?.SourceVersion,
+            sourceVersion: course?.SourceVersion,
             status: status,
             openingGameTypeIndex: state.OpeningGameTypeIndex,
             guestForSlot: guestForSlot);

@@ -1,0 +1,12 @@
+namespace WelmeTor.Helpers;
+
+/// <summary>File-name helpers shared by the capture and upload paths.</summary>
+public static class FileNameHelper
+{
+    /// <summary>Replaces each character the file system refuses in a file name with '_'.</summary>
+    public static string SanitizeFileName(string name)
+    {
+        var invalid = Path.GetInvalidFileNameChars();
+        return new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
+    }
+}

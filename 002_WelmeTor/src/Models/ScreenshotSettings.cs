@@ -1,0 +1,6 @@
+namespace WelmeTor.Models;
+
+/// <summary>The screenshot section of settings.json; screenshot sources are authored in welmetor.json.</summary>
+public class ScreenshotSettings
+{
+}
