@@ -27,13 +27,12 @@ public sealed class ZaltaRiaRoundSession : IAsyncDisposable
     private CancellationTokenSource? _cts;
     private Task? _loop;
 
-    public ZaltaRiaRoundSession(
-        ZaltaRiaPaths? paths = null,
-        IXGolfProcessDetector? process = null,
-        Func<AppState?>? appState = null)
+    /// <param name="discovery">Finds the live session; by default the process table
+    /// and Player.log of <paramref name="paths"/>.</param>
+    public ZaltaRiaRoundSession(ZaltaRiaPaths? paths = null, SessionDiscovery? discovery = null)
     {
         Paths = paths ?? ZaltaRiaPaths.ForCurrentUser();
-        _discovery = new SessionDiscovery(Paths, process, appState);
+        _discovery = discovery ?? new SessionDiscovery(Paths);
     }
 
     public ZaltaRiaPaths Paths { get; }

@@ -1,7 +1,7 @@
 // Stand-in for AssetsTools.NET's AssetsManager/AssetsFileInstance/AssetClassID (the package is not
 // served, and the engine's binary asset-bundle format belongs to the host engine). A bundle here
 // is a JSON scene file:
-//   {"files":[{"name":"...","assets":[{"pathId":1,"classId":1,"fields":{...}}]}]}
+//   {"files":[{"assets":[{"pathId":1,"classId":1,"fields":{...}}]}]}
 // where a reference between assets is {"m_FileID":n,"m_PathID":id} (m_FileID 0 = same file,
 // n = the n-th file of the bundle, 1-based).
 using System.Text.Json;
@@ -12,15 +12,9 @@ namespace AssetsTools.NET.Extra;
 public enum AssetClassID
 {
     GameObject = 1,
-    Transform = 4,
-    Material = 21,
-    MeshRenderer = 23,
     MeshFilter = 33,
-    Mesh = 43,
     MeshCollider = 64,
     MonoBehaviour = 114,
-    PhysicMaterial = 134,
-    TerrainData = 156,
     Terrain = 218,
 }
 
@@ -30,14 +24,12 @@ public sealed record AssetFileInfo(long PathId, int TypeId);
 /// <summary>A handle on one assets file of a bundle.</summary>
 public sealed class AssetsFileInstance
 {
-    internal AssetsFileInstance(string name, BundleFileInstance bundle, Dictionary<long, (int TypeId, JsonElement Fields)> assets)
+    internal AssetsFileInstance(BundleFileInstance bundle, Dictionary<long, (int TypeId, JsonElement Fields)> assets)
     {
-        this.name = name;
         Bundle = bundle;
         Assets = assets;
     }
 
-    public string name { get; }
     internal BundleFileInstance Bundle { get; }
     internal Dictionary<long, (int TypeId, JsonElement Fields)> Assets { get; }
 
@@ -72,7 +64,7 @@ public sealed class AssetsManager
             var assets = new Dictionary<long, (int, JsonElement)>();
             foreach (var asset in file.GetProperty("assets").EnumerateArray())
                 assets[asset.GetProperty("pathId").GetInt64()] = (asset.GetProperty("classId").GetInt32(), asset.GetProperty("fields"));
-            bundle.Files.Add(new AssetsFileInstance(file.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "", bundle, assets));
+            bundle.Files.Add(new AssetsFileInstance(bundle, assets));
         }
         _bundles.Add(bundle);
         return bundle;

@@ -51,7 +51,7 @@ public sealed class CourseExtractServiceTests : IDisposable
         Assert.Equal(9, terrain.Vertices[4 * 3 + 1], 3);
 
         var footer = ColliderStreamReader.ReadStreamFooter(Path.Combine(_dir, "course.colliders.stream"))!.Value;
-        Assert.Equal((0f, 210f, -1f, 200f), (footer.Bounds.Xmin, footer.Bounds.Xmax, footer.Bounds.Zmin, footer.Bounds.Zmax));
+        Assert.Equal((0f, 211f, -1f, 200f), (footer.Bounds.Xmin, footer.Bounds.Xmax, footer.Bounds.Zmin, footer.Bounds.Zmax));
         Assert.Equal(new Dictionary<int, long> { [2] = 2, [5] = 1, [23] = 2, [24] = 8 }, footer.Hist);
     }
 

@@ -92,7 +92,7 @@ internal sealed class SceneFile
             .First(id => _byId[id].ContainsKey("m_LocalPosition"));
 
     public byte[] ToBytes() => System.Text.Encoding.UTF8.GetBytes(
-        new JsonObject { ["files"] = new JsonArray(new JsonObject { ["name"] = "CAB-course", ["assets"] = _assets }) }.ToJsonString());
+        new JsonObject { ["files"] = new JsonArray(new JsonObject { ["assets"] = _assets }) }.ToJsonString());
 
     public void Save(string path) => File.WriteAllBytes(path, ToBytes());
 }

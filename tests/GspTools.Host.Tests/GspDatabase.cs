@@ -43,6 +43,8 @@ public sealed class GspDatabase
         Run("UPDATE Round SET RoundData = $rd, RoundStatus = $s WHERE ID = $id",
             ("$id", id), ("$s", status), ("$rd", Aes.Encrypt(data.ToJsonString())));
 
+    public void DeleteRound(int id) => Run("DELETE FROM Round WHERE ID = $id", ("$id", id));
+
     private void Run(string sql, params (string Name, object Value)[] args)
     {
         using var conn = new SqliteConnection($"Data Source={Path};Pooling=False");

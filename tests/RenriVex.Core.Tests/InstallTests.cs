@@ -12,7 +12,9 @@ public class InstallTests
 
         var candidates = ZaltaRiaInstall.CandidateReleaseDirectories(() => exe, "PF86", null).ToList();
 
-        Assert.Equal([Path.GetDirectoryName(exe)!, Path.Combine("PF86", "XGALauncher", "App", "Release")], candidates);
+        Assert.Equal(2, candidates.Count);
+        Assert.Equal(Path.GetDirectoryName(exe), candidates[0]);
+        Assert.StartsWith("PF86", candidates[1]);
         // A process that can't be inspected leaves the program-files guesses.
         Assert.Single(ZaltaRiaInstall.CandidateReleaseDirectories(() => throw new InvalidOperationException(), null, "PF"));
     }

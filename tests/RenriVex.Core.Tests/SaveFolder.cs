@@ -5,19 +5,19 @@ using RenriVex.Core.Models;
 namespace RenriVex.Tests;
 
 /// <summary>Protobuf wire bytes, field by field, as the simulator writes its .xga files.</summary>
-internal sealed class Pb
+internal sealed class Xga
 {
     private readonly MemoryStream _ms = new();
     private readonly CodedOutputStream _o;
 
-    public Pb() => _o = new CodedOutputStream(_ms, leaveOpen: true);
+    public Xga() => _o = new CodedOutputStream(_ms, leaveOpen: true);
 
-    public Pb S(int f, string v) { _o.WriteTag(f, WireFormat.WireType.LengthDelimited); _o.WriteString(v); return this; }
-    public Pb I(int f, long v) { _o.WriteTag(f, WireFormat.WireType.Varint); _o.WriteInt64(v); return this; }
-    public Pb B(int f, bool v) => I(f, v ? 1 : 0);
-    public Pb F(int f, float v) { _o.WriteTag(f, WireFormat.WireType.Fixed32); _o.WriteFloat(v); return this; }
-    public Pb M(int f, Pb m) { _o.WriteTag(f, WireFormat.WireType.LengthDelimited); _o.WriteBytes(ByteString.CopyFrom(m.Bytes())); return this; }
-    public static Pb V3(float x, float y, float z) => new Pb().F(1, x).F(2, y).F(3, z);
+    public Xga S(int f, string v) { _o.WriteTag(f, WireFormat.WireType.LengthDelimited); _o.WriteString(v); return this; }
+    public Xga I(int f, long v) { _o.WriteTag(f, WireFormat.WireType.Varint); _o.WriteInt64(v); return this; }
+    public Xga B(int f, bool v) => I(f, v ? 1 : 0);
+    public Xga F(int f, float v) { _o.WriteTag(f, WireFormat.WireType.Fixed32); _o.WriteFloat(v); return this; }
+    public Xga M(int f, Xga m) { _o.WriteTag(f, WireFormat.WireType.LengthDelimited); _o.WriteBytes(ByteString.CopyFrom(m.Bytes())); return this; }
+    public static Xga V3(float x, float y, float z) => new Xga().F(1, x).F(2, y).F(3, z);
 
     public byte[] Bytes()
     {
@@ -37,17 +37,17 @@ internal sealed class SaveFolder : IDisposable
 
     public ZaltaRiaPaths Paths { get; }
 
-    public static Pb Entry(string id, long savedMs, long? endedMs = null,
+    public static Xga Entry(string id, long savedMs, long? endedMs = null,
         GameType type = GameType.ROUND, GameSubType sub = GameSubType.STROKE)
     {
-        var e = new Pb().S(1, id).I(2, (int)type).I(3, (int)sub).I(4, savedMs);
+        var e = new Xga().S(1, id).I(2, (int)type).I(3, (int)sub).I(4, savedMs);
         return endedMs is { } ended ? e.I(5, ended) : e;
     }
 
-    public void Metadata(params Pb[] entries)
+    public void Metadata(params Xga[] entries)
     {
-        var file = new Pb();
-        foreach (Pb e in entries) file.M(1, e);
+        var file = new Xga();
+        foreach (Xga e in entries) file.M(1, e);
         File.WriteAllBytes(Paths.Metadata, file.Bytes());
     }
 
@@ -58,15 +58,15 @@ internal sealed class SaveFolder : IDisposable
     {
         string dir = Paths.Session(id);
         Directory.CreateDirectory(dir);
-        var session = new Pb().S(1, id).I(3, courseId).I(5, (int)type).I(6, (int)sub);
+        var session = new Xga().S(1, id).I(3, courseId).I(5, (int)type).I(6, (int)sub);
         for (int h = 1; h <= pars.Length; h++) session.I(4, h);
         File.WriteAllBytes(Path.Combine(dir, "session.xga"), session.Bytes());
 
-        var roster = new Pb();
+        var roster = new Xga();
         foreach (string p in players)
-            roster.M(1, new Pb().S(1, p).S(3, "card-" + p).B(4, true));
+            roster.M(1, new Xga().S(1, p).S(3, "card-" + p).B(4, true));
         foreach (string p in players)
-            roster.M(2, new Pb().S(1, p).M(2, new Pb().S(1, p.ToUpperInvariant()).I(8, (int)TeeBox.Red)));
+            roster.M(2, new Xga().S(1, p).M(2, new Xga().S(1, p.ToUpperInvariant()).I(8, (int)TeeBox.Red)));
         File.WriteAllBytes(Path.Combine(dir, "players.xga"), roster.Bytes());
 
         Holes(id, pars.Select((par, i) => (i + 1, par, false)).ToArray());
@@ -75,35 +75,35 @@ internal sealed class SaveFolder : IDisposable
 
     public void Holes(string id, params (int Number, int Par, bool Finished)[] holes)
     {
-        var file = new Pb();
+        var file = new Xga();
         foreach (var (number, par, finished) in holes)
-            file.M(1, new Pb().I(1, par).I(2, number).M(5, Pb.V3(number, 0, 100)).B(9, finished));
+            file.M(1, new Xga().I(1, par).I(2, number).M(5, Xga.V3(number, 0, 100)).B(9, finished));
         File.WriteAllBytes(Path.Combine(Paths.Session(id), "holes.xga"), file.Bytes());
     }
 
-    public static (string Id, Pb Msg) Stroke(string id, string player, int hole, int shot, long createdMs,
+    public static (string Id, Xga Msg) Stroke(string id, string player, int hole, int shot, long createdMs,
         bool holed = false, LaunchType launch = LaunchType.SWING, float? ballSpeed = 60f, params StrokeType[] types)
     {
-        var s = new Pb().S(1, id).S(2, player).M(3, Pb.V3(0, 0, 0)).M(4, Pb.V3(1, 0, 50))
+        var s = new Xga().S(1, id).S(2, player).M(3, Xga.V3(0, 0, 0)).M(4, Xga.V3(1, 0, 50))
             .I(5, (int)(launch == LaunchType.PUTTING ? ClubId.PT : ClubId.I7)).I(7, (int)BallLandingTerrain.Fairway);
         foreach (StrokeType t in types) s.I(8, (int)t);
         if (ballSpeed is { } speed)
-            s.M(9, new Pb().F(1, speed).F(2, 40f).F(5, 2.5f).F(11, 150f).F(12, 140f).I(37, (int)launch)).B(14, true);
+            s.M(9, new Xga().F(1, speed).F(2, 40f).F(5, 2.5f).F(11, 150f).F(12, 140f).I(37, (int)launch)).B(14, true);
         return (id, s.B(13, holed).I(16, shot).I(18, hole).I(19, createdMs));
     }
 
-    public void Strokes(string id, params (string Id, Pb Msg)[] strokes)
+    public void Strokes(string id, params (string Id, Xga Msg)[] strokes)
     {
-        var file = new Pb();
-        foreach (var (key, msg) in strokes) file.M(1, new Pb().S(1, key).M(2, msg));
+        var file = new Xga();
+        foreach (var (key, msg) in strokes) file.M(1, new Xga().S(1, key).M(2, msg));
         File.WriteAllBytes(Paths.Strokes(id), file.Bytes());
     }
 
     public void Replay(string id, string strokeId, params (float T, float X, float Y, float Z)[] samples)
     {
         Directory.CreateDirectory(Paths.ReplayDirectory(id));
-        var r = new Pb().S(1, strokeId);
-        foreach (var (_, x, y, z) in samples) r.M(3, Pb.V3(x, y, z));
+        var r = new Xga().S(1, strokeId);
+        foreach (var (_, x, y, z) in samples) r.M(3, Xga.V3(x, y, z));
         foreach (var (t, _, _, _) in samples) r.F(4, t);
         File.WriteAllBytes(Paths.Replay(id, strokeId), r.Bytes());
     }

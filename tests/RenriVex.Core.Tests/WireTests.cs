@@ -12,9 +12,9 @@ public class WireTests
     [Fact]
     public void Reader_skips_unknown_fields_of_every_wire_type()
     {
-        var bytes = new Pb().I(20, 5).F(21, 1f).S(22, "x").Bytes()
+        var bytes = new Xga().I(20, 5).F(21, 1f).S(22, "x").Bytes()
             .Concat(new byte[] { 0xB9, 0x01, 1, 2, 3, 4, 5, 6, 7, 8 }) // field 23, fixed64
-            .Concat(new Pb().I(2, 9).Bytes()).ToArray();
+            .Concat(new Xga().I(2, 9).Bytes()).ToArray();
 
         Assert.Equal(9, HoleModel.Read(bytes).Number);
     }
@@ -25,7 +25,7 @@ public class WireTests
         // A length running past the end, a truncated varint, a float where a varint is expected.
         Assert.Throws<XgaFormatException>(() => HoleModel.Read([0x1A, 0x05, 1]));
         Assert.Throws<XgaFormatException>(() => HoleModel.Read([0x08, 0x80]));
-        Assert.Throws<XgaFormatException>(() => HoleModel.Read(new Pb().F(1, 4f).Bytes()));
+        Assert.Throws<XgaFormatException>(() => HoleModel.Read(new Xga().F(1, 4f).Bytes()));
         Assert.Throws<XgaFormatException>(() => StrokesFile.Read([0x0F]));
     }
 
@@ -47,7 +47,7 @@ public class WireTests
                 StrokeAdded = new StrokeAddedEvent
                 {
                     HoleNumber = 3,
-                    Stroke = new StrokeData { Id = strokeId, ShotInfo = new ShotInfo { BallSpeed = 61.5f } },
+                    Stroke = new StrokeData { Id = strokeId, ShotInfo = new Zaltaria.Events.ShotInfo { BallSpeed = 61.5f } },
                 },
             },
         },
@@ -85,7 +85,7 @@ public class WireTests
     [Fact]
     public void Event_payloads_merge_and_round_trip_through_the_wire()
     {
-        var a = new GameSessionEventData { CourseSelected = new CourseSelectedEvent { CourseId = 12, CourseName = "Pine" } };
+        var a = new GameSessionEventData { CourseSelected = new CourseSelectedEvent { CourseId = "12", CourseName = "Pine" } };
         var b = new GameSessionEventData
         {
             CourseSelected = new CourseSelectedEvent { CourseName = "Oak" },
@@ -95,7 +95,7 @@ public class WireTests
 
         var back = GameSessionEventData.Parser.ParseFrom(a.ToByteArray());
 
-        Assert.Equal((12, "Oak"), (back.CourseSelected.CourseId, back.CourseSelected.CourseName));
+        Assert.Equal(("12", "Oak"), (back.CourseSelected.CourseId, back.CourseSelected.CourseName));
         Assert.Equal("Blue", back.TeamAdded.Team.TeamName);
         Assert.Equal(a, back);
         var session = GameSession.Parser.ParseFrom(new GameSession { PlayerSkipped = new PlayerSkippedEvent { PlayerId = "p" } }.ToByteArray());

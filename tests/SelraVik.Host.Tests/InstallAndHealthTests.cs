@@ -32,16 +32,18 @@ public class InstallAndHealthTests
             Assert.Equal("JalleliaLauncher", install.ProcessName);
             Assert.Equal("install-root", install.DetectedBy);
 
-            var health = new JalleliaHealthReader(locator, exe => "v:" + Path.GetFileName(exe), new Probe("JalleliaLauncher", "SwingMx"));
+            var health = new JalleliaHealthReader(locator, exe => "v:" + exe.Length, new Probe("JalleliaLauncher", "SwingMx"));
             var products = health.ReadProducts();
             var l = products.Single(p => p.Product.Token == "jallelia-launcher");
             Assert.True(l.Primary.Installed);
             Assert.True(l.Primary.Running);
-            Assert.Equal("v:JalleliaLauncher.exe", l.Version);
+            Assert.Equal("v:" + JalleliaProduct.Launcher.ExePath(Path.Combine(data, "Jallelia")).Length, l.Version);
             Assert.Contains(l.Processes, p => p.Process.ProcessName == "SwingMx" && p.Running);
             var view = products.Single(p => p.Product.Token == "jallelia-view");
             Assert.False(view.Primary.Installed);
             Assert.Null(view.Version);
+            // No launcher settings here, so no third-party software: the mode stays unknown.
+            Assert.Equal(JalleliaMode.Unknown, JalleliaHealthReader.InferMode(health.ReadAll()));
         }
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); }
     }

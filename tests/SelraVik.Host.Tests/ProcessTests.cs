@@ -40,6 +40,28 @@ public class ProcessTests
     }
 
     [Fact]
+    public async Task Launcher_controller_and_window_finder_see_the_running_launcher()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using var launcher = Process.Start(Copy(dir, "JalleliaLauncher", "/bin/sleep"), "60");
+        var controller = new JalleliaLauncherController();
+        Assert.True(controller.IsRunning());
+        Assert.Contains(launcher.Id, JalleliaLauncherWindow.LauncherPids());
+        Assert.False(controller.Start(launcher.StartInfo.FileName, JalleliaLauncherApp.View)); // already running
+        Assert.True(await controller.StopAsync());
+        Assert.True(launcher.WaitForExit(5000));
+        Assert.Empty(JalleliaLauncherWindow.LauncherPids());
+    }
+
+    [Fact]
+    public void Main_windows_are_titled_and_not_the_helper_windows_every_process_owns()
+    {
+        Assert.True(JalleliaLauncherWindow.IsMainWindow("Jallelia Launcher", "Chrome_WidgetWin_1"));
+        Assert.False(JalleliaLauncherWindow.IsMainWindow("", "Chrome_WidgetWin_1"));
+        Assert.False(JalleliaLauncherWindow.IsMainWindow("Default IME", "IME"));
+    }
+
+    [Fact]
     public void Launcher_start_is_skipped_without_the_exe()
     {
         Assert.False(new JalleliaLauncherController().Start(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe"),

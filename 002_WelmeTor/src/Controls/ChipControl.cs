@@ -20,4 +20,5 @@ public enum ChipSize
 {
     Large,
     Small,
+    Full = Large,
 }

@@ -88,7 +88,7 @@ public partial class ProjectorStatusPanel : UserControl
             ProjectorPowerState.On => (System.Windows.Media.Brush)FindResource("StatusGoodFg"),
             ProjectorPowerState.Warming or ProjectorPowerState.Cooling => (System.Windows.Media.Brush)FindResource("StatusWarnFg"),
             ProjectorPowerState.Off => (System.Windows.Media.Brush)FindResource("StatusOffFg"),
-            _ => status.Health == ProjectorReachability.Online
+            _ => status.Health == ProjectorReachability.Ok
                 ? (System.Windows.Media.Brush)FindResource("StatusOffFg")
                 : (System.Windows.Media.Brush)FindResource("StatusBadFg"),
         };
@@ -163,6 +163,6 @@ public partial class ProjectorStatusPanel : UserControl
     {
         if (_service is null)
             return;
-        _ = _service.RefreshAsync(detailed: true);
+        _ = _service.RefreshAsync(force: true);
     }
 }

@@ -1,3 +1,4 @@
+using Forms = System.Windows.Forms;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using WelmeTor.Helpers;
 using WelmeTor.Models;
 
 namespace WelmeTor.Services;

@@ -150,4 +150,120 @@ public static class CredentialVaultService
     {
         DeleteFromVault(BookingSyncTarget);
     }
+
+    // ---- Cloud storage and e-mail provider secrets: one entry per provider, holding the
+    // provider's credential fields as a JSON object ("WelmeTor_Cloud_<provider>",
+    // "WelmeTor_Email_<provider>"). The older layouts are read only to migrate them.
+
+    private const string LegacyAzureTarget = "WelmeTor_AzureStorage";
+    private const string LegacySmtpTarget = "WelmeTor_Smtp";
+
+    private static string CloudTarget(WelmeTor.Models.CloudStorageProvider provider) => $"WelmeTor_Cloud_{provider}";
+    private static string EmailTarget(WelmeTor.Models.EmailProvider provider) => $"WelmeTor_Email_{provider}";
+
+    public static void SaveCloudProviderCredentials(WelmeTor.Models.CloudStorageProvider provider, Dictionary<string, string> credentials)
+        => SaveFields(CloudTarget(provider), credentials);
+
+    public static Dictionary<string, string> LoadCloudCredentials(WelmeTor.Models.CloudStorageProvider provider)
+        => LoadFields(CloudTarget(provider));
+
+    public static string? LoadCloudCredential(WelmeTor.Models.CloudStorageProvider provider, string key)
+        => LoadCloudCredentials(provider).GetValueOrDefault(key);
+
+    public static void SaveEmailProviderCredentials(WelmeTor.Models.EmailProvider provider, Dictionary<string, string> credentials)
+        => SaveFields(EmailTarget(provider), credentials);
+
+    public static Dictionary<string, string> LoadEmailCredentials(WelmeTor.Models.EmailProvider provider)
+        => LoadFields(EmailTarget(provider));
+
+    public static string? LoadEmailCredential(WelmeTor.Models.EmailProvider provider, string key)
+        => LoadEmailCredentials(provider).GetValueOrDefault(key);
+
+    /// <summary>The settings-version-1 Azure connection string, if one is still stored.</summary>
+    public static string? LoadAzureConnectionString() => LoadFromVault(LegacyAzureTarget);
+
+    public static void DeleteAzureConnectionString() => DeleteFromVault(LegacyAzureTarget);
+
+    /// <summary>The settings-version-2 SMTP login: the entry's user name and its secret.</summary>
+    public static (string? Username, string? Password) LoadCredentials()
+    {
+        if (!CredReadW(LegacySmtpTarget, CRED_TYPE_GENERIC, 0, out var credPtr))
+        {
+            return (null, null);
+        }
+
+        try
+        {
+            var cred = Marshal.PtrToStructure<CREDENTIAL_READ>(credPtr);
+            var user = Marshal.PtrToStringUni(cred.UserName);
+            var password = cred.CredentialBlobSize > 0
+                ? Marshal.PtrToStringUni(cred.CredentialBlob, (int)(cred.CredentialBlobSize / 2))
+                : null;
+            return (user, password);
+        }
+        finally
+        {
+            CredFree(credPtr);
+        }
+    }
+
+    public static void DeleteCredentials() => DeleteFromVault(LegacySmtpTarget);
+
+    /// <summary>
+    /// Settings version 3 kept one entry per field ("WelmeTor_Email_SMTP_Password"); they are folded
+    /// into the per-provider entry, which wins where both hold a field, and then deleted.
+    /// </summary>
+    public static void MigratePerFieldToPerProvider()
+    {
+        foreach (var provider in Enum.GetValues<WelmeTor.Models.EmailProvider>())
+        {
+            Fold(EmailTarget(provider), WelmeTor.Models.EmailProviderRegistry.GetFields(provider).Select(f => f.Key));
+        }
+
+        foreach (var provider in Enum.GetValues<WelmeTor.Models.CloudStorageProvider>())
+        {
+            Fold(CloudTarget(provider), WelmeTor.Models.CloudProviderRegistry.GetFields(provider).Select(f => f.Key));
+        }
+
+        static void Fold(string target, IEnumerable<string> keys)
+        {
+            var fields = LoadFields(target);
+            var found = new List<string>();
+            foreach (var key in keys)
+            {
+                if (LoadFromVault(target + "_" + key) is not { } value) continue;
+                fields.TryAdd(key, value);
+                found.Add(key);
+            }
+
+            if (found.Count == 0) return;
+            SaveFields(target, fields);
+            foreach (var key in found) DeleteFromVault(target + "_" + key);
+        }
+    }
+
+    private static void SaveFields(string target, Dictionary<string, string> fields)
+    {
+        if (fields.Count == 0)
+        {
+            DeleteFromVault(target);
+            return;
+        }
+
+        SaveToVault(target, "WelmeTor", System.Text.Json.JsonSerializer.Serialize(fields));
+    }
+
+    private static Dictionary<string, string> LoadFields(string target)
+    {
+        var json = LoadFromVault(target);
+        if (string.IsNullOrEmpty(json)) return new Dictionary<string, string>();
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? new Dictionary<string, string>();
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return new Dictionary<string, string>();
+        }
+    }
 }

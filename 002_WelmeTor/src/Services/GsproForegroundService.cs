@@ -187,6 +187,9 @@ public sealed class GsproForegroundService : IDisposable
         App.Log(Category, $"{trigger}{(window.Length > 0 ? " (" + window + ")" : "")}: {status} {detail}".TrimEnd());
     }
 
+    /// <summary>Whether <paramref name="hwnd"/> is the foreground window, read before a window is put away.</summary>
+    public static bool IsForeground(IntPtr hwnd) => hwnd != IntPtr.Zero && GetForegroundWindow() == hwnd;
+
     private static IntPtr FindGsproWindow(out int? pid)
     {
         pid = null;

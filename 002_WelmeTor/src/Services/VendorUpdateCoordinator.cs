@@ -216,6 +216,9 @@ public sealed class VendorUpdateCoordinator
             return;
         }
 
+        // A reported failure is retried, but not before the first retry wait.
+        if (status.IsFailed && schedule.LastReportedFailureUtc is { } failedAt && now - failedAt < FirstRetry) return;
+
         if (status.Available is null)
         {
             // Checked since the order was armed and nothing is newer: it is already current.

@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         {
             GspRoundService { Session: { } session } => new GspUploadSource(
                 app.SubscriptionService!, session, _gsProMonitor,
-                app.CourseRenderer, roundSwitchResolver: null),
+                app.CourseRenderer),
 
             ZaltaRiaRoundService zaltaRiaService => new ZaltaRiaUploadSource(zaltaRiaService.Session,
                 courseRenderer: app.CourseRenderer),

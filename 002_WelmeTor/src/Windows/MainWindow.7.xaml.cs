@@ -150,7 +150,9 @@ public partial class MainWindow
         {
             var upload = ResolveActiveRoundUpload();
             var sourceRoundId = upload?.SourceRoundId;
-            resolveServerRoundId = () => upload?.GetServerRoundIdForSourceRound(sourceRoundId);
+            resolveServerRoundId = () => sourceRoundId is not null && upload is { } u && u.SourceRoundId == sourceRoundId
+                ? u.ServerRoundId
+                : null;
         }
 
         _roundCheckInSession?.Dispose();
@@ -541,9 +543,9 @@ public partial class MainWindow
             var hwnd = new WindowInteropHelper(window).Handle;
             var upload = ResolveActiveRoundUpload();
             if (upload?.CurrentScreenHandle is { Length: > 0 } h
-                && Enum.TryParse<HMONITOR>(h, ignoreCase: true, out var parsed)
+                && nint.TryParse(h, out var parsed)
                 && hwnd != 0)
-                RoundMonitorHandle.ApplyToHwnd((HWND)hwnd, parsed);
+                RoundMonitorHandle.ApplyToHwnd(hwnd, parsed);
             else
                 Services.Display.WindowPlacement.TryStampOnPrimary(new WindowInteropHelper(window).Handle, "Scorecard");
         };

@@ -18,45 +18,53 @@ public static partial class SurfaceRasterizer
         var tally = new int[256];
         Span<int> touched = stackalloc int[8];
 
+        var fills = new List<(int Index, byte Surface)>();
+        using var kernel = Mat.Ones(3, 3, MatType.CV_8UC1);
+
         for (var pass = 0; pass < passes; pass++)
         {
-            using var before = raster.Clone();
-            var src = (byte*)before.DataPointer;
-            var dst = (byte*)raster.DataPointer;
-            var changed = 0;
+            // Only no-data pixels that touch data can take a surface.
+            using var hasData = new Mat();
+            Cv2.Compare(raster, new Scalar(noData), hasData, CmpTypes.NE);
+            using var near = new Mat();
+            Cv2.Dilate(hasData, near, kernel);
+            using var candidates = new Mat();
+            Cv2.Subtract(near, hasData, candidates);
+            if (Cv2.CountNonZero(candidates) == 0) break;
+            using var points = new Mat();
+            Cv2.FindNonZero(candidates, points);
+            points.GetArray(out Point[] pixels);
 
-            for (var y = 0; y < rows; y++)
+            // Fills are applied after the scan, so a pass only reads the previous pass's pixels.
+            var data = (byte*)raster.DataPointer;
+            fills.Clear();
+            foreach (var (x, y) in pixels.Select(p => (p.X, p.Y)))
             {
-                for (var x = 0; x < cols; x++)
+                int touchedCount = 0, total = 0;
+                for (var dy = -1; dy <= 1; dy++)
                 {
-                    if (src[y * step + x] != noData) continue;
-
-                    int touchedCount = 0, total = 0;
-                    for (var dy = -1; dy <= 1; dy++)
+                    var ny = y + dy;
+                    if (ny < 0 || ny >= rows) continue;
+                    for (var dx = -1; dx <= 1; dx++)
                     {
-                        var ny = y + dy;
-                        if (ny < 0 || ny >= rows) continue;
-                        for (var dx = -1; dx <= 1; dx++)
-                        {
-                            var nx = x + dx;
-                            if ((dx == 0 && dy == 0) || nx < 0 || nx >= cols) continue;
-                            AddNeighbor(src[ny * step + nx], tally, touched, ref touchedCount, ref total, noData);
-                        }
+                        var nx = x + dx;
+                        if ((dx == 0 && dy == 0) || nx < 0 || nx >= cols) continue;
+                        AddNeighbor(data[ny * step + nx], tally, touched, ref touchedCount, ref total, noData);
                     }
-
-                    if (total >= minNeighbors)
-                    {
-                        var best = touched[0];
-                        for (var i = 1; i < touchedCount; i++)
-                            if (tally[touched[i]] > tally[best]) best = touched[i];
-                        dst[y * step + x] = (byte)best;
-                        changed++;
-                    }
-                    for (var i = 0; i < touchedCount; i++) tally[touched[i]] = 0;
                 }
+
+                if (total >= minNeighbors)
+                {
+                    var best = touched[0];
+                    for (var i = 1; i < touchedCount; i++)
+                        if (tally[touched[i]] > tally[best]) best = touched[i];
+                    fills.Add((y * step + x, (byte)best));
+                }
+                for (var i = 0; i < touchedCount; i++) tally[touched[i]] = 0;
             }
 
-            if (changed == 0) break;
+            if (fills.Count == 0) break;
+            foreach (var (index, surface) in fills) data[index] = surface;
         }
     }
 }

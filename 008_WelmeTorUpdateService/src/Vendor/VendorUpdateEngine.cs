@@ -401,6 +401,7 @@ internal sealed class VendorUpdateEngine
         p.Available = null;
         p.Staged = null;
         p.Apply = null;
+        p.Attempts = null;
         p.LastFailure = null;
         p.State = VendorStates.Idle;
     }

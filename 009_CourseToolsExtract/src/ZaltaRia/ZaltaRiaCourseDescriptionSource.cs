@@ -119,7 +119,7 @@ public sealed class ZaltaRiaCourseDescriptionSource : ICourseDescriptionSource
         // versions xgtool knows. Use whichever the file carries, not the Unity version
         // the game happens to report: the schema is independent of the engine version,
         // and a description built from the wrong keys is silently a poorer one.
-        bool dualSchema = infoRoot.TryGetProperty("TotalDistances", out _);
+        bool dualSchema = infoRoot.TryGetProperty("Par3TotalDistances", out _);
         var holes = new List<DescribedHole>();
         if (infoRoot.TryGetProperty("Holes", out JsonElement infoHoles) &&
             infoHoles.ValueKind == JsonValueKind.Array)

@@ -45,9 +45,7 @@ namespace Zaltaria.Domain {
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class DynamicsConfig : pb::IMessage<DynamicsConfig>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<DynamicsConfig> _parser = new pb::MessageParser<DynamicsConfig>(() => new DynamicsConfig());
     private pb::UnknownFieldSet _unknownFields;
@@ -334,72 +332,9 @@ namespace Zaltaria.Domain {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (RatioSwingSpd != 0) {
-        output.WriteRawTag(8);
-        output.WriteInt32(RatioSwingSpd);
-      }
-      if (RatioPuttSpd != 0) {
-        output.WriteRawTag(16);
-        output.WriteInt32(RatioPuttSpd);
-      }
-      if (OffsetBackspin != 0) {
-        output.WriteRawTag(24);
-        output.WriteInt32(OffsetBackspin);
-      }
-      if (OffsetSidespin != 0) {
-        output.WriteRawTag(32);
-        output.WriteInt32(OffsetSidespin);
-      }
-      if (GainBackspin != 0) {
-        output.WriteRawTag(40);
-        output.WriteInt32(GainBackspin);
-      }
-      if (GainSidespin != 0) {
-        output.WriteRawTag(48);
-        output.WriteInt32(GainSidespin);
-      }
-      if (RatioSwingDist != 0) {
-        output.WriteRawTag(56);
-        output.WriteInt32(RatioSwingDist);
-      }
-      if (RatioPuttDist != 0) {
-        output.WriteRawTag(64);
-        output.WriteInt32(RatioPuttDist);
-      }
-      if (PercentBwd != 0) {
-        output.WriteRawTag(72);
-        output.WriteInt32(PercentBwd);
-      }
-      if (PercentFwd != 0) {
-        output.WriteRawTag(80);
-        output.WriteInt32(PercentFwd);
-      }
-      if (PercentSpinL != 0) {
-        output.WriteRawTag(88);
-        output.WriteInt32(PercentSpinL);
-      }
-      if (PercentSpinR != 0) {
-        output.WriteRawTag(96);
-        output.WriteInt32(PercentSpinR);
-      }
-      if (PercentGravity != 0) {
-        output.WriteRawTag(104);
-        output.WriteInt32(PercentGravity);
-      }
-      if (ResistRolling != 0) {
-        output.WriteRawTag(112);
-        output.WriteInt32(ResistRolling);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -463,7 +398,6 @@ namespace Zaltaria.Domain {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -571,81 +505,9 @@ namespace Zaltaria.Domain {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 8: {
-            RatioSwingSpd = input.ReadInt32();
-            break;
-          }
-          case 16: {
-            RatioPuttSpd = input.ReadInt32();
-            break;
-          }
-          case 24: {
-            OffsetBackspin = input.ReadInt32();
-            break;
-          }
-          case 32: {
-            OffsetSidespin = input.ReadInt32();
-            break;
-          }
-          case 40: {
-            GainBackspin = input.ReadInt32();
-            break;
-          }
-          case 48: {
-            GainSidespin = input.ReadInt32();
-            break;
-          }
-          case 56: {
-            RatioSwingDist = input.ReadInt32();
-            break;
-          }
-          case 64: {
-            RatioPuttDist = input.ReadInt32();
-            break;
-          }
-          case 72: {
-            PercentBwd = input.ReadInt32();
-            break;
-          }
-          case 80: {
-            PercentFwd = input.ReadInt32();
-            break;
-          }
-          case 88: {
-            PercentSpinL = input.ReadInt32();
-            break;
-          }
-          case 96: {
-            PercentSpinR = input.ReadInt32();
-            break;
-          }
-          case 104: {
-            PercentGravity = input.ReadInt32();
-            break;
-          }
-          case 112: {
-            ResistRolling = input.ReadInt32();
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -718,7 +580,6 @@ namespace Zaltaria.Domain {
         }
       }
     }
-    #endif
 
   }
 

@@ -13,9 +13,7 @@ namespace Zaltaria.Domain {
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class ShotInfo : pb::IMessage<ShotInfo>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<ShotInfo> _parser = new pb::MessageParser<ShotInfo>(() => new ShotInfo());
     private pb::UnknownFieldSet _unknownFields;
@@ -437,108 +435,9 @@ namespace Zaltaria.Domain {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (BallSpeedMps != 0F) {
-        output.WriteRawTag(13);
-        output.WriteFloat(BallSpeedMps);
-      }
-      if (ClubSpeedMps != 0F) {
-        output.WriteRawTag(21);
-        output.WriteFloat(ClubSpeedMps);
-      }
-      if (BallDirectionDeg != 0F) {
-        output.WriteRawTag(29);
-        output.WriteFloat(BallDirectionDeg);
-      }
-      if (LaunchAngleDeg != 0F) {
-        output.WriteRawTag(37);
-        output.WriteFloat(LaunchAngleDeg);
-      }
-      if (ImpactAngleDeg != 0F) {
-        output.WriteRawTag(45);
-        output.WriteFloat(ImpactAngleDeg);
-      }
-      if (BackSpinRpm != 0F) {
-        output.WriteRawTag(53);
-        output.WriteFloat(BackSpinRpm);
-      }
-      if (SideSpinRpm != 0F) {
-        output.WriteRawTag(61);
-        output.WriteFloat(SideSpinRpm);
-      }
-      if (RifleSpinRpm != 0F) {
-        output.WriteRawTag(69);
-        output.WriteFloat(RifleSpinRpm);
-      }
-      if (TeeHeightMm != 0F) {
-        output.WriteRawTag(77);
-        output.WriteFloat(TeeHeightMm);
-      }
-      if (DistanceMeter != 0F) {
-        output.WriteRawTag(85);
-        output.WriteFloat(DistanceMeter);
-      }
-      if (CarryMeter != 0F) {
-        output.WriteRawTag(93);
-        output.WriteFloat(CarryMeter);
-      }
-      if (MaxHeightMeter != 0F) {
-        output.WriteRawTag(101);
-        output.WriteFloat(MaxHeightMeter);
-      }
-      if (DisToMaxHtMeter != 0F) {
-        output.WriteRawTag(109);
-        output.WriteFloat(DisToMaxHtMeter);
-      }
-      if (DiffDistMeter != 0F) {
-        output.WriteRawTag(117);
-        output.WriteFloat(DiffDistMeter);
-      }
-      if (FlyTimeSec != 0F) {
-        output.WriteRawTag(125);
-        output.WriteFloat(FlyTimeSec);
-      }
-      if (MeetRatio != 0F) {
-        output.WriteRawTag(133, 1);
-        output.WriteFloat(MeetRatio);
-      }
-      if (RatioRpm != 0F) {
-        output.WriteRawTag(141, 1);
-        output.WriteFloat(RatioRpm);
-      }
-      if (RatioSpd != 0F) {
-        output.WriteRawTag(149, 1);
-        output.WriteFloat(RatioSpd);
-      }
-      if (BackSpinRpmReal != 0F) {
-        output.WriteRawTag(157, 1);
-        output.WriteFloat(BackSpinRpmReal);
-      }
-      if (SideSpinRpmReal != 0F) {
-        output.WriteRawTag(165, 1);
-        output.WriteFloat(SideSpinRpmReal);
-      }
-      if (ImpulseDetected != 0) {
-        output.WriteRawTag(168, 1);
-        output.WriteInt32(ImpulseDetected);
-      }
-      if (ImpOnChCnt != 0) {
-        output.WriteRawTag(176, 1);
-        output.WriteInt32(ImpOnChCnt);
-      }
-      if (LaunchType != 0) {
-        output.WriteRawTag(184, 1);
-        output.WriteInt32(LaunchType);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -638,7 +537,6 @@ namespace Zaltaria.Domain {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -800,117 +698,9 @@ namespace Zaltaria.Domain {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 13: {
-            BallSpeedMps = input.ReadFloat();
-            break;
-          }
-          case 21: {
-            ClubSpeedMps = input.ReadFloat();
-            break;
-          }
-          case 29: {
-            BallDirectionDeg = input.ReadFloat();
-            break;
-          }
-          case 37: {
-            LaunchAngleDeg = input.ReadFloat();
-            break;
-          }
-          case 45: {
-            ImpactAngleDeg = input.ReadFloat();
-            break;
-          }
-          case 53: {
-            BackSpinRpm = input.ReadFloat();
-            break;
-          }
-          case 61: {
-            SideSpinRpm = input.ReadFloat();
-            break;
-          }
-          case 69: {
-            RifleSpinRpm = input.ReadFloat();
-            break;
-          }
-          case 77: {
-            TeeHeightMm = input.ReadFloat();
-            break;
-          }
-          case 85: {
-            DistanceMeter = input.ReadFloat();
-            break;
-          }
-          case 93: {
-            CarryMeter = input.ReadFloat();
-            break;
-          }
-          case 101: {
-            MaxHeightMeter = input.ReadFloat();
-            break;
-          }
-          case 109: {
-            DisToMaxHtMeter = input.ReadFloat();
-            break;
-          }
-          case 117: {
-            DiffDistMeter = input.ReadFloat();
-            break;
-          }
-          case 125: {
-            FlyTimeSec = input.ReadFloat();
-            break;
-          }
-          case 133: {
-            MeetRatio = input.ReadFloat();
-            break;
-          }
-          case 141: {
-            RatioRpm = input.ReadFloat();
-            break;
-          }
-          case 149: {
-            RatioSpd = input.ReadFloat();
-            break;
-          }
-          case 157: {
-            BackSpinRpmReal = input.ReadFloat();
-            break;
-          }
-          case 165: {
-            SideSpinRpmReal = input.ReadFloat();
-            break;
-          }
-          case 168: {
-            ImpulseDetected = input.ReadInt32();
-            break;
-          }
-          case 176: {
-            ImpOnChCnt = input.ReadInt32();
-            break;
-          }
-          case 184: {
-            LaunchType = input.ReadInt32();
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -1019,7 +809,6 @@ namespace Zaltaria.Domain {
         }
       }
     }
-    #endif
 
   }
 

@@ -13,9 +13,7 @@ namespace Zaltaria.Domain {
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class SystemConfig : pb::IMessage<SystemConfig>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<SystemConfig> _parser = new pb::MessageParser<SystemConfig>(() => new SystemConfig());
     private pb::UnknownFieldSet _unknownFields;
@@ -317,76 +315,9 @@ namespace Zaltaria.Domain {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (Language != global::Zaltaria.Common.Language.English) {
-        output.WriteRawTag(8);
-        output.WriteEnum((int) Language);
-      }
-      if (LicenseUsage != global::Zaltaria.Common.LicenseUsage.Offline) {
-        output.WriteRawTag(16);
-        output.WriteEnum((int) LicenseUsage);
-      }
-      if (Model != global::Zaltaria.Common.ZaltaRiaModel.Standard) {
-        output.WriteRawTag(24);
-        output.WriteEnum((int) Model);
-      }
-      if (ShopId != 0) {
-        output.WriteRawTag(32);
-        output.WriteInt32(ShopId);
-      }
-      if (RoomId != 0) {
-        output.WriteRawTag(40);
-        output.WriteInt32(RoomId);
-      }
-      if (MulliganMode != global::Zaltaria.Common.MulliganMode.Off) {
-        output.WriteRawTag(48);
-        output.WriteEnum((int) MulliganMode);
-      }
-      if (NumberOfMulligans != 0) {
-        output.WriteRawTag(56);
-        output.WriteInt32(NumberOfMulligans);
-      }
-      if (VideoQuality != global::Zaltaria.Common.VideoQuality.Low) {
-        output.WriteRawTag(64);
-        output.WriteEnum((int) VideoQuality);
-      }
-      if (Advertiser != global::Zaltaria.Common.Advertiser.None) {
-        output.WriteRawTag(72);
-        output.WriteEnum((int) Advertiser);
-      }
-      if (PasswordMode != global::Zaltaria.Common.UsePassword.Off) {
-        output.WriteRawTag(80);
-        output.WriteEnum((int) PasswordMode);
-      }
-      if (Password1 != 0) {
-        output.WriteRawTag(88);
-        output.WriteInt32(Password1);
-      }
-      if (Password2 != 0) {
-        output.WriteRawTag(96);
-        output.WriteInt32(Password2);
-      }
-      if (NumberOfBallsDrivingRange != 0) {
-        output.WriteRawTag(104);
-        output.WriteInt32(NumberOfBallsDrivingRange);
-      }
-      if (NumberOfBallsCourse != 0) {
-        output.WriteRawTag(112);
-        output.WriteInt32(NumberOfBallsCourse);
-      }
-      if (NumberOfBallsEvent != 0) {
-        output.WriteRawTag(120);
-        output.WriteInt32(NumberOfBallsEvent);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -454,7 +385,6 @@ namespace Zaltaria.Domain {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -568,85 +498,9 @@ namespace Zaltaria.Domain {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 8: {
-            Language = (global::Zaltaria.Common.Language) input.ReadEnum();
-            break;
-          }
-          case 16: {
-            LicenseUsage = (global::Zaltaria.Common.LicenseUsage) input.ReadEnum();
-            break;
-          }
-          case 24: {
-            Model = (global::Zaltaria.Common.ZaltaRiaModel) input.ReadEnum();
-            break;
-          }
-          case 32: {
-            ShopId = input.ReadInt32();
-            break;
-          }
-          case 40: {
-            RoomId = input.ReadInt32();
-            break;
-          }
-          case 48: {
-            MulliganMode = (global::Zaltaria.Common.MulliganMode) input.ReadEnum();
-            break;
-          }
-          case 56: {
-            NumberOfMulligans = input.ReadInt32();
-            break;
-          }
-          case 64: {
-            VideoQuality = (global::Zaltaria.Common.VideoQuality) input.ReadEnum();
-            break;
-          }
-          case 72: {
-            Advertiser = (global::Zaltaria.Common.Advertiser) input.ReadEnum();
-            break;
-          }
-          case 80: {
-            PasswordMode = (global::Zaltaria.Common.UsePassword) input.ReadEnum();
-            break;
-          }
-          case 88: {
-            Password1 = input.ReadInt32();
-            break;
-          }
-          case 96: {
-            Password2 = input.ReadInt32();
-            break;
-          }
-          case 104: {
-            NumberOfBallsDrivingRange = input.ReadInt32();
-            break;
-          }
-          case 112: {
-            NumberOfBallsCourse = input.ReadInt32();
-            break;
-          }
-          case 120: {
-            NumberOfBallsEvent = input.ReadInt32();
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -723,7 +577,6 @@ namespace Zaltaria.Domain {
         }
       }
     }
-    #endif
 
   }
 

@@ -225,9 +225,7 @@ namespace Zaltaria.Events {
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class GameSessionMessage : pb::IMessage<GameSessionMessage>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<GameSessionMessage> _parser = new pb::MessageParser<GameSessionMessage>(() => new GameSessionMessage());
     private pb::UnknownFieldSet _unknownFields;
@@ -334,24 +332,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (SequenceNumber != 0) {
-        output.WriteRawTag(8);
-        output.WriteInt32(SequenceNumber);
-      }
-      if (event_ != null) {
-        output.WriteRawTag(18);
-        output.WriteMessage(Event);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -367,7 +350,6 @@ namespace Zaltaria.Events {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -406,36 +388,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 8: {
-            SequenceNumber = input.ReadInt32();
-            break;
-          }
-          case 18: {
-            if (event_ == null) {
-              Event = new global::Zaltaria.Events.GameSessionEvent();
-            }
-            input.ReadMessage(Event);
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -463,15 +418,12 @@ namespace Zaltaria.Events {
         }
       }
     }
-    #endif
 
   }
 
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class GameSessionEvent : pb::IMessage<GameSessionEvent>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<GameSessionEvent> _parser = new pb::MessageParser<GameSessionEvent>(() => new GameSessionEvent());
     private pb::UnknownFieldSet _unknownFields;
@@ -593,28 +545,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (Type != global::Zaltaria.Events.GameSessionEventType.Unspecified) {
-        output.WriteRawTag(8);
-        output.WriteEnum((int) Type);
-      }
-      if (Timestamp != 0L) {
-        output.WriteRawTag(16);
-        output.WriteInt64(Timestamp);
-      }
-      if (payload_ != null) {
-        output.WriteRawTag(26);
-        output.WriteMessage(Payload);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -634,7 +567,6 @@ namespace Zaltaria.Events {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -679,40 +611,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 8: {
-            Type = (global::Zaltaria.Events.GameSessionEventType) input.ReadEnum();
-            break;
-          }
-          case 16: {
-            Timestamp = input.ReadInt64();
-            break;
-          }
-          case 26: {
-            if (payload_ == null) {
-              Payload = new global::Zaltaria.Events.GameSessionEventData();
-            }
-            input.ReadMessage(Payload);
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -744,15 +645,12 @@ namespace Zaltaria.Events {
         }
       }
     }
-    #endif
 
   }
 
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class GameSession : pb::IMessage<GameSession>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<GameSession> _parser = new pb::MessageParser<GameSession>(() => new GameSession());
     private pb::UnknownFieldSet _unknownFields;
@@ -1465,152 +1363,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (messageCase_ == MessageOneofCase.GameResumed) {
-        output.WriteRawTag(162, 6);
-        output.WriteMessage(GameResumed);
-      }
-      if (messageCase_ == MessageOneofCase.GameSessionCreated) {
-        output.WriteRawTag(170, 6);
-        output.WriteMessage(GameSessionCreated);
-      }
-      if (messageCase_ == MessageOneofCase.GameSessionStarted) {
-        output.WriteRawTag(178, 6);
-        output.WriteMessage(GameSessionStarted);
-      }
-      if (messageCase_ == MessageOneofCase.GameSessionEnded) {
-        output.WriteRawTag(186, 6);
-        output.WriteMessage(GameSessionEnded);
-      }
-      if (messageCase_ == MessageOneofCase.RemoteGameSessionLinked) {
-        output.WriteRawTag(194, 6);
-        output.WriteMessage(RemoteGameSessionLinked);
-      }
-      if (messageCase_ == MessageOneofCase.CourseSelected) {
-        output.WriteRawTag(242, 6);
-        output.WriteMessage(CourseSelected);
-      }
-      if (messageCase_ == MessageOneofCase.PlayableHoleChanged) {
-        output.WriteRawTag(250, 6);
-        output.WriteMessage(PlayableHoleChanged);
-      }
-      if (messageCase_ == MessageOneofCase.CourseInitialized) {
-        output.WriteRawTag(130, 7);
-        output.WriteMessage(CourseInitialized);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerListUpdated) {
-        output.WriteRawTag(194, 7);
-        output.WriteMessage(PlayerListUpdated);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerAdded) {
-        output.WriteRawTag(202, 7);
-        output.WriteMessage(PlayerAdded);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerUpdated) {
-        output.WriteRawTag(210, 7);
-        output.WriteMessage(PlayerUpdated);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerRemoved) {
-        output.WriteRawTag(218, 7);
-        output.WriteMessage(PlayerRemoved);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerAddedToTeam) {
-        output.WriteRawTag(226, 7);
-        output.WriteMessage(PlayerAddedToTeam);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerRemovedFromTeam) {
-        output.WriteRawTag(234, 7);
-        output.WriteMessage(PlayerRemovedFromTeam);
-      }
-      if (messageCase_ == MessageOneofCase.TeamListUpdated) {
-        output.WriteRawTag(146, 8);
-        output.WriteMessage(TeamListUpdated);
-      }
-      if (messageCase_ == MessageOneofCase.TeamAdded) {
-        output.WriteRawTag(154, 8);
-        output.WriteMessage(TeamAdded);
-      }
-      if (messageCase_ == MessageOneofCase.TeamRemoved) {
-        output.WriteRawTag(162, 8);
-        output.WriteMessage(TeamRemoved);
-      }
-      if (messageCase_ == MessageOneofCase.StrokeAdded) {
-        output.WriteRawTag(226, 8);
-        output.WriteMessage(StrokeAdded);
-      }
-      if (messageCase_ == MessageOneofCase.StrokeRemoved) {
-        output.WriteRawTag(234, 8);
-        output.WriteMessage(StrokeRemoved);
-      }
-      if (messageCase_ == MessageOneofCase.MulliganPerformed) {
-        output.WriteRawTag(242, 8);
-        output.WriteMessage(MulliganPerformed);
-      }
-      if (messageCase_ == MessageOneofCase.HoleReset) {
-        output.WriteRawTag(178, 9);
-        output.WriteMessage(HoleReset);
-      }
-      if (messageCase_ == MessageOneofCase.HoleScoreReset) {
-        output.WriteRawTag(186, 9);
-        output.WriteMessage(HoleScoreReset);
-      }
-      if (messageCase_ == MessageOneofCase.HoleStarted) {
-        output.WriteRawTag(194, 9);
-        output.WriteMessage(HoleStarted);
-      }
-      if (messageCase_ == MessageOneofCase.HoleEnded) {
-        output.WriteRawTag(202, 9);
-        output.WriteMessage(HoleEnded);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerTurnSet) {
-        output.WriteRawTag(130, 10);
-        output.WriteMessage(PlayerTurnSet);
-      }
-      if (messageCase_ == MessageOneofCase.PlayerSkipped) {
-        output.WriteRawTag(138, 10);
-        output.WriteMessage(PlayerSkipped);
-      }
-      if (messageCase_ == MessageOneofCase.GameTypeSelected) {
-        output.WriteRawTag(210, 10);
-        output.WriteMessage(GameTypeSelected);
-      }
-      if (messageCase_ == MessageOneofCase.TournamentSelected) {
-        output.WriteRawTag(218, 10);
-        output.WriteMessage(TournamentSelected);
-      }
-      if (messageCase_ == MessageOneofCase.MinigameSelected) {
-        output.WriteRawTag(226, 10);
-        output.WriteMessage(MinigameSelected);
-      }
-      if (messageCase_ == MessageOneofCase.ChallengeSelected) {
-        output.WriteRawTag(234, 10);
-        output.WriteMessage(ChallengeSelected);
-      }
-      if (messageCase_ == MessageOneofCase.LeagueSelected) {
-        output.WriteRawTag(242, 10);
-        output.WriteMessage(LeagueSelected);
-      }
-      if (messageCase_ == MessageOneofCase.DynamicConfigChanged) {
-        output.WriteRawTag(162, 11);
-        output.WriteMessage(DynamicConfigChanged);
-      }
-      if (messageCase_ == MessageOneofCase.GameConfigChanged) {
-        output.WriteRawTag(170, 11);
-        output.WriteMessage(GameConfigChanged);
-      }
-      if (messageCase_ == MessageOneofCase.SystemConfigChanged) {
-        output.WriteRawTag(178, 11);
-        output.WriteMessage(SystemConfigChanged);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -1754,7 +1509,6 @@ namespace Zaltaria.Events {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -2087,331 +1841,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 802: {
-            global::Zaltaria.Events.GameResumedEvent subBuilder = new global::Zaltaria.Events.GameResumedEvent();
-            if (messageCase_ == MessageOneofCase.GameResumed) {
-              subBuilder.MergeFrom(GameResumed);
-            }
-            input.ReadMessage(subBuilder);
-            GameResumed = subBuilder;
-            break;
-          }
-          case 810: {
-            global::Zaltaria.Events.GameSessionCreatedEvent subBuilder = new global::Zaltaria.Events.GameSessionCreatedEvent();
-            if (messageCase_ == MessageOneofCase.GameSessionCreated) {
-              subBuilder.MergeFrom(GameSessionCreated);
-            }
-            input.ReadMessage(subBuilder);
-            GameSessionCreated = subBuilder;
-            break;
-          }
-          case 818: {
-            global::Zaltaria.Events.GameSessionStartedEvent subBuilder = new global::Zaltaria.Events.GameSessionStartedEvent();
-            if (messageCase_ == MessageOneofCase.GameSessionStarted) {
-              subBuilder.MergeFrom(GameSessionStarted);
-            }
-            input.ReadMessage(subBuilder);
-            GameSessionStarted = subBuilder;
-            break;
-          }
-          case 826: {
-            global::Zaltaria.Events.GameSessionEndedEvent subBuilder = new global::Zaltaria.Events.GameSessionEndedEvent();
-            if (messageCase_ == MessageOneofCase.GameSessionEnded) {
-              subBuilder.MergeFrom(GameSessionEnded);
-            }
-            input.ReadMessage(subBuilder);
-            GameSessionEnded = subBuilder;
-            break;
-          }
-          case 834: {
-            global::Zaltaria.Events.RemoteGameSessionLinkedEvent subBuilder = new global::Zaltaria.Events.RemoteGameSessionLinkedEvent();
-            if (messageCase_ == MessageOneofCase.RemoteGameSessionLinked) {
-              subBuilder.MergeFrom(RemoteGameSessionLinked);
-            }
-            input.ReadMessage(subBuilder);
-            RemoteGameSessionLinked = subBuilder;
-            break;
-          }
-          case 882: {
-            global::Zaltaria.Events.CourseSelectedEvent subBuilder = new global::Zaltaria.Events.CourseSelectedEvent();
-            if (messageCase_ == MessageOneofCase.CourseSelected) {
-              subBuilder.MergeFrom(CourseSelected);
-            }
-            input.ReadMessage(subBuilder);
-            CourseSelected = subBuilder;
-            break;
-          }
-          case 890: {
-            global::Zaltaria.Events.PlayableHoleChangedEvent subBuilder = new global::Zaltaria.Events.PlayableHoleChangedEvent();
-            if (messageCase_ == MessageOneofCase.PlayableHoleChanged) {
-              subBuilder.MergeFrom(PlayableHoleChanged);
-            }
-            input.ReadMessage(subBuilder);
-            PlayableHoleChanged = subBuilder;
-            break;
-          }
-          case 898: {
-            global::Zaltaria.Events.CourseInitializedEvent subBuilder = new global::Zaltaria.Events.CourseInitializedEvent();
-            if (messageCase_ == MessageOneofCase.CourseInitialized) {
-              subBuilder.MergeFrom(CourseInitialized);
-            }
-            input.ReadMessage(subBuilder);
-            CourseInitialized = subBuilder;
-            break;
-          }
-          case 962: {
-            global::Zaltaria.Events.PlayerListUpdatedEvent subBuilder = new global::Zaltaria.Events.PlayerListUpdatedEvent();
-            if (messageCase_ == MessageOneofCase.PlayerListUpdated) {
-              subBuilder.MergeFrom(PlayerListUpdated);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerListUpdated = subBuilder;
-            break;
-          }
-          case 970: {
-            global::Zaltaria.Events.PlayerAddedEvent subBuilder = new global::Zaltaria.Events.PlayerAddedEvent();
-            if (messageCase_ == MessageOneofCase.PlayerAdded) {
-              subBuilder.MergeFrom(PlayerAdded);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerAdded = subBuilder;
-            break;
-          }
-          case 978: {
-            global::Zaltaria.Events.PlayerUpdatedEvent subBuilder = new global::Zaltaria.Events.PlayerUpdatedEvent();
-            if (messageCase_ == MessageOneofCase.PlayerUpdated) {
-              subBuilder.MergeFrom(PlayerUpdated);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerUpdated = subBuilder;
-            break;
-          }
-          case 986: {
-            global::Zaltaria.Events.PlayerRemovedEvent subBuilder = new global::Zaltaria.Events.PlayerRemovedEvent();
-            if (messageCase_ == MessageOneofCase.PlayerRemoved) {
-              subBuilder.MergeFrom(PlayerRemoved);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerRemoved = subBuilder;
-            break;
-          }
-          case 994: {
-            global::Zaltaria.Events.PlayerAddedToTeamEvent subBuilder = new global::Zaltaria.Events.PlayerAddedToTeamEvent();
-            if (messageCase_ == MessageOneofCase.PlayerAddedToTeam) {
-              subBuilder.MergeFrom(PlayerAddedToTeam);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerAddedToTeam = subBuilder;
-            break;
-          }
-          case 1002: {
-            global::Zaltaria.Events.PlayerRemovedFromTeamEvent subBuilder = new global::Zaltaria.Events.PlayerRemovedFromTeamEvent();
-            if (messageCase_ == MessageOneofCase.PlayerRemovedFromTeam) {
-              subBuilder.MergeFrom(PlayerRemovedFromTeam);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerRemovedFromTeam = subBuilder;
-            break;
-          }
-          case 1042: {
-            global::Zaltaria.Events.TeamListUpdatedEvent subBuilder = new global::Zaltaria.Events.TeamListUpdatedEvent();
-            if (messageCase_ == MessageOneofCase.TeamListUpdated) {
-              subBuilder.MergeFrom(TeamListUpdated);
-            }
-            input.ReadMessage(subBuilder);
-            TeamListUpdated = subBuilder;
-            break;
-          }
-          case 1050: {
-            global::Zaltaria.Events.TeamAddedEvent subBuilder = new global::Zaltaria.Events.TeamAddedEvent();
-            if (messageCase_ == MessageOneofCase.TeamAdded) {
-              subBuilder.MergeFrom(TeamAdded);
-            }
-            input.ReadMessage(subBuilder);
-            TeamAdded = subBuilder;
-            break;
-          }
-          case 1058: {
-            global::Zaltaria.Events.TeamRemovedEvent subBuilder = new global::Zaltaria.Events.TeamRemovedEvent();
-            if (messageCase_ == MessageOneofCase.TeamRemoved) {
-              subBuilder.MergeFrom(TeamRemoved);
-            }
-            input.ReadMessage(subBuilder);
-            TeamRemoved = subBuilder;
-            break;
-          }
-          case 1122: {
-            global::Zaltaria.Events.StrokeAddedEvent subBuilder = new global::Zaltaria.Events.StrokeAddedEvent();
-            if (messageCase_ == MessageOneofCase.StrokeAdded) {
-              subBuilder.MergeFrom(StrokeAdded);
-            }
-            input.ReadMessage(subBuilder);
-            StrokeAdded = subBuilder;
-            break;
-          }
-          case 1130: {
-            global::Zaltaria.Events.StrokeRemovedEvent subBuilder = new global::Zaltaria.Events.StrokeRemovedEvent();
-            if (messageCase_ == MessageOneofCase.StrokeRemoved) {
-              subBuilder.MergeFrom(StrokeRemoved);
-            }
-            input.ReadMessage(subBuilder);
-            StrokeRemoved = subBuilder;
-            break;
-          }
-          case 1138: {
-            global::Zaltaria.Events.MulliganPerformedEvent subBuilder = new global::Zaltaria.Events.MulliganPerformedEvent();
-            if (messageCase_ == MessageOneofCase.MulliganPerformed) {
-              subBuilder.MergeFrom(MulliganPerformed);
-            }
-            input.ReadMessage(subBuilder);
-            MulliganPerformed = subBuilder;
-            break;
-          }
-          case 1202: {
-            global::Zaltaria.Events.HoleResetEvent subBuilder = new global::Zaltaria.Events.HoleResetEvent();
-            if (messageCase_ == MessageOneofCase.HoleReset) {
-              subBuilder.MergeFrom(HoleReset);
-            }
-            input.ReadMessage(subBuilder);
-            HoleReset = subBuilder;
-            break;
-          }
-          case 1210: {
-            global::Zaltaria.Events.HoleScoreResetEvent subBuilder = new global::Zaltaria.Events.HoleScoreResetEvent();
-            if (messageCase_ == MessageOneofCase.HoleScoreReset) {
-              subBuilder.MergeFrom(HoleScoreReset);
-            }
-            input.ReadMessage(subBuilder);
-            HoleScoreReset = subBuilder;
-            break;
-          }
-          case 1218: {
-            global::Zaltaria.Events.HoleStartedEvent subBuilder = new global::Zaltaria.Events.HoleStartedEvent();
-            if (messageCase_ == MessageOneofCase.HoleStarted) {
-              subBuilder.MergeFrom(HoleStarted);
-            }
-            input.ReadMessage(subBuilder);
-            HoleStarted = subBuilder;
-            break;
-          }
-          case 1226: {
-            global::Zaltaria.Events.HoleEndedEvent subBuilder = new global::Zaltaria.Events.HoleEndedEvent();
-            if (messageCase_ == MessageOneofCase.HoleEnded) {
-              subBuilder.MergeFrom(HoleEnded);
-            }
-            input.ReadMessage(subBuilder);
-            HoleEnded = subBuilder;
-            break;
-          }
-          case 1282: {
-            global::Zaltaria.Events.PlayerTurnSetEvent subBuilder = new global::Zaltaria.Events.PlayerTurnSetEvent();
-            if (messageCase_ == MessageOneofCase.PlayerTurnSet) {
-              subBuilder.MergeFrom(PlayerTurnSet);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerTurnSet = subBuilder;
-            break;
-          }
-          case 1290: {
-            global::Zaltaria.Events.PlayerSkippedEvent subBuilder = new global::Zaltaria.Events.PlayerSkippedEvent();
-            if (messageCase_ == MessageOneofCase.PlayerSkipped) {
-              subBuilder.MergeFrom(PlayerSkipped);
-            }
-            input.ReadMessage(subBuilder);
-            PlayerSkipped = subBuilder;
-            break;
-          }
-          case 1362: {
-            global::Zaltaria.Events.GameTypeSelectedEvent subBuilder = new global::Zaltaria.Events.GameTypeSelectedEvent();
-            if (messageCase_ == MessageOneofCase.GameTypeSelected) {
-              subBuilder.MergeFrom(GameTypeSelected);
-            }
-            input.ReadMessage(subBuilder);
-            GameTypeSelected = subBuilder;
-            break;
-          }
-          case 1370: {
-            global::Zaltaria.Events.TournamentSelectedEvent subBuilder = new global::Zaltaria.Events.TournamentSelectedEvent();
-            if (messageCase_ == MessageOneofCase.TournamentSelected) {
-              subBuilder.MergeFrom(TournamentSelected);
-            }
-            input.ReadMessage(subBuilder);
-            TournamentSelected = subBuilder;
-            break;
-          }
-          case 1378: {
-            global::Zaltaria.Events.MinigameSelectedEvent subBuilder = new global::Zaltaria.Events.MinigameSelectedEvent();
-            if (messageCase_ == MessageOneofCase.MinigameSelected) {
-              subBuilder.MergeFrom(MinigameSelected);
-            }
-            input.ReadMessage(subBuilder);
-            MinigameSelected = subBuilder;
-            break;
-          }
-          case 1386: {
-            global::Zaltaria.Events.ChallengeSelectedEvent subBuilder = new global::Zaltaria.Events.ChallengeSelectedEvent();
-            if (messageCase_ == MessageOneofCase.ChallengeSelected) {
-              subBuilder.MergeFrom(ChallengeSelected);
-            }
-            input.ReadMessage(subBuilder);
-            ChallengeSelected = subBuilder;
-            break;
-          }
-          case 1394: {
-            global::Zaltaria.Events.LeagueSelectedEvent subBuilder = new global::Zaltaria.Events.LeagueSelectedEvent();
-            if (messageCase_ == MessageOneofCase.LeagueSelected) {
-              subBuilder.MergeFrom(LeagueSelected);
-            }
-            input.ReadMessage(subBuilder);
-            LeagueSelected = subBuilder;
-            break;
-          }
-          case 1442: {
-            global::Zaltaria.Events.DynamicConfigChangedEvent subBuilder = new global::Zaltaria.Events.DynamicConfigChangedEvent();
-            if (messageCase_ == MessageOneofCase.DynamicConfigChanged) {
-              subBuilder.MergeFrom(DynamicConfigChanged);
-            }
-            input.ReadMessage(subBuilder);
-            DynamicConfigChanged = subBuilder;
-            break;
-          }
-          case 1450: {
-            global::Zaltaria.Events.GameConfigChangedEvent subBuilder = new global::Zaltaria.Events.GameConfigChangedEvent();
-            if (messageCase_ == MessageOneofCase.GameConfigChanged) {
-              subBuilder.MergeFrom(GameConfigChanged);
-            }
-            input.ReadMessage(subBuilder);
-            GameConfigChanged = subBuilder;
-            break;
-          }
-          case 1458: {
-            global::Zaltaria.Events.SystemConfigChangedEvent subBuilder = new global::Zaltaria.Events.SystemConfigChangedEvent();
-            if (messageCase_ == MessageOneofCase.SystemConfigChanged) {
-              subBuilder.MergeFrom(SystemConfigChanged);
-            }
-            input.ReadMessage(subBuilder);
-            SystemConfigChanged = subBuilder;
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -2734,15 +2166,12 @@ namespace Zaltaria.Events {
         }
       }
     }
-    #endif
 
   }
 
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class GameSessionLog : pb::IMessage<GameSessionLog>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<GameSessionLog> _parser = new pb::MessageParser<GameSessionLog>(() => new GameSessionLog());
     private pb::UnknownFieldSet _unknownFields;
@@ -2833,17 +2262,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      messages_.WriteTo(output, _repeated_messages_codec);
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -2852,7 +2273,6 @@ namespace Zaltaria.Events {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -2878,29 +2298,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 10: {
-            messages_.AddEntriesFrom(input, _repeated_messages_codec);
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -2921,7 +2321,6 @@ namespace Zaltaria.Events {
         }
       }
     }
-    #endif
 
   }
 

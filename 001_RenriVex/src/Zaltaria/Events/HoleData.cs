@@ -44,9 +44,7 @@ namespace Zaltaria.Events {
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class HoleData : pb::IMessage<HoleData>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<HoleData> _parser = new pb::MessageParser<HoleData>(() => new HoleData());
     private pb::UnknownFieldSet _unknownFields;
@@ -258,52 +256,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (Par != 0) {
-        output.WriteRawTag(8);
-        output.WriteInt32(Par);
-      }
-      if (Number != 0) {
-        output.WriteRawTag(16);
-        output.WriteInt32(Number);
-      }
-      if (holeCapLeft_ != null) {
-        output.WriteRawTag(26);
-        output.WriteMessage(HoleCapLeft);
-      }
-      if (holeCapRight_ != null) {
-        output.WriteRawTag(34);
-        output.WriteMessage(HoleCapRight);
-      }
-      if (holeCupLeft_ != null) {
-        output.WriteRawTag(42);
-        output.WriteMessage(HoleCupLeft);
-      }
-      if (holeCupRight_ != null) {
-        output.WriteRawTag(50);
-        output.WriteMessage(HoleCupRight);
-      }
-      if (GreenSide != 0) {
-        output.WriteRawTag(64);
-        output.WriteInt32(GreenSide);
-      }
-      if (Finished != false) {
-        output.WriteRawTag(72);
-        output.WriteBool(Finished);
-      }
-      if (Skipped != false) {
-        output.WriteRawTag(80);
-        output.WriteBool(Skipped);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -347,7 +302,6 @@ namespace Zaltaria.Events {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -437,73 +391,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 8: {
-            Par = input.ReadInt32();
-            break;
-          }
-          case 16: {
-            Number = input.ReadInt32();
-            break;
-          }
-          case 26: {
-            if (holeCapLeft_ == null) {
-              HoleCapLeft = new global::Zaltaria.Common.Vector3();
-            }
-            input.ReadMessage(HoleCapLeft);
-            break;
-          }
-          case 34: {
-            if (holeCapRight_ == null) {
-              HoleCapRight = new global::Zaltaria.Common.Vector3();
-            }
-            input.ReadMessage(HoleCapRight);
-            break;
-          }
-          case 42: {
-            if (holeCupLeft_ == null) {
-              HoleCupLeft = new global::Zaltaria.Common.Vector3();
-            }
-            input.ReadMessage(HoleCupLeft);
-            break;
-          }
-          case 50: {
-            if (holeCupRight_ == null) {
-              HoleCupRight = new global::Zaltaria.Common.Vector3();
-            }
-            input.ReadMessage(HoleCupRight);
-            break;
-          }
-          case 64: {
-            GreenSide = input.ReadInt32();
-            break;
-          }
-          case 72: {
-            Finished = input.ReadBool();
-            break;
-          }
-          case 80: {
-            Skipped = input.ReadBool();
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -568,7 +458,6 @@ namespace Zaltaria.Events {
         }
       }
     }
-    #endif
 
   }
 

@@ -59,9 +59,7 @@ namespace Zaltaria.Events {
   #region Messages
   [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
   public sealed partial class StrokeData : pb::IMessage<StrokeData>
-  #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       , pb::IBufferMessage
-  #endif
   {
     private static readonly pb::MessageParser<StrokeData> _parser = new pb::MessageParser<StrokeData>(() => new StrokeData());
     private pb::UnknownFieldSet _unknownFields;
@@ -422,89 +420,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void WriteTo(pb::CodedOutputStream output) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
-    #else
-      if (Id.Length != 0) {
-        output.WriteRawTag(10);
-        output.WriteString(Id);
-      }
-      if (PlayerId.Length != 0) {
-        output.WriteRawTag(18);
-        output.WriteString(PlayerId);
-      }
-      if (startPosition_ != null) {
-        output.WriteRawTag(26);
-        output.WriteMessage(StartPosition);
-      }
-      if (endPosition_ != null) {
-        output.WriteRawTag(34);
-        output.WriteMessage(EndPosition);
-      }
-      if (ClubId != global::Zaltaria.Common.ClubID.Dr) {
-        output.WriteRawTag(40);
-        output.WriteEnum((int) ClubId);
-      }
-      if (StartedTerrain != global::Zaltaria.Common.BallLandingTerrain.Green) {
-        output.WriteRawTag(48);
-        output.WriteEnum((int) StartedTerrain);
-      }
-      if (EndedTerrain != global::Zaltaria.Common.BallLandingTerrain.Green) {
-        output.WriteRawTag(56);
-        output.WriteEnum((int) EndedTerrain);
-      }
-      strokeTypes_.WriteTo(output, _repeated_strokeTypes_codec);
-      if (shotInfo_ != null) {
-        output.WriteRawTag(74);
-        output.WriteMessage(ShotInfo);
-      }
-      if (StartAngle != 0F) {
-        output.WriteRawTag(85);
-        output.WriteFloat(StartAngle);
-      }
-      if (IsDropzoneWithNoPenalty != false) {
-        output.WriteRawTag(88);
-        output.WriteBool(IsDropzoneWithNoPenalty);
-      }
-      if (HoleOut != false) {
-        output.WriteRawTag(96);
-        output.WriteBool(HoleOut);
-      }
-      if (HoleIn != false) {
-        output.WriteRawTag(104);
-        output.WriteBool(HoleIn);
-      }
-      if (HasShotInfo != false) {
-        output.WriteRawTag(112);
-        output.WriteBool(HasShotInfo);
-      }
-      if (HitFlag != false) {
-        output.WriteRawTag(120);
-        output.WriteBool(HitFlag);
-      }
-      if (ShotNumber != 0) {
-        output.WriteRawTag(128, 1);
-        output.WriteInt32(ShotNumber);
-      }
-      if (ShotIndex != 0) {
-        output.WriteRawTag(136, 1);
-        output.WriteInt32(ShotIndex);
-      }
-      if (HoleNumber != 0) {
-        output.WriteRawTag(144, 1);
-        output.WriteInt32(HoleNumber);
-      }
-      if (CreatedAt != 0L) {
-        output.WriteRawTag(152, 1);
-        output.WriteInt64(CreatedAt);
-      }
-      if (_unknownFields != null) {
-        _unknownFields.WriteTo(output);
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
@@ -585,7 +503,6 @@ namespace Zaltaria.Events {
         _unknownFields.WriteTo(ref output);
       }
     }
-    #endif
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
@@ -728,111 +645,9 @@ namespace Zaltaria.Events {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(pb::CodedInputStream input) {
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       input.ReadRawMessage(this);
-    #else
-      uint tag;
-      while ((tag = input.ReadTag()) != 0) {
-      if ((tag & 7) == 4) {
-        // Abort on any end group tag.
-        return;
-      }
-      switch(tag) {
-          default:
-            _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
-            break;
-          case 10: {
-            Id = input.ReadString();
-            break;
-          }
-          case 18: {
-            PlayerId = input.ReadString();
-            break;
-          }
-          case 26: {
-            if (startPosition_ == null) {
-              StartPosition = new global::Zaltaria.Common.Vector3();
-            }
-            input.ReadMessage(StartPosition);
-            break;
-          }
-          case 34: {
-            if (endPosition_ == null) {
-              EndPosition = new global::Zaltaria.Common.Vector3();
-            }
-            input.ReadMessage(EndPosition);
-            break;
-          }
-          case 40: {
-            ClubId = (global::Zaltaria.Common.ClubID) input.ReadEnum();
-            break;
-          }
-          case 48: {
-            StartedTerrain = (global::Zaltaria.Common.BallLandingTerrain) input.ReadEnum();
-            break;
-          }
-          case 56: {
-            EndedTerrain = (global::Zaltaria.Common.BallLandingTerrain) input.ReadEnum();
-            break;
-          }
-          case 66:
-          case 64: {
-            strokeTypes_.AddEntriesFrom(input, _repeated_strokeTypes_codec);
-            break;
-          }
-          case 74: {
-            if (shotInfo_ == null) {
-              ShotInfo = new global::Zaltaria.Events.ShotInfo();
-            }
-            input.ReadMessage(ShotInfo);
-            break;
-          }
-          case 85: {
-            StartAngle = input.ReadFloat();
-            break;
-          }
-          case 88: {
-            IsDropzoneWithNoPenalty = input.ReadBool();
-            break;
-          }
-          case 96: {
-            HoleOut = input.ReadBool();
-            break;
-          }
-          case 104: {
-            HoleIn = input.ReadBool();
-            break;
-          }
-          case 112: {
-            HasShotInfo = input.ReadBool();
-            break;
-          }
-          case 120: {
-            HitFlag = input.ReadBool();
-            break;
-          }
-          case 128: {
-            ShotNumber = input.ReadInt32();
-            break;
-          }
-          case 136: {
-            ShotIndex = input.ReadInt32();
-            break;
-          }
-          case 144: {
-            HoleNumber = input.ReadInt32();
-            break;
-          }
-          case 152: {
-            CreatedAt = input.ReadInt64();
-            break;
-          }
-        }
-      }
-    #endif
     }
 
-    #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
@@ -935,7 +750,6 @@ namespace Zaltaria.Events {
         }
       }
     }
-    #endif
 
   }
 

@@ -32,16 +32,16 @@ public static class EmailService
 
         var htmlBody = await EmailTemplateService.RenderEmailAsync(
             gameType, leagueNight, courseName, playerNames, notes,
-            logoSrc: logoSrc,
-            screenshotSrc: screenshotSrc,
+            logoUrl: logoSrc,
+            screenshotUrl: screenshotSrc,
             pageUrl: pageUrl,
             companyName: brand.CompanyName,
-            lightAccentColor: brand.LightAccentColor,
-            darkAccentColor: brand.DarkAccentColor,
+            lightAccent: brand.LightAccentColor,
+            darkAccent: brand.DarkAccentColor,
             phoneNumber: brand.PhoneNumber,
             emailAddress: brand.EmailAddress,
             footerLinks: brand.FooterLinks,
-            logoDarkSrc: logoDarkSrc);
+            darkLogoUrl: logoDarkSrc);
 
         var textBody = await EmailTemplateService.RenderPlainTextAsync(
             gameType, leagueNight, courseName, playerNames, notes,

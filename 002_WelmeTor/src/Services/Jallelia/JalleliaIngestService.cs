@@ -73,9 +73,9 @@ public sealed class JalleliaIngestService : IAsyncDisposable
     {
         try
         {
-            var plan = JalleliaArtifactPlanner.Plan(burst.Info, burst.Shot);
+            var plan = JalleliaArtifactPlanner.Plan(burst.ImageInfo, burst.ShotInfo);
             if (plan.ModeConflict is not null) App.Log(Log, $"[{burst.Guid[..8]}] {plan.ModeConflict}");
-            var pending = new PendingJalleliaArtifact(burst.Guid, burst.ObservedUtc, burst.StageDir, plan, burst.Shot);
+            var pending = new PendingJalleliaArtifact(burst.Guid, burst.ReceivedUtc, burst.StageDir, plan, burst.ShotInfo);
             var ffmpeg = VideoBufferServiceBase.FindFfmpegPath();
             foreach (var artifact in plan.Artifacts)
             {

@@ -85,7 +85,7 @@ public sealed class ZaltaRiaScorecardSource : IScorecardSource, IAsyncDisposable
                     ShotInProgress: false,            // no signal for it
                     CurrentHoleComplete: current?.HoledOut ?? false,
                     CurrentHoleStrokes: current?.Strokes ?? 0,
-                    DistanceToPin: DistanceToPinYards(snap, last),
+                    DistanceToPinYards: DistanceToPinYards(snap, last),
                     SurfaceLabel: last is null ? "" : Surface(last.EndedTerrain),
                     LastShotText: LastShotText(last))));
         }

@@ -258,6 +258,7 @@ public abstract class FfmpegBufferServiceBase : VideoBufferServiceBase, IVideoBu
             output = Path.GetFullPath(output);
             var args = BuildAssemblyArguments(plan, plan.Kept.Select(i => chosen[i].Path).ToList(), scaleHeight, output);
             var (exit, _, stderr) = await RunAsync(FindFfmpegPath(), args, TimeSpan.FromMinutes(2)).ConfigureAwait(false);
+            try { File.Delete(Path.ChangeExtension(output, ".txt")); } catch { }
             if (exit != 0 || !File.Exists(output))
             {
                 App.Log("Clip", $"[{captureId}] {Label}: assembly failed (exit {exit}): {LastLine(stderr)}");

@@ -228,7 +228,7 @@ public sealed class GspUploadSource : IRoundUploadSource
     {
         var snap = (RoundSnapshot)state.Snapshot;
         var forwardable = await _session.GetForwardableShotsAsync(
-            includeVirtual: true, onlyStandardGolfShots: true, dedupeVisualTwins: true,
+            true, true, true,
             CancellationToken.None);
         var resumeBase = RoundOrder.BaseFor(Source, snap.RoundId.ToString(), snap.IsResumed);
         return forwardable

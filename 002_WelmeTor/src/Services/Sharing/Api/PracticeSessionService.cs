@@ -448,7 +448,7 @@ public sealed class PracticeSessionService : IDisposable
                 bool hasSlots = loaded!.Slots.Count > 0;
                 if (PracticeCloseRules.Decide(
                         PracticeCloseReason.InactivityTimeout, loaded.ServerRoundId.HasValue,
-                        loaded.TotalShots, hasSlots) == PracticeFinalUpload.SendComplete)
+                        loaded.TotalShots, hasSlots) == PracticeFinalUpload.Upload)
                 {
                     closeFromBefore = new SessionUploadState(
                         loaded.SourceRoundId, loaded.Kind, loaded.GameTypeIndex,

@@ -37,6 +37,10 @@ public sealed class RoundUploadService : IDisposable
     /// <summary>The source round id currently being tracked.</summary>
     public string? SourceRoundId => _trackedRoundId;
 
+    /// <summary>The monitor (HMONITOR, as a decimal string) the active round is played on, when
+    /// the host knows it; windows opened for the round fall back to the primary otherwise.</summary>
+    public string? CurrentScreenHandle { get; set; }
+
     /// <summary>
     /// The local roster of the round currently being uploaded.
     /// </summary>

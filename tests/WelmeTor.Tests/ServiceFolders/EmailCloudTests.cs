@@ -1,0 +1,39 @@
+using WelmeTor.Models;
+using WelmeTor.Services.CloudStorage;
+using WelmeTor.Services.Email;
+
+namespace WelmeTor.Tests.ServiceFolders;
+
+public class EmailCloudTests
+{
+    [Fact]
+    public async Task Plain_text_email_carries_the_game_the_link_and_the_company()
+    {
+        var text = await EmailTemplateService.RenderPlainTextAsync(
+            "Stroke Play", "Tuesday League", "Pebble Beach", "Ann, Bo", "Nice round",
+            screenshotUrl: null, pageUrl: "https://example.test/p/1", companyName: "Bay Nine");
+
+        Assert.Contains("Pebble Beach", text);
+        Assert.Contains("Ann, Bo", text);
+        Assert.Contains("https://example.test/p/1", text);
+        Assert.Contains("Bay Nine", text);
+    }
+
+    [Fact]
+    public void Provider_factories_build_the_provider_named_from_the_entered_fields()
+    {
+        Assert.IsType<Smtp2GoEmailProvider>(EmailProviderFactory.Create(EmailProvider.SMTP2GO, new() { ["ApiKey"] = "k" }));
+        Assert.IsType<PostmarkEmailProvider>(EmailProviderFactory.Create(EmailProvider.Postmark, new() { ["ServerToken"] = "t" }));
+        Assert.IsType<SmtpEmailProvider>(EmailProviderFactory.Create(EmailProvider.SMTP, new() { ["Server"] = "localhost", ["Port"] = "x" }));
+
+        var s3 = CloudStorageFactory.Create(CloudStorageProvider.AmazonS3, new()
+        {
+            ["BucketName"] = "bay-media", ["Region"] = "eu-west-1", ["AccessKeyId"] = "a", ["SecretAccessKey"] = "b",
+        });
+        Assert.Equal("https://bay-media.s3.eu-west-1.amazonaws.com/content/x.mp4", s3.GetBlobUrl("content/x.mp4"));
+        Assert.IsType<AzureBlobStorageProvider>(CloudStorageFactory.Create(CloudStorageProvider.Azure, new()
+        {
+            ["ConnectionString"] = "DefaultEndpointsProtocol=https;AccountName=bay;AccountKey=YWJj;EndpointSuffix=core.windows.net",
+        }));
+    }
+}

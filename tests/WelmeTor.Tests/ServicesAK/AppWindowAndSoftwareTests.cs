@@ -1,0 +1,87 @@
+using WelmeTor.Services;
+
+namespace WelmeTor.Tests.ServicesAK;
+
+public class AppWindowAndSoftwareTests
+{
+    static readonly DateTime Now = new(2026, 1, 10, 12, 0, 0, DateTimeKind.Utc);
+
+    static AppDesiredInfo Delivered(AppAnswerState state, string source, string? entryId = null, int? bookingId = null) =>
+        new(state, source, Now.AddMinutes(-1), "a1", [], Now.AddMinutes(5), bookingId, Fresh: true, EntryId: entryId);
+
+    [Fact]
+    public void A_staff_use_want_carries_its_entry_and_a_stale_answer_asks_nothing()
+    {
+        var want = AppWindowRules.Want(Delivered(AppAnswerState.Running, AppWindowRules.SourceStaffUse, "e7"), Now);
+        Assert.Equal(("e7", true, false), (want?.EntryId, want?.Running, want?.Fresh));
+
+        var booking = AppWindowRules.Want(Delivered(AppAnswerState.Running, AppWindowRules.SourceBooking, "e7", 42), Now);
+        Assert.Equal((null, 42, true), (booking?.EntryId, booking?.BookingId, booking?.Fresh));
+
+        Assert.Null(AppWindowRules.Want(Delivered(AppAnswerState.Running, AppWindowRules.SourceBooking), Now.AddMinutes(6)));
+    }
+
+    [Fact]
+    public void Keep_state_follows_the_acted_identity()
+    {
+        var run = new AppWant(true, "id-1", false);
+        Assert.Equal(new AppKeepState(AppKeepKind.Running, "id-1"), AppWindowRules.KeepStateOf(false, run, "id-1"));
+        Assert.Equal(AppKeepKind.Closed, AppWindowRules.KeepStateOf(false, run with { Running = false }, "id-1").Kind);
+        Assert.Equal(AppKeepKind.Pending, AppWindowRules.KeepStateOf(false, run, "id-0").Kind);
+        Assert.Equal(AppKeepState.None, AppWindowRules.KeepStateOf(false, null, null));
+    }
+
+    [Fact]
+    public void A_local_entry_wins_until_it_expires()
+    {
+        var entry = new AppLocalEntry("e1", AppWindowRules.SourceStaffUse,
+            new Dictionary<string, string> { ["gspro"] = AppWindowRules.StateClosed }, Now.AddMinutes(-2), Now.AddMinutes(3));
+        var delivered = Delivered(AppAnswerState.Running, AppWindowRules.SourceBooking, bookingId: 5);
+
+        var want = AppWindowRules.EffectiveWant(entry, "gspro", delivered, Now);
+        Assert.Equal((false, "e1"), (want?.Running, want?.EntryId));
+        Assert.True(AppWindowRules.EffectiveWant(entry, "gspro", delivered, Now.AddMinutes(4))?.Running);
+    }
+
+    [Fact]
+    public void Relaunch_window_reads_presence_from_the_keep_state()
+    {
+        Assert.True(BayAppRelaunchRules.Window(new AppKeepState(AppKeepKind.Running, "w"), false, 0, false).Present);
+        Assert.False(BayAppRelaunchRules.Window(new AppKeepState(AppKeepKind.Pending, null), true, 0, false).Present);
+        Assert.True(BayAppRelaunchRules.Window(AppKeepState.None, true, 3, false).Present);
+        Assert.False(BayAppRelaunchRules.WantedGivenItRan(true, AppKeepState.None, seenRunningSinceCountBegan: false));
+        Assert.True(BayAppRelaunchRules.WantedGivenItRan(true, new AppKeepState(AppKeepKind.Running, "w"), false));
+    }
+
+    [Fact]
+    public void Connector_windows_are_placed_only_when_a_mode_is_set()
+    {
+        Assert.False(GspConnectRules.ShouldReapply(null, keepWindow: true, appliedBefore: false));
+        Assert.True(GspConnectRules.ShouldReapply(GspConnectWindowMode.Hidden, keepWindow: false, appliedBefore: false));
+        Assert.False(GspConnectRules.ShouldReapply(GspConnectWindowMode.Hidden, keepWindow: false, appliedBefore: true));
+    }
+
+    sealed class Source(params BaySoftwareProduct[] products) : IBaySoftwareSource
+    {
+        public IEnumerable<BaySoftwareProduct> GetProducts() => products;
+    }
+
+    [Fact]
+    public void Bay_software_block_names_the_simulator_and_its_stopped_feeder()
+    {
+        var gspro = new BaySoftwareProduct("gspro", "gspro", "simulator", "GSPro", true,
+            [new BaySoftwareProcess("GSPro", true)], Version: "1.2", Managed: true,
+            Target: "gspro", Actions: ["start", "stop"]);
+        var connect = new BaySoftwareProduct("gspconnect", "gspro", "connector", "GSPconnect", true,
+            [new BaySoftwareProcess("GSPconnect", false)], Feeds: "gspro", StoppedBy: "staff");
+        var service = new BaySoftwareService("gspro", [new Source(gspro, connect)], () => null, () => Now);
+
+        var (block, _) = service.BuildBlock();
+        var products = Assert.IsAssignableFrom<IEnumerable<Dictionary<string, object?>>>(block["products"]).ToList();
+        Assert.Equal("gspro", products[1]["feeds"]);
+        Assert.Equal("staff", products[1]["stopped_by"]);
+        Assert.Equal(true, products[0]["managed"]);
+        var activity = Assert.IsType<Dictionary<string, object?>>(block["activity"]);
+        Assert.Equal(("gspro", BayActivityRule.FeedersDown), (activity["simulator"], activity["feeders"]));
+    }
+}

@@ -1,0 +1,48 @@
+using WelmeTor.Services;
+
+namespace WelmeTor.Tests.ServicesLZ;
+
+public class PinRulesTests
+{
+    private static readonly DateTime Now = new(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    private static CachedManagedPin Pin(int id, string permission, DateTime? expires = null) =>
+        new(id, "Pin " + id, [permission], expires, Now, [(byte)id], [0]);
+
+    [Fact]
+    public void Managed_pin_decides_by_the_first_match_its_expiry_and_its_permissions()
+    {
+        var pins = new[] { Pin(1, "unlock"), Pin(2, "console", Now.AddMinutes(-1)), Pin(3, "stand_down") };
+        PinAuthorization Try(int id, params PinPermission[] anyOf) =>
+            ManagedPinRules.Authorize(pins, p => p.Id == id, anyOf, Now);
+
+        Assert.Equal(PinOutcome.Granted, Try(1, PinPermission.Console, PinPermission.Unlock).Outcome);
+        Assert.Equal(PinOutcome.Expired, Try(2, PinPermission.Console).Outcome);
+        Assert.Equal(PinOutcome.Denied, Try(3, PinPermission.Unlock).Outcome);
+        Assert.Equal(PinOutcome.NoMatch, Try(9, PinPermission.Unlock).Outcome);
+        Assert.Throws<ArgumentException>(() => Try(1));
+    }
+
+    [Fact]
+    public void Staff_action_refusal_names_every_permission_that_would_do()
+    {
+        Assert.Equal("This PIN can't unlock bays.", StaffActionRules.WhyNot(StaffAction.LockBay));
+        Assert.Equal("This PIN can't open the console, install updates, unenroll this bay or exit WelmeTor.",
+            StaffActionRules.WhyNot(StaffAction.OpenConsole));
+        Assert.True(StaffActionRules.Allowed(StaffAction.GsproFront, null));
+        Assert.False(StaffActionRules.Allowed(StaffAction.Exit, PinPrincipal.LegacyStaff));
+        Assert.True(StaffActionRules.Allowed(StaffAction.Exit, PinPrincipal.LegacyAdmin));
+    }
+
+    [Fact]
+    public void Attempts_are_throttled_after_repeated_failures_inside_the_window()
+    {
+        var throttle = new PinAttemptThrottle(3, TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(30));
+        Assert.False(throttle.RegisterFailure(Now));
+        Assert.False(throttle.RegisterFailure(Now.AddSeconds(10)));
+        Assert.False(throttle.RegisterFailure(Now.AddSeconds(80))); // the first has left the window
+        Assert.True(throttle.RegisterFailure(Now.AddSeconds(85)));
+        Assert.Equal(30, throttle.RetryInSeconds(Now.AddSeconds(85)));
+        Assert.Equal(0, throttle.RetryInSeconds(Now.AddSeconds(120)));
+    }
+}

@@ -1,0 +1,33 @@
+using WelmeTor.Services;
+
+namespace WelmeTor.Tests.ServicesLZ;
+
+/// <summary>The picture-in-picture build task's layout rules.</summary>
+public class PipRulesTests
+{
+    [Fact]
+    public void Reel_segments_overlap_by_a_crossfade_capped_at_half_the_shorter_neighbour()
+    {
+        var timeline = PipRenderRules.LayOut([10.0, 0.8, 5.0]);
+        Assert.Equal(new[] { 0.4, 0.4 }, timeline.Crossfades);
+        Assert.Equal(15.0, timeline.Total);
+        Assert.Equal(timeline.Spans[0].CaptionTo, timeline.Spans[1].CaptionFrom);
+        Assert.Throws<ArgumentException>(() => PipRenderRules.LayOut([3.0, 0.0]));
+        Assert.Equal(30, PipRenderRules.PickFps(double.NaN));
+        Assert.Equal(60, PipRenderRules.PickFps(119.88));
+    }
+
+    [Fact]
+    public void Source_video_takes_the_largest_rendition_of_an_hls_master()
+    {
+        var master = "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=800000,RESOLUTION=640x360\nlow/index.m3u8\n" +
+                     "#EXT-X-STREAM-INF:BANDWIDTH=5000000,RESOLUTION=1920x1080\nhigh/index.m3u8\n";
+        var variants = PipRenderRules.ParseMasterPlaylist(master, new Uri("https://cdn.invalid/clip/master.m3u8"))!;
+        Assert.Equal("https://cdn.invalid/clip/high/index.m3u8", PipRenderRules.HighestVariant(variants)!.Uri.ToString());
+        Assert.Null(PipRenderRules.ParseMasterPlaylist("#EXTM3U\n#EXTINF:2.0,\nseg0.ts\n", new Uri("https://cdn.invalid/x.m3u8")));
+
+        var inset = PipRenderRules.PlaceInset(1920, 1080, 1.0, 1.0, 0.25, new PipRenderRules.Frame(1920, 1080, 30));
+        Assert.Equal(1920, inset.Bordered.X + inset.Bordered.Width);
+        Assert.Equal(480, inset.Picture.Width);
+    }
+}

@@ -1,0 +1,29 @@
+using WelmeTor.Services;
+
+namespace WelmeTor.Tests.ServicesLZ;
+
+/// <summary>The start-up licence check against a stand-in of the licence server that always refuses.</summary>
+public class SubscriptionTests
+{
+    [Fact]
+    public async Task Start_up_status_stays_unlicensed_when_the_server_refuses()
+    {
+        var answers = new Queue<(int, string)>([
+            (200, """{"status":{"licensed":false}}"""),
+            (401, """{"error":"unauthenticated"}"""),
+            (500, """{"message":"try later"}"""),
+        ]);
+        string? path = null;
+        using var server = new LocalHttp((request, _) => { path = request.Url!.AbsolutePath; return answers.Dequeue(); });
+        var service = new SubscriptionService { ApiBaseUrl = server.BaseUrl };
+
+        var refused = await service.CheckStatusAsync();
+        Assert.False(refused.Licensed);
+        Assert.Null(refused.Error);
+        Assert.Equal("/api/computer/status", path);
+
+        Assert.Equal(new LicenseStatusResult(false, "token_expired"), await service.CheckStatusAsync());
+        Assert.Equal(new LicenseStatusResult(false, "try later"), await service.CheckStatusAsync());
+        Assert.False(service.IsSubscriptionLicensed);
+    }
+}
