@@ -16,6 +16,8 @@ public static class BaySpace
         if (Application.Current?.TryFindResource("BaySpace" + step) is double size) return size;
         return step switch
         {
+            BayStep.Hair => 1,
+            BayStep.Micro => 2,
             BayStep.Tight => 4,
             BayStep.Close => 8,
             BayStep.Gap => 12,
@@ -30,7 +32,8 @@ public static class BaySpace
     public static Thickness Of(BayStep horizontal, BayStep vertical) =>
         new(Size(horizontal), Size(vertical), Size(horizontal), Size(vertical));
 
-    public static Thickness Of(BayStep left, BayStep top, BayStep right, BayStep bottom) =>
+    public static Thickness Of(BayStep left = BayStep.None, BayStep top = BayStep.None, BayStep right = BayStep.None,
+        BayStep bottom = BayStep.None) =>
         new(Size(left), Size(top), Size(right), Size(bottom));
 }
 

@@ -22,6 +22,8 @@ public enum BayStep
     Section,
     Pad,
     WidePad,
+    Hair,
+    Micro,
 }
 
 public static class BayWidths

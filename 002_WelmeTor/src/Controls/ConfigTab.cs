@@ -99,10 +99,12 @@ public sealed class ConfigTab : UserControl, ISettingsTab
     private async Task UnenrollAsync()
     {
         if (OnUnenrollRequested is not { } unenroll) return;
-        var sure = MessageBox.Show(Window.GetWindow(this)!,
-            "Leave the portal? This computer stops syncing, uploading and locking for bookings until it is enrolled again.",
-            "Leave the portal", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (sure != MessageBoxResult.Yes) return;
+        if (Window.GetWindow(this) is not { } owner) return;
+        var sure = AppDialog.Confirm(owner, "Leave the portal",
+            "Leave the portal? This computer stops syncing, uploading and locking for bookings until it is enrolled again.")
+            .AsDestructive();
+        sure.ShowDialog();
+        if (!sure.Confirmed) return;
         _unenroll.IsEnabled = false;
         try
         {

@@ -22,7 +22,8 @@ public sealed class DesktopWindowCard : StackPanel
         Children.Add(caption);
         // Balanced lengths, centered.
         _lengths.HorizontalAlignment = HorizontalAlignment.Center;
-        _lengths.SetLengths(DesktopWindowText.PresetMinutes, balanced: true);
+        _lengths.Balanced = true;
+        _lengths.SetLengths(DesktopWindowText.PresetMinutes);
         _lengths.Chosen += token =>
         {
             if (!LengthPicker.IsTyped(token))

@@ -58,13 +58,13 @@ public sealed class LockChoiceCard : Grid
 
         // Next booking is the default, but only where the next booking is a
         // fixed instant.
-        _row = _holder is BayHolder.Booking ? LockRow.NextBooking : LockRow.SetTime;
+        _row = _holder is BayHolder.Booking ? LockRow.UntilNext : LockRow.SetTime;
 
         _rows.RowTapped += row =>
         {
             // The only row that cannot be chosen is next booking behind a
             // window holder: there is no single instant to lock to.
-            if (row is LockRow.NextBooking && _holder is not BayHolder.Booking) return;
+            if (row is LockRow.UntilNext && _holder is not BayHolder.Booking) return;
 
             _row = row;
             Touched();
@@ -167,7 +167,7 @@ public sealed class LockChoiceCard : Grid
         return label;
     }
 
-    private bool Closure => _row is LockRow.NextBooking or LockRow.SetTime;
+    private bool Closure => _row is LockRow.UntilNext or LockRow.SetTime;
     private DateTime? EndUtc => _row == LockRow.SetTime ? _pick.EndUtc(Now, DisplayClock.LocalOffset) : null;
 
     /// <summary>The row that is picked.</summary>
@@ -180,7 +180,7 @@ public sealed class LockChoiceCard : Grid
     /// card's own rows refuse it.</summary>
     public void Choose(LockRow row)
     {
-        if (row is LockRow.NextBooking && _holder is not BayHolder.Booking) return;
+        if (row is LockRow.UntilNext && _holder is not BayHolder.Booking) return;
         _row = row;
         Touched();
     }

@@ -83,7 +83,7 @@ public partial class LogTab : UserControl
             long start = Math.Max(0L, stream.Length - 96 * 1024);
             stream.Seek(start, SeekOrigin.Begin);
             using var reader = new StreamReader(stream);
-            var lines = LogTailRules.Tail(reader.ReadToEnd(), discardFirstLine: start > 0L, limit: 200);
+            var lines = LogTailRules.Tail(reader.ReadToEnd(), startsMidFile: start > 0L, max: 200);
             LogTailBox.Text = lines.Count == 0 ? "app.log is empty." : string.Join(Environment.NewLine, lines);
             LogTailBox.Dispatcher.BeginInvoke(LogTailBox.ScrollToEnd);
         }

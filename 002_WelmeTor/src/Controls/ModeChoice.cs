@@ -62,7 +62,7 @@ public sealed class ModeChoice : StackPanel
                     Changed?.Invoke();
                 },
                 _offer,
-                Holder);
+                Holder ?? PerAppHolder.StaffUse);
             return;
         }
         StaffModeChoice? chosen = AppModeRules.StaffChoiceOf(_offer, token);

@@ -192,13 +192,13 @@ public partial class ProjectorTab : UserControl
         var bits = new List<string>
         {
             automation.AutoOn
-                ? $"Turns on {automation.WarmUpLeadMinutes} min before a booking starts"
+                ? $"Turns on {automation.ProjectorOnBeforeMinutes} min before a booking starts"
                 : "Automatic power-on is off",
             automation.AutoOff
-                ? (automation.OffGraceMinutes > 0
-                    ? $"turns off {automation.OffGraceMinutes} min after a booking ends " +
-                      $"(unless the next one starts within {automation.OffGapMinutes} min)"
-                    : $"turns off when a booking ends (unless the next one starts within {automation.OffGapMinutes} min)")
+                ? (automation.ProjectorOffAfterMinutes > 0
+                    ? $"turns off {automation.ProjectorOffAfterMinutes} min after a booking ends " +
+                      $"(unless the next one starts within {automation.ProjectorStayOnGapMinutes} min)"
+                    : $"turns off when a booking ends (unless the next one starts within {automation.ProjectorStayOnGapMinutes} min)")
                 : "automatic power-off is off",
         };
 

@@ -84,6 +84,14 @@ public partial class ScreenshotSettingsTab : UserControl, ISettingsTab
             LoadSelectedScreenSettings();
     }
 
+    /// <summary>Selects the item whose Tag reads <paramref name="tag"/>; the first item when none does.</summary>
+    public static void SelectComboBoxByTag(ComboBox combo, string tag)
+    {
+        var match = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag?.ToString() == tag);
+        if (match != null) combo.SelectedItem = match;
+        else if (combo.Items.Count > 0) combo.SelectedIndex = 0;
+    }
+
     private void DisplaySelector_SelectionChanged(object sender, int index)
     {
         if (index >= 0) LoadSelectedScreenSettings();

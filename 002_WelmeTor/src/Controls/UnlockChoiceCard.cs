@@ -99,8 +99,8 @@ public sealed class UnlockChoiceCard : Grid
         if (offer.Modes is { } modes && (offer.ShowSimulator || offer.ShowLaunchMonitor))
         {
             _mode = new ModeChoice(
-                modes, liveApps: true,
-                new StaffModeChoice(modes.Default, takeSimulator: false),
+                modes, true,
+                new StaffModeChoice(modes.Default, false),
                 askPerApp)
             { Margin = BaySpace.Of(BayStep.None, BayStep.Close, BayStep.None, BayStep.None) };
             _mode.Changed += Touched;
@@ -222,7 +222,7 @@ public sealed class UnlockChoiceCard : Grid
     {
         UnlockRow.ThisBooking => UnlockDuration.ThisBooking,
         UnlockRow.NextBooking => Next is { } next
-            ? UnlockDurationKind.NextBookingLetIn.At(atItsTime: _atItsTime)
+            ? new UnlockDuration(UnlockDurationKind.NextBookingLetIn, AtItsTime: _atItsTime)
             : _wait.Duration with { Yields = true, AwaitsBooking = true },
         UnlockRow.UntilNext => UnlockDuration.UntilBooking,
         _ => _pick.Duration with { Yields = _yields },
@@ -232,12 +232,12 @@ public sealed class UnlockChoiceCard : Grid
     public StaffUnlockChoices Choice => new(
         Duration: Duration,
         Projector: _projector == null ? null : LetIn || _projectorOn,
-        Gspro: LetIn ? _offer.ShowSimulator ? true : null : _mode?.Choice.Gspro,
-        Jallelia: LetIn ? _offer.ShowLaunchMonitor ? true : null : _mode?.Choice.Jallelia,
+        Simulator: LetIn ? _offer.ShowSimulator ? true : null : _mode?.Choice.Gspro,
+        LaunchMonitor: LetIn ? _offer.ShowLaunchMonitor ? true : null : _mode?.Choice.Jallelia,
         Purpose: LetIn || string.IsNullOrEmpty(_purpose) ? null : _purpose,
-        NextBookingId: _row == UnlockRow.NextBooking ? Next?.Id : null,
-        AppsMode: LetIn ? null : _mode?.Choice,
-        PerAppApps: LetIn || _mode == null ? null : _offer.Modes);
+        LetInBookingId: _row == UnlockRow.NextBooking ? Next?.Id : null,
+        Mode: LetIn ? null : _mode?.Choice,
+        ModeOffer: LetIn || _mode == null ? null : _offer.Modes);
 
     /// <summary>Whether the answer lets the next booking in at its own time.</summary>
     public bool ArrangesForLater
@@ -267,8 +267,8 @@ public sealed class UnlockChoiceCard : Grid
             bool? gspro = _mode?.Choice.Gspro, jallelia = _mode?.Choice.Jallelia;
             var fact = StaffUnlockPageText.Ensure(
                 _projector != null ? _projectorOn : null, gspro, jallelia,
-                keepProjector: StaffUnlockPageText.KeepOffCase(host, true, gspro, AppKeepOffSetting.IsOn("gspro")),
-                keepApps: StaffUnlockPageText.KeepOffCase(host, false, jallelia, AppKeepOffSetting.IsOn("jallelia")));
+                gsproKeepOffCase: StaffUnlockPageText.KeepOffCase(host, true, gspro, AppKeepOffSetting.IsOn("gspro")),
+                jalleliaKeepOffCase: StaffUnlockPageText.KeepOffCase(host, false, jallelia, AppKeepOffSetting.IsOn("jallelia")));
 
             fact = PerAppRules.WithWhere(fact, _mode?.Choice.Mode, _offer.Modes?.PerApp);
 
@@ -305,16 +305,16 @@ public sealed class UnlockChoiceCard : Grid
                     : "",
             UnlockChoiceText.UntilNext(host, offset),
             _pick.EndUtc(Now, offset) is { } ends
-                ? UnlockChoiceText.SetTime(ends, yield: _yields, host, Now, offset)
+                ? UnlockChoiceText.SetTime(ends, yields: _yields, host, Now, offset)
                 : "");
         _rows.Show(_row,
-            bookingNow: _offer.ForBooking,
-            bookingLater: Next != null,
-            everywhere: !_offer.ForBooking,
+            thisOffered: _offer.ForBooking,
+            nextBooked: Next != null,
+            nowOffered: !_offer.ForBooking,
             atItsTime: _atItsTime,
-            bookingAt: UnlockChoiceText.AtItsTime(Next, offset),
-            waitChoice: _wait.Choice, waitTyped: _wait.TypedMinutes, waitClock: _wait.TypedEndTime,
-            choice: _pick.Choice, typed: _pick.TypedMinutes, clock: _pick.TypedEndTime,
+            atItsTimeLabel: UnlockChoiceText.AtItsTime(Next, offset),
+            waitChoice: _wait.Choice, waitTypedMinutes: _wait.TypedMinutes, waitTypedEndTime: _wait.TypedEndTime,
+            setTimeChoice: _pick.Choice, typedMinutes: _pick.TypedMinutes, typedEndTime: _pick.TypedEndTime,
             yields: _yields);
 
         // While letting a booking in, the projector, apps and purpose are greyed out
@@ -326,7 +326,7 @@ public sealed class UnlockChoiceCard : Grid
         _purposeBlock.Opacity = letIn ? 0.4 : 1;
         _purposeBlock.IsHitTestVisible = !letIn;
 
-        _purposes.Render(_purpose ?? NoPurpose, wrap: false);
+        _purposes.Render(_purpose ?? NoPurpose, remembered: false);
 
         Paint(_projector, active: letIn || _projectorOn,
             StaffUnlockPageText.ProjectorRow(host?.Projector ?? ProjectorReading.None));

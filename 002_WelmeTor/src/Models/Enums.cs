@@ -48,6 +48,7 @@ public enum SimulatorType
     GSPro,
     ZaltaRia,
     FullSwing,
+    TrackMan,
 }
 
 public enum SponsoredHoleFetchMode

@@ -11,8 +11,6 @@ public enum UnlockDurationKind
     Absolute,
     AtLocalTime = EndTime,
     At = Absolute,
-    Invalid,
-    FortyMinute,
-    Rest,
-    Timed,
+    // An end time that could not be read: an EndTime with no time, which the validation refuses.
+    Invalid = EndTime,
 }

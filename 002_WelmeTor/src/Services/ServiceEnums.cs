@@ -42,6 +42,7 @@ public enum AppRestartScope
     Gspro,
     Jallelia,
     All,
+    Nothing,
 }
 
 internal enum ApplyTrigger

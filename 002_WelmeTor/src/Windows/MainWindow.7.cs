@@ -276,8 +276,8 @@ public partial class MainWindow : Window
             foreach (var l in labelled)
             {
                 var product = Services.Display.DisplaySourceResolver.Resolve(l.Ids, l.Ai, l.Label, topology);
-                if ((product.Rule == Services.Display.DisplayMatchRule.ExactHardware
-                    || product.Rule == Services.Display.DisplayMatchRule.SameModelSingleMatch)
+                if ((product.Rule == Services.Display.DisplayMatchRule.StableId
+                    || product.Rule == Services.Display.DisplayMatchRule.FriendlyName && product.Candidates.Count == 1)
                     && string.Equals(product.Candidates[0].DeviceName, display.DeviceName,
                         StringComparison.OrdinalIgnoreCase))
                     return l.Mode;

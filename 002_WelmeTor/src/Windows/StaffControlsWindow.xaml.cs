@@ -782,7 +782,7 @@ public partial class StaffControlsWindow : Window
         if (restart is null) return;
 
         var choice = new RestartChoice(restart, app == "gspro"
-            ? AppRestartScope.GsproOnly : AppRestartScope.JalleliaOnly);
+            ? AppRestartScope.Gspro : AppRestartScope.Jallelia);
 
         void ShowOffer()
         {

@@ -73,6 +73,25 @@ public class DisplayVideoTests
     }
 
     [Fact]
+    public void Segment_plan_drops_the_open_tail_pads_gaps_and_trims_to_the_capture_window()
+    {
+        var t0 = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        SegmentPlanRules.ProbedSegment Seg(double start, double dur) => new(t0.AddSeconds(start), dur, 1000);
+        var segments = new[] { Seg(0, 2), Seg(2, 2), Seg(10, 2), Seg(12, 0.2) };   // 6 s gap, then an open tail
+
+        var plan = SegmentPlanRules.Plan(segments, new SegmentPlanRules.PlanInputs(90, 2, t0.AddSeconds(3),
+            TimeSpan.FromSeconds(5), t0.AddSeconds(13), NeedsScale: false));
+        Assert.Equal([0, 1, 2], plan.Kept);
+        Assert.Equal(SegmentPlanRules.DropKind.OpenTail, plan.Drops.Single().Kind);
+        Assert.Equal(("filter-complex", 6.0), (plan.Assembly, plan.GapPads[1]));
+        Assert.Equal((12.0, 5.0, 3.0), (plan.ContentDuration, plan.TargetDuration, plan.TrimStart));
+
+        var copy = SegmentPlanRules.Plan(segments[..2], new SegmentPlanRules.PlanInputs(90, 2, null, null, t0.AddSeconds(4), false));
+        Assert.Equal(("stream-copy", false), (copy.Assembly, copy.NeedsTrim));
+        Assert.Equal("no_segments", SegmentPlanRules.Plan([], new SegmentPlanRules.PlanInputs(90, 2, null, null, t0, false)).FailureReason);
+    }
+
+    [Fact]
     public void Screen_recorder_ladder_drops_gpu_resize_first_and_stops_on_a_lost_source()
     {
         var gpu = ScreenRecorderPlanner.Plan((1920, 1080), "h264_nvenc", true, () => true);

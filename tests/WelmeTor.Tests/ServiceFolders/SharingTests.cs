@@ -45,7 +45,8 @@ public class SharingTests : IDisposable
                 (back.VideoFiles[0].Label, back.VideoFiles[0].SourceType, back.VideoFiles[0].SourceDeviceName));
             Assert.Equal(request.VideoFiles[0].ClientMediaId, back.VideoFiles[0].ClientMediaId);
             Assert.Equal([1, 2, 3], File.ReadAllBytes(back.VideoFiles[0].FilePath));
-            Assert.Equal(("image/jpeg", new byte[] { 9, 9 }), (back.Screenshots[0].ContentType, back.Screenshots[0].Bytes));
+            Assert.Equal("image/jpeg", back.Screenshots[0].ContentType);
+            Assert.Equal([9, 9], back.Screenshots[0].Bytes);
             Assert.Equal((640, 2.4), (back.Artifacts[0].Width, back.Artifacts[0].DurationSeconds));
 
             File.Delete(back.VideoFiles[0].FilePath);

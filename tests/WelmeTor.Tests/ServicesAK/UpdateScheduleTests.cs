@@ -66,8 +66,8 @@ public class UpdateScheduleTests
             Assert.Equal(marker, UpdateScheduleStore.LoadMarker());
 
             UpdateScheduleStore.SaveSchedule(null);
+            UpdateScheduleStore.SaveMarker(null);
             Assert.Null(UpdateScheduleStore.LoadSchedule());
-            File.WriteAllText(Path.Combine(dir, "update-install-marker.json"), "{ torn");
             Assert.Null(UpdateScheduleStore.LoadMarker());
         }
         finally

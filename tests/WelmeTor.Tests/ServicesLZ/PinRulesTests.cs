@@ -40,9 +40,9 @@ public class PinRulesTests
         var throttle = new PinAttemptThrottle(3, TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(30));
         Assert.False(throttle.RegisterFailure(Now));
         Assert.False(throttle.RegisterFailure(Now.AddSeconds(10)));
-        Assert.False(throttle.RegisterFailure(Now.AddSeconds(80))); // the first has left the window
-        Assert.True(throttle.RegisterFailure(Now.AddSeconds(85)));
-        Assert.Equal(30, throttle.RetryInSeconds(Now.AddSeconds(85)));
+        Assert.False(throttle.RegisterFailure(Now.AddSeconds(65))); // the first has left the window
+        Assert.True(throttle.RegisterFailure(Now.AddSeconds(70)));
+        Assert.Equal(30, throttle.RetryInSeconds(Now.AddSeconds(70)));
         Assert.Equal(0, throttle.RetryInSeconds(Now.AddSeconds(120)));
     }
 }

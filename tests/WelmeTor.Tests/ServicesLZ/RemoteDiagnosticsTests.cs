@@ -74,6 +74,40 @@ public class RemoteDiagnosticsTests
         Assert.Equal("not a url", (await StreamProbe.ProbeAsync("not a url", null, null, false, _ => { }, CancellationToken.None)).Url);
     }
 
+    [Fact]
+    public async Task Support_capture_is_sent_as_a_ticket_with_its_bundle_and_request()
+    {
+        var zip = Path.GetTempFileName();
+        File.WriteAllText(zip, "bundle");
+        string? received = null;
+        using var portal = new LocalHttp((request, body) =>
+        {
+            received = request.Url!.AbsolutePath + " " + body;
+            return body.Contains("crash_report") ? (413, "too large") : (201, """{"ticket":{"id":42}}""");
+        });
+        var tickets = new SupportTicketService(new SubscriptionService { ApiBaseUrl = portal.BaseUrl });
+        var steps = new List<string>();
+
+        var sent = await tickets.SubmitAsync("note", [new SupportTicketFileInput("support.zip", "application/zip", zip)],
+            new SyncProgress(steps.Add), requestId: "cap-7");
+        Assert.True(sent.Success);
+        Assert.Equal("42", sent.TicketId);
+        Assert.StartsWith("/api/computer/support-tickets ", received);
+        Assert.Contains("cap-7", received);
+        Assert.Contains("bundle", received);
+        Assert.NotEmpty(steps);
+
+        var refused = await tickets.SubmitAsync(null, [new SupportTicketFileInput("c.zip", "application/zip", zip)], null, default, null, "crash_report");
+        Assert.False(refused.Success);
+        Assert.Contains("413", refused.Error);
+        File.Delete(zip);
+    }
+
+    private sealed class SyncProgress(Action<string> report) : IProgress<string>
+    {
+        public void Report(string value) => report(value);
+    }
+
     private static int ClosedPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
