@@ -7,6 +7,7 @@ using WelmeTor.Dialogs;
 using WelmeTor.Models;
 using WelmeTor.Services;
 using WelmeTor.Windows;
+using AppDialog = WelmeTor.Dialogs.AppDialog;
 
 namespace WelmeTor.Controls;
 

@@ -27,6 +27,11 @@ public class SubscriptionService
 
     public bool IsSubscriptionLicensed => IsSubscriptionEnrolled && IsLicensed;
 
+    public bool IsAuthenticated => IsSubscriptionEnrolled;
+
+    /// <summary>The account signed in through <see cref="LoginAsync"/>; null after a restart, when only the token is stored.</summary>
+    public string Email { get; private set; }
+
     public string LastSettingsHash { get; set; }
 
     public string LatestAppVersion { get; set; }
@@ -204,6 +209,56 @@ public class SubscriptionService
         {
             return new EnrollmentResult(false, $"Connection error: {ex.Message}");
         }
+    }
+
+    public async Task<LoginResult> LoginAsync(string email, string password)
+    {
+        try
+        {
+            using var client = CreateClient();
+            var payload = new Dictionary<string, object>
+            {
+                ["email"] = email,
+                ["password"] = password,
+            };
+
+            var response = await PostJsonAsync(client, "/api/auth/login", payload);
+            var body = await response.Content.ReadAsStringAsync();
+
+            if (!response.IsSuccessStatusCode)
+            {
+                var error = TryParseError(body) ?? FormatStatusError(response.StatusCode);
+                return new LoginResult(false, error);
+            }
+
+            using var doc = JsonDocument.Parse(body);
+            var token = doc.RootElement.GetProperty("token").GetString();
+
+            CredentialVaultService.SaveSubscriptionToken(token);
+            _accessToken = token;
+            Email = email;
+
+            return new LoginResult(true, null);
+        }
+        catch (Exception ex)
+        {
+            return new LoginResult(false, $"Connection error: {ex.Message}");
+        }
+    }
+
+    public async Task LogoutAsync()
+    {
+        try
+        {
+            using var client = CreateClient();
+            await PostJsonAsync(client, "/api/auth/logout", new Dictionary<string, object>());
+        }
+        catch
+        {
+            // Best-effort — the token is dropped here whatever the server answers.
+        }
+        Email = null;
+        ClearStoredToken();
     }
 
     public async Task<HeartbeatResult> HeartbeatAsync()
@@ -2031,6 +2086,50 @@ public class SubscriptionService
         }
         catch (OperationCanceledException) { throw; }
         catch { return false; }
+    }
+
+    public async Task<ActivationResult> ActivateAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            using var client = CreateClient();
+            var payload = new Dictionary<string, object>
+            {
+                ["hardware_id"] = GetHardwareId(),
+                ["computer_name"] = GetMachineName(),
+                ["app_version"] = WireVersion.Current,
+            };
+
+            var response = await PostJsonAsync(client, "/api/computer/activate", payload, cancellationToken);
+            var body = await response.Content.ReadAsStringAsync(cancellationToken);
+
+            if (response.IsSuccessStatusCode)
+                return new ActivationResult(true, null);
+
+            var error = TryParseError(body) ?? FormatStatusError(response.StatusCode);
+            int? maxLicenses = null, activeCount = null;
+            try
+            {
+                using var doc = JsonDocument.Parse(body);
+                if (doc.RootElement.TryGetProperty("max_licenses", out var max) && max.ValueKind == JsonValueKind.Number)
+                    maxLicenses = max.GetInt32();
+                if (doc.RootElement.TryGetProperty("active_count", out var active) && active.ValueKind == JsonValueKind.Number)
+                    activeCount = active.GetInt32();
+            }
+            catch (JsonException)
+            {
+                // Response body isn't JSON: the status text stands alone
+            }
+            return new ActivationResult(false, error, maxLicenses, activeCount);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            return new ActivationResult(false, $"Connection error: {ex.Message}");
+        }
     }
 
     public async Task DeactivateAsync(CancellationToken cancellationToken = default)

@@ -52,7 +52,7 @@ public class SharingTests : IDisposable
             File.Delete(back.VideoFiles[0].FilePath);
             Assert.Throws<FileNotFoundException>(() => DeferredUploadSpool.Materialize(entry));
         }
-        finally { DeferredUploadSpool.Delete(entry); }
+        finally { Directory.Delete(entry.Dir!, recursive: true); }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using WelmeTor.Models;
 using WelmeTor.Services;
 
 namespace WelmeTor.Tests.ServicesAK;
@@ -61,27 +62,23 @@ public class AppWindowAndSoftwareTests
         Assert.False(GspConnectRules.ShouldReapply(GspConnectWindowMode.Hidden, keepWindow: false, appliedBefore: true));
     }
 
-    sealed class Source(params BaySoftwareProduct[] products) : IBaySoftwareSource
-    {
-        public IEnumerable<BaySoftwareProduct> GetProducts() => products;
-    }
-
     [Fact]
-    public void Bay_software_block_names_the_simulator_and_its_stopped_feeder()
+    public void Bay_activity_names_the_simulator_in_play_and_its_stopped_feeder()
     {
-        var gspro = new BaySoftwareProduct("gspro", "gspro", "simulator", "GSPro", true,
-            [new BaySoftwareProcess("GSPro", true)], Version: "1.2", Managed: true,
-            Target: "gspro", Actions: ["start", "stop"]);
-        var connect = new BaySoftwareProduct("gspconnect", "gspro", "connector", "GSPconnect", true,
-            [new BaySoftwareProcess("GSPconnect", false)], Feeds: "gspro", StoppedBy: "staff");
-        var service = new BaySoftwareService("gspro", [new Source(gspro, connect)], () => null, () => Now);
+        BayActivityInput[] products =
+        [
+            new("gspro", "simulator", true, null),
+            new("zaltaria", "simulator", true, null),
+            new("gspconnect", "connector", false, "gspro"),
+            new("jallelia_launcher", "launch_monitor", true, "gspconnect"),
+        ];
+        var byShot = BayActivityRule.Evaluate(products, new LastShot(Now.AddMinutes(-3), "gspro"), Now);
+        Assert.Equal(("gspro", BayActivityRule.BasisShot, BayActivityRule.FeedersDown), (byShot.Simulator, byShot.Basis, byShot.Feeders));
+        Assert.Equal(["gspconnect"], byShot.Down!);
 
-        var (block, _) = service.BuildBlock();
-        var products = Assert.IsAssignableFrom<IEnumerable<Dictionary<string, object?>>>(block["products"]).ToList();
-        Assert.Equal("gspro", products[1]["feeds"]);
-        Assert.Equal("staff", products[1]["stopped_by"]);
-        Assert.Equal(true, products[0]["managed"]);
-        var activity = Assert.IsType<Dictionary<string, object?>>(block["activity"]);
-        Assert.Equal(("gspro", BayActivityRule.FeedersDown), (activity["simulator"], activity["feeders"]));
+        var configured = BayActivityRule.Evaluate(products, new LastShot(Now.AddHours(-1), "gspro"), Now, configured: "zaltaria");
+        Assert.Equal(("zaltaria", BayActivityRule.BasisConfigured, BayActivityRule.FeedersNone),
+            (configured.Simulator, configured.Basis, configured.Feeders));
+        Assert.Null(BayActivityRule.Evaluate(products, null, Now).Simulator);
     }
 }

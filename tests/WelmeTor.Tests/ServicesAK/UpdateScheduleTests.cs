@@ -50,6 +50,15 @@ public class UpdateScheduleTests
     }
 
     [Fact]
+    public void Account_tab_update_button_follows_the_download()
+    {
+        Assert.Equal(("Up to date", false), AppUpdateService.OneStepButton("1.0.0", "1.0.0", AppUpdateService.UpdateState.None, false));
+        Assert.Equal(("Download and install 1.1.0", true), AppUpdateService.OneStepButton("1.1.0", "1.0.0", AppUpdateService.UpdateState.None, false));
+        Assert.Equal(("Install update 1.1.0", true), AppUpdateService.OneStepButton("1.1.0", "1.0.0", AppUpdateService.UpdateState.Ready, false));
+        Assert.Equal(("Downloading, then installing…", false), AppUpdateService.OneStepButton("1.1.0", "1.0.0", AppUpdateService.UpdateState.Downloading, true));
+    }
+
+    [Fact]
     public void Store_keeps_schedule_and_marker_across_a_restart_and_null_clears_them()
     {
         var dir = Path.Combine(Path.GetTempPath(), "wt-upd-" + Guid.NewGuid().ToString("N"));
