@@ -80,7 +80,7 @@ public partial class ProjectorTab : UserControl
             ProjectorPowerState.On => (Brush)FindResource("StatusGoodFg"),
             ProjectorPowerState.Warming or ProjectorPowerState.Cooling => (Brush)FindResource("StatusWarnFg"),
             ProjectorPowerState.Off => (Brush)FindResource("StatusOffFg"),
-            _ => status.Health == ProjectorReachability.Indeterminate ? (Brush)FindResource("StatusOffFg") : (Brush)FindResource("StatusBadFg"),
+            _ => status.Health == ProjectorReachability.Ok ? (Brush)FindResource("StatusOffFg") : (Brush)FindResource("StatusBadFg"),
         };
 
         // An empty host means nothing is configured, so port and protocol are not shown.

@@ -333,6 +333,7 @@ public partial class MainWindow : Window
         _taskbarAutoHide?.Dispose();
         _projectorControl?.Dispose();
         if (_jalleliaIngest is { } ingest) BlockOnTeardown("Jallelia intake", ingest.DisposeAsync);
+        if (_zaltariaCaptures is { } captures) BlockOnTeardown("ZaltaRia intake", captures.DisposeAsync);
         WelmeTor.Services.Sharing.Api.ApiSharingService.NoteDeferredQueueAtExit();
         BlockOnTeardown("share spool", WaitForShareSpoolOnExit);
         WelmeTor.Services.BayEventOutbox.FlushToDisk();

@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         var context = StaffUnlockOptionsRules.EventContext(choices, expiry, hasBooking, choices.Duration.Yields);
         isLetIn = choices.Duration.Kind == UnlockDurationKind.NextBookingLetIn && choices.LetInBookingId is not null;
         return isLetIn
-            ? WindowModelRules.LetInContext(Guid.NewGuid().ToString(), choices.Duration.AtItsTime ? "at_its_time" : "ahead", context)
+            ? WindowModelRules.LetInContext(Guid.NewGuid().ToString(), choices.Duration.AtItsTime ? WindowModelRules.FormAtItsTime : WindowModelRules.FormNow, context)
             : context;
     }
 
@@ -229,8 +229,10 @@ public partial class MainWindow : Window
         var now = BookingService.ServerNowUtc();
         var letInId = Guid.NewGuid().ToString();
         var fact = NextBookingFact(bookingId, booking);
-        BayEventOutbox.Emit("sim_lock.let_in_arranged", null, null, "staff_pin", null, bookingId,
-            ManagedPinRules.Attribute(principal, WindowModelRules.LetInContext(letInId, "at_its_time")));
+        // The let-in row, as the one for a booking let in ahead, in the at-its-time form.
+        BayEventOutbox.Emit("sim_lock.unlocked", null, null, "staff_pin", null, bookingId,
+            ManagedPinRules.Attribute(principal, WindowModelRules.LetInContext(letInId, WindowModelRules.FormAtItsTime,
+                StaffUnlockOptionsRules.EventContext(choices, null, booking is not null))));
         SetLetInAhead(new LetInAhead(bookingId, letInId, true, now, fact?.EndUtc ?? now.AddHours(12.0),
             principal?.Id, principal?.Name));
         App.Log("BookingLock", $"Booking {bookingId} will be let in at its time (let-in {letInId}, PIN '{principal?.Name}')");
@@ -506,9 +508,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// What a staff unlock asked for, applied: the projector on, and the apps' state as the
-    /// unlock's entry at the bay (every app for an unlock that stands; the asked actions only
-    /// otherwise), and the mode it chose.
+    /// What an unlock asked for, applied: the projector on (standing with the unlock when
+    /// <paramref name="all"/>), the apps' state (as the entry opened at the bay for the bay's own
+    /// standing unlock; as one-off requests otherwise, the portal's entry coming with its answer),
+    /// and the mode it chose.
     /// </summary>
     private void ApplyUnlockChoices(StaffUnlockChoices choices, string source, ProjectorCommandOrigin origin, bool all,
         string actionId = null, string unlockId = null, DateTime? until = null, PinPrincipal pin = null)
@@ -519,7 +522,7 @@ public partial class MainWindow : Window
         var state = new Dictionary<string, string>();
         if (choices.Simulator is { } simulator) state["gspro"] = AppWindowRules.EntryState(simulator);
         if (choices.LaunchMonitor is { } launchMonitor) state["jallelia"] = AppWindowRules.EntryState(launchMonitor);
-        if (all && entryId is not null && state.Count > 0)
+        if (all && origin == ProjectorCommandOrigin.StaffUnlock && entryId is not null && state.Count > 0)
         {
             _appWindows.OpenEntry(entryId, source, state, until);
         }

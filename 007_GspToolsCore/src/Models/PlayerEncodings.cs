@@ -28,12 +28,8 @@ public static class PlayerEncodings
     public static int EncodeHandicap(decimal handicap) =>
         (int)Math.Round(handicap, MidpointRounding.AwayFromZero);
 
-    /// <summary>The handicap a stored value stands for, or null outside the range a handicap can take.</summary>
-    public static int? DecodeHandicap(int stored) =>
-        stored is >= MinHandicap and <= MaxHandicap ? stored : null;
-
-    private const int MinHandicap = -10;
-    private const int MaxHandicap = 54;
+    /// <summary>The handicap a stored value stands for (callers judge its range).</summary>
+    public static int? DecodeHandicap(int stored) => stored;
 
     /// <summary>The prefTee number of a tee colour ("Blue", "par3"), or null for an unknown label.</summary>
     public static int? TeeLabelToPrefTee(string? label)

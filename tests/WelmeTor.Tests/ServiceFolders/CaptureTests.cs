@@ -1,3 +1,4 @@
+using WelmeTor.Models;
 using WelmeTor.Services.Jallelia;
 using WelmeTor.Services.ZaltaRia;
 
@@ -41,6 +42,35 @@ public class CaptureTests
         Assert.DoesNotContain("vflip", topDown);
         Assert.Contains("-lossless 1 -an", topDown);
         Assert.Null(ZaltaRiaCaptureRenderer.PixelFormat(2));
+    }
+
+    [Fact]
+    public async Task ZaltaRia_spool_rows_become_webp_stills_that_the_shot_claims()
+    {
+        var spool = Directory.CreateTempSubdirectory("zaltaria-spool").FullName;
+        try
+        {
+            void Row(string name, string kind, int bodyBytes)
+            {
+                File.WriteAllText(Path.Combine(spool, name + ".json"), "{\"session\":\"S9\",\"shot_seq\":4,\"kind\":\"" + kind +
+                    "\",\"width\":4,\"height\":2,\"bytes_per_pixel\":3,\"ball_speed_mps\":70.5}");
+                File.WriteAllBytes(Path.Combine(spool, name + ".bin"), new byte[bodyBytes]);
+            }
+            Row("a", ZaltaRiaCaptureContract.KindImpact, 24);
+            Row("b", "thermal", 24);                                   // no capture kind: dropped
+            Row("c", ZaltaRiaCaptureContract.KindBallView, 10);        // body still being written: left
+            var now = DateTime.UtcNow;
+            await using var collector = new ZaltaRiaCaptureCollector(() => new ArtifactOptions { Enabled = true }, () => spool, () => now);
+
+            await collector.CollectAsync(spool, CancellationToken.None);
+
+            Assert.Equal(["c.bin", "c.json"], Directory.GetFiles(spool).Select(Path.GetFileName).Order());
+            var still = Assert.Single(collector.ClaimFor("shot-1", now.AddSeconds(2), 70.5f, null));
+            Assert.Equal((ZaltaRiaCaptureContract.KindImpact, "image/webp", 4, 2), (still.Kind, still.MimeType, still.Width, still.Height));
+            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(still.Bytes, 0, 4));
+            Assert.Empty(collector.ClaimFor("shot-2", now.AddSeconds(2), null, null));
+        }
+        finally { Directory.Delete(spool, true); }
     }
 
     [Fact]

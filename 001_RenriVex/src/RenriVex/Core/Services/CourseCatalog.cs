@@ -31,8 +31,6 @@ public sealed class CourseCatalog
 
     public string Directory { get; }
 
-    public IReadOnlyList<ZaltaRiaCourse> Courses => _courses;
-
     /// <summary>The course a session's CourseId names. A miss re-reads the folder
     /// once, so a course downloaded since is found.</summary>
     public ZaltaRiaCourse? ByCode(int courseId) => Find(c => c.Code == courseId);
