@@ -79,7 +79,7 @@ public partial class ConnectionsSettingsTab : UserControl
                     _ => ""
                 };
                 
-                if (field.IsCredential)
+                if (field.IsCore)
                 {
                     // A blank secret is skipped rather than saved, so leaving a password box empty
                     // keeps the secret already in the vault. This page cannot clear a stored
@@ -126,7 +126,7 @@ public partial class ConnectionsSettingsTab : UserControl
                     _ => ""
                 };
                 
-                if (field.IsCredential)
+                if (field.IsCore)
                 {
                     if (!string.IsNullOrEmpty(val))
                         cloudCredValues[field.Key] = val;

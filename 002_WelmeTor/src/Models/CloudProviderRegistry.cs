@@ -5,11 +5,7 @@ namespace WelmeTor.Models;
 /// <summary>
 /// IsCore marks the credential fields, as opposed to the location fields and the optional ones.
 /// </summary>
-public record CloudProviderField(string Key, string Label, FieldInputType InputType, bool IsCore, bool IsOptional)
-{
-    /// <summary>Sign-in values (user names and secrets) are kept in the credential vault, not in settings.</summary>
-    public bool IsCredential => InputType is FieldInputType.Password or FieldInputType.Username;
-}
+public record CloudProviderField(string Key, string Label, FieldInputType InputType, bool IsCore, bool IsOptional);
 
 public static class CloudProviderRegistry
 {

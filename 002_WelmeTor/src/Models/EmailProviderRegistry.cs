@@ -5,11 +5,7 @@ namespace WelmeTor.Models;
 /// <summary>
 /// IsCore marks the secret or login fields.
 /// </summary>
-public record EmailProviderField(string Key, string Label, FieldInputType InputType, bool IsCore)
-{
-    /// <summary>Sign-in values (user names and secrets) are kept in the credential vault, not in settings.</summary>
-    public bool IsCredential => InputType is FieldInputType.Password or FieldInputType.Username;
-}
+public record EmailProviderField(string Key, string Label, FieldInputType InputType, bool IsCore);
 
 public static class EmailProviderRegistry
 {

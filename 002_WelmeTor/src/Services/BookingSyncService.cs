@@ -27,6 +27,7 @@ public sealed class BookingSyncService
     private readonly object _gate = new();
     private BookingSyncAdvertisement? _advertisement;
     private System.Threading.Timer? _timer;
+    private string? _scheduleKey;
     private bool _needsReconnect;
     private int _inFlight;
 
@@ -60,11 +61,19 @@ public sealed class BookingSyncService
         {
             _advertisement = advertisement;
             _telemetry.IsAgent = advertisement?.Enabled == true;
-            _timer?.Dispose();
-            _timer = null;
-            if (advertisement is not { Enabled: true }) return;
+            if (advertisement is not { Enabled: true })
+            {
+                _timer?.Dispose();
+                _timer = null;
+                return;
+            }
             if (advertisement.Fetching != false && (advertisement.PollNow || advertisement.WorkAvailable))
                 _ = Task.Run(PollAsync);
+            // Every heartbeat repeats the advertisement: the pending slot stands unless the schedule changed.
+            var key = string.Join(",", BookingSyncSchedule.Normalize(advertisement.ScheduleMinutes)) + "|" + advertisement.PollIntervalSeconds;
+            if (_timer is not null && key == _scheduleKey) return;
+            _timer?.Dispose();
+            _scheduleKey = key;
             ScheduleNext(advertisement, DateTime.UtcNow);
         }
     }
@@ -75,14 +84,15 @@ public sealed class BookingSyncService
         var jitter = BookingSyncSchedule.JitterSecondsFor(SubscriptionService.GetHardwareId());
         var next = BookingSyncSchedule.NextPollUtc(ad.ScheduleMinutes, jitter, nowUtc)
             ?? nowUtc.AddSeconds(Math.Max(30, ad.PollIntervalSeconds));
-        _timer = new System.Threading.Timer(_ =>
+        System.Threading.Timer? self = null;
+        _timer = self = new System.Threading.Timer(_ =>
         {
             lock (_gate)
             {
-                if (!ReferenceEquals(_advertisement, ad)) return;
-                if (ad.Fetching != false) _ = Task.Run(PollAsync);
+                if (!ReferenceEquals(_timer, self) || _advertisement is not { Enabled: true } current) return;
+                if (current.Fetching != false) _ = Task.Run(PollAsync);
                 _timer?.Dispose();
-                ScheduleNext(ad, DateTime.UtcNow);
+                ScheduleNext(current, DateTime.UtcNow);
             }
         }, null, next - nowUtc, Timeout.InfiniteTimeSpan);
     }

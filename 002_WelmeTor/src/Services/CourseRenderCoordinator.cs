@@ -97,33 +97,14 @@ public sealed class CourseRenderCoordinator
         => RenderAndUploadAsync(CourseRef.Gspro(courseSlug), ct);
 
     /// <summary>
-    /// A thumbnail_render work order: the viewer assets are fetched into a stage folder, but the
-    /// thumbnails themselves are drawn by the WebGL viewer, which this machine does not host, so
-    /// the order fails (and is retried elsewhere).
+    /// A thumbnail_render work order. The thumbnails are drawn by the WebGL viewer from the
+    /// render's assets, and that viewer is not part of this program, so the order fails (the
+    /// worker requeues it).
     /// </summary>
-    public async Task ThumbnailRenderForWorkOrderAsync(string courseSlug, int renderId,
+    public Task ThumbnailRenderForWorkOrderAsync(string courseSlug, int renderId,
         IReadOnlyDictionary<string, string> assetUrls, string configJson, string holesJson, CancellationToken ct)
-    {
-        var stage = NewStage();
-        try
-        {
-            using var client = HttpClientFactory.Create();
-            foreach (var (name, url) in assetUrls)
-            {
-                var target = Path.Combine(stage, name);
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                await File.WriteAllBytesAsync(target, await client.GetByteArrayAsync(url, ct), ct);
-            }
-            await File.WriteAllTextAsync(Path.Combine(stage, "config.json"), configJson, ct);
-            await File.WriteAllTextAsync(Path.Combine(stage, "holes.json"), holesJson, ct);
-            throw new NotSupportedException(
-                $"thumbnails for gspro/{courseSlug} render {renderId} need the WebGL viewer, which this machine does not host");
-        }
-        finally
-        {
-            TryDelete(stage);
-        }
-    }
+        => throw new NotSupportedException(
+            $"thumbnails for gspro/{courseSlug} render {renderId} need the WebGL viewer, which this machine does not host");
 
     /// <summary>The bay needs its machine: round-asked renders stop; work orders are not touched.</summary>
     public void AbandonRoundAskedWork()
@@ -230,7 +211,7 @@ public sealed class CourseRenderCoordinator
             ["source_version"] = version,
             ["renderer_version"] = CoursePipeline.RendererVersion,
         });
-        using var claim = await client.PostAsync($"{_subscription.ApiBaseUrl}/api/computer/course-renders/claim",
+        using var claim = await client.PostAsync($"{_subscription.ApiBaseUrl}/api/course-renders/claim",
             new StringContent(claimBody, Encoding.UTF8, "application/json"), ct);
         if (claim.StatusCode is HttpStatusCode.Conflict or HttpStatusCode.NoContent) return null;
         var claimReply = await claim.Content.ReadAsStringAsync(ct);
@@ -245,13 +226,13 @@ public sealed class CourseRenderCoordinator
             using var content = new ByteArrayContent(await File.ReadAllBytesAsync(path, ct));
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             using var put = await client.PutAsync(
-                $"{_subscription.ApiBaseUrl}/api/computer/course-renders/{renderId}/files/{Uri.EscapeDataString(name)}", content, ct);
+                $"{_subscription.ApiBaseUrl}/api/course-renders/{renderId}/files/{Uri.EscapeDataString(name)}", content, ct);
             if (!put.IsSuccessStatusCode)
                 throw new InvalidOperationException($"upload of {name} HTTP {(int)put.StatusCode}");
         }
 
         using var complete = await client.PostAsync(
-            $"{_subscription.ApiBaseUrl}/api/computer/course-renders/{renderId}/complete",
+            $"{_subscription.ApiBaseUrl}/api/course-renders/{renderId}/complete",
             new StringContent("{}", Encoding.UTF8, "application/json"), ct);
         if (!complete.IsSuccessStatusCode)
             throw new InvalidOperationException($"complete HTTP {(int)complete.StatusCode}");

@@ -5,7 +5,8 @@ namespace WelmeTor.Services;
 
 /// <summary>
 /// Keeps the X-Golf simulator's window up on the bay: while ZaltaRia runs, a window of it
-/// found minimized is restored, so the bay never sits on a hidden simulator. Started once,
+/// found minimized is restored, so the bay never sits on a hidden simulator. Like GSPro's
+/// foreground service it leaves the simulator alone while a stand-down covers it. Started once,
 /// when ZaltaRia is first found.
 /// </summary>
 public sealed class ZaltaRiaWindowGuard
@@ -20,6 +21,7 @@ public sealed class ZaltaRiaWindowGuard
 
     private static void Check()
     {
+        if (SimulatorStandDown.Held) return;
         Process[] processes = Process.GetProcessesByName(ProcessName);
         try
         {

@@ -83,4 +83,21 @@ public class ComponentRenderTests
         Assert.True(html.IndexOf("</script>", StringComparison.Ordinal) > start);
         Assert.Contains("function handleMediaError", html);
     }
+
+    [Fact]
+    public async Task Plain_text_email_lists_only_the_filled_lines_and_a_page_link_replaces_the_screenshot_link()
+    {
+        var video = await EmailTemplateService.RenderPlainTextAsync("League", "", "Pebble Beach", "Ann", "",
+            screenshotUrl: "https://example.test/s.png", pageUrl: "https://example.test/p/1", companyName: "Bay Nine", footerLinks: Links);
+        Assert.StartsWith("Video captured by Bay Nine.", video);
+        Assert.Contains("Game Type: League", video);
+        Assert.DoesNotContain("Night:", video);
+        Assert.Contains("View: https://example.test/p/1", video);
+        Assert.DoesNotContain("Screenshot:", video);
+        Assert.Contains("Book again: https://example.test/book", video);
+
+        var shot = await EmailTemplateService.RenderPlainTextAsync("", "", "", "", "", screenshotUrl: "https://example.test/s.png");
+        Assert.StartsWith("Screenshot captured by WelmeTor.", shot);
+        Assert.Contains("Screenshot: https://example.test/s.png", shot);
+    }
 }

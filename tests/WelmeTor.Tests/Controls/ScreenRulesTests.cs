@@ -1,3 +1,4 @@
+using System.Text.Json;
 using WelmeTor.Services;
 
 namespace WelmeTor.Tests.Controls;
@@ -65,5 +66,37 @@ public class ScreenRulesTests
         Assert.True(StaffCoverRules.IsCovered(9, 4));
         Assert.False(StaffCoverRules.IsCovered(9, 5));
         Assert.False(StaffCoverRules.IsCovered(0, 0));
+    }
+
+    [Fact]
+    public void Portal_settings_search_shows_the_matching_branches_in_context_and_the_whole_file_otherwise()
+    {
+        using var doc = JsonDocument.Parse("""{"Projector":{"Host":"bay-proj","Port":4352},"Video":{"Enabled":true},"Cams":[{"Url":"x"}],"Names":["proj","x"]}""");
+        var context = ConfigSearch.Render(doc.RootElement, " proj ", inContext: true);
+        Assert.Equal(3, context.Matches);
+        var paths = context.Lines.Select(l => l.Path).ToList();
+        Assert.Contains("Projector.Port", paths);   // a matching key shows its whole branch
+        Assert.Contains("Names", paths);
+        Assert.DoesNotContain("Video.Enabled", paths);
+        Assert.Contains(context.Lines, l => l.Spans.Any(s => s.Kind == ConfigSpanKind.More && s.Text.Contains("2 more")));
+
+        var whole = ConfigSearch.Render(doc.RootElement, "proj", inContext: false);
+        Assert.Equal(3, whole.Matches);
+        Assert.Contains("Cams[0].Url", whole.Lines.Select(l => l.Path));
+        Assert.DoesNotContain(whole.Lines, l => l.Spans.Any(s => s.Kind == ConfigSpanKind.More));
+        Assert.Empty(ConfigSearch.Render(doc.RootElement, "zzz", inContext: false).Lines);
+    }
+
+    [Fact]
+    public void Unlock_card_text_says_whether_the_next_booking_takes_the_bay_first()
+    {
+        var now = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        var next = new StaffUnlockBookingFact(now.AddHours(1), now.AddHours(2), now.AddMinutes(55), false);
+        var facts = new StaffUnlockPageFacts(ProjectorReading.None, false, false, null, next);
+        Assert.Contains("takes the bay first", UnlockChoiceText.SetTime(now.AddHours(3), true, facts, now, TimeSpan.Zero));
+        Assert.Contains("no booking starts before then", UnlockChoiceText.SetTime(now.AddMinutes(30), true, facts, now, TimeSpan.Zero));
+        Assert.Contains("does not end it", UnlockChoiceText.SetTime(now.AddHours(3), false, facts, now, TimeSpan.Zero));
+        Assert.Contains("55 minutes ahead", UnlockChoiceText.NextBooked(next, false, now, TimeSpan.Zero));
+        Assert.Contains("stays locked until", UnlockChoiceText.NextBooked(next, true, now, TimeSpan.Zero));
     }
 }

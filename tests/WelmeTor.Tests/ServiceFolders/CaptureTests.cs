@@ -1,4 +1,3 @@
-using WelmeTor.Models;
 using WelmeTor.Services.Jallelia;
 using WelmeTor.Services.ZaltaRia;
 
@@ -45,35 +44,6 @@ public class CaptureTests
     }
 
     [Fact]
-    public async Task ZaltaRia_spool_rows_become_webp_stills_that_the_shot_claims()
-    {
-        var spool = Directory.CreateTempSubdirectory("zaltaria-spool").FullName;
-        try
-        {
-            void Row(string name, string kind, int bodyBytes)
-            {
-                File.WriteAllText(Path.Combine(spool, name + ".json"), "{\"session\":\"S9\",\"shot_seq\":4,\"kind\":\"" + kind +
-                    "\",\"width\":4,\"height\":2,\"bytes_per_pixel\":3,\"ball_speed_mps\":70.5}");
-                File.WriteAllBytes(Path.Combine(spool, name + ".bin"), new byte[bodyBytes]);
-            }
-            Row("a", ZaltaRiaCaptureContract.KindImpact, 24);
-            Row("b", "thermal", 24);                                   // no capture kind: dropped
-            Row("c", ZaltaRiaCaptureContract.KindBallView, 10);        // body still being written: left
-            var now = DateTime.UtcNow;
-            await using var collector = new ZaltaRiaCaptureCollector(() => new ArtifactOptions { Enabled = true }, () => spool, () => now);
-
-            await collector.CollectAsync(spool, CancellationToken.None);
-
-            Assert.Equal(["c.bin", "c.json"], Directory.GetFiles(spool).Select(Path.GetFileName).Order());
-            var still = Assert.Single(collector.ClaimFor("shot-1", now.AddSeconds(2), 70.5f, null));
-            Assert.Equal((ZaltaRiaCaptureContract.KindImpact, "image/webp", 4, 2), (still.Kind, still.MimeType, still.Width, still.Height));
-            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(still.Bytes, 0, 4));
-            Assert.Empty(collector.ClaimFor("shot-2", now.AddSeconds(2), null, null));
-        }
-        finally { Directory.Delete(spool, true); }
-    }
-
-    [Fact]
     public void Jallelia_autostart_is_removed_only_for_a_managed_launcher_that_has_not_stood_down()
     {
         var present = new JalleliaAutostartSnapshot("other", "bay", 0, 0, null, null, null, null, DateTime.UtcNow, null);
@@ -88,5 +58,29 @@ public class CaptureTests
         Assert.False(JalleliaLifecyclePolicy.ShouldStartLauncher(true, false, stopped, stopped.AddSeconds(30)));
         Assert.True(JalleliaLifecyclePolicy.ShouldStartLauncher(true, false, stopped, stopped.AddMinutes(3)));
         Assert.False(JalleliaLifecyclePolicy.ShouldStartLauncher(true, true, stopped, stopped.AddMinutes(3)));
+    }
+
+    [Fact]
+    public void Jallelia_launcher_window_is_kept_in_its_chosen_state_and_moved_at_most_three_times()
+    {
+        Assert.Equal(JalleliaWindowChoice.Tray, JalleliaWindowRules.Effective(new() { Window = "Tray", Maximized = true }, out _));
+        Assert.Equal(JalleliaWindowChoice.Normal, JalleliaWindowRules.Effective(new() { Maximized = false }, out _));
+        Assert.Null(JalleliaWindowRules.Effective(new() { Window = "Fullscreen" }, out var unknown));
+        Assert.True(unknown);
+
+        Assert.Equal(JalleliaKeepAction.HideToTray, JalleliaWindowRules.Keep(JalleliaWindowChoice.Tray, visible: true, minimized: true, false, false, false));
+        Assert.Equal(JalleliaKeepAction.Maximize, JalleliaWindowRules.Keep(JalleliaWindowChoice.Maximized, true, false, false, false, false, maximized: false));
+        Assert.Equal(JalleliaKeepAction.None, JalleliaWindowRules.Keep(JalleliaWindowChoice.Minimized, true, false, shownByStaff: true, false, false));
+        Assert.Equal(JalleliaKeepAction.None, JalleliaWindowRules.Keep(JalleliaWindowChoice.Minimized, true, false, false, false, appliedByThisProcess: true, keep: false));
+        Assert.Equal(JalleliaKeepAction.Restore, JalleliaWindowRules.Keep(null, visible: false, false, false, false, appliedByThisProcess: true));
+
+        JalleliaMoveAction Move(int moves, bool? onChosen = false, int ticks = 2) =>
+            JalleliaWindowRules.MoveToChosen(JalleliaWindowChoice.Normal, kept: true, ticks, false, false, keep: true, moves, onChosen);
+        Assert.Equal(JalleliaMoveAction.Move, Move(2));
+        Assert.Equal(JalleliaMoveAction.GaveUp, Move(3));
+        Assert.Equal(JalleliaMoveAction.None, Move(0, onChosen: null));
+        Assert.Equal(JalleliaMoveAction.None, Move(0, ticks: 1));
+        var moved = DateTime.UtcNow;
+        Assert.Equal((3, 0), (JalleliaWindowRules.MovesAfterStaying(3, moved, moved.AddSeconds(59)), JalleliaWindowRules.MovesAfterStaying(3, moved, moved.AddSeconds(60))));
     }
 }

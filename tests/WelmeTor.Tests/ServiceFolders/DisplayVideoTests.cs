@@ -36,6 +36,28 @@ public class DisplayVideoTests
     }
 
     [Fact]
+    public void Placement_refuses_a_model_only_match_on_two_displays_and_names_displays_model_first()
+    {
+        LogicalDisplayInfo Twin(string device, int index, string id) =>
+            new(device, index, new Rectangle(index * 1920, 0, 1920, 1080), [new PhysicalMonitor(id, "ASUS VU239H")]);
+        var topology = new[] { Twin(@"\\.\DISPLAY1", 0, "MON-A"), Twin(@"\\.\DISPLAY2", 1, "MON-B") };
+        (Rectangle, double)? Metrics(LogicalDisplayInfo d) => (new Rectangle(d.Bounds.X, 0, 1920, 1040), 1.25);
+
+        Assert.Null(DisplayPlacementResolver.Resolve(["MON-Z"], null, "ASUS VU239H", topology, Metrics, out var reason));
+        Assert.Equal("target matched 2 displays by monitor model only", reason);
+        var placed = DisplayPlacementResolver.Resolve(["MON-B"], null, "ASUS VU239H", topology, Metrics, out _)!;
+        Assert.Equal((@"\\.\DISPLAY2", 1920, 1.25, 2), (placed.Display.DeviceName, placed.WorkingArea.X, placed.Scale, placed.AllBounds.Count));
+        Assert.Null(DisplayPlacementResolver.Resolve(["MON-B"], null, null, topology, _ => null, out reason));
+        Assert.EndsWith("work area or scale unavailable", reason);
+
+        Assert.Equal("ASUS VU239H — Display 2", DisplayNames.Canonical(topology[1]));
+        Assert.Equal("ASUS VU239H + Dell U2720Q — Display 1 (mirrored, 2 screens)",
+            DisplayNames.Canonical(new LogicalDisplayInfo(@"\\.\DISPLAY1", 0, new Rectangle(0, 0, 1920, 1080),
+                [new PhysicalMonitor("MON-A", "ASUS VU239H"), new PhysicalMonitor("MON-C", "Dell U2720Q")])));
+        Assert.Equal(@"\\.\DISPLAY3", DisplayNames.Canonical(null, @"\\.\DISPLAY3", 1));
+    }
+
+    [Fact]
     public void Restart_planner_rebinds_a_moved_display_and_defers_while_the_topology_settles()
     {
         var saved = new SavedDisplayIdentity(["MON-B"], @"\\.\DISPLAY2", null);

@@ -113,4 +113,41 @@ public class ProjectorDriverTests
         var startup = ProjectorPowerChangeAttribution.Decide(ProjectorPowerState.Unknown, ProjectorPowerState.On, null, now);
         Assert.Equal(ProjectorPowerChangeAttribution.Startup, startup.Reason);
     }
+
+    [Fact]
+    public void Standing_answer_follows_its_changes_holds_once_stale_and_an_on_gives_up_after_three_returns()
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse("""
+            {"power":"off","good_until":"2026-05-01T13:00:00Z",
+             "changes":[{"at":"2026-05-01T12:30:00Z","power":"on","source":"booking","booking_id":9},{"at":"bad","power":"off"}]}
+            """);
+        var info = ProjectorStandingAnswerRules.Parse(doc.RootElement)!;
+        var t0 = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        Assert.Single(info.Changes);                                          // an unreadable change ends the list
+        var before = ProjectorStandingAnswerRules.Resolve(info, t0);
+        Assert.Equal((ProjectorAnswerPower.Off, "idle"), (before.Power, before.Source));
+        var on = ProjectorStandingAnswerRules.Resolve(info, t0.AddMinutes(30));
+        Assert.Equal((ProjectorAnswerPower.On, 9), (on.Power, on.BookingId));
+        Assert.Equal(ProjectorStandingAnswerRules.HoldNoFreshAnswer, ProjectorStandingAnswerRules.Resolve(info, t0.AddHours(1)).HoldReason);
+        Assert.Equal(TimeSpan.FromMinutes(30) + ProjectorStandingAnswerRules.AfterAChange, ProjectorStandingAnswerRules.UntilNextChange(info, null, t0));
+        Assert.Equal(ProjectorAnswerPower.Off, ProjectorStandingAnswerRules.WithoutEndedBooking(on, 9).Power);
+
+        var idleOff = new ProjectorAnswerNow(ProjectorAnswerPower.Off, "idle", null, null, null);
+        Assert.Equal(ProjectorFollowTarget.None, ProjectorStandingAnswerRules.Target(new(idleOff, false, BookingStarted: true, false)).Target);
+        Assert.Equal(ProjectorFollowTarget.On, ProjectorStandingAnswerRules.Target(new(idleOff, false, false, AskedOnAtBay: true)).Target);
+        Assert.Equal(ProjectorFollowTarget.None, ProjectorStandingAnswerRules.Target(new(on, StoodDown: true, false, false)).Target);
+
+        ProjectorReturnState? state = null;
+        ProjectorReturnStep Poll(ProjectorPowerState polled)
+        {
+            var step = ProjectorStandingAnswerRules.Track(state, "a", ProjectorFollowTarget.On, polled, ProjectorReachability.Ok);
+            state = step.State;
+            return step;
+        }
+        Assert.True(Poll(ProjectorPowerState.Off).Drive);                      // not there yet: drive
+        Assert.False(Poll(ProjectorPowerState.On).Drive);
+        for (var i = 0; i < 3; i++) { Assert.True(Poll(ProjectorPowerState.Off).Drive); Poll(ProjectorPowerState.On); }
+        var gaveUp = Poll(ProjectorPowerState.Off);
+        Assert.Equal((false, ProjectorReturnEvent.GaveUpContradicted), (gaveUp.Drive, gaveUp.Event));
+    }
 }

@@ -41,27 +41,32 @@ public class ScorecardTests
         Assert.Null(card.Settings);
     }
 
-    [Fact]
-    public void ZaltaRia_snapshot_skips_unnamed_players_and_scores_to_par_only_once_holed_out()
+    /// <summary>A two-hole ZaltaRia round: Cy holed out hole 1 in 3 (par 4) and is on hole 2, Ann took 6 on hole 1, slot 3 has no name.</summary>
+    internal static ZaltaRiaRoundSnapshot ZaltaRiaRound(GameType type = GameType.ROUND, GameSubType sub = GameSubType.STROKE)
     {
         ZaltaRiaPlayerSnapshot Player(int slot, string id, string name, params HoleResult[] holes) => new()
         {
             Slot = slot, Id = id, Name = name, ScorecardId = "sc" + slot, TeeBox = TeeBox.White,
             Handedness = Handedness.Right, TeeHeightMm = 0, IsAuthenticated = false, Holes = holes,
         };
-        var snap = new ZaltaRiaRoundSnapshot
+        return new ZaltaRiaRoundSnapshot
         {
-            SessionId = "S", CourseId = 7, GameType = GameType.ROUND, GameSubType = GameSubType.STROKE,
+            SessionId = "S", CourseId = 7, GameType = type, GameSubType = sub,
             PlayableHoles = [1, 2], Shots = [], CurrentHole = 2, CurrentPlayerId = "p2", ReadAtUtc = DateTimeOffset.UtcNow,
-            Holes = [new ZaltaRiaHoleSnapshot(1, 4, true, false, default), new ZaltaRiaHoleSnapshot(2, 5, false, false, default)],
+            Holes = [new ZaltaRiaHoleSnapshot(1, 4, true, false, new Vector3(1, 0, 2)), new ZaltaRiaHoleSnapshot(2, 5, false, false, default)],
             Players =
             [
                 Player(2, "p2", "Cy", new HoleResult(1, 4, 3, true, []), new HoleResult(2, 5, 2, false, [])),
                 Player(1, "p1", "Ann", new HoleResult(1, 4, 6, true, [])),
-                Player(3, "p3", " "),
+                Player(3, "p3", ""),
             ],
         };
+    }
 
+    [Fact]
+    public void ZaltaRia_snapshot_skips_unnamed_players_and_scores_to_par_only_once_holed_out()
+    {
+        var snap = ZaltaRiaRound();
         var card = ZaltaRiaScorecardSource.Build(snap, "Old Course");
 
         Assert.Equal(("Old Course", 2, false), (card.CourseName, card.CurrentHole, card.IsDrivingRange));

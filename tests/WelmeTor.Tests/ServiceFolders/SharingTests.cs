@@ -83,4 +83,90 @@ public class SharingTests : IDisposable
         Assert.Equal(RoundReconcileAction.Incomplete, RoundReconcileRules.Decide("r1", null, true, false, 3));
         Assert.Equal(RoundReconcileAction.Incomplete, RoundReconcileRules.Decide("r1", null, false, false, 0));
     }
+
+    [Fact]
+    public void Rows_left_unclaimed_past_the_confirm_time_are_reported_once_and_vanished_ones_are_named()
+    {
+        var t0 = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var suspects = new Dictionary<string, SuspectRow>();
+        var claimed = new HashSet<string> { "c" };
+        WatchedRow[] rows = [new("a", 7), new("b", 7), new("c", 7)];
+        var hour = TimeSpan.FromMinutes(60);
+
+        Assert.Null(ShotRowWatchRules.Evaluate(rows, claimed.Contains, suspects, t0, hour));
+        Assert.Equal(["a", "b"], suspects.Keys.Order());
+        claimed.Add("b");
+        var report = ShotRowWatchRules.Evaluate(rows, claimed.Contains, suspects, t0.AddMinutes(61), hour)!;
+        Assert.Equal((new WatchedRow("a", 7), t0), (Assert.Single(report.Present), report.OldestFirstSeenUtc));
+        Assert.Null(ShotRowWatchRules.Evaluate(rows, claimed.Contains, suspects, t0.AddMinutes(90), hour));   // once
+
+        var next = ShotRowWatchRules.Evaluate([new("d", 8)], claimed.Contains, suspects, t0.AddMinutes(91), hour);
+        Assert.Null(next);                                      // a reported row going away is not news
+        Assert.Equal(new WatchedRow("d", 8), Assert.Single(ShotRowWatchRules.Evaluate([], claimed.Contains, suspects, t0.AddMinutes(95), hour)!.Vanished));
+    }
+
+    [Fact]
+    public void Shots_are_owed_until_the_server_holds_their_revision_and_practice_closes_by_what_it_has()
+    {
+        UploadShotRow Row(string id, int rev) => new(id, 1, new Dictionary<string, object?>(), Revision: rev);
+        var owed = ShotTailRules.Owed([Row("a", 1), Row("b", 2), Row("c", 0)], new Dictionary<string, int> { ["a"] = 1, ["b"] = 1 });
+        Assert.Equal(["b", "c"], owed.Select(r => r.ShotId));
+
+        Assert.True(RoundResolveRules.WasCreated(201, null, previouslyResolved: false));
+        Assert.True(RoundResolveRules.WasCreated(200, TimeSpan.FromSeconds(30), false));
+        Assert.False(RoundResolveRules.WasCreated(200, TimeSpan.FromMinutes(5), false));
+        Assert.False(RoundResolveRules.WasCreated(201, null, previouslyResolved: true));
+
+        Assert.Equal(PracticeFinalUpload.SkipNothingToReport, PracticeCloseRules.Decide(PracticeCloseReason.GsProExited, false, 0, true));
+        Assert.Equal(PracticeFinalUpload.SkipHandoverUnused, PracticeCloseRules.Decide(PracticeCloseReason.RealRoundStarted, true, 0, false));
+        Assert.Equal(PracticeFinalUpload.Upload, PracticeCloseRules.Decide(PracticeCloseReason.RealRoundStarted, true, 0, hasGuest: true));
+        Assert.Equal(PracticeFinalUpload.Upload, PracticeCloseRules.Decide(PracticeCloseReason.InactivityTimeout, true, 0, false));
+    }
+
+    [Fact]
+    public void ZaltaRia_round_body_scores_course_rounds_by_hole_and_counts_shots_for_the_range()
+    {
+        var body = ZaltaRiaRoundMapper.BuildRoundBody(ScorecardTests.ZaltaRiaRound(), "hw-1", null, "Old Course", "2.1", "in_progress", null);
+        Assert.Equal(("round", true, 0), (body["kind"], body["is_stroke_scored"], (int)body["game_type_index"]));
+        Assert.False(body.ContainsKey("total_shots"));
+        var holes = (List<Dictionary<string, object>>)body["holes"];
+        Assert.True(holes[0].ContainsKey("pin_pos"));
+        Assert.False(holes[1].ContainsKey("pin_pos"));                   // no cup known
+        var players = (List<Dictionary<string, object>>)body["players"];
+        Assert.Equal([1, 2], players.Select(p => (int)p["id"]));
+        var cy = players[1];
+        Assert.Equal((5, -1, 1, "White"), ((int)cy["total"], (int)cy["vs_par"], (int)cy["thru"], (string)cy["tee"]));
+        var open = ((List<Dictionary<string, object>>)cy["scores"])[1];
+        Assert.Equal((false, false), ((bool)open["completed"], open.ContainsKey("vs_par")));
+
+        var range = ZaltaRiaRoundMapper.BuildRoundBody(
+            ScorecardTests.ZaltaRiaRound(RenriVex.Core.Models.GameType.TRAINING, RenriVex.Core.Models.GameSubType.TRAINING_DRIVING_RANGE),
+            "hw-1", null, null, null, "in_progress", null);
+        Assert.Equal(("driving_range", false, 0), (range["kind"], range["is_stroke_scored"], (int)range["total_shots"]));
+        Assert.False(range.ContainsKey("holes"));
+        Assert.False(((List<Dictionary<string, object>>)range["players"])[0].ContainsKey("scores"));
+    }
+
+    [Fact]
+    public void Handicap_strokes_reply_is_read_per_player_and_a_reply_for_another_round_is_refused()
+    {
+        const string body = """
+            {"round_id":41,"players":[
+              {"player_id":1,"strokes":2,"received":2,"holes":[3,7],"strokes_by_hole":{"3":1,"7":1,"x":4},"handicap_index_display":"12.4","missing":[]},
+              {"player_id":2,"received":0,"missing":["index"],"notice":"Add an index"},
+              {"strokes":9}]}
+            """;
+        var strokes = RoundHandicapStrokesService.TryParse(body, 41, out var mismatch)!;
+        Assert.False(mismatch);
+        Assert.Equal(2, strokes.Players.Count);                                 // a row without player_id is dropped
+        var first = strokes.ForSlot(1)!;
+        Assert.Equal((true, 1, 0, "12.4"), (first.HasFigures, first.StrokesOnHole(7), first.StrokesOnHole(8), first.HandicapIndexDisplay));
+        Assert.Equal(2, first.StrokesByHole.Count);
+        var second = strokes.ForSlot(2)!;
+        Assert.Equal((false, true), (second.HasFigures, second.HasNoIndex));
+
+        Assert.Null(RoundHandicapStrokesService.TryParse(body, 40, out mismatch));
+        Assert.True(mismatch);
+        Assert.Null(RoundHandicapStrokesService.TryParse("<html>", 41, out _));
+    }
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using WelmeTor.Services;
+using WelmeTor.Tests.ServicesLZ;
 
 namespace WelmeTor.Tests.ServicesAK;
 
@@ -67,12 +68,62 @@ public class BookingAndTelemetryTests
     }
 
     [Fact]
-    public void Ticket_and_render_ids_are_read_from_either_answer_shape()
+    public async Task Crash_report_is_filed_as_a_ticket_and_a_refusal_is_an_error()
     {
-        Assert.Equal("t-1", SupportTicketService.TicketIdOf("""{"ticket":{"id":"t-1"}}"""));
-        Assert.Equal("42", SupportTicketService.TicketIdOf("""{"id":42}"""));
-        Assert.Null(SupportTicketService.TicketIdOf("<html>"));
-        Assert.Equal("9", CourseRenderCoordinator.RenderIdOf("""{"render":{"id":9}}"""));
-        Assert.Null(CourseRenderCoordinator.RenderIdOf("""{"status":"refused"}"""));
+        var seen = new List<(string Path, string Body)>();
+        var answers = new Queue<(int, string)>([(200, """{"ticket":{"id":"t-1"}}"""), (500, "down"), (404, "")]);
+        using var server = new LocalHttp((request, body) => { seen.Add((request.Url!.AbsolutePath, body)); return answers.Dequeue(); });
+        var zip = Path.Combine(Path.GetTempPath(), "wt-crash-" + Guid.NewGuid().ToString("N") + ".zip");
+        File.WriteAllText(zip, "zip-bytes");
+        try
+        {
+            var tickets = new SupportTicketService(new SubscriptionService { ApiBaseUrl = server.BaseUrl });
+            SupportTicketFileInput[] files = [new(Path.GetFileName(zip), "application/zip", zip)];
+            var sent = await tickets.SubmitAsync("crash", files, null, default, null, "crash_report");
+            Assert.Equal(new SupportTicketResult(true, null, "t-1"), sent);
+            Assert.Equal("/api/computer/support-tickets", seen[0].Path);
+            Assert.Contains("crash_report", seen[0].Body);
+            Assert.Contains("zip-bytes", seen[0].Body);
+
+            var refused = await tickets.SubmitAsync("crash", files, null, default, null, "crash_report");
+            Assert.False(refused.Success);
+            Assert.StartsWith("HTTP 500", refused.Error);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => tickets.FailRequestAsync("r1", "no bundle"));
+            Assert.Equal("/api/computer/support-captures/r1/fail", seen[2].Path);
+        }
+        finally
+        {
+            File.Delete(zip);
+        }
+    }
+
+    [Fact]
+    public async Task Finished_render_is_claimed_uploaded_file_by_file_and_completed_unless_refused()
+    {
+        var seen = new List<string>();
+        var claims = new Queue<(int, string)>([(200, """{"render":{"id":9}}"""), (409, """{"error":"render_exists"}""")]);
+        using var server = new LocalHttp((request, _) =>
+        {
+            seen.Add(request.HttpMethod + " " + request.Url!.AbsolutePath);
+            return request.Url.AbsolutePath.EndsWith("/claim") ? claims.Dequeue() : (200, "{}");
+        });
+        var dir = Path.Combine(Path.GetTempPath(), "wt-render-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "webgl-viewer"));
+        File.WriteAllText(Path.Combine(dir, "webgl-viewer", "config.json"), "{}");
+        File.WriteAllText(Path.Combine(dir, "webgl-viewer", "holes.json"), "[]");
+        try
+        {
+            var renders = new CourseRenderCoordinator(new SubscriptionService { ApiBaseUrl = server.BaseUrl });
+            var course = new CourseRef("x-golf", "pebble");
+            Assert.Equal("9", await renders.UploadRenderedCourseAsync(course, "3", dir, CancellationToken.None));
+            Assert.Equal(["POST /api/course-renders/claim", "POST /api/course-renders/9/complete"], new[] { seen[0], seen[^1] });
+            Assert.Equal(2, seen.Count(s => s.StartsWith("PUT /api/course-renders/9/files/webgl-viewer")));
+
+            Assert.Null(await renders.UploadRenderedCourseAsync(course, "3", dir, CancellationToken.None));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
     }
 }

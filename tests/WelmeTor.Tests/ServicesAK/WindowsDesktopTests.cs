@@ -41,4 +41,23 @@ public class WindowsDesktopTests
         var state = WindowsDesktopRules.Reconcile(opened, delivered, Now.AddSeconds(10));
         Assert.Equal(("portal-1", true, true), (state.Window!.Id, state.Window.OpenedAtBay, state.Acknowledged));
     }
+
+    [Fact]
+    public void The_report_file_says_who_ended_explorer_and_the_next_run_takes_that_end_over()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "wt-desk-" + Guid.NewGuid().ToString("N") + ".json");
+        try
+        {
+            var (report, _) = WindowsDesktopRules.Report(true, WindowsDesktopRules.StatusWindow, false, true, null, Now, null);
+            File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(report));
+            Assert.True(new WindowsDesktopService(() => Now, () => false, path).EndedByUs);
+            (report, _) = WindowsDesktopRules.Report(false, WindowsDesktopRules.StatusDisabled, true, false, null, Now, null);
+            File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(report));
+            Assert.False(new WindowsDesktopService(() => Now, () => false, path).EndedByUs);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }

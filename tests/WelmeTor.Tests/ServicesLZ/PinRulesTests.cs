@@ -1,3 +1,4 @@
+using WelmeTor.Models;
 using WelmeTor.Services;
 
 namespace WelmeTor.Tests.ServicesLZ;
@@ -44,5 +45,30 @@ public class PinRulesTests
         Assert.True(throttle.RegisterFailure(Now.AddSeconds(70)));
         Assert.Equal(30, throttle.RetryInSeconds(Now.AddSeconds(70)));
         Assert.Equal(0, throttle.RetryInSeconds(Now.AddSeconds(120)));
+    }
+
+    [Fact]
+    public void Staff_door_opens_the_console_without_a_pin_only_on_an_unenrolled_bay()
+    {
+        Assert.Equal(StaffDoorVerdict.OpenConsoleDirectly, StaffDoorRules.Decide(false, false, enrolled: false, anyPin: false, false));
+        Assert.Equal(StaffDoorVerdict.NoPin, StaffDoorRules.Decide(false, false, enrolled: true, anyPin: false, false));
+        Assert.Equal(StaffDoorVerdict.PromptForPin, StaffDoorRules.Decide(false, false, enrolled: false, anyPin: true, false));
+        Assert.Equal(StaffDoorVerdict.Ignore, StaffDoorRules.Decide(lockStands: true, false, enrolled: false, anyPin: false, false));
+    }
+
+    [Fact]
+    public void Guest_door_takes_each_booking_pin_until_its_own_booking_ends()
+    {
+        var booking = new BookingInfo(1, Now.AddHours(-1), Now.AddMinutes(10), "active", "1234", null, [],
+            Overlapping: [new OverlappingBooking(2, "5678", Now, Now.AddHours(1), "booking", "B", 2),
+                new OverlappingBooking(1, "9999", Now, Now.AddHours(1), "booking", "again", 1),
+                new OverlappingBooking(3, "", Now, Now.AddHours(1), "booking", "no pin", 1)]);
+        var candidates = OverlappingBookingRules.Candidates(booking);
+
+        Assert.Equal(new[] { 1, 2 }, candidates.Select(c => c.BookingId));
+        Assert.Equal(1, OverlappingBookingRules.Match(candidates, "1234", Now));
+        Assert.Equal(2, OverlappingBookingRules.Match(candidates, "5678", Now.AddMinutes(30)));
+        Assert.Null(OverlappingBookingRules.Match(candidates, "1234", Now.AddMinutes(30)));
+        Assert.Null(OverlappingBookingRules.Match(candidates, "", Now));
     }
 }

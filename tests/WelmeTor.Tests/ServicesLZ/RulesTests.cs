@@ -1,5 +1,7 @@
+using RenriVex.Core.Models.Round;
 using WelmeTor.Models;
 using WelmeTor.Services;
+using Rv = RenriVex.Core.Models;
 
 namespace WelmeTor.Tests.ServicesLZ;
 
@@ -89,5 +91,53 @@ public class RulesTests
         Assert.Empty(notes);
         putting.OnShotObserved(wasPutt: true);
         Assert.Contains("could not be switched", Assert.Single(notes));
+    }
+
+    private static ZaltaRiaShot Shot(int number, bool putt, Rv.BallLandingTerrain from, float startX, float endX, bool holed) => new()
+    {
+        Id = "s" + number, PlayerId = "p1", PlayerSlot = 0, PlayerName = "Ann", HoleNumber = 1, ShotNumber = number,
+        ShotIndex = number, Club = putt ? Rv.ClubId.PT : Rv.ClubId.PW, StartedTerrain = from,
+        EndedTerrain = holed ? Rv.BallLandingTerrain.HoleCup : Rv.BallLandingTerrain.Fairway,
+        Start = new(startX, 0, 0), End = new(endX, 0, 0), StartAngleDeg = 0,
+        StrokeTypes = [putt ? Rv.StrokeType.PUTTING : Rv.StrokeType.SWING], HoleOut = holed, HoleIn = holed,
+        IsDropzoneWithNoPenalty = false, CreatedAtUtc = DateTimeOffset.UnixEpoch, IsMeasured = true,
+        LaunchType = Rv.LaunchType.SWING, Raw = Rv.Persist.ShotInfo.Read([]), HasReplay = false,
+    };
+
+    [Fact]
+    public void Simulator_shots_trigger_chip_in_long_putt_and_wrong_way_from_their_ball_positions()
+    {
+        var round = new ZaltaRiaRoundSnapshot
+        {
+            SessionId = "r1", CourseId = 7, GameType = Rv.GameType.ROUND, GameSubType = Rv.GameSubType.STROKE,
+            PlayableHoles = [1], Players = [], Holes = [new ZaltaRiaHoleSnapshot(1, 4, false, false, new(100, 0, 0))],
+            Shots = [], ReadAtUtc = DateTimeOffset.UnixEpoch,
+        };
+        var options = new AutoTriggerOptions();
+        IReadOnlyList<string> Match(ZaltaRiaShot shot) => ZaltaRiaShotRules.Match(shot, round, options);
+
+        Assert.Equal(new[] { "ChipIn" }, Match(Shot(3, false, Rv.BallLandingTerrain.Rough, 80, 100, holed: true)));
+        Assert.Empty(Match(Shot(3, false, Rv.BallLandingTerrain.Fringe, 95, 100, holed: true)));
+        Assert.Equal(new[] { "LongPutt" }, Match(Shot(4, true, Rv.BallLandingTerrain.Green, 85, 100, holed: true)));
+        Assert.Equal(new[] { "WrongWay" }, Match(Shot(2, false, Rv.BallLandingTerrain.Fairway, 0, -10, holed: false)));
+        Assert.Empty(Match(Shot(2, false, Rv.BallLandingTerrain.Fairway, 40, 30, holed: false))); // inside the threshold
+    }
+
+    [Fact]
+    public void Stand_down_follows_the_portal_unless_this_bay_changed_it_later_and_ends_by_the_clock()
+    {
+        var now = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var portal = new StandDownInfo(now.AddDays(30), now, new StandDownOpener("portal"), now, StandDownScope.Default, "maintenance", "sd-1");
+
+        var (opened, openedBy) = StandDownRules.Reconcile(StandDownRecord.Empty, portal, now);
+        Assert.Equal(StandDownTransitionKind.Opened, openedBy!.Kind);
+        Assert.Equal(now + StandDownRules.MaxLength, opened.State!.ExpiresAtUtc);
+
+        var (lifted, _) = StandDownRules.LiftLocal(opened, 4, "Sam", now.AddMinutes(10));
+        Assert.Null(StandDownRules.Reconcile(lifted, portal, now.AddMinutes(11)).Transition); // the older portal word loses
+
+        var (_, expired) = StandDownRules.Reconcile(opened, portal, now.AddDays(31));
+        Assert.Equal(StandDownTransitionKind.Lifted, expired!.Kind);
+        Assert.Equal(StandDownTransitionKind.Expired, StandDownRules.Expire(opened, now.AddDays(8)).Transition!.Kind);
     }
 }

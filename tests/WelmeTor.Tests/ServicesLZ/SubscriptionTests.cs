@@ -26,4 +26,18 @@ public class SubscriptionTests
         Assert.Equal(new LicenseStatusResult(false, "try later"), await service.CheckStatusAsync());
         Assert.False(service.IsSubscriptionLicensed);
     }
+
+    [Fact]
+    public void Heartbeat_block_is_offered_again_until_a_reply_confirms_it()
+    {
+        var block = new SendOnChangeBlock();
+        block.BeginBody();
+        Assert.True(block.Offer("usb:a"));
+        block.BeginBody(); // that send failed: nothing was confirmed
+        Assert.True(block.Offer("usb:a"));
+        block.Delivered();
+        block.BeginBody();
+        Assert.False(block.Offer("usb:a"));
+        Assert.True(block.Offer("usb:b"));
+    }
 }
