@@ -13,7 +13,7 @@ public sealed class JalleliaLeftoverController(IJalleliaProcessProbe? probe = nu
     /// <summary>Every product process name other than the launcher and VIEW themselves.</summary>
     public static readonly IReadOnlyList<string> ProcessNames = JalleliaProduct.All
         .SelectMany(p => p.ProcessNames ?? [])
-        .Where(n => n != "JalleliaLauncher" && n != JalleliaViewWindow.ProcessName)
+        .Where(n => n != JalleliaLauncherWindow.ProcessName && n != JalleliaViewWindow.ProcessName)
         .Distinct(StringComparer.OrdinalIgnoreCase)
         .ToList();
 

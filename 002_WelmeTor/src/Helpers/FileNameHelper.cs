@@ -4,9 +4,5 @@ namespace WelmeTor.Helpers;
 public static class FileNameHelper
 {
     /// <summary>Replaces each character the file system refuses in a file name with '_'.</summary>
-    public static string SanitizeFileName(string name)
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        return new string(name.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
-    }
+    public static string SanitizeFileName(string name) => Services.CloudStorage.CloudUploadService.SanitizeFileName(name);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace WelmeTor.Services;
@@ -192,20 +191,9 @@ public sealed class GsproForegroundService : IDisposable
 
     private static IntPtr FindGsproWindow(out int? pid)
     {
-        pid = null;
-        foreach (var process in Process.GetProcessesByName("GSPro"))
-        {
-            using (process)
-            {
-                var hwnd = process.MainWindowHandle;
-                if (hwnd != IntPtr.Zero)
-                {
-                    pid = process.Id;
-                    return hwnd;
-                }
-            }
-        }
-        return IntPtr.Zero;
+        var window = GspTools.Screen.GsProWindow.Find();
+        pid = window?.ProcessId;
+        return window?.Handle ?? IntPtr.Zero;
     }
 
     public void Dispose()

@@ -13,8 +13,6 @@ public sealed record DxgiOutput(string DeviceName, int OutputIndex, int AdapterI
 /// </summary>
 public static class DxgiOutputMap
 {
-    private const int DXGI_ERROR_NOT_FOUND = unchecked((int)0x887A0002);
-
     public static Dictionary<string, int>? TryBuild() =>
         TryBuildDetailed()?.ToDictionary(o => o.DeviceName, o => o.OutputIndex, StringComparer.OrdinalIgnoreCase);
 

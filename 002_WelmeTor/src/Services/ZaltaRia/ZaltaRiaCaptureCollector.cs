@@ -95,7 +95,7 @@ public sealed class ZaltaRiaCaptureCollector : IAsyncDisposable
             }
             _firstSeen.Remove(json);
 
-            var staging = Path.Combine(StageRoot, $"{FileNameSafe(row.Session)}_{row.ShotSeq}");
+            var staging = Path.Combine(StageRoot, $"{Helpers.FileNameHelper.SanitizeFileName(row.Session)}_{row.ShotSeq}");
             var pending = _correlator.GetOrCreate(row.Session, row.ShotSeq, _clock(), staging, out var evicted);
             if (evicted is not null) Discard(evicted);
             if (pending is null)
@@ -145,8 +145,6 @@ public sealed class ZaltaRiaCaptureCollector : IAsyncDisposable
         }
         return files;
     }
-
-    private static string FileNameSafe(string s) => string.Concat(s.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 
     private static void DeleteRow(string json, string? bin)
     {
