@@ -26,6 +26,7 @@ public sealed class ZaltaRiaRoundSession : IAsyncDisposable
     private SessionFileMonitor? _monitor;
     private CancellationTokenSource? _cts;
     private Task? _loop;
+    private volatile bool _baseline;
 
     /// <param name="discovery">Finds the live session; by default the process table
     /// and Player.log of <paramref name="paths"/>.</param>
@@ -49,12 +50,14 @@ public sealed class ZaltaRiaRoundSession : IAsyncDisposable
     public event EventHandler<ZaltaRiaRoundEventArgs>? EventOccurred;
 
     /// <summary>Polls on <paramref name="interval"/> until stopped. Calling it
-    /// while running is a no-op.</summary>
+    /// while running is a no-op. A start takes the files as they then are: what
+    /// changed while stopped raises no events.</summary>
     public Task StartAsync(TimeSpan? interval = null, CancellationToken ct = default)
     {
         if (IsRunning && _cts is { IsCancellationRequested: false })
             return Task.CompletedTask;
 
+        _baseline = true;
         _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         CancellationToken token = _cts.Token;
@@ -105,6 +108,9 @@ public sealed class ZaltaRiaRoundSession : IAsyncDisposable
             }
 
             SessionPoll poll = _monitor.PollOnce();
+            bool baseline = _baseline;
+            if (poll.Error is null)
+                _baseline = false;
             if (!poll.Changed || poll.Snapshot is not { } current)
                 return;
 
@@ -115,7 +121,7 @@ public sealed class ZaltaRiaRoundSession : IAsyncDisposable
             if (previous is null)
                 Raise(new ZaltaRiaRoundEventArgs { Type = ZaltaRiaRoundEventType.NewRoundStarted, Snapshot = current });
 
-            foreach (ZaltaRiaRoundEventArgs e in RoundEventDetector.DetectChanges(previous, current))
+            foreach (ZaltaRiaRoundEventArgs e in RoundEventDetector.DetectChanges(baseline ? null : previous, current))
             {
                 Raise(e);
                 if (e.Type == ZaltaRiaRoundEventType.ShotTaken)

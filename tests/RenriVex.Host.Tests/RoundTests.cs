@@ -113,6 +113,26 @@ public class RoundTests
     }
 
     [Fact]
+    public async Task Restarted_session_takes_the_files_as_its_baseline_and_replays_nothing()
+    {
+        using var round = new Round(4);
+        round.Strokes(SaveFolder.Stroke("a1", "a", 1, 1, T0));
+        round.Session.PollOnce();
+        round.Seen.Clear();
+        // An ace played while the reader was stopped.
+        round.Strokes(SaveFolder.Stroke("a1", "a", 1, 1, T0), SaveFolder.Stroke("b1", "b", 1, 1, T0 + 1, holed: true));
+
+        await round.Session.StartAsync(TimeSpan.FromMilliseconds(20));
+        Assert.True(SpinWait.SpinUntil(() => round.Seen.Contains("snapshot:2"), 10_000));
+        round.Strokes(SaveFolder.Stroke("a1", "a", 1, 1, T0), SaveFolder.Stroke("b1", "b", 1, 1, T0 + 1, holed: true),
+            SaveFolder.Stroke("a2", "a", 1, 2, T0 + 2));
+        Assert.True(SpinWait.SpinUntil(() => round.Seen.Contains("ShotRecorded"), 10_000));
+        await round.Session.DisposeAsync();
+
+        Assert.Equal(["snapshot:2", "snapshot:3", "ShotTaken", "ShotRecorded"], round.Seen);
+    }
+
+    [Fact]
     public void Detector_reports_mulligans_removals_and_hole_changes_of_known_shots()
     {
         using var round = new Round(4, 4);

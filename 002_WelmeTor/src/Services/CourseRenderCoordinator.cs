@@ -171,6 +171,7 @@ public sealed class CourseRenderCoordinator
             BuildSvg = false,
             BuildWebGL = true,
             SkipExtract = true,
+            ExtractOptions = source is ZaltaRiaCourseDescriptionSource ? new() { Classifier = new ZaltaRiaSurfaceClassifier() } : new(),
             OnProgress = (stageName, message) => App.Log(LogSource, $"{course} {stageName}: {message}"),
         });
         var result = await pipeline.RunAsync(course.Slug, ct: ct);

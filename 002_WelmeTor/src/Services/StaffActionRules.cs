@@ -39,6 +39,11 @@ public static class StaffActionRules
         return needs.Count == 0 || (principal?.HoldsAny(needs) ?? false);
     }
 
+    /// <summary>A staff unlock at the bay goes on to Staff controls only for a PIN that may do
+    /// more there than unlock; an unlock-only PIN just unlocks.</summary>
+    public static bool OpensAfterUnlock(PinPrincipal? principal) =>
+        principal is not null && Enum.GetValues<PinPermission>().Any(p => p != PinPermission.Unlock && principal.Holds(p));
+
     /// <summary>The refusal reason — describes the ACTION, never the holder.</summary>
     public static string WhyNot(StaffAction action) =>
         "This PIN can't " + ManagedPinRules.Describe(Needs(action)) + ".";

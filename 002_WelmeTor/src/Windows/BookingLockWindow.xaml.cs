@@ -268,6 +268,7 @@ public partial class BookingLockWindow : Window
             UnlockedByPin = true;
             UnlockedWith = UnlockKind.StaffPin;
             UnlockedBy = principal;
+            OpenStaffControlsAfter = StaffActionRules.OpensAfterUnlock(principal);
             UnlockChoices = choice;
             Unlock();
         };

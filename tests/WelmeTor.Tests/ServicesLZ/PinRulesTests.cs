@@ -36,6 +36,14 @@ public class PinRulesTests
     }
 
     [Fact]
+    public void Staff_unlock_goes_on_to_staff_controls_only_for_a_pin_that_may_do_more_than_unlock()
+    {
+        Assert.False(StaffActionRules.OpensAfterUnlock(PinPrincipal.LegacyStaff));
+        Assert.False(StaffActionRules.OpensAfterUnlock(null));
+        Assert.True(StaffActionRules.OpensAfterUnlock(new CachedManagedPin(1, "Manager", ["unlock", "stand_down"], null, Now, [1], [0]).Principal));
+    }
+
+    [Fact]
     public void Attempts_are_throttled_after_repeated_failures_inside_the_window()
     {
         var throttle = new PinAttemptThrottle(3, TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(30));
