@@ -97,14 +97,58 @@ public sealed class CourseRenderCoordinator
         => RenderAndUploadAsync(CourseRef.Gspro(courseSlug), ct);
 
     /// <summary>
-    /// A thumbnail_render work order. The thumbnails are drawn by the WebGL viewer from the
-    /// render's assets, and that viewer is not part of this program, so the order fails (the
-    /// worker requeues it).
+    /// A thumbnail_render work order: the render's assets are downloaded into a stage laid out as
+    /// its webgl-viewer/ files, with the order's config.json and holes.json; the WebGL viewer draws
+    /// one thumbnail per hole, and each is PUT to the render as <c>thumbnails/hole-{number}.png</c>.
+    /// A failed download or upload throws.
     /// </summary>
-    public Task ThumbnailRenderForWorkOrderAsync(string courseSlug, int renderId,
+    public async Task ThumbnailRenderForWorkOrderAsync(string courseSlug, int renderId,
         IReadOnlyDictionary<string, string> assetUrls, string configJson, string holesJson, CancellationToken ct)
-        => throw new NotSupportedException(
-            $"thumbnails for gspro/{courseSlug} render {renderId} need the WebGL viewer, which this machine does not host");
+    {
+        var stage = NewStage();
+        try
+        {
+            var viewer = Path.Combine(stage, "webgl-viewer");
+            Directory.CreateDirectory(viewer);
+            using (var download = HttpClientFactory.Create())
+            {
+                foreach (var (key, url) in assetUrls)
+                {
+                    using var response = await download.GetAsync(url, ct);
+                    if (!response.IsSuccessStatusCode)
+                        throw new InvalidOperationException($"gspro/{courseSlug}: download of {key} HTTP {(int)response.StatusCode}");
+                    var target = Path.Combine(viewer, key);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    await File.WriteAllBytesAsync(target, await response.Content.ReadAsByteArrayAsync(ct), ct);
+                }
+            }
+            await File.WriteAllTextAsync(Path.Combine(viewer, "config.json"), configJson, ct);
+            await File.WriteAllTextAsync(Path.Combine(viewer, "holes.json"), holesJson, ct);
+
+            using var client = _subscription.CreateClient();
+            using var holes = JsonDocument.Parse(holesJson);
+            Directory.CreateDirectory(Path.Combine(stage, "thumbnails"));
+            foreach (var hole in holes.RootElement.EnumerateArray())
+            {
+                var number = hole.GetProperty("number").GetString();
+                var name = $"thumbnails/hole-{number}.png";
+                var png = Path.Combine(stage, name);
+                await WebGLViewer.ThumbnailRenderer.DrawHoleAsync(viewer, number!, png, ct);
+                using var content = new ByteArrayContent(await File.ReadAllBytesAsync(png, ct));
+                content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+                using var put = await client.PutAsync(
+                    $"{_subscription.ApiBaseUrl}/api/course-renders/{renderId}/files/{Uri.EscapeDataString(name)}", content, ct);
+                if (!put.IsSuccessStatusCode)
+                    throw new InvalidOperationException($"gspro/{courseSlug}: upload of {name} HTTP {(int)put.StatusCode}");
+            }
+        }
+        finally
+        {
+            // Not TryDelete: it logs through App. A stage left here goes in the startup sweep.
+            try { Directory.Delete(stage, recursive: true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
 
     /// <summary>The bay needs its machine: round-asked renders stop; work orders are not touched.</summary>
     public void AbandonRoundAskedWork()

@@ -126,4 +126,29 @@ public class BookingAndTelemetryTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task Thumbnail_order_downloads_the_assets_and_puts_one_thumbnail_per_hole_or_throws_on_a_missing_asset()
+    {
+        var seen = new List<string>();
+        using var server = new LocalHttp((request, _) =>
+        {
+            seen.Add(request.HttpMethod + " " + request.Url!.AbsolutePath);
+            return request.Url.AbsolutePath.StartsWith("/gone") ? (404, "") : (200, "asset");
+        });
+        var renders = new CourseRenderCoordinator(new SubscriptionService { ApiBaseUrl = server.BaseUrl });
+        var assets = new Dictionary<string, string>
+        {
+            ["terrain_height.bin.gz"] = server.BaseUrl + "/a/1", ["terrain_surface.webp"] = server.BaseUrl + "/a/2",
+        };
+        await renders.ThumbnailRenderForWorkOrderAsync("pebble", 9, assets, "{}",
+            """[{"number":"1","par":"4"},{"number":"2","par":"3"}]""", CancellationToken.None);
+        Assert.Equal(["GET /a/1", "GET /a/2", "PUT /api/course-renders/9/files/thumbnails%2Fhole-1.png",
+            "PUT /api/course-renders/9/files/thumbnails%2Fhole-2.png"], seen);
+
+        assets["holes.bin"] = server.BaseUrl + "/gone";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => renders.ThumbnailRenderForWorkOrderAsync(
+            "pebble", 9, assets, "{}", """[{"number":"1"}]""", CancellationToken.None));
+        Assert.Equal(7, seen.Count);
+    }
 }
