@@ -21,13 +21,18 @@ public class WatchdogTests : IDisposable
 
     private int RunWatchdog(params string[] args)
     {
-        using var parent = Process.Start(new ProcessStartInfo("sleep", "0.3"))!;
+        // The parent lives until the watchdog runs its own code, however long the watchdog takes to start.
+        using var parent = Process.Start(new ProcessStartInfo("sleep", "60"))!;
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "WelmeTor.Watchdog.dll"));
         if (args.Length == 1) start.ArgumentList.Add(parent.Id.ToString());
         foreach (var a in args) start.ArgumentList.Add(a);
         start.Environment["XDG_CONFIG_HOME"] = _root;
         using var watchdog = Process.Start(start)!;
+        bool Running() { try { return File.ReadAllText($"/proc/{watchdog.Id}/maps").Contains("System.Diagnostics.Process.dll"); } catch (IOException) { return true; } }
+        SpinWait.SpinUntil(() => watchdog.HasExited || Running(), 30_000);
+        Thread.Sleep(500); // Main is running: a few calls on, it is waiting on the parent
+        parent.Kill();
         Assert.True(watchdog.WaitForExit(30_000));
         Thread.Sleep(300); // the relaunched script writes its marker
         return watchdog.ExitCode;

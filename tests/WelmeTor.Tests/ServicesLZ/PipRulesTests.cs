@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using WelmeTor.Services;
 
 namespace WelmeTor.Tests.ServicesLZ;
@@ -29,5 +30,27 @@ public class PipRulesTests
         var inset = PipRenderRules.PlaceInset(1920, 1080, 1.0, 1.0, 0.25, new PipRenderRules.Frame(1920, 1080, 30));
         Assert.Equal(1920, inset.Bordered.X + inset.Bordered.Width);
         Assert.Equal(480, inset.Picture.Width);
+    }
+
+    [Fact]
+    public void A_caption_is_drawn_in_the_shipped_typeface()
+    {
+        var dir = Directory.CreateTempSubdirectory("pip-").FullName;
+        try
+        {
+            File.Copy(PipCompositeBuilder.ShippedFontPath, Path.Combine(dir, PipRenderRules.FontFileName));
+            File.WriteAllText(Path.Combine(dir, PipRenderRules.CaptionFileName(0)), PipRenderRules.NormalizeCaption("Hole 7\n birdie"));
+            var frame = new PipRenderRules.Frame(320, 180, 30);
+            File.WriteAllText(Path.Combine(dir, "segment-0.txt"), PipRenderRules.SegmentGraph(frame, PipRenderRules.FitMain(320, 180, frame), null, 0,
+                PipRenderRules.FontFileName, PipRenderRules.SegmentAudio.Resolve(false, false), false, 1));
+            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i color=black:s=320x180:d=1 -filter_complex_script segment-0.txt " +
+                "-map [outv] -frames:v 1 -f rawvideo -pix_fmt gray -") { WorkingDirectory = dir, RedirectStandardOutput = true })!;
+            using var pixels = new MemoryStream();
+            ffmpeg.StandardOutput.BaseStream.CopyTo(pixels);
+            ffmpeg.WaitForExit();
+            Assert.Equal(0, ffmpeg.ExitCode);
+            Assert.Contains(pixels.ToArray(), b => b > 200); // white words on the black frame
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }
