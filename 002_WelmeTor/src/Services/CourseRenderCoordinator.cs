@@ -134,12 +134,7 @@ public sealed class CourseRenderCoordinator
                 var name = $"thumbnails/hole-{number}.png";
                 var png = Path.Combine(stage, name);
                 await WebGLViewer.ThumbnailRenderer.DrawHoleAsync(viewer, number!, png, ct);
-                using var content = new ByteArrayContent(await File.ReadAllBytesAsync(png, ct));
-                content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-                using var put = await client.PutAsync(
-                    $"{_subscription.ApiBaseUrl}/api/course-renders/{renderId}/files/{Uri.EscapeDataString(name)}", content, ct);
-                if (!put.IsSuccessStatusCode)
-                    throw new InvalidOperationException($"gspro/{courseSlug}: upload of {name} HTTP {(int)put.StatusCode}");
+                await PutRenderFileAsync(client, renderId.ToString(), name, png, ct);
             }
         }
         finally
@@ -267,13 +262,7 @@ public sealed class CourseRenderCoordinator
         foreach (var path in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
         {
             ct.ThrowIfCancellationRequested();
-            var name = Path.GetRelativePath(directory, path).Replace('\\', '/');
-            using var content = new ByteArrayContent(await File.ReadAllBytesAsync(path, ct));
-            content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            using var put = await client.PutAsync(
-                $"{_subscription.ApiBaseUrl}/api/course-renders/{renderId}/files/{Uri.EscapeDataString(name)}", content, ct);
-            if (!put.IsSuccessStatusCode)
-                throw new InvalidOperationException($"upload of {name} HTTP {(int)put.StatusCode}");
+            await PutRenderFileAsync(client, renderId, Path.GetRelativePath(directory, path).Replace('\\', '/'), path, ct);
         }
 
         using var complete = await client.PostAsync(
@@ -282,6 +271,16 @@ public sealed class CourseRenderCoordinator
         if (!complete.IsSuccessStatusCode)
             throw new InvalidOperationException($"complete HTTP {(int)complete.StatusCode}");
         return renderId;
+    }
+
+    private async Task PutRenderFileAsync(HttpClient client, string renderId, string name, string path, CancellationToken ct)
+    {
+        using var content = new ByteArrayContent(await File.ReadAllBytesAsync(path, ct));
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        using var put = await client.PutAsync(
+            $"{_subscription.ApiBaseUrl}/api/course-renders/{renderId}/files/{Uri.EscapeDataString(name)}", content, ct);
+        if (!put.IsSuccessStatusCode)
+            throw new InvalidOperationException($"upload of {name} HTTP {(int)put.StatusCode}");
     }
 
     /// <summary>The id from <c>{render:{id}}</c> or a bare <c>{id}</c>.</summary>
