@@ -5,8 +5,8 @@ public static class AllConfigEntries
 {
     public static ConfigEntry[] All => [
         BuildBool(ConfigKeys.LocalCompanionServerLaunchOnStartup, c => c.Dynamic.LocalCompanionServer.LaunchOnStartup, (c, v) => c.Dynamic.LocalCompanionServer.LaunchOnStartup = v, ConfigDefaults.Default.Dynamic.LocalCompanionServer.LaunchOnStartup),
-        BuildBool(ConfigKeys.LocalCompanionServerPlayerAccountSystemEnabled, c => c.Dynamic.LocalCompanionServer.PlayerAccountSystemEnabled, (c, v) => c.Dynamic.LocalCompanionServer.PlayerAccountSystemEnabled = v, ConfigDefaults.Default.Dynamic.LocalCompanionServer.PlayerAccountSystemEnabled),
-        BuildBool(ConfigKeys.LocalCompanionServerPlayerAccountSystemEmailVerificationEnabled, c => c.Dynamic.LocalCompanionServer.PlayerAccountSystemEmailVerificationEnabled, (c, v) => c.Dynamic.LocalCompanionServer.PlayerAccountSystemEmailVerificationEnabled = v, ConfigDefaults.Default.Dynamic.LocalCompanionServer.PlayerAccountSystemEmailVerificationEnabled),
+        BuildBool(ConfigKeys.LocalCompanionServerPlayerAccountSystemEnabled, c => c.Game.LocalCompanionServer.PlayerAccountSystemEnabled, (c, v) => c.Game.LocalCompanionServer.PlayerAccountSystemEnabled = v, ConfigDefaults.Default.Game.LocalCompanionServer.PlayerAccountSystemEnabled),
+        BuildBool(ConfigKeys.LocalCompanionServerPlayerAccountSystemEmailVerificationEnabled, c => c.Game.LocalCompanionServer.PlayerAccountSystemEmailVerificationEnabled, (c, v) => c.Game.LocalCompanionServer.PlayerAccountSystemEmailVerificationEnabled = v, ConfigDefaults.Default.Game.LocalCompanionServer.PlayerAccountSystemEmailVerificationEnabled),
     ];
 
     public static ConfigEntry[] Dynamic => [
