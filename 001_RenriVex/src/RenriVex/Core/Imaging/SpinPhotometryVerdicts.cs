@@ -289,7 +289,7 @@ public static class SpinPhotometryVerdicts
             }
             else
             {
-                double worstEdge = edges.Min();
+                double worstEdge = edges.Max();
                 StatusLevel edgeLevel = worstEdge <= EdgeOkPx ? StatusLevel.Accepted : worstEdge <= EdgeWarnPx ? StatusLevel.Warn : StatusLevel.Fail;
                 lines.Add(new StatusLine(edgeLevel,
                     String.Format(inv, "Edge {0:0.0} px wide", worstEdge),
