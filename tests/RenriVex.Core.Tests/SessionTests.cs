@@ -81,6 +81,12 @@ public class SessionTests
     }
 
     [Fact]
+    public void Session_reads_packed_playable_holes()
+    {
+        Assert.Equal([1, 2, 3], SessionFile.Read([0x22, 3, 1, 2, 3]).PlayableHoles);
+    }
+
+    [Fact]
     public void Reader_takes_missing_files_as_absent()
     {
         using var save = new SaveFolder();

@@ -34,7 +34,7 @@ public sealed class GameSessionModel
                 case 3: model.CourseId = reader.Int32(); break;
                 case 4:
                     if (reader.WireType == WireType.Varint) model._playableHoles.Add(reader.Int32());
-                    else reader.Skip();
+                    else ReadPackedInt32(reader.Bytes().ToArray(), model._playableHoles);
                     break;
                 case 5: model.GameType = (GameType)reader.Int32(); break;
                 case 6: model.GameSubType = (GameSubType)reader.Int32(); break;
@@ -44,5 +44,23 @@ public sealed class GameSessionModel
             }
         }
         return model;
+    }
+
+    private static void ReadPackedInt32(byte[] data, List<int> into)
+    {
+        int pos = 0;
+        while (pos < data.Length)
+        {
+            ulong value = 0;
+            int shift = 0;
+            byte b;
+            do
+            {
+                b = data[pos++];
+                value |= (ulong)(b & 0x7F) << shift;
+                shift += 7;
+            } while ((b & 0x80) != 0 && pos < data.Length);
+            into.Add((int)value);
+        }
     }
 }
