@@ -87,6 +87,12 @@ public class SessionTests
     }
 
     [Fact]
+    public void Session_state_reads_packed_hole_history()
+    {
+        Assert.Equal([3, 4], SessionStateFile.Read([0x0A, 4, 0x2A, 2, 3, 4]).HoleHistory);
+    }
+
+    [Fact]
     public void Reader_takes_missing_files_as_absent()
     {
         using var save = new SaveFolder();

@@ -69,7 +69,7 @@ public sealed class GameSessionStateModel
                 }
                 case 5:
                     if (reader.WireType == WireType.Varint) model._holes.Add(reader.Int32());
-                    else reader.Skip();
+                    else ReadPackedInt32(reader.Bytes(), model._holes);
                     break;
                 case 6:
                 {
@@ -90,5 +90,22 @@ public sealed class GameSessionStateModel
             }
         }
         return model;
+    }
+
+    private static void ReadPackedInt32(ReadOnlySpan<byte> data, List<int> target)
+    {
+        ulong value = 0;
+        int shift = 0;
+        foreach (var b in data)
+        {
+            value |= (ulong)(b & 0x7F) << shift;
+            if ((b & 0x80) == 0)
+            {
+                target.Add((int)value);
+                value = 0;
+                shift = 0;
+            }
+            else shift += 7;
+        }
     }
 }
