@@ -142,4 +142,14 @@ public class SessionTests
         Assert.Equal([0f, 2.5f, 5f, 7.5f, 10f], five.Select(p => MathF.Round(p.TimeSec, 3)));
         Assert.Throws<ArgumentOutOfRangeException>(() => replay.Decimate(1));
     }
+
+    [Fact(Timeout = 10000)]
+    public async Task Simplify_with_zero_tolerance_still_meets_the_cap()
+    {
+        using var save = new SaveFolder();
+        save.Replay("s1", "a1", (0f, 0, 0, 0), (1f, 0, 10, 50), (2f, 0, 0, 100));
+        var replay = ReplayFile.Read(save.Paths.Replay("s1", "a1"));
+
+        Assert.Equal(2, (await Task.Run(() => replay.Simplify(0, 2))).Count);
+    }
 }

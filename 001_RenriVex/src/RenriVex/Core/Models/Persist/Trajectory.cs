@@ -106,7 +106,7 @@ public sealed class Trajectory
         var simplified = SimplifyPath(source, tolerance);
         while (simplified.Count > maxPoints)
         {
-            tolerance *= 2.0;
+            tolerance = tolerance > 0.0 ? tolerance * 2.0 : ContractToleranceMeters;
             simplified = SimplifyPath(source, tolerance);
         }
 
