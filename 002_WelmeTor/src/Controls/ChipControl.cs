@@ -20,5 +20,4 @@ public enum ChipSize
 {
     Large,
     Small,
-    Full = Large,
 }

@@ -24,7 +24,7 @@ public class ChipGroup : WrapPanel
     private List<List<UIElement>> _rows = new();
 
     /// <summary>
-    /// The size dial. <see cref="ChipSize.Full"/> is a customer's touch chip; Small the standing
+    /// The size dial. <see cref="ChipSize.Large"/> is a customer's touch chip; Small the standing
     /// 0.74 ratio, quiet beside one tall control.
     /// </summary>
     public ChipSize Size { get; set; }
@@ -176,7 +176,7 @@ public class ChipGroup : WrapPanel
 
     private void ApplyLook()
     {
-        var key = Size == ChipSize.Full ? "TouchChip"
+        var key = Size == ChipSize.Large ? "TouchChip"
             : _remembered ? "TouchChipSmallRemembered" : "TouchChipSmall";
         foreach (var chip in _chips) chip.SetResourceReference(StyleProperty, key);
     }
