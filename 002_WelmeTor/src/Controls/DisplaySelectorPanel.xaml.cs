@@ -87,7 +87,7 @@ public partial class DisplaySelectorPanel : UserControl
     public void EnumerateDisplays()
     {
         var existing = Displays.ToDictionary(d => d.DeviceName);
-        Displays.Clear();
+        var fresh = new System.Collections.Generic.List<DisplayItem>();
 
         try
         {
@@ -109,11 +109,11 @@ public partial class DisplaySelectorPanel : UserControl
                         Label        = prev.Label,
                         Enabled      = prev.Enabled,
                     };
-                    Displays.Add(item);
+                    fresh.Add(item);
                 }
                 else
                 {
-                    Displays.Add(new DisplayItem
+                    fresh.Add(new DisplayItem
                     {
                         DeviceName   = p.DeviceName,
                         Bounds       = bounds,
@@ -125,6 +125,10 @@ public partial class DisplaySelectorPanel : UserControl
                     });
                 }
             }
+
+            Displays.Clear();
+            foreach (var d in fresh)
+                Displays.Add(d);
         }
         catch
         {
