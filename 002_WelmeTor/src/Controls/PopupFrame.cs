@@ -54,6 +54,7 @@ public sealed class PopupFrame : Grid
         _primary.MinWidth = 220;
         _primary.HorizontalAlignment = HorizontalAlignment.Center;
         _primary.Margin = BaySpace.Of(BayStep.None, BayStep.Gap, BayStep.None, BayStep.None);
+        _primary.Visibility = Visibility.Collapsed;
         // The read-only detail a card shows beside its body - the
         // restart dialog's short plan recap. An empty one collapses,
         // so a dialog that shows none keeps the card it always had.
