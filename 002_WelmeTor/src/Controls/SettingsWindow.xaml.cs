@@ -168,6 +168,7 @@ public partial class VideoTab : UserControl, ISettingsTab
             LoadSelectedScreenSettings();
         }
 
+        StopAllPreviews();
         RtspCamerasPanel.Children.Clear();
         _rtspPanels.Clear();
         foreach (var source in settings.Video.RtspCameras.Sources)
