@@ -19,12 +19,26 @@ public partial class SetupTab : UserControl, ISettingsTab
     {
         InitializeComponent();
         UpdatePinStatus();
-        ManagedPinCache.Staff.Changed += () =>
-            Dispatcher.BeginInvoke(new System.Action(UpdatePinStatus));
-        ManagedPinCache.Admin.Changed += () =>
-            Dispatcher.BeginInvoke(new System.Action(UpdatePinStatus));
-        ManagedPinSet.Instance.Changed += () =>
-            Dispatcher.BeginInvoke(new System.Action(UpdatePinStatus));
+        Loaded += (_, _) =>
+        {
+            SetPinSubscriptions(true);
+            UpdatePinStatus();
+        };
+        Unloaded += (_, _) => SetPinSubscriptions(false);
+    }
+
+    private void OnPinChanged() =>
+        Dispatcher.BeginInvoke(new System.Action(UpdatePinStatus));
+
+    private void SetPinSubscriptions(bool on)
+    {
+        ManagedPinCache.Staff.Changed -= OnPinChanged;
+        ManagedPinCache.Admin.Changed -= OnPinChanged;
+        ManagedPinSet.Instance.Changed -= OnPinChanged;
+        if (!on) return;
+        ManagedPinCache.Staff.Changed += OnPinChanged;
+        ManagedPinCache.Admin.Changed += OnPinChanged;
+        ManagedPinSet.Instance.Changed += OnPinChanged;
     }
 
     public void LoadSettings(AppConfiguration settings)
