@@ -247,7 +247,8 @@ public partial class VideoSettingsTab : UserControl
 
     private async Task RefreshPreviewAsync()
     {
-        if (_previewCts == null || _previewCts.IsCancellationRequested) return;
+        var cts = _previewCts;
+        if (cts == null || cts.IsCancellationRequested) return;
 
         // Use USB path when "USB Capture Card" camera type is selected
         var camTypeTag = (CameraTypeCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
@@ -260,7 +261,7 @@ public partial class VideoSettingsTab : UserControl
             {
                 var usbDevice = UsbVideoDeviceCombo.SelectedItem?.ToString();
                 png = await Services.Video.UsbCameraBufferService.CaptureSnapshotAsync(
-                    usbDevice, _previewCts.Token);
+                    usbDevice, cts.Token);
             }
             else
             {
@@ -268,13 +269,13 @@ public partial class VideoSettingsTab : UserControl
                 var username = RtspUsernameBox.Text.Trim();
                 var password = RtspPasswordBox.Password;
                 png = await Services.Video.RtspBufferService.CaptureSnapshotAsync(
-                    url, username, password, _previewCts.Token);
+                    url, username, password, cts.Token);
             }
 
             // The token source may have been cancelled, or disposed and nulled by StopPreview,
-            // while the capture was awaited; a null check alone would let a stale frame repaint a
-            // stopped preview.
-            if (_previewCts?.IsCancellationRequested ?? true) return;
+            // or replaced by a newer preview, while the capture was awaited; a null check alone
+            // would let a stale frame repaint a stopped or restarted preview.
+            if (!ReferenceEquals(cts, _previewCts) || cts.IsCancellationRequested) return;
 
             if (png != null)
             {
@@ -306,7 +307,7 @@ public partial class VideoSettingsTab : UserControl
         {
             // Errors from a preview that was already stopped are ignored, so no message appears
             // after Stop Preview clears the status.
-            if (_previewCts?.IsCancellationRequested == false)
+            if (ReferenceEquals(cts, _previewCts) && _previewCts?.IsCancellationRequested == false)
                 CameraPreviewStatus.Text = "Error capturing snapshot.";
         }
     }
