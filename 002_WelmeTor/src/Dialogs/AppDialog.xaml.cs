@@ -217,6 +217,7 @@ public partial class AppDialog : Window
     {
         if (e.Key == Key.Escape)
         {
+            if (CancelButton.Visibility == Visibility.Visible) Cancelled = true;
             Dismiss();
         }
     }

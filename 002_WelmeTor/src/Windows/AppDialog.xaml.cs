@@ -235,6 +235,8 @@ public partial class AppDialog : Window
 
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Escape) Dismiss();
+        if (e.Key != Key.Escape) return;
+        if (CancelButton.Visibility == Visibility.Visible) Cancelled = true;
+        Dismiss();
     }
 }
