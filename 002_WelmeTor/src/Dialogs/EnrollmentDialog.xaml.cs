@@ -12,6 +12,7 @@ namespace WelmeTor.Dialogs;
 public partial class EnrollmentDialog : Window
 {
     private readonly SubscriptionService _subscriptionService;
+    private bool _closed;
 
     public EnrollmentResult Result { get; private set; }
 
@@ -19,6 +20,7 @@ public partial class EnrollmentDialog : Window
     {
         InitializeComponent();
         _subscriptionService = subscriptionService;
+        Closed += (_, _) => _closed = true;
         Loaded += (_, _) =>
         {
             UiAnimations.PlayDialogEntrance(OuterBorder, EntranceScale, EntranceSlide);
@@ -37,6 +39,8 @@ public partial class EnrollmentDialog : Window
         SetLoading(true);
         ErrorText.Visibility = Visibility.Collapsed;
         Result = await _subscriptionService.EnrollAsync(trimmed);
+        if (_closed)
+            return;
         SetLoading(false);
         if (!Result.Success)
         {
