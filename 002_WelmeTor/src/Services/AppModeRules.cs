@@ -76,8 +76,8 @@ public static class AppModeRules
 
     /// <summary>
     /// The named mode behind a preset token, against what this bay could run. Null when the bay
-    /// runs neither app, when the token is unknown, or when the token needs both apps and the bay
-    /// does not run both.
+    /// runs neither app, when the token is unknown, when the token needs both apps and the bay
+    /// does not run both, or when it names only a Jallelia app and the bay does not run Jallelia.
     /// </summary>
     public static AppMode? FromPreset(string token, bool runsGspro, bool runsJallelia)
     {
@@ -104,7 +104,8 @@ public static class AppModeRules
             return null;
         }
 
-        if (token == PresetJalleliaViewGspro && !(runsGspro && runsJallelia))
+        if (token == PresetJalleliaViewGspro && !(runsGspro && runsJallelia)
+            || !apps.Item1 && apps.Item2 is not null && !runsJallelia)
         {
             return null;
         }

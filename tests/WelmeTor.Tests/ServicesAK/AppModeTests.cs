@@ -42,4 +42,17 @@ public class AppModeTests
         using var badDefault = JsonDocument.Parse("""{"offered":[],"default":{"apps":{"jallelia":"Bogus"}},"leave":true}""");
         Assert.Null(AppModeRules.Parse(badDefault.RootElement));
     }
+
+    [Fact]
+    public void A_gspro_only_closed_mode_is_named_none_and_not_offered()
+    {
+        using var doc = JsonDocument.Parse("""
+            {"offered":[{"apps":{"gspro":"running"}},{"apps":{"gspro":"closed"}}],
+             "default":{"apps":{"gspro":"running"}},"mode":{"apps":{"gspro":"closed"}}}
+            """);
+        var info = AppModeRules.Parse(doc.RootElement)!;
+        Assert.Equal([AppModeRules.PresetGspro], info.Offered.Select(m => m.Preset));
+        Assert.Equal(AppModeRules.PresetNone, info.Mode!.Preset);
+    }
+
 }
