@@ -133,7 +133,7 @@ public static class AppModeWindowRules
             {
                 continue;
             }
-            AppModeWindows? windows = ParseWindows(element);
+            AppModeWindows? windows = Prop(element, "Windows", out JsonElement w) ? ParseWindows(w) : null;
             if (windows is null || entries.Any(e => e.Apps.SameApps(apps)))
             {
                 continue;

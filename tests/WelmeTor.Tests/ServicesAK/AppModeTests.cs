@@ -55,4 +55,11 @@ public class AppModeTests
         Assert.Equal(AppModeRules.PresetNone, info.Mode!.Preset);
     }
 
+    [Fact]
+    public void A_configured_mode_keeps_its_own_windows()
+    {
+        using var doc = JsonDocument.Parse("""[{"apps":{"gspro":"running"},"Windows":{"Gspro":{"Windowed":true}}}]""");
+        var entry = Assert.Single(AppModeWindowRules.ParseEntries(doc.RootElement));
+        Assert.Equal((true, true), (entry.Apps.GsproRunning, entry.Windows.Gspro?.Windowed));
+    }
 }
