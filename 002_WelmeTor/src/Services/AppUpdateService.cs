@@ -524,7 +524,7 @@ public sealed class AppUpdateService : IDisposable
             App.Log("Update", "MSI downloaded, update ready");
             UpdateReady?.Invoke();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Superseded download — whoever started the new one owns the state.
         }
