@@ -208,7 +208,7 @@ public static class AppWindowRules
         // A manual standing instruction owns the application outright while it holds:
         // its answer stands until the operator changes it.
         if (d.Source == SourceManual)
-            return actionId == null ? null : new AppWant(running, actionId, Manual: true, ActionId: actionId);
+            return actionId == null ? null : new AppWant(running, WithChoice(actionId, d.ChoiceId), Manual: true, ActionId: actionId);
 
         var identity = actionId ?? $"{(running ? StateRunning : StateClosed)}|{d.Source}|{d.BookingId?.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
         // A staff use or a staff lock carries the entry behind it.

@@ -33,6 +33,15 @@ public class AppWindowAndSoftwareTests
     }
 
     [Fact]
+    public void An_edited_manual_instruction_is_carried_out_again()
+    {
+        var action = Guid.NewGuid().ToString();
+        AppWant? Manual(string choice) => AppWindowRules.Want(new AppDesiredInfo(AppAnswerState.Running,
+            AppWindowRules.SourceManual, Now.AddMinutes(-1), action, [], Now.AddMinutes(5), ChoiceId: choice), Now);
+        Assert.Equal(AppKeepKind.Pending, AppWindowRules.KeepStateOf(false, Manual("c2"), Manual("c1")?.Identity).Kind);
+    }
+
+    [Fact]
     public void A_local_entry_wins_until_it_expires()
     {
         var entry = new AppLocalEntry("e1", AppWindowRules.SourceStaffUse,
