@@ -390,6 +390,11 @@ public sealed class AutoUpdateScheduler
             return;
         }
 
+        lock (_gate)
+        {
+            _yieldingSince = null;
+        }
+
         await CommitAsync(schedule, tier, overrideBusy: false);
     }
 
@@ -622,10 +627,14 @@ public sealed class AutoUpdateScheduler
         {
             var attempts = terminal ? 3 : schedule.Attempts + 1;
             failed = schedule with { Attempts = attempts };
-            _schedule = failed;
-            _staged = false;
-            _yieldingSince = null;
-            UpdateScheduleStore.SaveSchedule(failed);
+            if (_schedule is { } current && current.TargetVersion == schedule.TargetVersion)
+            {
+                failed = current with { Attempts = terminal ? 3 : current.Attempts + 1 };
+                _schedule = failed;
+                _staged = false;
+                _yieldingSince = null;
+                UpdateScheduleStore.SaveSchedule(failed);
+            }
         }
 
         App.LogError("Update", $"automatic update to {schedule.TargetVersion} failed ({reason}), " +
