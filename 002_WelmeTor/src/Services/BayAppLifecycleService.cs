@@ -266,6 +266,8 @@ namespace WelmeTor.Services
             int? askBookingId = booking?.Id;
             foreach (var ask in asks)
             {
+                try
+                {
                 bool isGspro = ask.AppId == "gspro";
                 string app = isGspro ? "GSPro" : "Jallelia";
                 bool managed = isGspro ? gsproManaged && gspro != null : jalleliaManaged;
@@ -328,6 +330,11 @@ namespace WelmeTor.Services
                         App.Log(LogSource, $"{app} {(ask.Start ? "start" : "close")} ({ask.Reason}, {askBy}): nothing to do ({verdict})");
                         break;
                 }
+                }
+                catch (Exception ex)
+                {
+                    App.LogError(LogSource, $"{ask.AppId} {(ask.Start ? "start" : "close")} ({ask.Reason}) failed: " + ex.Message);
+                }
                 try
                 {
                     ask.Done?.Invoke();
@@ -365,16 +372,19 @@ namespace WelmeTor.Services
             bool jalleliaManaged = _jallelia.Managed && !StandDownService.Covers(StandDownKey.LaunchMonitor);
             var mode = options?.Gspro?.LaunchMode ?? default(GsproLaunchMode);
 
+            if (relaunch != null)
+            {
+                lock (_ensureLock)
+                    if (_relaunchSeq == relaunchSeq)
+                        _relaunch = null;   // clears what this observation already handed over; a newer request stays posted
+            }
+
             await RunStaffAsksAsync(gspro, gsproManaged, jalleliaManaged, mode, booking).ConfigureAwait(false);
 
             // A relaunch that arrived with this observation: act only if the bay still wants the app and the app
             // is managed, otherwise report why.
             if (relaunch != null)
             {
-                lock (_ensureLock)
-                    if (_relaunchSeq == relaunchSeq)
-                        _relaunch = null;   // clears what this observation already handed over; a newer request stays posted
-
                 await RelaunchAsync(relaunch, gspro, gsproManaged, jalleliaManaged, mode, booking).ConfigureAwait(false);
             }
         }
