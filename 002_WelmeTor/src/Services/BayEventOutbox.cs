@@ -275,7 +275,13 @@ public static class BayEventOutbox
                     try { EventsAccepted?.Invoke(result.Accepted); }
                     catch (Exception ex) { App.Log("BayEvents", $"An accepted-events listener failed: {ex.Message}"); }
                 }
-                if (batch.Count < BatchSize) break; // backlog drained
+                if (batch.Count < BatchSize)
+                {
+                    // Events queued while the POST was in flight go out now rather than waiting for a later emit.
+                    bool more;
+                    lock (_lock) more = _queue.Any(e => !batch.Contains(e));
+                    if (!more) break; // backlog drained
+                }
             }
         }
         catch (Exception ex) { App.Log("BayEvents", $"Drain failed: {ex.Message}"); }
@@ -338,7 +344,7 @@ public static class BayEventOutbox
         JsonValueKind.String => value.GetString(),
         JsonValueKind.True => true,
         JsonValueKind.False => false,
-        JsonValueKind.Number => value.TryGetInt64(out var n) ? n : value.GetDouble(),
+        JsonValueKind.Number => value.TryGetInt64(out var n) ? (object)n : value.GetDouble(),
         JsonValueKind.Null => null,
         JsonValueKind.Array => value.EnumerateArray().Select(ReadContextValue).ToList(),
         _ => value.ToString(),
