@@ -149,7 +149,7 @@ public sealed class BaySoftwareService
 
         return (new Dictionary<string, object?>
         {
-            ["reported_at"] = WireTime.Iso(DateTime.UtcNow),
+            ["reported_at"] = WireTime.Iso(_nowUtc()),
             ["configured"] = _configured,
             ["products"] = products,
             ["activity"] = act,
