@@ -66,8 +66,9 @@ public class AzureBlobStorageProvider(string connectionString, string? customDom
             var blob = container.GetBlobClient(blobName);
 
             var response = await blob.DownloadStreamingAsync();
+            using var download = response.Value;
             var memory = new MemoryStream();
-            await response.Value.Content.CopyToAsync(memory);
+            await download.Content.CopyToAsync(memory);
             // Rewinds the copy so callers read from the start.
             memory.Position = 0;
             return memory;
