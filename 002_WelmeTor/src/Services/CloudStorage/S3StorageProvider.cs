@@ -47,7 +47,7 @@ public class S3StorageProvider : ICloudStorageProvider
         {
             // The object is copied into memory so that the response and the client can be disposed
             // before the caller reads the stream.
-            var response = await client.GetObjectAsync(_bucketName, blobName);
+            using var response = await client.GetObjectAsync(_bucketName, blobName);
             var memoryStream = new MemoryStream();
             await response.ResponseStream.CopyToAsync(memoryStream);
             // The position is reset to zero so that callers read from the start without having to
