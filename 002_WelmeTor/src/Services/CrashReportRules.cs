@@ -107,7 +107,7 @@ public static class CrashReportRules
     /// An absolute path as one unit — drive root or UNC root, then every backslash segment.
     /// </summary>
     private static readonly Regex WindowsPathRegex = new(
-        @"(?:[A-Za-z]:|\\\\[^\\\r\n'""<>|]+)\\(?:[^\\\r\n'""<>|]+\\)*[^\\\r\n'""<>|]*",
+        @"(?:[A-Za-z]:|\\\\[^\\\r\n'""<>|]+)\\(?:[^\\\r\n'""<>|]+\\)*[^\\\s'""<>|]*",
         RegexOptions.CultureInvariant);
 
     private static readonly Regex ExceptionInfoRegex = new(

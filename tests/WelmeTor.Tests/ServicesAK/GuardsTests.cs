@@ -34,6 +34,12 @@ public class GuardsTests
     }
 
     [Fact]
+    public void A_scrubbed_path_keeps_the_text_after_it()
+    {
+        Assert.Equal("Access to <path> is denied.", CrashReportRules.ScrubPaths(@"Access to C:\Users\bob\a.txt is denied."));
+    }
+
+    [Fact]
     public void A_cached_asset_is_served_only_while_it_matches_its_seal()
     {
         var path = Path.Combine(Path.GetTempPath(), "wt-asset-" + Guid.NewGuid().ToString("N") + ".png");
