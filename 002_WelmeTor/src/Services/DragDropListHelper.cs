@@ -84,6 +84,14 @@ public class DragDropListHelper<T> where T : class
         int newIndex = _collection.IndexOf(target);
         if (oldIndex < 0 || newIndex < 0) return;
 
+        var item = GetListBoxItemFromEvent(e);
+        if (item != null)
+        {
+            bool isTopHalf = e.GetPosition(item).Y < item.ActualHeight / 2;
+            if (!isTopHalf) newIndex++;
+            if (oldIndex < newIndex) newIndex--;
+        }
+
         _collection.Move(oldIndex, newIndex);
     }
 
