@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using WelmeTor.Models;
 using WelmeTor.Services.CloudStorage;
 using WelmeTor.Services.Email;
@@ -17,6 +20,34 @@ public class EmailCloudTests
         Assert.Contains("Ann, Bo", text);
         Assert.Contains("https://example.test/p/1", text);
         Assert.Contains("Bay Nine", text);
+    }
+
+    [Fact]
+    public async Task Smtp_connection_test_waits_for_a_reply_that_arrives_in_pieces()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var server = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var reader = new StreamReader(stream);
+            Task Say(string line) => stream.WriteAsync(Encoding.ASCII.GetBytes(line + "\r\n")).AsTask();
+            await Say("220 ready");
+            await reader.ReadLineAsync();
+            await Say("250-bay");
+            await Task.Delay(300);
+            await Say("250 AUTH LOGIN");
+            foreach (var reply in new[] { "334 VXNlcm5hbWU6", "334 UGFzc3dvcmQ6", "235 ok", "221 bye" })
+            {
+                await reader.ReadLineAsync();
+                await Say(reply);
+            }
+        });
+
+        await new SmtpEmailProvider("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, "u", "p").TestConnectionAsync();
+        await server;
+        listener.Stop();
     }
 
     [Fact]

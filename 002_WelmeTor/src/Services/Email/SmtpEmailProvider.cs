@@ -156,9 +156,10 @@ public class SmtpEmailProvider : IEmailProvider
                 // A read that returns 0 bytes means the connection closed and leaves the buffer
                 // empty.
                 var read = await stream.ReadAsync(buffer);
+                if (read == 0) break;
                 sb.Append(Encoding.UTF8.GetString(buffer, 0, read));
             }
-            while (tcp.GetStream().DataAvailable);
+            while (!IsCompleteReply(sb.ToString()));
 
             return sb.ToString();
         }
@@ -175,5 +176,13 @@ public class SmtpEmailProvider : IEmailProvider
                 throw new InvalidOperationException("SMTP error: " + response.Trim());
             }
         }
+    }
+
+    private static bool IsCompleteReply(string text)
+    {
+        if (!text.EndsWith("\n")) return false;
+        var lines = text.TrimEnd('\r', '\n').Split('\n');
+        var last = lines[lines.Length - 1].TrimEnd('\r');
+        return last.Length < 4 || last[3] != '-';
     }
 }
