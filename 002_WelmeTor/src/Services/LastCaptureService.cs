@@ -87,7 +87,7 @@ public static class LastCaptureService
         ShareRequest context)
     {
         if (files.Count == 0) return null;
-        LastCaptureRecord record;
+        LastCaptureRecord? record;
         lock (Lock)
         {
             try
@@ -116,7 +116,8 @@ public static class LastCaptureService
             catch (Exception ex)
             {
                 App.Log("Share", $"Last-capture retention failed: {ex.Message}");
-                return null;
+                Current = null;
+                record = null;
             }
         }
         Changed?.Invoke();
@@ -130,7 +131,7 @@ public static class LastCaptureService
         ShareRequest context)
     {
         if (files.Count == 0) return null;
-        LastCaptureRecord record;
+        LastCaptureRecord? record;
         lock (Lock)
         {
             try
@@ -160,7 +161,8 @@ public static class LastCaptureService
             catch (Exception ex)
             {
                 App.Log("Share", $"Last-capture retention failed: {ex.Message}");
-                return null;
+                Current = null;
+                record = null;
             }
         }
         Changed?.Invoke();
