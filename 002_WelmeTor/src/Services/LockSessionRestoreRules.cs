@@ -135,7 +135,7 @@ public static class LockSessionRestoreRules
                         notes.Add($"manual-PIN unlock restored, holds until {piece:HH:mm:ss}Z");
                     }
                 }
-                else if (isStaffChoice ? sameBooking : underNoBooking)
+                else if (isStaffChoice ? underNoBooking : sameBooking)
                 {
                     kind = saved.GrantKind;
                     grant = true;

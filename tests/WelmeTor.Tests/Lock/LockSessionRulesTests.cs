@@ -61,6 +61,16 @@ public class LockSessionRulesTests
     }
 
     [Fact]
+    public void Restart_keeps_a_staff_unlock_past_its_booking_but_not_a_grant_bound_to_that_booking()
+    {
+        var staff = LockSessionRestoreRules.Resolve(Saved(7, grant: true, kind: LockSessionRecord.KindStaffChoice), null, null, Now);
+        var bound = LockSessionRestoreRules.Resolve(Saved(7, grant: true), null, null, Now);
+
+        Assert.True(staff.Grant);
+        Assert.False(bound.Grant);
+    }
+
+    [Fact]
     public void A_delivered_let_in_is_taken_once_for_its_booking_after_its_time_and_not_under_a_hold()
     {
         var letIn = new DeliveredLetIn(7, "let-1", Now.AddMinutes(-1), "now");
