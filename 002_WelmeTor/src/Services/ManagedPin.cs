@@ -292,8 +292,15 @@ public sealed class ManagedPinSet
 
     private async Task ClearAsync()
     {
-        await UpdateServiceClient.SendAsync(ClearVerb).ConfigureAwait(false);
-        TryDeleteFallbackFile();
+        if (await UpdateServiceClient.SendAsync(ClearVerb).ConfigureAwait(false) == "OK")
+        {
+            TryDeleteFallbackFile();
+            return;
+        }
+        // The service did not clear it: a newer, empty fallback file outranks the registry copy.
+        var json = JsonSerializer.Serialize(ToDocument(Array.Empty<CachedManagedPin>(), DateTime.UtcNow), JsonOptions);
+        Directory.CreateDirectory(Path.GetDirectoryName(FallbackFilePath)!);
+        await File.WriteAllTextAsync(FallbackFilePath, json).ConfigureAwait(false);
     }
 
     /// <summary>managed-pins.json under ProgramData\WelmeTor, written when the service
