@@ -127,8 +127,10 @@ public sealed class ManagedPinCache
     /// <remarks>Only called while a cache is active.</remarks>
     private async Task ClearAsync()
     {
-        await UpdateServiceClient.SendAsync(_clearVerb).ConfigureAwait(false);
+        var reply = await UpdateServiceClient.SendAsync(_clearVerb).ConfigureAwait(false);
         TryDeleteFallbackFile();
+        if (reply != "OK" && IsActive)
+            throw new InvalidOperationException("update service did not clear the cache: " + reply);
     }
 
     /// <summary>Clears every cache from an elevated process.</summary>
