@@ -93,6 +93,17 @@ public class NetworkTests
     }
 
     [Fact]
+    public void Camera_apply_converts_the_keyframe_interval_with_the_cameras_rate_when_the_requested_rate_is_refused()
+    {
+        var (request, _) = CameraApplyRules.ParseRequest(
+            """{"reader":"reolink","changes":{"main_keyframe_interval_frames":50,"main_frame_rate":200}}""");
+        var plan = CameraApplyRules.BuildPlan(request!,
+            """[{"cmd":"GetEnc","code":0,"value":{"Enc":{"mainStream":{"frameRate":25,"gop":4}}}}]""", allowUnproven: true);
+        Assert.Contains("\"gop\":2", Assert.Single(plan.Sets).Body());
+        Assert.Equal("unsupported", plan.Statuses["main_frame_rate"].Status);
+    }
+
+    [Fact]
     public void Lan_inventory_reports_physical_adapters_scans_at_most_a_slash_24_and_tells_projectors_apart()
     {
         Assert.True(NetworkInventoryRules.Report(false, System.Net.NetworkInformation.NetworkInterfaceType.Ethernet, "Ethernet 2", "Intel I219", false, 0));

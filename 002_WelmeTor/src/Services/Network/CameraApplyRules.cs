@@ -45,7 +45,7 @@ public static class CameraApplyRules
                 (b, t, plan) =>
                 {
                     if (!TryInt(t, out var frames) || frames < 1) return "not a positive whole number of frames";
-                    var fps = plan.Targets.TryGetValue(prefix + "_frame_rate", out var f) && TryInt(f, out var fv)
+                    var fps = plan.Targets.TryGetValue(prefix + "_frame_rate", out var f) && TryInt(f, out var fv) && fv >= 1 && fv <= 120
                         ? fv : (b[stream] as JsonObject)?["frameRate"] is JsonValue jvFps && jvFps.TryGetValue(out int frv) ? frv : 0;
                     if (fps <= 0) return "the stream's frame rate is unknown";
                     if (frames % fps != 0) return $"{frames} frames at {fps} fps is not a whole multiple of the frame rate";
@@ -159,7 +159,9 @@ public static class CameraApplyRules
     /// </summary>
     public static Plan BuildPlan(Request request, string getBatchJson, bool allowUnproven)
     {
-        var targets = request.Changes.ToDictionary(c => c.Key, c => c.Value, StringComparer.Ordinal);
+        var targets = request.Changes.Where(c => Allowed(c.Key, allowUnproven))
+            .GroupBy(c => c.Key, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.Ordinal);
         var plan = new Plan { Targets = targets };
 
         var body = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
@@ -288,8 +290,10 @@ public static class CameraApplyRules
             if (!root.TryGetProperty("changes", out var c) || c.ValueKind != JsonValueKind.Object) return (null, "apply.changes is not an object.");
 
             var changes = new List<KeyValuePair<string, JsonElement>>();
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var p in c.EnumerateObject())
             {
+                if (!seen.Add(p.Name)) return (null, "apply.changes." + p.Name + " is named more than once.");
                 if (p.Value.ValueKind is not (JsonValueKind.String or JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False))
                     return (null, "apply.changes." + p.Name + " is not a scalar.");
                 changes.Add(new(p.Name, p.Value.Clone()));
