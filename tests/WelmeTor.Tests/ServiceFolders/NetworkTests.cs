@@ -104,6 +104,20 @@ public class NetworkTests
     }
 
     [Fact]
+    public void Reader_profile_turns_a_numeric_flag_into_a_boolean_and_keeps_a_large_integer_whole()
+    {
+        var profile = CameraReaderProfile.Parse("""
+            {"Reader":"acme","Transport":"reolink_api","Commands":["GetNtp"],
+             "Keys":{"ntp_enabled":{"From":"GetNtp","Path":"Ntp.enable","Bool":true},"counter":{"From":"GetNtp","Path":"Ntp.n"}}}
+            """).Profile!;
+        var into = new Dictionary<string, object>();
+        CameraReaderProfile.Apply(profile, """[{"cmd":"GetNtp","value":{"Ntp":{"enable":1,"n":12345678901234567}}}]""",
+            DateTime.UtcNow, into, [], []);
+        Assert.Equal(true, into["ntp_enabled"]);
+        Assert.Equal(12345678901234567L, into["counter"]);
+    }
+
+    [Fact]
     public void Lan_inventory_reports_physical_adapters_scans_at_most_a_slash_24_and_tells_projectors_apart()
     {
         Assert.True(NetworkInventoryRules.Report(false, System.Net.NetworkInformation.NetworkInterfaceType.Ethernet, "Ethernet 2", "Intel I219", false, 0));

@@ -85,7 +85,7 @@ public static class CameraRawReadRules
                     object? value = item.Value.ValueKind switch
                     {
                         JsonValueKind.String => item.Value.GetString(),
-                        JsonValueKind.Number => item.Value.TryGetInt64(out var i) ? i : item.Value.GetDouble(),
+                        JsonValueKind.Number => item.Value.TryGetInt64(out var i) ? (object)i : item.Value.GetDouble(),
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
                         _ => Invalid.Value,
