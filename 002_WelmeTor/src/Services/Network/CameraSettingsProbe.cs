@@ -64,6 +64,7 @@ public static class CameraSettingsProbe
             ? profileToken
             : vendor?.Trim().ToLowerInvariant();
         var usable = parsed?.Profile is not null && parsed.ReaderToken == vendorToken
+            && parsed.Profile.Transport == "reolink_api"
             ? parsed.Profile
             : null;
         string? profileError = parsed is not null
