@@ -118,6 +118,17 @@ public class NetworkTests
     }
 
     [Fact]
+    public void Onvif_reading_reports_an_engaged_ir_cut_filter_as_colour_and_a_fractional_frame_rate()
+    {
+        var into = new Dictionary<string, object?>();
+        CameraSettingsRules.ParseImagingSettings("<ImagingSettings><IrCutFilter>ON</IrCutFilter></ImagingSettings>", into);
+        Assert.Equal("color", into["day_night"]);
+        var encoder = Assert.Single(CameraSettingsRules.ParseEncoders(
+            """<r><Configurations token="a"><RateControl><FrameRateLimit>25.0</FrameRateLimit></RateControl></Configurations></r>"""));
+        Assert.Equal(25.0, encoder.FrameRate);
+    }
+
+    [Fact]
     public void Lan_inventory_reports_physical_adapters_scans_at_most_a_slash_24_and_tells_projectors_apart()
     {
         Assert.True(NetworkInventoryRules.Report(false, System.Net.NetworkInformation.NetworkInterfaceType.Ethernet, "Ethernet 2", "Intel I219", false, 0));

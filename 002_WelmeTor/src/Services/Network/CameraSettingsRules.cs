@@ -269,7 +269,8 @@ public static class CameraSettingsRules
             var cbr = Bool(rateControl?.Attribute("ConstantBitRate")?.Value);
             encoders.Add(new(token, Child(c, "Name")?.Value.Trim(), Child(c, "Encoding")?.Value.Trim(),
                 Int(Child(resolution, "Width")?.Value), Int(Child(resolution, "Height")?.Value),
-                Int(Child(rateControl, "FrameRateLimit")?.Value) is { } fr ? fr : null,
+                double.TryParse(Child(rateControl, "FrameRateLimit")?.Value.Trim(), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var fr) ? fr : null,
                 Int(Child(rateControl, "BitrateLimit")?.Value),
                 Child(h264, "H264Profile")?.Value.Trim() ?? Child(c, "Profile")?.Value.Trim() ?? c.Attribute("Profile")?.Value, gov, cbr));
         }
@@ -313,7 +314,7 @@ public static class CameraSettingsRules
         if (irCutFilter is null) return;
         into["day_night"] = irCutFilter switch
         {
-            "OFF" => "color", "AUTO" => "auto", "ON" => "bw",
+            "ON" => "color", "AUTO" => "auto", "OFF" => "bw",
             _ => irCutFilter.ToLowerInvariant(),
         };
     }
