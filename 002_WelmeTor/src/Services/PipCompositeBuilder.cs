@@ -63,6 +63,11 @@ public static class PipCompositeBuilder
 
       return await DescribeAsync(job.OutputPath);
     }
+    catch
+    {
+      try { File.Delete(job.OutputPath); } catch { }
+      throw;
+    }
     finally
     {
       job.DeleteWorkDir();
@@ -157,6 +162,11 @@ public static class PipCompositeBuilder
         $"{encArgs} -c:a aac -b:a 160k -movflags +faststart \"{job.OutputPath}\"", ct);
 
       return await DescribeAsync(job.OutputPath);
+    }
+    catch
+    {
+      try { File.Delete(job.OutputPath); } catch { }
+      throw;
     }
     finally
     {
