@@ -153,7 +153,7 @@ public static class PipRenderRules
 
         var crossfades = new double[Math.Max(0, durations.Count - 1)];
         for (var i = 0; i < crossfades.Length; i++)
-            crossfades[i] = Math.Round(Math.Max(MinScale, Math.Min(CrossfadeSeconds, Math.Min(durations[i] / 2, durations[i + 1] / 2))), 3);
+            crossfades[i] = Math.Round(Math.Min(CrossfadeSeconds, Math.Min(durations[i] / 2, durations[i + 1] / 2)), 3);
 
         var spans = new SegmentSpan[durations.Count];
         var cursor = 0.0;
