@@ -221,7 +221,7 @@ public sealed class PracticeChipsController : IDisposable
         var fitsRight = onRight + stackWidth <= work.Right;
         var stackX = facesLeft
             ? fitsLeft ? onLeft : fitsRight ? onRight : Math.Max(work.X, onLeft)
-            : fitsRight ? onRight : fitsLeft ? onLeft : Math.Max(work.X, onRight);
+            : fitsRight ? onRight : fitsLeft ? onLeft : Math.Max(work.X, Math.Min(onRight, work.Right - stackWidth));
 
         var x = stackX;
         for (var i = 0; i < strip.Chips.Count; i++)
