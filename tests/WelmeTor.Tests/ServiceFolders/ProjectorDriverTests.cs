@@ -71,6 +71,17 @@ public class ProjectorDriverTests
     }
 
     [Fact]
+    public async Task Pjlink_action_without_a_reply_is_not_reported_done()
+    {
+        var (listener, port) = Listen();
+        using var _ = listener;
+        var server = ServeOnceAsync(listener, "PJLINK 0\r", '\r', _ => "");
+        await Assert.ThrowsAsync<ProjectorDriverException>(
+            () => new PjLinkProjectorDriver("127.0.0.1", port, "").ExecuteActionAsync("power_on"));
+        Assert.Equal("%1POWR 1\r", await server);
+    }
+
+    [Fact]
     public async Task Benq_raw_tcp_reads_power_and_refuses_a_blocked_command()
     {
         var (listener, port) = Listen();

@@ -97,6 +97,9 @@ public sealed class PjLinkProjectorDriver : IProjectorDriver
         if (!Actions.TryGetValue(actionKey, out var command))
             throw new ProjectorDriverException($"This projector doesn't support '{actionKey}'.");
         var reply = await RoundTripAsync(command, ct);
+        if (string.IsNullOrWhiteSpace(reply))
+            throw new ProjectorDriverException(
+                $"Projector didn't confirm '{actionKey}' (no reply).");
         if (reply.Contains("ERR", StringComparison.OrdinalIgnoreCase))
             throw new ProjectorDriverException(
                 $"Projector rejected '{actionKey}': {reply.Trim()}.");
