@@ -24,7 +24,7 @@ public sealed class RawTcpProjectorDriver : IProjectorDriver
     /// projector both resolve inside it.</summary>
     public static TimeSpan WorstCasePowerRead(ProjectorCommandSet set)
     {
-        int perAttempt = 2 * set.ConnectTimeoutMs + RetryPauseMaxMs + set.ReadWindowMs;
+        int perAttempt = 2 * set.ConnectTimeoutMs + RetryPauseMaxMs + Math.Max(0, set.SettleDelayMs) + set.ReadWindowMs;
         return TimeSpan.FromMilliseconds(2 * perAttempt + RetryPauseMaxMs);
     }
 
