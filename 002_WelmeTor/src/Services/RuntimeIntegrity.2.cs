@@ -69,7 +69,7 @@ public static class RuntimeIntegrity
             {
                 if (!Version.TryParse(name, out var other)) continue;
                 if (other.Major != baked.Major) continue;
-                if (other == baked) continue;
+                if (other <= baked) continue;
                 if (best != null && other <= best) continue;
                 if (fileExists(Path.Combine(runtime, name, deps)))
                 {
