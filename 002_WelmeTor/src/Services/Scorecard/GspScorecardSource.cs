@@ -36,6 +36,7 @@ public sealed class GspScorecardSource : IScorecardSource, IAsyncDisposable
     {
         if (snapshot is null)
         {
+            Interlocked.Increment(ref _issued);
             CardChanged?.Invoke(null);
             return;
         }
