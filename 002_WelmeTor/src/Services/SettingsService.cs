@@ -26,6 +26,7 @@ namespace WelmeTor.Services
                 return new AppSettings();
 
             string json = File.ReadAllText(SettingsFile);
+            string originalJson = json;
             try
             {
                 int fileVersion = 0;
@@ -35,7 +36,6 @@ namespace WelmeTor.Services
                         fileVersion = vProp.GetInt32();
                 }
 
-                string originalJson = json;
                 // The layout changes are applied to the raw JSON before deserializing, so
                 // AppSettings binds to the current nesting. Each step runs only when the file's
                 // own version is below it, and the V5 rewrite runs before the V6 one.
@@ -48,7 +48,7 @@ namespace WelmeTor.Services
                 // This parses the untouched file text rather than the restructured one, because
                 // the steps below look for keys in the old layout, such as a top-level
                 // "CloudStorage", "Smtp", "Screenshot" or "AzureBlob".
-                JsonDocument doc = JsonDocument.Parse(originalJson);
+                using JsonDocument doc = JsonDocument.Parse(originalJson);
 
                 if (fileVersion == 0)
                 {
@@ -141,7 +141,7 @@ namespace WelmeTor.Services
             {
                 try
                 {
-                    using JsonDocument doc = JsonDocument.Parse(json);
+                    using JsonDocument doc = JsonDocument.Parse(originalJson);
                     var settings = new AppSettings();
                     
                     if (doc.RootElement.TryGetProperty("GameTypes", out var gt) && gt.ValueKind == JsonValueKind.Array)
@@ -177,8 +177,12 @@ namespace WelmeTor.Services
 
             writer.WriteStartObject();
 
-            // The rewritten document always claims version 5, whatever the input version was.
-            writer.WriteNumber("Version", 5);
+            // The rewritten document keeps the input's version, if it has one.
+            if (root.TryGetProperty("Version", out var version))
+            {
+                writer.WritePropertyName("Version");
+                version.WriteTo(writer);
+            }
 
             if (root.TryGetProperty("Branding", out var branding))
             {
