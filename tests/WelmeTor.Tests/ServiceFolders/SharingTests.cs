@@ -56,6 +56,14 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
+    public void Loss_summary_counts_every_spooled_file_of_a_dropped_upload()
+    {
+        var request = Request();
+        var manifest = DeferredUploadRules.ToManifest(request, DeferredUploadRules.AssignFileNames(request), DateTime.UtcNow, "plan_paused");
+        Assert.Equal((1, 3), DeferredUploadRules.LossSummary([manifest]));
+    }
+
+    [Fact]
     public void Partial_drain_keeps_only_failed_parts_and_deferrals_expire_after_14_days()
     {
         var request = Request();

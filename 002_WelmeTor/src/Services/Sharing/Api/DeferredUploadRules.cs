@@ -37,7 +37,7 @@ public static class DeferredUploadRules
         foreach (var d in dropped)
         {
             entries++;
-            files += d.Videos.Count + d.Screenshots.Count;
+            files += d.Videos.Count + d.Screenshots.Count + d.Artifacts.Count;
         }
 
         return (entries, files);
