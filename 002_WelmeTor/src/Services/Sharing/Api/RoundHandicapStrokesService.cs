@@ -185,7 +185,13 @@ public sealed class RoundHandicapStrokesService : IHandicapStrokesProvider, IDis
         _lastFetchGuestKey = "";
         _catchUpsUsed = 0;
         _loggedThisRound.Clear();
+        bool wasPopulated = _current.HasPlayers;
         _current = RoundHandicapStrokes.Empty;
+
+        if (wasPopulated)
+        {
+            RaiseChanged();
+        }
     }
 
     private void ClearLocked()
