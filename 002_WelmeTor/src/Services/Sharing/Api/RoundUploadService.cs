@@ -495,7 +495,13 @@ public sealed class RoundUploadService : IDisposable
         string snapRoundId = snap.SourceRoundId;
         if (_blockedRoundId is not null && _blockedRoundId == snapRoundId) return null;
 
-        UploadCourse? course = await _source.ResolveCourseAsync(snap);
+        UploadCourse? course;
+        try { course = await _source.ResolveCourseAsync(snap); }
+        catch (Exception ex)
+        {
+            LogFailure("course-ex:" + ex.GetType().Name, "course resolution failed: " + ex.Message);
+            return null;
+        }
         if (course is null && !isPracticeKind) return null;
 
         // A terminal close first sends the shots still owed to the round it is closing.
