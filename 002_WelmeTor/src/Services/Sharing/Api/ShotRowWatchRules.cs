@@ -54,6 +54,7 @@ public static class ShotRowWatchRules
     {
         var present = new List<WatchedRow>();
         var vanished = new List<WatchedRow>();
+        var oldestVanished = nowUtc;
 
         // Keyed by id for this pass. If a parse ever returned two rows for one id, the first
         // read wins.
@@ -68,7 +69,11 @@ public static class ShotRowWatchRules
 
             if (!rowsById.ContainsKey(shotId))
             {
-                if (!suspect.Reported) vanished.Add(new WatchedRow(shotId, suspect.RoundId));
+                if (!suspect.Reported)
+                {
+                    vanished.Add(new WatchedRow(shotId, suspect.RoundId));
+                    oldestVanished = Min(oldestVanished, suspect.FirstSeenUtc);
+                }
                 suspects.Remove(shotId);
                 continue;
             }
@@ -93,7 +98,7 @@ public static class ShotRowWatchRules
 
         if (present.Count == 0 && vanished.Count == 0) return null;
 
-        var oldest = nowUtc;
+        var oldest = oldestVanished;
         foreach (var r in present)
             if (suspects.TryGetValue(r.ShotId, out var s)) oldest = Min(oldest, s.FirstSeenUtc);
         return new UnclaimedReport(present, vanished, oldest);
