@@ -60,6 +60,8 @@ public sealed class ShotRowWatcher
         var now = DateTime.UtcNow;
         var requested = _scanRequested;
         if (now < _nextScanUtc && !requested) return;
+        // A scan still running: keep the request and timer so the next tick tries again.
+        if (_scan.CurrentCount == 0) return;
         _scanRequested = false;
         _nextScanUtc = now + ScanInterval;
         _ = Task.Run(() => ScanAsync(requested ? "session_end" : "schedule"));
