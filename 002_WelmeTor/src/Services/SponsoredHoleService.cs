@@ -56,8 +56,10 @@ public sealed class SponsoredHoleService
         if (_cache.TryGetValue(courseName, out var cached))
             return cached;
 
+        var epoch = RulesEpoch;
         var popups = await BuildRulePopupsForCourseAsync(courseName);
-        _cache[courseName] = popups;
+        if (epoch == RulesEpoch)
+            _cache[courseName] = popups;
         return popups;
     }
 
@@ -89,7 +91,10 @@ public sealed class SponsoredHoleService
             var rulesResp = await client.GetAsync(
                 $"{sub.ApiBaseUrl}/api/sponsored-holes/rules");
             if (!rulesResp.IsSuccessStatusCode)
+            {
+                _lastFetchError = $"HTTP {(int)rulesResp.StatusCode}";
                 return false;
+            }
 
             var json = await rulesResp.Content.ReadAsStringAsync();
             var apiResp = JsonSerializer.Deserialize<SponsoredHolesRulesApiResponse>(json);
