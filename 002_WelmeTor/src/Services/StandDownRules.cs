@@ -70,7 +70,7 @@ public static class StandDownRules
         // The clock reaches the portal's word too, not only the one already held.
         // Otherwise a refresh that merely confirms the answer could re-adopt a
         // stand-down past its end.
-        if (delivered is not null && nowUtc >= delivered.ExpiresAtUtc)
+        if (delivered is not null && nowUtc >= ClampEnd(delivered.ExpiresAtUtc, delivered.UpdatedAtUtc ?? nowUtc))
         {
             delivered = null;
         }
@@ -103,8 +103,9 @@ public static class StandDownRules
             return (record, null);
         }
 
-        // The portal's wake time is held to the ceiling too.
-        var expiry = ClampEnd(delivered.ExpiresAtUtc, nowUtc);
+        // The portal's wake time is held to the ceiling too, measured from when the
+        // portal set it.
+        var expiry = ClampEnd(delivered.ExpiresAtUtc, delivered.UpdatedAtUtc ?? nowUtc);
 
         var openedAt = delivered.OpenedAtUtc ?? current?.OpenedAtUtc ?? nowUtc;
         var by = delivered.OpenedBy ?? current?.OpenedBy

@@ -140,4 +140,16 @@ public class RulesTests
         Assert.Equal(StandDownTransitionKind.Lifted, expired!.Kind);
         Assert.Equal(StandDownTransitionKind.Expired, StandDownRules.Expire(opened, now.AddDays(8)).Transition!.Kind);
     }
+
+    [Fact]
+    public void A_repeated_portal_stand_down_past_the_ceiling_holds_still_and_ends_at_it()
+    {
+        var now = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var portal = new StandDownInfo(now.AddDays(30), now, new StandDownOpener("portal"), now, StandDownScope.Default, "maintenance", "sd-1");
+
+        var (opened, _) = StandDownRules.Reconcile(StandDownRecord.Empty, portal, now);
+
+        Assert.Null(StandDownRules.Reconcile(opened, portal, now.AddMinutes(1)).Transition);
+        Assert.Null(StandDownRules.Reconcile(StandDownRecord.Empty, portal, now.AddDays(8)).Transition);
+    }
 }
