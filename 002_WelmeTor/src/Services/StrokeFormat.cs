@@ -89,7 +89,8 @@ namespace WelmeTor.Services
             // one the round carries.
             string? format = league?.FormatDisplay;
             if (string.IsNullOrWhiteSpace(format)) return line;
-            return line != null ? $"{line} · {format}" : format;
+            string? name = string.IsNullOrWhiteSpace(league?.Name) ? null : league!.Name;
+            return name != null ? $"{name} · {format}" : format;
         }
 
         /// <summary>

@@ -77,4 +77,11 @@ public class ScorecardTests
         Assert.Equal((true, false, 2), (cy.State.IsActive, cy.State.CurrentHoleComplete, cy.State.CurrentHoleStrokes));
         Assert.False(card.Players[0].State.IsActive);
     }
+
+    [Fact]
+    public void League_heading_names_the_event_then_the_format_once()
+    {
+        var league = new StrokeLeague("Spring Stroke Play Series", "Stroke Play", "stroke", "Individual Stroke Play", null!);
+        Assert.Equal("Spring Stroke Play Series · Individual Stroke Play", WelmeTor.Services.StrokeFormat.LeagueHeading(league));
+    }
 }
