@@ -77,7 +77,7 @@ public class SubscriptionService
         _displayLayoutBlock, _gsproStateBlock, _usbDevicesBlock, _launchMonitorBlock,
         _projectorStateBlock, _videoEncodersBlock, _hardwareBlock, _diskUsageBlock,
         _vendorUpdatesBlock, _networkBlock, _hotkeyStateBlock, _buildWorkerBlock,
-        _bookingSyncBlock, _baySoftwareBlock,
+        _bookingSyncBlock, _baySoftwareBlock, _kioskBlock,
     };
     private SendOnChangeBlock[] _blocks;
 
