@@ -171,7 +171,16 @@ public sealed class VendorBrowserSession
                 var view = new WebView2();
                 host.Content = view;
                 host.Show();
-                await view.EnsureCoreWebView2Async(env);
+                try
+                {
+                    await view.EnsureCoreWebView2Async(env);
+                }
+                catch
+                {
+                    view.Dispose();
+                    host.Close();
+                    throw;
+                }
                 var core = view.CoreWebView2;
                 core.WebMessageReceived += OnWebMessageReceived;
                 core.ProcessFailed += (_, args) =>
