@@ -44,11 +44,12 @@ namespace WelmeTor.Services.Video
 
                 process.Start();
                 FfmpegJobObject.AssignProcess(process);
-                string stderr = await process.StandardError.ReadToEndAsync();
+                Task<string> stderrTask = process.StandardError.ReadToEndAsync();
 
                 using var timeoutCts = new CancellationTokenSource(10000);
                 try { await process.WaitForExitAsync(timeoutCts.Token); }
                 catch (OperationCanceledException) { try { process.Kill(); } catch { } }
+                string stderr = await stderrTask;
 
                 foreach (Match m in DeviceRegex.Matches(stderr))
                 {
