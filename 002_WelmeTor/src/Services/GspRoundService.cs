@@ -139,6 +139,8 @@ namespace WelmeTor.Services
         /// </summary>
         private bool _readingStopped;
 
+        private bool _stopped;
+
         /// <summary>
         /// The held entry actually started the reader on release (<see cref="_readingStopped"/> was
         /// true). <see cref="OnEventOccurred"/> consumes the first NewRound after that as adoption,
@@ -179,6 +181,7 @@ namespace WelmeTor.Services
                 try
                 {
                     _session = session;
+                    _stopped = false;
                     // Built but reading stays off until the standdown ends, so a round entered during
                     // a test session isn't captured — the flip re-enables reading.
                     if (RecordingStandDown.Held)
@@ -208,6 +211,7 @@ namespace WelmeTor.Services
                 _session.SnapshotChanged -= OnSnapshotChanged;
                 _session.Stop();
             }
+            _stopped = true;
         }
 
         /// <summary>
@@ -222,7 +226,7 @@ namespace WelmeTor.Services
             try
             {
                 var session = _session;
-                if (session == null) return;
+                if (session == null || _stopped) return;
                 if (held)
                 {
                     if (!_readingStopped)

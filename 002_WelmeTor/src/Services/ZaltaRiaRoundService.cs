@@ -106,7 +106,12 @@ public sealed class ZaltaRiaRoundService : IRoundService, IAsyncDisposable
     {
         _session.EventOccurred -= OnEventOccurred;
         _session.SnapshotChanged -= OnSnapshotChanged;
-        _session.Stop();
+        lock (_readingLock)
+        {
+            _started = false;
+            _readingStopped = false;
+            _session.Stop();
+        }
     }
 
     private bool _started;
