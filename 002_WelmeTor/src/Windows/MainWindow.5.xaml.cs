@@ -174,7 +174,7 @@ namespace WelmeTor.Windows
                 AdmitIfThrough(arrivedBooking);
             }
 
-            if (_activeBooking is { } keptBooking)
+            if (_activeBooking is { } keptBooking && _bookingService.HasActivatedBooking)
             {
                 if (UnlockMemoHolds(keptBooking))
                 {
