@@ -437,6 +437,7 @@ public partial class StaffControlsWindow : Window
     private void CloseCard()
     {
         CloseEntry();
+        if (PerAppFrame.Visibility == Visibility.Visible) ClosePerApp();
         CardFrame.Visibility = Visibility.Collapsed;
         CardFrame.Items.Clear();
         FitWindowTo(_pageHeight);
