@@ -112,6 +112,8 @@ public sealed class CoursePipeline
             seamFillPasses: _options.SeamFillPasses);
         var rasterResult = combined.Surface;
         var heightmap = combined.Heightmap;
+        using var rasterMat = rasterResult.Raster;
+        using var groundMat = rasterResult.GroundRaster;
         log("Rasterize", $"{rasterResult.Raster.Cols}x{rasterResult.Raster.Rows}, y=[{combined.Ymin:F1},{combined.Ymax:F1}]");
         LogMem("rasterize+heightmap done", stageSw);
 
@@ -255,7 +257,7 @@ internal static class PipelineProfiler
     public static void Log(string label, Stopwatch? sw = null)
     {
         if (!Enabled) return;
-        var current = Process.GetCurrentProcess();
+        using var current = Process.GetCurrentProcess();
         var managed = GC.GetTotalMemory(forceFullCollection: false);
         var working = current.WorkingSet64;
         var privateBytes = current.PrivateMemorySize64;
