@@ -200,14 +200,14 @@ namespace CourseTools.Pipeline.Generated
     public class Hole 
     {
         [JsonConstructor]
-        public Hole(System.Collections.Generic.IReadOnlyList<Position> aimPoints, Position longestTee, string number, string par, System.Collections.Generic.IReadOnlyDictionary<string, Position> pins, System.Collections.Generic.IReadOnlyDictionary<string, double> teeDistances, System.Collections.Generic.IReadOnlyDictionary<string, Position> tees)
+        public Hole(System.Collections.Generic.IReadOnlyList<Position> position, Position longestTee, string number, string par, System.Collections.Generic.IReadOnlyDictionary<string, Position> pins, System.Collections.Generic.IReadOnlyDictionary<string, double> teeDistances, System.Collections.Generic.IReadOnlyDictionary<string, Position> tees)
         {
             Number = number;
             Par = par;
             Tees = tees;
             TeeDistances = teeDistances;
             LongestTee = longestTee;
-            Position = aimPoints;
+            Position = position;
             Pins = pins;
         }
     
