@@ -1,3 +1,4 @@
+using CourseTools.Pipeline.Hillshade;
 using CourseTools.Pipeline.Models;
 using CourseTools.Pipeline.Raster;
 
@@ -13,6 +14,19 @@ public class RasterRulesTests
         Assert.Equal(0.5f, CoursePipeline.EffectiveResolution(bounds, 0.5f, 0));
         Assert.Equal(0.5f, CoursePipeline.EffectiveResolution(bounds, 0.5f, 4_000_000));
         Assert.Equal(1f, CoursePipeline.EffectiveResolution(bounds, 0.5f, 1_000_000), 4);
+    }
+
+    [Fact]
+    public void Hillshade_ShadesFlatBorderCellsLikeFlatInteriorCells()
+    {
+        // West half at 0 m, east half at 5 m: the outer columns are flat.
+        using var height = OpenCvSharp.Mat.FromPixelData(4, 8, OpenCvSharp.MatType.CV_32FC1,
+            Enumerable.Range(0, 32).Select(i => i % 8 < 4 ? 0f : 5f).ToArray());
+
+        using var shade = HillshadeComputer.ComputeHillshade(height, 1f);
+
+        Assert.Equal(shade.At<float>(2, 1), shade.At<float>(2, 0));
+        Assert.Equal(shade.At<float>(2, 6), shade.At<float>(2, 7));
     }
 
     [Fact]

@@ -57,17 +57,17 @@ public static class HillshadeComputer
         bool* nPtr = (bool*)nanMask.DataPointer;
 
         // Hand-rolled double loop over raw pointers to avoid per-pixel indexer overhead.
-        // Neighbours wrap around at the borders.
+        // Neighbours are clamped to the raster at the borders.
         for (int r = 0; r < rows; r++)
         {
             for (int c = 0; c < cols; c++)
             {
                 int idx = r * cols + c;
                 if (nPtr[idx]) { outPtr[idx] = float.NaN; continue; }
-                int cL = c > 0 ? c - 1 : cols - 1;
-                int cR = c < cols - 1 ? c + 1 : 0;
-                int rU = r > 0 ? r - 1 : rows - 1;
-                int rD = r < rows - 1 ? r + 1 : 0;
+                int cL = c > 0 ? c - 1 : c;
+                int cR = c < cols - 1 ? c + 1 : c;
+                int rU = r > 0 ? r - 1 : r;
+                int rD = r < rows - 1 ? r + 1 : r;
 
                 float dzdx = (inPtr[r * cols + cR] - inPtr[r * cols + cL]) * scale;
                 float dzdy = (inPtr[rD * cols + c] - inPtr[rU * cols + c]) * scale;
