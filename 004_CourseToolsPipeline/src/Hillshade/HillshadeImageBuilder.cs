@@ -75,8 +75,9 @@ internal static class HillshadeImageBuilder
 
             int pixelCount = outRows * outCols;
             var rgba = new byte[pixelCount * 4];
-            System.Buffer.MemoryCopy((void*)rgbaMat.DataPointer, System.Runtime.CompilerServices.Unsafe.AsPointer(ref rgba[0]),
-                rgba.Length, rgba.Length);
+            fixed (byte* dstRgba = rgba)
+                System.Buffer.MemoryCopy((void*)rgbaMat.DataPointer, dstRgba,
+                    rgba.Length, rgba.Length);
 
             QuantizeAlpha(rgba, pixelCount, nLevels);
             var webpData = EncodeWebp(rgba, outCols, outRows);
