@@ -87,7 +87,7 @@ public static class ColliderStreamReader
         var vertBytes = new byte[vertBytesNeeded];
         if (peekedVerts > 0)
         {
-            Array.Copy(peek, 5, vertBytes, 0, peekedVerts);
+            Array.Copy(peek, 5, vertBytes, 0, Math.Min(peekedVerts, vertBytesNeeded));
         }
         int remaining = vertBytesNeeded - peekedVerts;
         if (remaining > 0 && reader.Read(vertBytes, peekedVerts, remaining) != remaining)
@@ -96,7 +96,20 @@ public static class ColliderStreamReader
         var vertices = new float[nv * 3];
         Buffer.BlockCopy(vertBytes, 0, vertices, 0, vertBytesNeeded);
 
-        int nt = reader.ReadInt32();
+        int nt;
+        if (peekedVerts > vertBytesNeeded)
+        {
+            int extra = peekedVerts - vertBytesNeeded;
+            var ntBytes = new byte[4];
+            Array.Copy(peek, 5 + vertBytesNeeded, ntBytes, 0, extra);
+            if (reader.Read(ntBytes, extra, 4 - extra) != 4 - extra)
+                throw new InvalidDataException("Truncated triangle count");
+            nt = BinaryPrimitives.ReadInt32LittleEndian(ntBytes);
+        }
+        else
+        {
+            nt = reader.ReadInt32();
+        }
         long triBytesLong = (long)nt * 3 * 4;
         if (nt < 0 || triBytesLong > Array.MaxLength || triBytesLong > RemainingBytes(reader))
             throw new InvalidDataException("Invalid triangle count");
