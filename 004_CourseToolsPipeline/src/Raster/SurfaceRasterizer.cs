@@ -40,7 +40,7 @@ public static partial class SurfaceRasterizer
         // Per-pixel z-buffer: the raster shows the actual top surface, not the highest ID.
         // 255 = no data.
         var raster = new Mat(height, width, MatType.CV_8UC1, new Scalar(255));
-        var yBuffer = new Mat(height, width, MatType.CV_32FC1, new Scalar(float.NegativeInfinity));
+        using var yBuffer = new Mat(height, width, MatType.CV_32FC1, new Scalar(float.NegativeInfinity));
 
         // Canopy polys collected from ALL records before painting. Canopy painted inline
         // would overwrite everything. Collecting all canopy first, then painting it last,
@@ -270,6 +270,8 @@ public static partial class SurfaceRasterizer
         if (heightUsed == 0)
         {
             heightmap = new Mat(height, width, MatType.CV_32FC1, new Scalar(float.NaN));
+            ymin = 0f;
+            ymax = 0f;
         }
         else
         {
