@@ -278,14 +278,14 @@ public static class TerrainTextureBuilder
         {
             shadowRows = terrain.GridRows * shadowScale;
             shadowCols = terrain.GridCols * shadowScale;
-            shadowHeight = ResizeHeightLinear(terrain.Height, terrain.GridRows,
+            shadowHeight = ResizeHeightLinear(heightData, terrain.GridRows,
                                                terrain.GridCols, shadowRows, shadowCols);
         }
         else
         {
             shadowRows = terrain.GridRows;
             shadowCols = terrain.GridCols;
-            shadowHeight = terrain.Height;
+            shadowHeight = heightData;
         }
 
         // Cell size = world span ÷ (cells - 1).
