@@ -41,7 +41,7 @@ public static class JalleliaUpdateDeferral
                 (alpha is not string s || !string.IsNullOrWhiteSpace(s)))
             {
                 launcher.DeleteValue(UpdateAlpha, throwOnMissingValue: false);
-                changed.Add(new JalleliaInstallRecordWrite(@"Software\Jallelia\Launcher", UpdateAlpha, "set", "absent"));
+                changed.Add(new JalleliaInstallRecordWrite(@"Software\Jallelia\Launcher", UpdateAlpha, alpha.ToString(), "absent"));
             }
         }
         catch { /* best-effort */ }
