@@ -14,7 +14,7 @@ public static class RoundKinds
         var strokeRound =
             settingsGameType switch
             {
-                int gameType => gameType is not 8,
+                int gameType => gameType is not (2 or 8),
                 null => activeGameType is not (2 or 7 or 8)
             };
         return strokeRound;
