@@ -183,4 +183,17 @@ public class RoundSessionTests
         Assert.Equal(["WrongWay"], stroke.MatchedRules);
         Assert.Equal("b", stroke.Shot!.ShotId);
     }
+
+    [Fact]
+    public async Task FractionalSettingValue_ReadsAsTheDefault_AndTheRoundStillStarts()
+    {
+        await using var h = new Harness();
+        var settings = Settings();
+        settings["Gimmies"] = 1.5;
+        h.Db.AddRound("pine", settings, Data(0, 1, [0], [0]));
+
+        await h.PollAsync();
+        Assert.Single(h.Of(RoundEventType.NewRound));
+        Assert.Equal("2ft", h.Events[0].Snapshot!.Settings.Gimmies);
+    }
 }

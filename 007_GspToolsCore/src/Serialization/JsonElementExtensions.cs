@@ -15,7 +15,8 @@ internal static class JsonElementExtensions
     {
         if (el.ValueKind != JsonValueKind.Object) return defaultValue;
         return el.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.Number
-            ? v.GetInt32()
+            && v.TryGetInt32(out var i)
+            ? i
             : defaultValue;
     }
 
@@ -27,7 +28,8 @@ internal static class JsonElementExtensions
     {
         if (el.ValueKind != JsonValueKind.Object) return null;
         return el.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.Number
-            ? v.GetInt32()
+            && v.TryGetInt32(out var i)
+            ? i
             : null;
     }
 
@@ -38,7 +40,8 @@ internal static class JsonElementExtensions
     {
         if (el.ValueKind != JsonValueKind.Object) return defaultValue;
         return el.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.Number
-            ? v.GetInt64()
+            && v.TryGetInt64(out var l)
+            ? l
             : defaultValue;
     }
 

@@ -1190,7 +1190,7 @@ public class RoundReader : IRoundReader
             foreach (var val in arr.EnumerateArray())
             {
                 if (i >= size) break;
-                result[i++] = val.ValueKind == JsonValueKind.Number ? val.GetInt32() : 0;
+                result[i++] = val.ValueKind == JsonValueKind.Number && val.TryGetInt32(out var n) ? n : 0;
             }
             return result;
         }
