@@ -196,4 +196,15 @@ public class RoundSessionTests
         Assert.Single(h.Of(RoundEventType.NewRound));
         Assert.Equal("2ft", h.Events[0].Snapshot!.Settings.Gimmies);
     }
+
+    [Fact]
+    public async Task StoppedAndStartedAgain_KeepsPolling()
+    {
+        await using var h = new Harness();
+        await h.Session.StartAsync(TimeSpan.FromMilliseconds(20));
+        h.Session.Stop();
+        await h.Session.StartAsync();
+        await Task.Delay(300);
+        Assert.True(h.Session.IsRunning);
+    }
 }

@@ -24,9 +24,10 @@ public class RoundMonitor : IRoundMonitor, IAsyncDisposable
 
     public Task StartAsync(TimeSpan? interval = null, CancellationToken ct = default)
     {
-        if (IsRunning)
+        if (IsRunning && _cts is { IsCancellationRequested: false })
             return Task.CompletedTask;
 
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var effectiveInterval = interval ?? DefaultInterval;
 
