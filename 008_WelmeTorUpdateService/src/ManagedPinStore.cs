@@ -107,7 +107,7 @@ internal static partial class ManagedPinStore
         var seen = new HashSet<int>();
         foreach (var entry in document.Pins)
         {
-            if (entry.Id <= 0 || !seen.Add(entry.Id))
+            if (entry == null || entry.Id <= 0 || !seen.Add(entry.Id))
             {
                 error = "invalid or duplicate id";
                 return null;

@@ -91,6 +91,7 @@ public class ServiceVerbTests
     [InlineData("""{"saved_at":"2026-12-18T10:00:00Z","pins":[]}""", null)]
     [InlineData("""{"pins":[]}""", "document needs saved_at and pins")]
     [InlineData("""{"saved_at":"2026-12-18T10:00:00Z","pins":[{"id":1,"name":"A","permissions":["x"],"updated_at":"2026-12-18T10:00:00Z","hash":"H","salt":"S"},{"id":1,"name":"B","permissions":[],"updated_at":"2026-12-18T10:00:00Z","hash":"H","salt":"S"}]}""", "invalid or duplicate id")]
+    [InlineData("""{"saved_at":"2026-12-18T10:00:00Z","pins":[null]}""", "invalid or duplicate id")]
     [InlineData("""{"saved_at":"2026-12-18T10:00:00Z","pins":[{"id":1,"name":"A","permissions":["Bad"],"updated_at":"2026-12-18T10:00:00Z","hash":"H","salt":"S"}]}""", "invalid permissions")]
     [InlineData("""{"saved_at":"2026-12-18T10:00:00Z","pins":[{"id":1,"name":"A","permissions":["open_bay"],"updated_at":"2026-12-18T10:00:00Z","hash":"AAAA","salt":"S"}]}""", "unexpected hash/salt length")]
     public void Managed_pin_documents_are_checked_whole(string json, string? error)
