@@ -121,7 +121,12 @@ internal static class RoundEventDetector
             List<JsonElement> currScoreTime = curr.GetArrayOrEmpty("scoreTime").ToList();
 
             // Saved hole (previous frame's pending slot wins).
-            if (pendingCompletions.Remove(slot, out int pendingHole)
+            bool hadPending = pendingCompletions.Remove(slot, out int pendingHole);
+            if (hadPending && currScores[pendingHole] <= 0 && !emittedCompletions.Contains((slot, pendingHole)))
+            {
+                pendingCompletions.Add(slot, pendingHole);
+            }
+            else if (hadPending
                 && currScores[pendingHole] > 0
                 && !emittedCompletions.Contains((slot, pendingHole)))
             {

@@ -29,4 +29,17 @@ public class RoundEventDetectorTests
         // Rounds not scored by strokes (custom game type 8) raise no per-stroke events.
         Assert.Empty(Detect([1], [1], [2], [2], gameType: 8));
     }
+
+    [Fact]
+    public void HoleHeldInTheHoledStateOverSeveralPolls_IsAnnouncedOnceItsScoreIsSaved()
+    {
+        JsonElement Json(int state, int score) => JsonDocument.Parse(RoundSessionTests.Data(0, state, [score], [score]).ToJsonString()).RootElement;
+        var (emitted, pending) = (new HashSet<(int, int)>(), new RoundEventDetector.PendingCompletions());
+        List<RoundEvent> Step(int prevState, int state, int score) =>
+            RoundEventDetector.DetectChanges(Json(prevState, 0), Json(state, score), (_, pars) => pars, emitted, pending);
+
+        Step(3, 7, 0);
+        Step(7, 7, 0);
+        Assert.Equal(3, Assert.Single(Step(7, 2, 3), e => e.Type == RoundEventType.HoleComplete).Score);
+    }
 }
