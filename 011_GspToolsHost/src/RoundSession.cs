@@ -205,6 +205,7 @@ public partial class RoundSession : IRoundSession, IAsyncDisposable
             _enrichedCourse = null;
             _teeDistances = null;
             _teeTotalYardages = null;
+            _lastRoundExitCount = null;
 
             (_reader, _monitor) = BuildPipeline(_dbPath, _par3Detection, _staleAfter, _courseDetailService);
             _monitor.PollCompleted += OnPollCompleted;
