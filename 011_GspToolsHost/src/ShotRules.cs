@@ -18,8 +18,7 @@ public static class ShotRules
     private const double CupToleranceMeters = 0.1;
 
     /// <summary>
-    /// Without position data, a holed shot's <c>TotalDistance</c> and
-    /// <c>DistanceToPin</c> must agree within this much.
+    /// Without position data, a holed shot's <c>DistanceToPin</c> must be within this much.
     /// </summary>
     private const double HolingCoherenceToleranceMeters = 1.0;
 
@@ -54,8 +53,8 @@ public static class ShotRules
 
     /// <summary>
     /// Whether the shot finished at the cup: by horizontal distance from the pin when the
-    /// pin and the shot's end position are known, otherwise by how closely the shot's
-    /// travel matches its distance to the pin.
+    /// pin and the shot's end position are known, otherwise by the shot's recorded
+    /// distance to the pin after the stroke.
     /// </summary>
     private static bool FinishedAtCup(NormalizedShot shot, RoundSnapshot? round)
     {
@@ -67,7 +66,7 @@ public static class ShotRules
         }
 
         // No snapshot context or no end position — fall back to the distance check.
-        return Math.Abs(shot.TotalDistance - shot.DistanceToPin) <= HolingCoherenceToleranceMeters;
+        return shot.DistanceToPin <= HolingCoherenceToleranceMeters;
     }
 
     /// <summary>

@@ -185,16 +185,10 @@ public class RoundSessionTests
     }
 
     [Fact]
-    public async Task FractionalSettingValue_ReadsAsTheDefault_AndTheRoundStillStarts()
+    public void HoledChipWithoutPositions_MatchesTheChipInRuleByItsDistanceToThePin()
     {
-        await using var h = new Harness();
-        var settings = Settings();
-        settings["Gimmies"] = 1.5;
-        h.Db.AddRound("pine", settings, Data(0, 1, [0], [0]));
-
-        await h.PollAsync();
-        Assert.Single(h.Of(RoundEventType.NewRound));
-        Assert.Equal("2ft", h.Events[0].Snapshot!.Settings.Gimmies);
+        var chip = new NormalizedShot { ShotId = "b", HoleShot = 2, StartingSurface = 2, TotalDistance = 20, DistanceToPin = 0, IsHoled = true };
+        Assert.True(ShotRules.ChipIn().RoundCondition!(chip, [chip], null));
     }
 
     [Fact]
@@ -206,5 +200,18 @@ public class RoundSessionTests
         await h.Session.StartAsync();
         await Task.Delay(300);
         Assert.True(h.Session.IsRunning);
+    }
+
+    [Fact]
+    public async Task FractionalSettingValue_ReadsAsTheDefault_AndTheRoundStillStarts()
+    {
+        await using var h = new Harness();
+        var settings = Settings();
+        settings["Gimmies"] = 1.5;
+        h.Db.AddRound("pine", settings, Data(0, 1, [0], [0]));
+
+        await h.PollAsync();
+        Assert.Single(h.Of(RoundEventType.NewRound));
+        Assert.Equal("2ft", h.Events[0].Snapshot!.Settings.Gimmies);
     }
 }
