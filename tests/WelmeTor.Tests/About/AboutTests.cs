@@ -1,7 +1,7 @@
 using System.Text.Json;
 using WelmeTor.Models;
 using WelmeTor.Services;
-using WelmeTor.Tests.ServicesLZ;
+using WelmeTor.Tests.Services;
 
 namespace WelmeTor.Tests.About;
 

@@ -1,7 +1,7 @@
 using WelmeTor.Models;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesAK;
+namespace WelmeTor.Tests.Services;
 
 public class AppWindowAndSoftwareTests
 {

@@ -2,7 +2,7 @@ using GspTools.Core.Configuration;
 using GspTools.Core.Services;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesAK;
+namespace WelmeTor.Tests.Services;
 
 public class GsproTests
 {

@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 /// <summary>An HTTP server on this machine answering each request from a handler, for the services' clients.</summary>
 internal sealed class LocalHttp : IDisposable

@@ -6,7 +6,7 @@ using WelmeTor.Models;
 using WelmeTor.Services;
 using WelmeTor.Services.Projector;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 public class ProjectorTests : IDisposable
 {

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 /// <summary>The picture-in-picture build task's layout rules.</summary>
 public class PipRulesTests

@@ -2,7 +2,7 @@ using System.Text.Json;
 using SelraVik.Host;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesAK;
+namespace WelmeTor.Tests.Services;
 
 public class AppModeTests
 {

@@ -1,7 +1,7 @@
 using WelmeTor.Models;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 public class PinRulesTests
 {

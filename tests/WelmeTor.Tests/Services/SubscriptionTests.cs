@@ -1,6 +1,6 @@
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 /// <summary>The start-up licence check against a stand-in of the licence server that always refuses.</summary>
 public class SubscriptionTests

@@ -3,7 +3,7 @@ using System.Text;
 using WelmeTor.Models;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesAK;
+namespace WelmeTor.Tests.Services;
 
 public class VendorUpdateTests
 {

@@ -3,7 +3,7 @@ using WelmeTor.Models;
 using WelmeTor.Services;
 using Rv = RenriVex.Core.Models;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 public class RulesTests
 {

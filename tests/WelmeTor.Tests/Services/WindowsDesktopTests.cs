@@ -1,6 +1,6 @@
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesAK;
+namespace WelmeTor.Tests.Services;
 
 public class WindowsDesktopTests
 {

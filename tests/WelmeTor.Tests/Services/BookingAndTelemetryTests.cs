@@ -1,8 +1,7 @@
 using System.Text.Json;
 using WelmeTor.Services;
-using WelmeTor.Tests.ServicesLZ;
 
-namespace WelmeTor.Tests.ServicesAK;
+namespace WelmeTor.Tests.Services;
 
 public class BookingAndTelemetryTests
 {

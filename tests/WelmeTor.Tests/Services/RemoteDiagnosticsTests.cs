@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using WelmeTor.Services;
 
-namespace WelmeTor.Tests.ServicesLZ;
+namespace WelmeTor.Tests.Services;
 
 public class RemoteDiagnosticsTests
 {
