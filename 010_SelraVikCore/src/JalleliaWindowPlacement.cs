@@ -120,18 +120,18 @@ public static class JalleliaWindowPlacement
     /// <param name="allBounds">Every monitor's pixel bounds.</param>
     public static Rectangle StartRectangle(JalleliaWindowValues values, IReadOnlyList<Rectangle> allBounds, double scale, Size? startSize = null)
     {
-        var point = (double)values.Left;
-        var buttonWidth = (double)values.Top;
+        var left = (double)values.Left;
+        var top = (double)values.Top;
         if (allBounds.Count > 0)
         {
-            if (allBounds.Min(b => b.Left) > point || point >= allBounds.Max(b => b.Right))
+            if (allBounds.Min(b => b.Left) > left || left >= allBounds.Max(b => b.Right))
             {
-                point = 100.0;
+                left = 100.0;
             }
 
-            if (allBounds.Min(b => b.Top) > buttonWidth || buttonWidth >= allBounds.Max(b => b.Bottom))
+            if (allBounds.Min(b => b.Top) > top || top >= allBounds.Max(b => b.Bottom))
             {
-                buttonWidth = 100.0;
+                top = 100.0;
             }
         }
 
@@ -139,8 +139,8 @@ public static class JalleliaWindowPlacement
             ? startSize ?? MaximizedStartSize
             : new Size(values.Width, values.Height);
         return new Rectangle(
-            x: (int)Math.Round(point * scale),
-            y: (int)Math.Round(buttonWidth * scale),
+            x: (int)Math.Round(left * scale),
+            y: (int)Math.Round(top * scale),
             width: (int)Math.Round(size.Width * scale),
             height: (int)Math.Round(size.Height * scale));
     }
@@ -222,9 +222,9 @@ public static class JalleliaWindowPlacement
                         Height: size.Height,
                         State: JalleliaWindowState.Maximized);
                     var margin = long.MaxValue;
-                    foreach (var wins in scales)
+                    foreach (var eachScale in scales)
                     {
-                        margin = Math.Min(margin, Margin(values, target, allBounds, wins, size));
+                        margin = Math.Min(margin, Margin(values, target, allBounds, eachScale, size));
                     }
 
                     if (margin > bestMargin)
