@@ -35,9 +35,9 @@ public static class JalleliaArtifactPlanner
             // Putt sequences: jallelia_putt_view from camera A's frames, nothing from camera B or BALLIMPACT.
             if (cameraA is { Frames: { Count: > 0 } } a)
             {
-                expected.Add("jallelia_putt_view");
-                artifacts.Add(new PlannedArtifact("jallelia_putt_view",
-                    a.Frames.Select(f => f.FileName).ToList(), 75, false, true));
+                expected.Add(JalleliaArtifactContract.KindPuttView);
+                artifacts.Add(new PlannedArtifact(JalleliaArtifactContract.KindPuttView,
+                    a.Frames.Select(f => f.FileName).ToList(), JalleliaArtifactContract.PuttViewQuality, false, true));
             }
 
             return new JalleliaArtifactPlan(mode, expected, artifacts, conflict);
@@ -45,22 +45,22 @@ public static class JalleliaArtifactPlanner
 
         if (cameraA is { Frames: { Count: > 0 } } a2)
         {
-            expected.Add("jallelia_club_optix");
-            artifacts.Add(new PlannedArtifact("jallelia_club_optix",
-                a2.Frames.Select(f => f.FileName).ToList(), 60, true, true));
+            expected.Add(JalleliaArtifactContract.KindClubOptix);
+            artifacts.Add(new PlannedArtifact(JalleliaArtifactContract.KindClubOptix,
+                a2.Frames.Select(f => f.FileName).ToList(), JalleliaArtifactContract.ClubOptixQuality, true, true));
         }
 
         if (cameraB is { Frames: { Count: > 0 } } b)
         {
-            expected.Add("jallelia_ball_spin");
-            artifacts.Add(new PlannedArtifact("jallelia_ball_spin",
-                b.Frames.Select(f => f.FileName).ToList(), 75, false, true));
+            expected.Add(JalleliaArtifactContract.KindBallSpin);
+            artifacts.Add(new PlannedArtifact(JalleliaArtifactContract.KindBallSpin,
+                b.Frames.Select(f => f.FileName).ToList(), JalleliaArtifactContract.BallSpinQuality, false, true));
         }
 
         if (shot.BallImpactValid)
         {
-            expected.Add("jallelia_impact");
-            artifacts.Add(new PlannedArtifact("jallelia_impact", [BallImpactFileName], 0, false, false));
+            expected.Add(JalleliaArtifactContract.KindImpact);
+            artifacts.Add(new PlannedArtifact(JalleliaArtifactContract.KindImpact, [BallImpactFileName], 0, false, false));
         }
 
         return new JalleliaArtifactPlan(mode, expected, artifacts, conflict);

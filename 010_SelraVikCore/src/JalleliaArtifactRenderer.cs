@@ -11,12 +11,12 @@ public static class JalleliaArtifactRenderer
     public static string BuildArgs(string inputPattern, string outputPath, int quality, bool denoise, double fps)
     {
         var inv = CultureInfo.InvariantCulture;
-        string filters = denoise ? " -vf hqdn3d=4:3:6:4" : "";
+        string filters = denoise ? " -vf " + JalleliaArtifactContract.Denoise : "";
         return $"-hide_banner -nostdin -y -framerate {fps.ToString("0.###", inv)} -i \"{inputPattern}\"{filters} " +
                $"-c:v libwebp_anim -loop 0 -q:v {quality.ToString(inv)} -an \"{outputPath}\"";
     }
 
-    public static double DurationSeconds(int frameCount) => frameCount / 5.0;
+    public static double DurationSeconds(int frameCount) => frameCount / JalleliaArtifactContract.PlaybackFps;
 
     public static async Task<string?> RenderAsync(
         JalleliaSequence sequence,
@@ -28,7 +28,7 @@ public static class JalleliaArtifactRenderer
         Action<Process> assignToJobObject,
         CancellationToken ct = default)
     {
-        string args = BuildArgs(sequence.Pattern, outputPath, quality, denoise, fps: 5.0);
+        string args = BuildArgs(sequence.Pattern, outputPath, quality, denoise, fps: JalleliaArtifactContract.PlaybackFps);
 
         var stderr = new Queue<string>(StderrRingLines);
 
