@@ -62,8 +62,7 @@ public sealed record JalleliaClaimResult(
 ///
 /// That closeness is what replaced the v1 time-of-capture tolerance (50s), which passed equally
 /// for the shot 12s before and the one 25s after. Claim-exclusivity replaced v1's Action-order
-/// tie-break (the shot-2 inheritance defect). Generalised to every shot in
-/// docs/plans/2026-07-02-shot-lifecycle-correlation.md.
+/// tie-break (the shot-2 inheritance defect).
 /// </summary>
 public sealed class JalleliaArtifactCorrelator
 {
@@ -79,8 +78,7 @@ public sealed class JalleliaArtifactCorrelator
     public static readonly TimeSpan DefaultMaxOffset = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// Default pool retention. Per the docs/plans/2026-07-02-shot-lifecycle-correlation.md
-    /// retention contract it must be at least <see cref="MaxOffset"/>, plus <see cref="ClaimDelayAllowance"/>
+    /// Default pool retention. It must be at least <see cref="MaxOffset"/>, plus <see cref="ClaimDelayAllowance"/>
     /// of slack for the PC being asleep/slow when the frames arrive: 30s + 15s = 45s, rounded to
     /// 50s for a little headroom and v1 continuity.
     /// </summary>
