@@ -153,7 +153,7 @@ public static class SpinFramePhotometry {
             localBg[y - yLow] = n > 0 ? (double)sum / n : rowBg[y];
         }
 
-        double XjAt(int y) => localBg[Math.Clamp(y, yLow, yHigh - 1) - yLow];
+        double LocalBgAt(int y) => localBg[Math.Clamp(y, yLow, yHigh - 1) - yLow];
 
         var bgVals = new List<double>();
         var saturated = 0;
@@ -173,7 +173,7 @@ public static class SpinFramePhotometry {
                 if (px[rowBase + x] >= 255)
                     saturated++;
                 if (r2 <= rIn2)
-                    bgVals.Add(px[rowBase + x] - XjAt(y));
+                    bgVals.Add(px[rowBase + x] - LocalBgAt(y));
             }
         }
 
@@ -184,7 +184,7 @@ public static class SpinFramePhotometry {
         var compressibility = level / Math.Max(noise, 0.5);
         var coverageClass = geometry.CoverageAt((int)Math.Round(cy));
         var rowContaminated = geometry.Edges.Any(e => e > cy - 1.5 * r && e < cy + 1.5 * r);
-        var texture = Texture(px, w, h, cx, cy, r, XjAt, noise);
+        var texture = Texture(px, w, h, cx, cy, r, LocalBgAt, noise);
         var textureRatio = level > 0 ? texture / level : 0.0;
 
         // Edge widths are read only when no geometry edge crosses the disc rows and the 1.6 R
@@ -193,8 +193,8 @@ public static class SpinFramePhotometry {
         double? edgeExit = null;
         var edgeInset = cx - 1.6 * r < 0 || cx + 1.6 * r >= w || cy - 1.6 * r < 0 || cy + 1.6 * r >= h;
         if (!rowContaminated && !edgeInset) {
-            edgeEntry = EdgeWidth(px, w, cx, cy, r, XjAt, noise, true);
-            edgeExit = EdgeWidth(px, w, cx, cy, r, XjAt, noise, false);
+            edgeEntry = EdgeWidth(px, w, cx, cy, r, LocalBgAt, noise, true);
+            edgeExit = EdgeWidth(px, w, cx, cy, r, LocalBgAt, noise, false);
         }
         double? edgeWidth = edgeEntry is not null && edgeExit is not null
             ? Math.Min(edgeEntry.Value, edgeExit.Value)
