@@ -83,7 +83,7 @@ public static class EventLogFile
         foreach (var f in GameSessionEventData.Descriptor.Fields.InDeclarationOrder())
         {
             if (f.FieldType == Google.Protobuf.Reflection.FieldType.Message
-                && f.Accessor.HasValue((IMessage)d))
+                && f.Accessor.HasValue(d))
                 return f.PropertyName;
         }
         return null;
