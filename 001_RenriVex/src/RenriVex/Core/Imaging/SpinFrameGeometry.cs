@@ -17,12 +17,12 @@ public readonly record struct SpinFrameGeometry(SpinFrameArm Arm, int Height, in
     /// <summary>Works a geometry out of a frame's height.</summary>
     public static SpinFrameGeometry FromHeight(int height)
     {
-        if (height == 494)
+        if (height == SpinPhotometryReference.SensorRows)
         {
             return new SpinFrameGeometry(SpinFrameArm.Single, height, 0);
         }
 
-        var extra = height - 494;
+        var extra = height - SpinPhotometryReference.SensorRows;
         return extra > 0 && extra % 2 == 0
             ? new SpinFrameGeometry(SpinFrameArm.Composite, height, extra / 2)
             : new SpinFrameGeometry(SpinFrameArm.Unknown, height, 0);
@@ -45,7 +45,7 @@ public readonly record struct SpinFrameGeometry(SpinFrameArm Arm, int Height, in
         for (var copy = 0; copy < 3; copy++)
         {
             var first = copy * StrobeRows;
-            if (y >= first && y < first + 494)
+            if (y >= first && y < first + SpinPhotometryReference.SensorRows)
             {
                 covered++;
             }
@@ -57,8 +57,8 @@ public readonly record struct SpinFrameGeometry(SpinFrameArm Arm, int Height, in
     /// <summary>The seams between the three readouts, as rows where coverage changes.</summary>
     public IReadOnlyList<int> Edges => Arm != SpinFrameArm.Composite
         ? Array.Empty<int>()
-        : new[] { StrobeRows, 2 * StrobeRows, 494, 494 + StrobeRows };
+        : new[] { StrobeRows, 2 * StrobeRows, SpinPhotometryReference.SensorRows, SpinPhotometryReference.SensorRows + StrobeRows };
 
     /// <summary>Milliseconds between each readout's start, when this frame is composite.</summary>
-    public double? StrobeIntervalMs => Arm != SpinFrameArm.Composite ? null : (StrobeRows + 1) / 64.047;
+    public double? StrobeIntervalMs => Arm != SpinFrameArm.Composite ? null : (StrobeRows + 1) / SpinPhotometryReference.TicksPerMs;
 }

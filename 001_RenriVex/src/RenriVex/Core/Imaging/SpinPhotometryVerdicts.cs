@@ -68,10 +68,10 @@ public static class SpinPhotometryVerdicts
         }, arm switch
         {
             SpinFrameArm.Single => report.ExposureTimeUs is { } previewExposure
-                ? String.Format(inv, "Exposure {0:0} us from the registry, read when the camera loads (a change needs a Tuner restart); a strobed shot's shutter is ~{1:0} us, so the level row predicts", previewExposure, 48.2)
+                ? String.Format(inv, "Exposure {0:0} us from the registry, read when the camera loads (a change needs a Tuner restart); a strobed shot's shutter is ~{1:0} us, so the level row predicts", previewExposure, SpinPhotometryReference.ShotShutterUs)
                 : "Exposure unknown, so no shot prediction; a strobed shot's shutter is ~48 us, about a quarter of a 200 us preview",
             // The composite's frames are the shot's own, so its levels are measured, not predicted.
-            SpinFrameArm.Composite => String.Format(inv, "The shot's own exposure (~{0:0} us shutter); the levels are measured, not predicted", 48.2),
+            SpinFrameArm.Composite => String.Format(inv, "The shot's own exposure (~{0:0} us shutter); the levels are measured, not predicted", SpinPhotometryReference.ShotShutterUs),
             _ => "Expected 494 rows (preview) or 494 + 2s (strobed shot)"
         }));
 
@@ -156,7 +156,7 @@ public static class SpinPhotometryVerdicts
                         clippedPreview
                             ? "The preview is clipped, so the prediction is a lower bound - judge from a Bay-strobe frame"
                             : String.Format(inv, "Preview x {0:0} / {1:0} us; reference {2}-{3} DN on a solving bay; a ball on the mat is a proxy for one in flight",
-                                48.2, report.ExposureTimeUs, SpinPhotometryReference.BallLevelDn.Item1, SpinPhotometryReference.BallLevelDn.Item2)));
+                                SpinPhotometryReference.ShotShutterUs, report.ExposureTimeUs, SpinPhotometryReference.BallLevelDn.Item1, SpinPhotometryReference.BallLevelDn.Item2)));
 
                     AddLevelAdvice(advice, level, clippedPreview);
                 }
@@ -215,7 +215,7 @@ public static class SpinPhotometryVerdicts
             ? String.Format(inv, "Under 1 / 2 / 3 frames: {0} DN; reference {1}",
                 String.Join(" / ", report.BackgroundByCoverageDn.Select(v => v is { } m ? m.ToString("0.0", inv) : "-")),
                 String.Join(" / ", SpinPhotometryReference.BackgroundByCoverageDn.Select(v => v.ToString("0.0", inv))))
-            : String.Format(inv, "A 200 us preview of the reference bay's mat reads ~{0:0.0} DN", 2.9);
+            : String.Format(inv, "A 200 us preview of the reference bay's mat reads ~{0:0.0} DN", SpinPhotometryReference.PreviewBackgroundAt200UsDn);
         lines.Add(new StatusLine(backgroundLevel, String.Format(inv, "Background {0:0.0} DN", report.BackgroundDn),
             backgroundLevel == StatusLevel.Warn
                 ? "Bright for a strobed shot: stray light on the footprint, or the iris is wide open"
