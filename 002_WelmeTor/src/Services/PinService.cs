@@ -284,10 +284,10 @@ public static partial class PinService
     public const int MaxPinLength = 8;
 
     /// <summary>A 6-digit staff firmware-settings pin.</summary>
-    public static bool IsValidStaffPin(string pin) => pin.Length == 6 && pin.All(char.IsDigit);
+    public static bool IsValidStaffPin(string pin) => pin.Length == StaffPinLength && pin.All(char.IsDigit);
 
     /// <summary>A 6-digit admin (power controls) pin.</summary>
-    public static bool IsValidAdminPin(string pin) => pin.Length == 6 && pin.All(char.IsDigit);
+    public static bool IsValidAdminPin(string pin) => pin.Length == AdminPinLength && pin.All(char.IsDigit);
 
     public const int StaffPinLength = 6;
     public const int AdminPinLength = 6;
