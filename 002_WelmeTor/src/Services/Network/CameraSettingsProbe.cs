@@ -139,8 +139,6 @@ public static class CameraSettingsProbe
     {
         var reader = new CameraSettingsRules.Reader { Attempted = true };
         int[] ports = port is > 0 ? [port.Value] : [80, 8000];
-        var username_local = username;
-        var password_local = password;
 
         using var http = HttpClientFactory.Create(timeout: null);
         http.Timeout = TimeSpan.FromMilliseconds(CallTimeoutMs);
@@ -172,7 +170,7 @@ public static class CameraSettingsProbe
             var utc = OnvifRules.ParseSystemUtc(sysBody);
             var skew = utc.HasValue ? utc.Value - DateTime.UtcNow : TimeSpan.Zero;
             string header() => OnvifRules.SecurityHeader(
-                username_local, password_local, DateTime.UtcNow + skew);
+                username, password, DateTime.UtcNow + skew);
             if (utc.HasValue)
                 reader.Settings["clock_offset_s"] = (int)Math.Round(skew.TotalSeconds);
 
@@ -565,8 +563,6 @@ public static class CameraSettingsProbe
         Action<string> log,
         CancellationToken ct)
     {
-        string? username_local = username;
-        string? password_local = password;
         int[] ports = port is > 0 ? [port.Value] : [80, 8000];
 
         using var http = HttpClientFactory.Create(timeout: null);
@@ -597,7 +593,7 @@ public static class CameraSettingsProbe
             var utc = OnvifRules.ParseSystemUtc(sysBody);
             var skew = utc.HasValue ? utc.Value - DateTime.UtcNow : TimeSpan.Zero;
             string header() => OnvifRules.SecurityHeader(
-                username_local, password_local, DateTime.UtcNow + skew);
+                username, password, DateTime.UtcNow + skew);
 
             // Device is the device's own endpoint; every other service is
             // resolved through GetServices, as the probe does.
