@@ -118,7 +118,7 @@ public static class AppWindowRules
     {
         if (entry.ValueKind != JsonValueKind.Object) return null;
 
-        var state = ParseState(Str(entry, "state")) ?? (AppAnswerState?)null;
+        var state = ParseState(Str(entry, "state"));
         var goodUntil = Time(entry, "good_until");
         if (state == null || goodUntil == null) return null;
 
@@ -130,7 +130,7 @@ public static class AppWindowRules
                 if (c.ValueKind != JsonValueKind.Object) break;
                 var at = Time(c, "at");
                 if (at == null) break;
-                var cstate = ParseState(Str(c, "state")) ?? (AppAnswerState?)null;
+                var cstate = ParseState(Str(c, "state"));
                 if (cstate == null) break;
                 changes.Add(new AppAnswerChange(at.Value, cstate.Value,
                     Str(c, "source") ?? SourceIdle, Int(c, "booking_id"), Bool(c, "fresh"),

@@ -704,7 +704,7 @@ namespace WelmeTor.Services
             {
                 _session.EventOccurred   -= OnEventOccurred;
                 _session.SnapshotChanged -= OnSnapshotChanged;
-                await ((IAsyncDisposable)_session).DisposeAsync().ConfigureAwait(false);
+                await _session.DisposeAsync().ConfigureAwait(false);
                 _session = null;
             }
         }
