@@ -40,6 +40,6 @@ public class HotkeyBinding
         }
         if (mod == 0) return null; // RegisterHotKey requires at least one modifier
 
-        return (mod, (uint)(int)keys);
+        return (mod, (uint)keys);
     }
 }
