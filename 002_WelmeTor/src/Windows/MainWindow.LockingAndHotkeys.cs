@@ -360,7 +360,7 @@ namespace WelmeTor.Windows
         // reported; the default failing too is reported separately.
         private HotkeyRegistrationResult RegisterOneHotkey(nint handle, int hotkeyId, string name, HotkeyBinding? binding, System.Windows.Forms.Keys defaultKey, out string? failure)
         {
-            const uint ctrlShift = 0x0002 | 0x0004; // MOD_CONTROL | MOD_SHIFT
+            const uint ctrlShift = GlobalHotkeyService.MOD_CONTROL | GlobalHotkeyService.MOD_SHIFT;
             uint vk = (uint)defaultKey;
             var defaultToken = defaultKey.ToString();
 
