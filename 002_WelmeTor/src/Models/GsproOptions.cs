@@ -178,8 +178,8 @@ public class GuestOverlayOptions
 
 public class GuestOverlayDefaultPosition
 {
-    public double XFraction { get; set; } = 0.75;
-    public double YFraction { get; set; } = 0.0;
+    public double XFraction { get; set; } = GuestOverlayScreenPosition.DefaultXFraction;
+    public double YFraction { get; set; } = GuestOverlayScreenPosition.DefaultYFraction;
 }
 
 /// <summary>
