@@ -32,7 +32,7 @@ public sealed class DesktopWindowCard : StackPanel
                 Touched();
                 return;
             }
-            var isEndTime = token == "end_time";
+            var isEndTime = token == LengthPicker.EndTime;
             askTyped(DesktopWindowText.EntryTitle(isEndTime), isEndTime, entry => new SetTimePick(token, entry).Error,
                 entry => { _pick = new SetTimePick(token, entry); Touched(); });
         };

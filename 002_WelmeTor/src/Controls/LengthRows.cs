@@ -166,7 +166,7 @@ public sealed class LengthRows : StackPanel
                 Choose(LengthRow.SetTime);
                 return;
             }
-            var endTime = token == "end_time";
+            var endTime = token == LengthPicker.EndTime;
             Paint();
             askTyped(entryTitle(endTime), endTime, entry =>
                     new SetTimePick(token, entry).Error,

@@ -87,7 +87,7 @@ public sealed class LockChoiceCard : Grid
                 return;
             }
 
-            var endTime = token == "end_time";
+            var endTime = token == LengthPicker.EndTime;
 
             Render();
             askTyped(LockBayCardRules.EntryTitle(endTime), endTime,

@@ -154,7 +154,7 @@ public sealed class UnlockChoiceCard : Grid
             Touched();
             return;
         }
-        var endTime = token == "end_time";
+        var endTime = token == LengthPicker.EndTime;
         Render();
         askTyped(title(endTime), endTime, entry => new SetTimePick(token, entry).Error, entry =>
         {
