@@ -32,7 +32,7 @@ internal static class OceanOverride
 
         var hPtr   = (float*)heightmap.DataPointer;
         var hadPtr = hadData.DataPointer;
-        var ndPtr  = (byte*)noData.DataPointer;
+        var ndPtr  = noData.DataPointer;
 
         var n = rows * cols;
         for (var i = 0; i < n; i++)
@@ -79,18 +79,16 @@ internal static class OceanOverride
 
             // 2) Materialize that one component as a new noData mask.
             var lPtr = (int*)labels.DataPointer;
-            var ndP2 = noData.DataPointer;
             for (var i = 0; i < n; i++)
-                ndP2[i] = lPtr[i] == seedLabel ? (byte)1 : (byte)0;
+                ndPtr[i] = lPtr[i] == seedLabel ? (byte)1 : (byte)0;
         }
 
         var oceanCells = 0;
         var rPtr  = raster.DataPointer;
         var gPtr  = groundRaster.DataPointer;
-        var ndP3 = noData.DataPointer;
         for (var i = 0; i < n; i++)
         {
-            if (ndP3[i] != 0)
+            if (ndPtr[i] != 0)
             {
                 rPtr[i]  = 15;
                 gPtr[i]  = 15;
