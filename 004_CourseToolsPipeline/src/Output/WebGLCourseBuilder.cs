@@ -285,7 +285,7 @@ public static class WebGLCourseBuilder
         // are already acquired from the terrain mesh; including them would just cover the greens.
         if (vdata != null)
         {
-            var lowest = vdata.Surfaces.FirstOrDefault(s => s.Id == 15);
+            var lowest = vdata.Surfaces.FirstOrDefault(s => s.Id == SurfaceConstants.Water);
             if (lowest != null)
             {
                 foreach (var polygon in lowest.Polygons)

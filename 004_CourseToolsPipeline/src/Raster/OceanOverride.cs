@@ -1,3 +1,4 @@
+using CourseTools.Core.Constants;
 using OpenCvSharp;
 
 namespace CourseTools.Pipeline.Raster;
@@ -90,8 +91,8 @@ internal static class OceanOverride
         {
             if (ndPtr[i] != 0)
             {
-                rPtr[i]  = 15;
-                gPtr[i]  = 15;
+                rPtr[i]  = SurfaceConstants.Water;
+                gPtr[i]  = SurfaceConstants.Water;
                 oceanCells++;
             }
         }

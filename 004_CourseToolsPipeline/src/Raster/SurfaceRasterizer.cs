@@ -422,7 +422,7 @@ public static partial class SurfaceRasterizer
                 if (protectSheet)
                 {
                     var old = rRow[minX + sx];
-                    if (old != 255 && old != 24 && old != 15) continue;
+                    if (old != SurfaceConstants.NoData && old != SurfaceConstants.Terrain && old != SurfaceConstants.Water) continue;
                 }
                 if (yVal >= yRow[minX + sx])
                 {

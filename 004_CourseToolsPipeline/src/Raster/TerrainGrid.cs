@@ -1,3 +1,4 @@
+using CourseTools.Core.Constants;
 using OpenCvSharp;
 
 namespace CourseTools.Pipeline.Raster;
@@ -201,7 +202,7 @@ public sealed class TerrainGrid
         {
             if (!float.IsFinite(height[i])) continue;
             heights.Add(height[i]);
-            if (surface[i] == 15)
+            if (surface[i] == SurfaceConstants.Water)
             {
                 sum += height[i];
                 cnt++;
@@ -213,7 +214,7 @@ public sealed class TerrainGrid
         for (var i = 0; i < n; i++)
         {
             if (float.IsFinite(filled[i])) continue;
-            filled[i] = surface[i] == 15 ? medExcl : medAll;
+            filled[i] = surface[i] == SurfaceConstants.Water ? medExcl : medAll;
         }
         return filled;
     }
