@@ -514,6 +514,7 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
         BookingInfo? booking, GspBookingSyncPolicy? policy, bool clearRoster, ApplyTrigger trigger, CancellationToken ct = default)
     {
         await _applyLock.WaitAsync(ct);
+        Func<Task>? relaunchClosedGspro = null;
         try
         {
             // Stand-down: nothing this method touches — Settings.vgs, DataPanels,
@@ -618,6 +619,28 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
 
                 willRelaunch = true;
 
+                // A failure after the close still relaunches the GSPro it closed, the same way.
+                relaunchClosedGspro = async () =>
+                {
+                    if (BeforeGsproRelaunch is { } participant)
+                    {
+                        try
+                        {
+                            await participant(ct);
+                        }
+                        catch (Exception ex)
+                        {
+                            App.LogError(LogArea, "Bounce participant failed before GSPro relaunch: " + ex.Message);
+                        }
+                    }
+
+                    if (_controller.Launch(launchMode == GsproLaunchMode.Direct ? LaunchMode.Direct : LaunchMode.Launcher))
+                    {
+                        _launchedForBookingId = effectiveBooking?.Id;
+                        GsproStarted?.Invoke();
+                    }
+                };
+
                 // Re-read after close: GSPro may flush players on exit.
                 LaunchApplier?.Apply(force: false);
                 RoundDefaultsApplier?.Apply();
@@ -625,6 +648,7 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
                 if (_session.Settings is null)
                 {
                     SetStatus("error", "Settings.vgs not loaded after GSPro close");
+                    await relaunchClosedGspro();
                     return new GspSyncResult(SyncResultKind.Failed, 0, 0, "Settings.vgs not loaded");
                 }
 
