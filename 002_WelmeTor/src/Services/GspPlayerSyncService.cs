@@ -725,6 +725,11 @@ public sealed class GspPlayerSyncService : IAsyncDisposable
         {
             App.Log(LogArea, "Apply failed: " + ex.Message);
             SetStatus("error", ex.Message);
+            if (relaunchClosedGspro is not null)
+            {
+                await relaunchClosedGspro();
+            }
+
             return new GspSyncResult(SyncResultKind.Failed, 0, 0, ex.Message);
         }
         finally
