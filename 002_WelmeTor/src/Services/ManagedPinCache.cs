@@ -13,7 +13,7 @@ namespace WelmeTor.Services;
 /// <summary>The offline PIN cache behind one family of administrator-managed PINs (staff and admin).
 /// A verify is always against the cached copy, so a PIN keeps working through a portal outage.</summary>
 /// <remarks>The registry copy is written through the update service. When the service does not accept
-/// the write, a fallback file in ProgramData is used instead.</remarks>
+/// the write, a fallback file in ProgramData is used instead, but only while there is no registry copy.</remarks>
 public sealed class ManagedPinCache
 {
     private const int Pbkdf2Iterations = 100000;
@@ -163,12 +163,12 @@ public sealed class ManagedPinCache
     {
         var fromRegistry = ReadRegistry();
         var fromFile = ReadFallbackFile();
-        // When both stores hold a copy, the newer one wins.
+        // When both stores hold a copy, the service-written registry copy wins: the file is not protected.
         return (fromRegistry, fromFile) switch
         {
             (null, var file) => file,
             (var registry, null) => registry,
-            (var registry, var file) => file.UpdatedAtUtc > registry.UpdatedAtUtc ? file : registry,
+            (var registry, _) => registry,
         };
     }
 
