@@ -165,6 +165,7 @@ public sealed class WorkerService
             else
             {
                 await _subscription.FailBuildTaskAsync(task.Id, "aborted", retry: true);
+                lock (_lock) _handled.Remove(task.Id);
             }
         }
         catch (Exception ex)
@@ -173,6 +174,7 @@ public sealed class WorkerService
             if (!IsLost(task.Id))
             {
                 await _subscription.FailBuildTaskAsync(task.Id, ex.Message, retry: true);
+                lock (_lock) _handled.Remove(task.Id);
             }
         }
         finally
@@ -265,6 +267,7 @@ public sealed class WorkerService
         {
             // Retry: the blocker may yet clear.
             await _subscription.FailBuildTaskAsync(task.Id, "course render did not complete", retry: true);
+            lock (_lock) _handled.Remove(task.Id);
             return;
         }
 
@@ -311,6 +314,7 @@ public sealed class WorkerService
             await _subscription.FailBuildTaskAsync(task.Id,
                 $"worker produces metadata schema v{2}, task wants v{target}",
                 retry: true);
+            lock (_lock) _handled.Remove(task.Id);
             return;
         }
 
