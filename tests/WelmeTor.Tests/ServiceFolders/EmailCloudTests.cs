@@ -51,6 +51,13 @@ public class EmailCloudTests
     }
 
     [Fact]
+    public async Task Smtp_connection_test_refuses_ssl_on_port_465_that_sending_cannot_use()
+    {
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => new SmtpEmailProvider("127.0.0.1", 465, true, "u", "p").TestConnectionAsync());
+        Assert.Contains("465", ex.Message);
+    }
+
+    [Fact]
     public void Provider_factories_build_the_provider_named_from_the_entered_fields()
     {
         Assert.IsType<Smtp2GoEmailProvider>(EmailProviderFactory.Create(EmailProvider.SMTP2GO, new() { ["ApiKey"] = "k" }));

@@ -90,6 +90,9 @@ public class SmtpEmailProvider : IEmailProvider
 
     public async Task TestConnectionAsync()
     {
+        // SendEmailAsync's SmtpClient can't do implicit TLS, so this test must not pass for it.
+        if (_useSsl && _port == 465) throw new InvalidOperationException("Port 465 with SSL needs implicit TLS, which sending does not support; use port 587 with SSL (STARTTLS).");
+
         using var tcp = new TcpClient();
         await tcp.ConnectAsync(_server, _port);
 
@@ -98,8 +101,8 @@ public class SmtpEmailProvider : IEmailProvider
 
         try
         {
-            // Port 465 with SSL is treated as implicit TLS, where the handshake comes before the
-            // greeting. Any other port with SSL uses STARTTLS.
+            // Port 465 with SSL would be implicit TLS, where the handshake comes before the
+            // greeting; it is refused above. Any other port with SSL uses STARTTLS.
             bool implicitSsl = _useSsl && _port == 465;
 
             if (implicitSsl)
