@@ -666,12 +666,9 @@ public class ApiSharingService
 
         var firstResp = await CreateShotMediaRowAsync(roundId, sourceRoundId, shotId, request, firstFile);
         var link = await CreateShotShareLinkAsync(roundId, shotId, guestIds);
-        if (!link.Success)
-        {
-            return new ShareImmediateResult(false, link.Error, null, null);
-        }
 
-        // The link is returned right away; the bytes follow in the background.
+        // The link is returned right away; the bytes follow in the background, link or not,
+        // so a refused link does not strand the created row and the shot's other files.
         _ = Task.Run(async () =>
         {
             try
@@ -688,6 +685,11 @@ public class ApiSharingService
                 App.LogError("ApiSharing", $"Background shot upload failed for shot {shotId}: {ex.Message}");
             }
         });
+
+        if (!link.Success)
+        {
+            return new ShareImmediateResult(false, link.Error, null, null);
+        }
 
         return new ShareImmediateResult(true, null, link.Url, null);
     }
